@@ -1,4 +1,3 @@
-using IxriRa.Kasa.Core.Entityler;
 namespace IxriRa.Kasa.Core.Modeller
 {
     /// <summary>

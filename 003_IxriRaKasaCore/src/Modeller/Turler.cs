@@ -119,6 +119,8 @@ public enum KasaHareketTur
 
 public enum LisansTuru
 {
+    /// <summary>Durum henüz sunucudan okunmadı.</summary>
+    Yok = 0,
     Demo = 1,
     DemoBitti = 2,
     Lisansli = 3,

@@ -1,5 +1,3 @@
-using IxriRa.Kasa.Core.Entityler;
-using IxriRa.Kasa.Core.Hizmetler;
 namespace IxriRa.Kasa.Core.Modeller
 {
     /// <summary>
@@ -112,7 +110,7 @@ namespace IxriRa.Kasa.Core.Modeller
         /// <summary>
         /// True for both demo license kinds; any other kind counts as not demo.
         /// </summary>
-        public bool Demo => Tur is LisansTuru.DemoOnKurulum or LisansTuru.DemoCanliPos;
+        public bool Demo => Tur is LisansTuru.Demo or LisansTuru.DemoBitti;
     }
 
     /// <summary>Güncelleme yetkisi sonucu.</summary>

@@ -29,19 +29,19 @@ public static class Metin
 
     public static string Para(decimal d) => d.ToString("N2", Tr);
 
-    public static string ParaTl(decimal d) => d.ToString("N2", Tr) + " ₺";
+    public static string ParaTl(this decimal d) => d.ToString("N2", Tr) + " ₺";
 
     /// <summary>
     /// Whole amounts print with thousands grouping and no decimals. Fractions keep up to three
     /// digits, e.g. 1,25.
     /// </summary>
-    public static string Miktar(decimal d) => d == Math.Truncate(d)
+    public static string Miktar(this decimal d) => d == Math.Truncate(d)
         ? d.ToString("N0", Tr) : d.ToString("0.###", Tr);
 
     /// <summary>Sağlam sayı çözümü: para birimi/boşluk temizlenir; hem "," hem "."
     /// varsa sonda olan ondalık ayıracıdır, yalnız "," ondalıktır, birden çok "."
     /// binlik ayracıdır.</summary>
-    public static bool SayiCoz(string? s, out decimal sonuc)
+    public static bool SayiCoz(this string? s, out decimal sonuc)
     {
         sonuc = 0;
         if (string.IsNullOrWhiteSpace(s)) return false;
@@ -55,6 +55,6 @@ public static class Metin
         return decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out sonuc);
     }
 
-    public static decimal Sayi(string? s, decimal varsayilan = 0)
+    public static decimal Sayi(this string? s, decimal varsayilan = 0)
         => SayiCoz(s, out var d) ? d : varsayilan;
 }
