@@ -23,28 +23,27 @@ public sealed class Oturum
     /// <summary>Süpervizör onayıyla geçici olarak verilebilecek yetkiler.</summary>
     public static readonly IReadOnlySet<Yetki> OnaylanabilirYetkiler = new HashSet<Yetki>
     {
-        Yetki.MesajGonder,
-        Yetki.SiparisVer,
-        Yetki.DovizTutarGir,
-        Yetki.KasaAcikTut,
-        Yetki.Onay,
+        Yetki.FisIptal,
+        Yetki.IadeAlma,
+        Yetki.VeresiyeSatis,
+        Yetki.SatisIndirim,
+        Yetki.FiyatDegistirme,
     };
 
     public void GeciciIzinVer(Yetki y)
     {
         // Yalnız onaylanabilir yetkiler geçici olarak verilir.
         if (!OnaylanabilirYetkiler.Contains(y)) return;
-        // Supervisor and keep-open grants last 30 minutes and the others 10; granting again resets
-        // the expiry.
-        _izinler[y] = DateTime.Now.AddMinutes(y == Yetki.KasaAcikTut || y == Yetki.Onay ? 30 : 10);
+        // A grant lasts 10 minutes; granting again resets the expiry.
+        _izinler[y] = DateTime.Now.AddMinutes(10);
     }
 
     /// <summary>Oturumun bu yetkisi var mı. Çağrı bağlamı varsa geçici izin o çağrı için ayrılır.</summary>
     public bool Yetkili(Yetki y)
     {
-        // A zero permission always passes, KilitGorunumu grants everything, and a combined flag
+        // A zero permission always passes, Yonetici grants everything, and a combined flag
         // passes only when all its bits are held.
-        if (y == 0 || (Yetkiler & Yetki.KilitGorunumu) != 0 || (Yetkiler & y) == y) return true;
+        if (y == 0 || (Yetkiler & Yetki.Yonetici) != 0 || (Yetkiler & y) == y) return true;
         var isleyici = OturumBaglami.KullanilanIzinler;
         // Without a call context the grant is only checked, not used up.
         if (isleyici == null) return _izinler.TryGetValue(y, out var to) && to > DateTime.Now;

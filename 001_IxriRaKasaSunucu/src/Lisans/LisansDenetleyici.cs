@@ -177,7 +177,7 @@ ihTrnphKDPCHMtWqT4Aw6jqUDdG1EyZ5KmKdutEdNddOTViyErG/dWUJzQ==
         // Yalnızca lisanslı kurulumlar bu özelliği alabilir
         if (bu.Tur != LisansTuru.Lisansli)
         {
-            yetki.Mesaj = bu.Tur == LisansTuru.Suresi_Dolmus
+            yetki.Mesaj = bu.Tur == LisansTuru.SuresiDoldu
                 ? "Lisans süreniz dolduğu için güncelleme alınamıyor. Lisansınızı yenileyin."
                 : "Program güncellemeleri yalnızca lisanslı (satın alınmış) kurulumlar içindir.";
             return yetki;
@@ -255,7 +255,7 @@ ihTrnphKDPCHMtWqT4Aw6jqUDdG1EyZ5KmKdutEdNddOTViyErG/dWUJzQ==
                 {
                     // A revoked licence is reported as expired, with Iptal set, so that sales
                     // close. This check runs before the expiry check.
-                    d.Tur = LisansTuru.Suresi_Dolmus;
+                    d.Tur = LisansTuru.SuresiDoldu;
                     d.Iptal = true;
                     d.Mesaj = "Bu lisans CYTAREX tarafından iptal edildi. Satış yapmak için CYTAREX ile iletişime geçin.";
                     return d;
@@ -264,7 +264,7 @@ ihTrnphKDPCHMtWqT4Aw6jqUDdG1EyZ5KmKdutEdNddOTViyErG/dWUJzQ==
                 // Bitiş tarihi geçmişse ya da saat geri alınmışsa lisansın süresi dolmuştur; bitiş tarihi yoksa anahtar süresizdir
                 if (veri.Bitis is { } bit && (bit < simdi.Date || saatGeriAlindi))
                 {
-                    d.Tur = LisansTuru.Suresi_Dolmus;
+                    d.Tur = LisansTuru.SuresiDoldu;
                     d.Mesaj = $"Lisans süreniz {bit:dd.MM.yyyy} tarihinde doldu. Satış yapmak için lisansınızı yenileyin.";
                     return d;
                 }
@@ -288,7 +288,7 @@ ihTrnphKDPCHMtWqT4Aw6jqUDdG1EyZ5KmKdutEdNddOTViyErG/dWUJzQ==
         d.KalanGun = Math.Max(0, kalan);
         if (kalan <= 0 || saatGeriAlindi)
         {
-            d.Tur = LisansTuru.Deneme_Bitti;
+            d.Tur = LisansTuru.DemoBitti;
             d.Mesaj = saatGeriAlindi
                 ? "Bilgisayarın tarihi geri alınmış görünüyor. Tarih ve saati düzeltin ya da lisans alın."
                 : $"{DemoGun} günlük deneme süresi doldu. Kayıtlarınızı ve raporlarınızı görebilirsiniz; " +
@@ -296,7 +296,7 @@ ihTrnphKDPCHMtWqT4Aw6jqUDdG1EyZ5KmKdutEdNddOTViyErG/dWUJzQ==
             return d;
         }
 
-        d.Tur = LisansTuru.Sinirli;
+        d.Tur = LisansTuru.Demo;
         d.SatisAcik = true;
         d.Mesaj = $"Deneme sürümü — {d.KalanGun} gün kaldı";
         return d;

@@ -98,6 +98,28 @@ public static class BulutYedek
         return d;
     }
 
+    /// <summary>Günlük otomatik bulut yedeği: akşam 20:00'den sonra, o gün bulut yedeği yoksa gönderilir.
+    /// bulut_yok hizmetin olmadığı öğrenilen anı, bulut_deneme son denemenin anını tutar.</summary>
+    public static async Task Otomatik(SunucuBaglami b)
+    {
+        // Without a head-office link there is no cloud; a running cloud job is not interrupted.
+        if (b.Merkez == null || DateTime.Now.Hour < 20 || Kilit.CurrentCount == 0) return;
+        if (await SonBulutYedegi(b) is { } son && son.Date == DateTime.Today) return;
+        // A missing or blocked service is asked again the next day; a failed try waits an hour.
+        if (Tarih(await AyarOku(b, "bulut_yok")) is { } yok && yok.Date == DateTime.Today) return;
+        if (Tarih(await AyarOku(b, "bulut_deneme")) is { } deneme && DateTime.Now - deneme < TimeSpan.FromHours(1)) return;
+        await AyarYaz(b, "bulut_deneme", TarihYaz(DateTime.Now));
+        try
+        {
+            await Yedekle(b, "otomatik");
+            await AyarYaz(b, "bulut_yok", null);
+        }
+        catch (MerkezHatasi ex) when (ex.Kod is "bulut_yok" or "bulut_kapali")
+        {
+            await AyarYaz(b, "bulut_yok", TarihYaz(DateTime.Now));
+        }
+    }
+
     /// <summary>Veritabanını paketler, şifreler ve parça hâlinde buluta gönderir.</summary>
     public static async Task<BulutYedegi> Yedekle(SunucuBaglami b, string aciklama)
     {
@@ -183,7 +205,7 @@ public static class BulutYedek
 
             await b.Vt.Yaz((c, t) => c.ExecuteAsync(
                 "INSERT INTO IslemLogu(Tarih,Islem,Detay) VALUES(@T,'Buluta yedeklendi',@D)",
-                new { T = Vt.Simdi(), D = BulutDurumu.Boyut(boyut) + " (" + aciklama + ")" }, tx: t));
+                new { T = Vt.Simdi(), D = BulutDurumu.Boyut(boyut) + " (" + aciklama + ")" }, transaction: t));
             return new BulutYedegi
             {
                 Id = bitti["id"]!.GetValue<long>(),
@@ -336,7 +358,7 @@ public static class BulutYedek
             await geriYukle(ad);
             await b.Vt.Yaz((c, t) => c.ExecuteAsync(
                 "INSERT INTO IslemLogu(Tarih,Islem,Detay) VALUES(@T,'Buluttan geri yüklendi',@D)",
-                new { T = Vt.Simdi(), D = "Bulut yedeği #" + id }, tx: t));
+                new { T = Vt.Simdi(), D = "Bulut yedeği #" + id }, transaction: t));
         }
         finally
         {
@@ -492,6 +514,6 @@ public static class BulutYedek
     /// </summary>
     private static Task AyarYaz(SunucuBaglami b, string anahtar, string? deger) =>
         b.Vt.Yaz((c, t) => deger != null
-            ? c.ExecuteAsync("INSERT OR REPLACE INTO Ayar(Anahtar,Deger) VALUES(@anahtar,@deger)", new { anahtar, deger }, tx: t)
-            : c.ExecuteAsync("DELETE FROM Ayar WHERE Anahtar=@anahtar", new { anahtar }, tx: t));
+            ? c.ExecuteAsync("INSERT OR REPLACE INTO Ayar(Anahtar,Deger) VALUES(@anahtar,@deger)", new { anahtar, deger }, transaction: t)
+            : c.ExecuteAsync("DELETE FROM Ayar WHERE Anahtar=@anahtar", new { anahtar }, transaction: t));
 }

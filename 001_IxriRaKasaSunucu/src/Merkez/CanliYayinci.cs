@@ -150,7 +150,7 @@ public sealed class CanliYayinci : IDisposable
                 ["olaylar"] = new JsonArray(olaylar.Select(o => (JsonNode)o.DeepClone()).ToArray()) };
             try
             {
-                await m.Istek("canli", new Dictionary<string, string> { ["veri"] = veri.ToJsonString() }, sensiz: true);
+                await m.Istek("canli", new Dictionary<string, string> { ["veri"] = veri.ToJsonString() }, kimlik: true);
                 _sonGonderim = DateTime.Now; _acil = false;
             }
             catch

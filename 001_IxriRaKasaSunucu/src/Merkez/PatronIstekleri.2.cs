@@ -17,7 +17,7 @@ namespace IxriRa.Kasa.Sunucu.Merkez;
 /// </summary>
 public sealed partial class PatronIstekleri : IDisposable
 {
-    private Task<object?> UrunAra(string ara) => bvj.Vt.Oku<object?>(async c =>
+    private Task<object?> UrunAra(string ara) => _baglam.Vt.Oku<object?>(async c =>
     {
         ara = ara.Trim();
         DateTime otuz = DateTime.Today.AddDays(-30);
@@ -39,7 +39,28 @@ public sealed partial class PatronIstekleri : IDisposable
         }
         return new { urunler = urunler.Select(UrunListeOzeti) };
     });
-    private Task<object?> Urun(long id) => bvj.Vt.Oku(c => CihazVt.ZamanUstu(bvj, _ => CihazVt.WithZaman(bvj, () => CihazVt.UrunOku(c, id))));
+    private Task<object?> Urun(long id) => _baglam.Vt.Oku<object?>(async c =>
+    {
+        var u = await c.QuerySingleOrDefaultAsync<UrunDetay>(
+            "SELECT u.Id, u.Barkod, u.Ad, u.StokKodu, u.RafNo, g.Ad AS Grup, m.Ad AS Marka, br.Ad AS Birim, u.AlisFiyati, u.SatisFiyati1, u.SatisFiyati2,\n" +
+            "       u.SatisFiyati3, u.KdvOrani, u.Stok, u.AsgariStok, u.OrtalamaMaliyet, u.StokTakibi, u.Aktif, (u.Resim IS NOT NULL) AS ResimVar,\n" +
+            "       COALESCE(u.GuncellemeTarihi, u.OlusturmaTarihi) AS GuncellemeTarihi\n" +
+            "FROM Urun u LEFT JOIN Tanim g ON g.Id=u.GrupId LEFT JOIN Tanim m ON m.Id=u.MarkaId LEFT JOIN Tanim br ON br.Id=u.BirimId\n" +
+            "WHERE u.Id=@id AND u.Silindi=0", new { id }) ?? throw new IslemHatasi("Ürün bulunamadı (silinmiş olabilir).");
+        // Son 30 günün satışı: iadeler düşülür, kâr satırdaki maliyetle hesaplanır.
+        var satis = await c.QuerySingleAsync<SatisOzetSatiri>(
+            "SELECT TOTAL(CASE WHEN s.Tur=1 THEN ss.Miktar ELSE -ss.Miktar END) AS Miktar, TOTAL(CASE WHEN s.Tur=1 THEN ss.Tutar ELSE -ss.Tutar END) AS Tutar,\n" +
+            "       TOTAL(CASE WHEN s.Tur=1 THEN 1 ELSE -1 END * (ss.Tutar - ss.MaliyetFiyati * ss.Miktar)) AS Kar\n" +
+            "FROM SatisSatir ss JOIN Satis s ON s.Id=ss.SatisId WHERE ss.UrunId=@id AND s.Durum=1 AND s.Tarih>=@otuz", new { id, otuz = DateTime.Today.AddDays(-30) });
+        return new
+        {
+            id = u.Id, barkod = u.Barkod, ad = u.Ad, stokKodu = u.StokKodu, raf = u.RafNo, grup = u.Grup, marka = u.Marka, birim = u.Birim,
+            alis = u.AlisFiyati, maliyet = u.OrtalamaMaliyet > 0 ? u.OrtalamaMaliyet : u.AlisFiyati,
+            satis1 = u.SatisFiyati1, satis2 = u.SatisFiyati2, satis3 = u.SatisFiyati3, kdv = u.KdvOrani,
+            stok = u.Stok, asgari = u.AsgariStok, takip = u.StokTakibi, aktif = u.Aktif, fotoVar = u.ResimVar,
+            guncelleme = Z(u.GuncellemeTarihi), son30 = OzetSatiri(satis)
+        };
+    });
     private async Task<object?> Fiyat(System.Text.Json.Nodes.JsonObject v, string cihaz, TelefonKaydi tel, Action<bool, string> izin)
     {
         izin(tel.Yetkiler.Fiyat, "fiyat değiştirme");
@@ -47,28 +68,17 @@ public sealed partial class PatronIstekleri : IDisposable
         if (yeni.All(x => x == null)) throw new IslemHatasi("Yeni fiyatı yazın.");
         // Each given price must be between 0 and 10,000,000. Null entries mean "leave unchanged".
         if (yeni.Any(x => x is < 0 or > 10000000)) throw new IslemHatasi("Fiyat geçersiz.");
-        await bvj.Vt.Yaz(async (c, t) =>
+        string? ad = await _baglam.Vt.Yaz(async (c, t) =>
         {
-            // The version and the counterpart barcode id are read before any update, so that each
-            // price edge is written against the product's state before this change.
-            long onceki = (await c.ExecuteScalarAsync<long?>("SELECT Versiyon FROM Urun WHERE Id=@id", new { id }, t)) ?? 0;
-            long esMesaji = (await c.ExecuteScalarAsync<long?>("SELECT Id FROM EsBarkod WHERE UrunId=@id AND Silindi=0 AND Tip<>2", new { id }, t)) ?? 0;
-            var satirIds = (await c.QueryAsync<long>("SELECT Id FROM UrunBarkod WHERE UrunId=@id AND Silindi=0 AND Birim<>'Kisim'", new { id }, t)).ToArray();
-            // Changing price 2 or 3 also sets its Sabit flag. Price 1 has no such flag.
-            for (int i = 0; i < 3; i++) if (yeni[i] != null) await c.ExecuteAsync(i == 0 ? "UPDATE Urun SET SatisFiyati1=@f WHERE Id=@id" : $"UPDATE Urun SET SatisFiyati{i + 1}=@f,SatisFiyati{i + 1}Sabit=1 WHERE Id=@id", new { f = yeni[i], id }, t);
-            // Barcode row ids are updated in chunks of 1024 so that the IN list stays within
-            // SQLite's limit on bound parameters.
-            for (int i = 0; i < satirIds.Length; i += 1024)
-            {
-                var parca = satirIds.Skip(i).Take(1024).ToArray();
-                // COALESCE keeps the existing barcode price wherever the new price was not given.
-                await c.ExecuteAsync("UPDATE UrunBarkod SET SatisFiyati1=COALESCE(@s1,SatisFiyati1),SatisFiyati2=COALESCE(@s2,SatisFiyati2),SatisFiyati3=COALESCE(@s3,SatisFiyati3) WHERE Id IN @liste", new { s1 = yeni[0], s2 = yeni[1], s3 = yeni[2], liste = parca }, t);
-                foreach (long satirId in parca) await SitMuhendisi.FiyatEdgeYaz(c, Vt.Simdi(), id, onceki, esMesaji, satirId, yeni[0], cihaz, "masaustu", t);
-            }
+            // Only the given prices change; as on the till, a sale price change marks the shelf
+            // label as waiting to be printed.
+            for (int i = 0; i < 3; i++) if (yeni[i] != null) await c.ExecuteAsync($"UPDATE Urun SET SatisFiyati{i + 1}=@f, EtiketBekliyor=1, GuncellemeTarihi=@T WHERE Id=@id", new { f = yeni[i], T = Vt.Simdi(), id }, t);
+            return await c.ExecuteScalarAsync<string?>("SELECT Ad FROM Urun WHERE Id=@id", new { id }, t);
         });
+        await Logla("Fiyat değişti (patron telefonu)", $"{ad}: {string.Join(" / ", yeni.Select(x => x?.ParaTl() ?? "—"))} — {cihaz}");
         return await Urun(id);
     }
-    private Task<object?> Veresiye() => bvj.Vt.Oku<object?>(async c =>
+    private Task<object?> Veresiye() => _baglam.Vt.Oku<object?>(async c =>
     {
         var satirlar = (await c.QueryAsync<VeresiyeSatiri>("""
         SELECT c.Id, c.Ad, c.Telefon1, c.Telefon2, c.KrediLimiti, SUM(h.Borc - h.Alacak) AS Bakiye,
@@ -79,7 +89,7 @@ public sealed partial class PatronIstekleri : IDisposable
         """)).ToList();
         return new
         {
-            firma = (await bvj.Ayarlar()).Firma.FirmaAdi,
+            firma = (await _baglam.Ayarlar()).Firma.FirmaAdi,
             toplam = satirlar.Sum(x => x.Bakiye),
             toplamKayit = satirlar.Count,
             kayitlar = satirlar.Select(x => new
@@ -126,7 +136,7 @@ public sealed partial class PatronIstekleri : IDisposable
         if (aciklama.Length > 300) aciklama = aciklama[..300];
         // Any value for odeme other than "nakit" or "havale", including a missing one, is recorded
         // as a credit card payment.
-        OdemeTipi odeme = v["odeme"]?.ToString() == "nakit" ? OdemeTipi.Nakit : v["odeme"]?.ToString() == "havale" ? OdemeTipi.Havale : OdemeTipi.KrediKarti;
+        OdemeTipi odeme = v["odeme"]?.ToString() == "nakit" ? OdemeTipi.Nakit : v["odeme"]?.ToString() == "havale" ? OdemeTipi.Havale : OdemeTipi.Kart;
         int? kasaId = null;
         // Only cash expenses are tied to a register. The register must exist, or the expense is
         // rejected.
@@ -134,7 +144,7 @@ public sealed partial class PatronIstekleri : IDisposable
         {
             int kid = (int)Sayi(v["kasa_id"]);
             if (kid <= 0) throw new IslemHatasi("Kasadan ödendiyse hangi kasadan ödendiğini seçin.");
-            if (await bvj.Vt.Oku(c => c.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM Kasa WHERE Id=@kid", new { kid })) == 0) throw new IslemHatasi("Kasa bulunamadı.");
+            if (await _baglam.Vt.Oku(c => c.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM Kasa WHERE Id=@kid", new { kid })) == 0) throw new IslemHatasi("Kasa bulunamadı.");
             kasaId = kid;
         }
         byte[]? foto = null;
@@ -148,7 +158,7 @@ public sealed partial class PatronIstekleri : IDisposable
         string? belge = null, belgeYolu = null;
         if (foto != null)
         {
-            string klasor = GelirGiderServisi.BelgeKlasoru(bvj); Directory.CreateDirectory(klasor);
+            string klasor = GelirGiderServisi.BelgeKlasoru(_baglam); Directory.CreateDirectory(klasor);
             // Six random hex characters are added after the second-resolution timestamp. This
             // keeps two receipts saved in the same second from getting the same file name.
             belge = $"masraf-{DateTime.Now:yyyyMMdd-HHmmss}-{RandomNumberGenerator.GetHexString(6, true)}.jpg";
@@ -158,7 +168,7 @@ public sealed partial class PatronIstekleri : IDisposable
         int yeniId;
         try
         {
-            yeniId = await bvj.Vt.Yaz(async (c, t) =>
+            yeniId = await _baglam.Vt.Yaz(async (c, t) =>
             {
             int? kat = null;
             // A category is matched case-insensitively among expense categories. If no match
@@ -167,20 +177,20 @@ public sealed partial class PatronIstekleri : IDisposable
                 kat = await c.ExecuteScalarAsync<int?>("SELECT Id FROM GelirGiderKategori WHERE Tur=@tur AND Ad=@kategori COLLATE NOCASE", new { tur = (int)GelirGiderTur.Gider, kategori }, t)
                       ?? (int)await c.ExecuteScalarAsync<long>("INSERT INTO GelirGiderKategori(Tur,Ad) VALUES(@tur,@kategori); SELECT last_insert_rowid();", new { tur = (int)GelirGiderTur.Gider, kategori }, t);
             int yeniId = (int)await c.ExecuteScalarAsync<long>("INSERT INTO GelirGider(Tarih,Tur,KategoriId,Tutar,OdemeTipi,BelgeNo,Aciklama,KullaniciId,KasaId,Belge)\nVALUES(@T,@tur,@kategoriId,@tutar,@odeme,NULL,@aciklama,NULL,@kasaId,@belge);\nSELECT last_insert_rowid();", new { T = Vt.Simdi(), tur = (int)GelirGiderTur.Gider, kategoriId = kat, tutar, odeme = (int)odeme, aciklama = aciklama.Length > 0 ? aciklama : null, kasaId, belge }, t);
-            await c.ExecuteAsync("INSERT INTO IslemLogu(Tarih,Islem,Detay) VALUES(@T,'Gider eklendi (patron telefonu)',@D)", new { T = Vt.Simdi(), D = $"{ParaTl(tutar)} {kategori} {aciklama} — {cihaz}".Trim() }, t);
+            await c.ExecuteAsync("INSERT INTO IslemLogu(Tarih,Islem,Detay) VALUES(@T,'Gider eklendi (patron telefonu)',@D)", new { T = Vt.Simdi(), D = $"{tutar.ParaTl()} {kategori} {aciklama} — {cihaz}".Trim() }, t);
             return yeniId;
             });
         }
         catch { if (belgeYolu != null) try { File.Delete(belgeYolu); } catch { } throw; }
-        return new { id = yeniId, mesaj = ParaTl(tutar) + " gider kaydedildi" + (foto != null ? " (fotoğrafıyla)." : ".") };
+        return new { id = yeniId, mesaj = tutar.ParaTl() + " gider kaydedildi" + (foto != null ? " (fotoğrafıyla)." : ".") };
     }
     static string OnayIslemi(Yetki y) => y switch
     {
         Yetki.FisIptal => "Fiş iptali",
-        Yetki.IadeAl => "İade alma",
-        Yetki.VeresiyeSat => "Veresiye satış",
-        Yetki.Indirim => "Satışta indirim",
-        Yetki.FiyatDegistir => "Satışta fiyat değiştirme",
+        Yetki.IadeAlma => "İade alma",
+        Yetki.VeresiyeSatis => "Veresiye satış",
+        Yetki.SatisIndirim => "Satışta indirim",
+        Yetki.FiyatDegistirme => "Satışta fiyat değiştirme",
         _ => throw new IslemHatasi("Bu işlem için telefondan onay istenemez; yetkili şifresiyle onaylayın.")
     };
     /// <summary>Kasanın yönetici onayını patron telefonundan istemesi; onay isteğinin kimliğini döndürür.</summary>
@@ -190,12 +200,12 @@ public sealed partial class PatronIstekleri : IDisposable
         // OnayIslemi. That makes it throw the same "cannot be approved from the phone" error.
         if (!Oturum.OnaylanabilirYetkiler.Contains(yetki)) OnayIslemi(Yetki.Yok);
         string islem = OnayIslemi(yetki);
-        var m = bvj.Merkez ?? throw new IslemHatasi("CYTAREX merkez bağlantısı kapalı; telefondan onay istenemez.");
+        var m = _baglam.Merkez ?? throw new IslemHatasi("CYTAREX merkez bağlantısı kapalı; telefondan onay istenemez.");
         if (m.TelefonSayisi == 0) throw new IslemHatasi("Eşleşmiş patron telefonu yok. Ana Menü › Patron Uygulaması'ndan telefon ekleyin.");
         // Details are trimmed and capped at 120 characters. Whitespace-only details become null,
         // so the summary does not end with a dangling separator.
         detay = string.IsNullOrWhiteSpace(detay) ? null : detay.Trim()[..Math.Min(detay.Trim().Length, 120)];
-        string ozet = $"{o.KasaAdi} · {o.AdSoyad}: {islem}" + (detay != null ? " · " + detay : "") + (tutar is { } t ? " · " + ParaTl(t) : "");
+        string ozet = $"{o.KasaAdi} · {o.AdSoyad}: {islem}" + (detay != null ? " · " + detay : "") + (tutar is { } t ? " · " + t.ParaTl() : "");
         // The random value is sent inside the request payload and is also stored in the local
         // record. This lets a later reply be matched to this exact request.
         string rastgele = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
@@ -217,7 +227,7 @@ public sealed partial class PatronIstekleri : IDisposable
         // cancel, and only once.
         if (!_onaylar.TryGetValue(id, out var k) || k.Token != o.Token || k.Son != null) return;
         k.Son = new OnayDurumu { Durum = "iptal" };
-        if (bvj.Merkez is { } m) await m.Istek("onay_iptal", new() { ["id"] = id }, true);
+        if (_baglam.Merkez is { } m) await m.Istek("onay_iptal", new() { ["id"] = id }, true);
     }
     public void Dispose() => _zaman?.Dispose();
     // Telefondan gelen işlem, telefon adına açılmış geçici bir oturumla çalıştırılır.
@@ -240,14 +250,14 @@ public sealed partial class PatronIstekleri : IDisposable
         if (f is < 0 or > 10000000) throw new IslemHatasi(ad + " geçersiz.");
         return f;
     }
-    private Task<object?> UrunBilgi() => bvj.Vt.Oku<object?>(async c =>
+    private Task<object?> UrunBilgi() => _baglam.Vt.Oku<object?>(async c =>
     {
-        var ayar = await bvj.Ayarlar();
+        var ayar = await _baglam.Ayarlar();
         var tanimlar = (await c.QueryAsync<(long Tur, string Ad)>("SELECT Tur, Ad FROM Tanim ORDER BY Sira, Ad")).ToList();
         var kasalar = await c.QueryAsync<(long Id, string Ad, string Tel)>("SELECT Id, Ad, COALESCE(NULLIF(Telefon1,''), Telefon2) FROM Cari WHERE Tur=@tur AND Silindi=0 AND Aktif=1 ORDER BY Ad", new { tur = (int)CariTur.Musteri });
         return new
         {
-            kategoriler = Ad(1), uretici = Ad(2), etiketler = Ad(3),
+            kategoriler = Ad(TanimTur.Grup), uretici = Ad(TanimTur.Marka), etiketler = Ad(TanimTur.Birim),
             kasalar = kasalar.Select(t => new { id = t.Id, ad = t.Ad, tel = t.Tel }),
             kdvOranlari = new[] { 0, 1, 10, 20 }, kdv = ayar.Satis.VarsayilanKdv, buyukHarf = ayar.Satis.AdlariBuyukHarfYap
         };

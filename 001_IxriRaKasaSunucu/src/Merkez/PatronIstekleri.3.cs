@@ -33,7 +33,7 @@ public sealed partial class PatronIstekleri : IDisposable
             // The upper bound also limits how far a mistyped quantity can inflate stock.
             if (miktar <= 0 || miktar > 1_000_000) throw new IslemHatasi("Miktarlar sıfırdan büyük olmalı.");
             // KDV her zaman ürün kartındaki orandır — telefon değiştiremez (patronun hesabı!).
-            var kdvOran = await bvj.Vt.Oku(c => c.ExecuteScalarAsync<decimal?>(
+            var kdvOran = await _baglam.Vt.Oku(c => c.ExecuteScalarAsync<decimal?>(
                 "SELECT KdvOrani FROM Urun WHERE Id=@urunId AND Silindi=0", new { urunId }));
             if (kdvOran == null) throw new IslemHatasi("Belgedeki bir ürün bulunamadı (silinmiş olabilir).");
             decimal? satis = Fiyat(r["satis"], "Satış fiyatı");
@@ -52,7 +52,7 @@ public sealed partial class PatronIstekleri : IDisposable
         // Ödeme yöntemi sayı olarak değil adıyla gelir.
         OdemeTipi odeme = v["odeme"]?.ToString() switch
         {
-            "kart" => OdemeTipi.KrediKarti, "havale" => OdemeTipi.Havale,
+            "kart" => OdemeTipi.Kart, "havale" => OdemeTipi.Havale,
             "veresiye" => OdemeTipi.Veresiye, _ => OdemeTipi.Nakit,
         };
         // For card, transfer or credit payments kasaId stays 0, and that 0 is passed to
@@ -64,7 +64,7 @@ public sealed partial class PatronIstekleri : IDisposable
             if (kasaId <= 0) throw new IslemHatasi("Nakit ödendiyse hangi kasadan ödendiğini seçin.");
             // The till is checked before saving so that a cash payment is never booked to a till
             // that does not exist.
-            if (await bvj.Vt.Oku(c => c.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM Kasa WHERE Id=@kasaId", new { kasaId })) == 0)
+            if (await _baglam.Vt.Oku(c => c.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM Kasa WHERE Id=@kasaId", new { kasaId })) == 0)
                 throw new IslemHatasi("Kasa bulunamadı.");
         }
         // A missing, zero or negative supplier id is stored as no supplier.
@@ -80,10 +80,10 @@ public sealed partial class PatronIstekleri : IDisposable
             Satirlar = kalemler,
         };
         // KASİYER İÇİN BÖYLE GİRMEK YASAK — cihaz kaydında yetkisi yoksa red.
-        int id = await TelefonAdina(cihaz, Yetki.BelgeDuzenle,
-            () => new AlisServisi(bvj).Kaydet(kayit), kasaId);
+        int id = await TelefonAdina(cihaz, Yetki.UrunGirisi,
+            () => new AlisServisi(_baglam).Kaydet(kayit), kasaId);
         // The total is read back after saving because it is computed by AlisServisi, not here.
-        decimal toplam = await bvj.Vt.Oku(c => c.ExecuteScalarAsync<decimal>(
+        decimal toplam = await _baglam.Vt.Oku(c => c.ExecuteScalarAsync<decimal>(
             "SELECT Toplam FROM Alis WHERE Id=@id", new { id }));
         return new
         {
@@ -115,8 +115,8 @@ public sealed partial class PatronIstekleri : IDisposable
         if (liste.Any(x => x.UrunId <= 0 || x.Sayilan < 0)) throw new IslemHatasi("Sayılan miktarlar sıfır ya da daha büyük olmalı.");
         string? aciklama = Kisalt(v["aciklama"]?.ToString(), 100);
         // KASİYER İÇİN YASAK — cihaz kaydında yetkisi yoksa red.
-        int duzeltilen = await TelefonAdina(cihaz, Yetki.StokDuzelt,
-            () => new UrunServisi(bvj).SayimUygula(liste,
+        int duzeltilen = await TelefonAdina(cihaz, Yetki.StokSayim,
+            () => new UrunServisi(_baglam).SayimUygula(liste,
                 "Telefonla sayım (" + cihaz + ")" + (aciklama.Length > 0 ? " · " + aciklama : "")), 0);
         // If duzeltilen is 0, every counted quantity already matched the stock.
         return new
@@ -140,9 +140,9 @@ public sealed partial class PatronIstekleri : IDisposable
         // A missing quantity becomes 0 and is rejected here.
         if (miktar <= 0 || miktar > 1_000_000) throw new IslemHatasi("Fire miktarını girin.");
         string neden = Kisalt(v["aciklama"]?.ToString(), 100);
-        var us = new UrunServisi(bvj);
+        var us = new UrunServisi(_baglam);
         // KASİYER İÇİN YASAK — cihaz kaydında yetkisi yoksa red.
-        await TelefonAdina(cihaz, Yetki.StokDuzelt, async () => { await us.StokDuzelt(id, miktar,
+        await TelefonAdina(cihaz, Yetki.StokSayim, async () => { await us.StokDuzelt(id, miktar,
             StokHareketTur.Fire, "Fire (" + cihaz + ")" + (neden.Length > 0 ? " · " + neden : "")); return true; }, 0);
         // The product is read again after the write-off so the reply shows the new stock. If the
         // product is not found, the name and stock in the reply are empty.
@@ -157,7 +157,7 @@ public sealed partial class PatronIstekleri : IDisposable
     // ========================================================================
     //  EKSİK / SİPARİŞ LİSTESİ — tedarikçiye göre gruplu.
     // ========================================================================
-    private Task<object> Siparis() => bvj.Vt.Oku<object>(async c =>
+    private Task<object> Siparis() => _baglam.Vt.Oku<object>(async c =>
     {
         var bas30 = DateTime.Today.AddDays(-30);
         // Satis30 is sales minus refunds over the last 30 days. It can go negative, so it is
@@ -181,7 +181,7 @@ public sealed partial class PatronIstekleri : IDisposable
                     urun_id = u.Id, ad = u.Ad, barkod = u.Barkod, birim = u.Birim,
                     stok = u.Stok, asgari = u.AsgariStok, alis = u.AlisFiyati,
                     satis_30gun = Math.Max(0, u.Satis30),
-                    onerilen = Onerilen(u),
+                    onerilen = SiparisMiktari(u),
                 }),
             })
             .OrderBy(g => g.id == 0 ? 1 : 0);
@@ -215,12 +215,12 @@ public sealed partial class PatronIstekleri : IDisposable
         long id = Sayi(v["id"]);
         if (id <= 0) return new
         {
-            kasiyerler = (await bvj.Vt.Oku(async c => (await c.QueryAsync<(long Id, string AdSoyad, bool Aktif)>(
+            kasiyerler = (await _baglam.Vt.Oku(async c => (await c.QueryAsync<(long Id, string AdSoyad, bool Aktif)>(
                 "SELECT Id, AdSoyad, Aktif FROM Kullanici WHERE Silindi=0 ORDER BY Aktif DESC, AdSoyad")).ToList()))
                 .Select(k => new { id = k.Id, ad = k.AdSoyad, aktif = k.Aktif }),
         };
         var (bas, son) = Aralik(v);
-        return await bvj.Vt.Oku<object>(async c =>
+        return await _baglam.Vt.Oku<object>(async c =>
         {
             string ad = await c.ExecuteScalarAsync<string>("SELECT AdSoyad FROM Kullanici WHERE Id=@id", new { id })
                 ?? throw new IslemHatasi("Kullanıcı bulunamadı.");
@@ -278,7 +278,7 @@ public sealed partial class PatronIstekleri : IDisposable
                 iskonto = fisler.Iskonto, indirimli_fis = fisler.IndirimliFis,
                 iptal_adet = iptal.IptalAdet, iptal_tutar = iptal.IptalTutar,
                 cekmece = loglar.Count(x => x.Islem == "Satışsız çekmece açıldı"),
-                silinen_urun = silinen.Count, silinen_tutar = silinen.Sum(Miktari),
+                silinen_urun = silinen.Count, silinen_tutar = silinen.Sum(LogTutari),
                 sepet_iptal = loglar.Count(x => x.Islem == "Sepet iptal edildi"),
                 vardiyalar = vardiyalar.TakeLast(60),
                 ani = loglar.Where(x => dikkat.Contains(x.Islem)).OrderByDescending(x => x.Id).Take(300)

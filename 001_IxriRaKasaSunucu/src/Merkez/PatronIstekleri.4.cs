@@ -273,7 +273,6 @@ public sealed partial class PatronIstekleri : IDisposable
         public decimal Satis30 { get; set; }
     }
 
-    private SunucuBaglami bvj;
     /// <summary>
     /// Throws when the phone lacks the permission, and the message tells the owner where on the
     /// till to grant it. The phrase passed in names the action in that message.
@@ -337,7 +336,7 @@ public sealed partial class PatronIstekleri : IDisposable
         // With no day given, today is used. The day runs from 00:00:00 to 23:59:59 inclusive.
         var gun = Gun(v["gun"]) ?? DateTime.Today;
         var ara = Kisalt(v["ara"]?.ToString(), 60);
-        return await bvj.Vt.Oku(async c =>
+        return await _baglam.Vt.Oku(async c =>
         {
             // An empty search string skips the text match. Otherwise the operation, detail and
             // user name are normalized with tr_normal and matched against the normalized search
@@ -356,7 +355,7 @@ public sealed partial class PatronIstekleri : IDisposable
     {
         // The 30 is passed to Aralik as the span used when the request does not set its own range.
         var (bas, son) = Aralik(v, 30);
-        return bvj.Vt.Oku<object>(async c =>
+        return _baglam.Vt.Oku<object>(async c =>
         {
             var liste = (await c.QueryAsync<GunSonuKaydi>("SELECT g.Id, g.Tarih, g.Baslangic, ka.Ad AS Kasa, k.AdSoyad AS Kullanici, g.ToplamSatis, g.ToplamIade, g.Kart, g.Veresiye,\n" + "       g.Beklenen, g.Sayilan, g.Devreden, g.FisSayisi, g.Aciklama\n" + "FROM GunSonu g LEFT JOIN Kasa ka ON ka.Id=g.KasaId LEFT JOIN Kullanici k ON k.Id=g.KullaniciId\n" + "WHERE g.Tarih BETWEEN @bas AND @son ORDER BY g.Id DESC LIMIT 400", new
             {
@@ -398,7 +397,7 @@ public sealed partial class PatronIstekleri : IDisposable
     private async Task<object> UyariAyar(JsonObject v, string cihaz, TelefonKaydi tel, Action<bool, string> izin)
     {
         // Fails before anything is read or saved when live monitoring is off.
-        var uyari = bvj.Canli ?? throw new IslemHatasi("Canlı izleme kapalı.");
+        var uyari = _baglam.Canli ?? throw new IslemHatasi("Canlı izleme kapalı.");
         // Settings are saved only when the request carries a "kaydet" object. Either way, the
         // stored settings are then read back and returned.
         if (v["kaydet"] is JsonObject k)
@@ -455,7 +454,7 @@ public sealed partial class PatronIstekleri : IDisposable
 
     private Task<object> Aylik()
     {
-        return bvj.Vt.Oku<object>(async c =>
+        return _baglam.Vt.Oku<object>(async c =>
         {
             var bugun = DateTime.Today;
             // Start of the month eleven months back, so the range is the current month plus the
@@ -488,7 +487,7 @@ public sealed partial class PatronIstekleri : IDisposable
         // between 7 and 365.
         var gun = (int)Math.Clamp(Sayi(v["gun"]) is > 0 and var g ? g : 30, 7, 365);
         var sinir = DateTime.Today.AddDays(-gun);
-        return bvj.Vt.Oku<object>(async c =>
+        return _baglam.Vt.Oku<object>(async c =>
         {
             // A product counts as unsold only if it has stock, is tracked and active, had no
             // completed sale since the cutoff, and was created before the cutoff. The last
@@ -522,7 +521,7 @@ public sealed partial class PatronIstekleri : IDisposable
         // Margin threshold in percent. It defaults to 10 and is held between 0 and 100.
         var esik = Math.Clamp(Para(v["esik"]) ?? 10, 0, 100);
         var otuz = DateTime.Today.AddDays(-30);
-        return bvj.Vt.Oku<object>(async c => new
+        return _baglam.Vt.Oku<object>(async c => new
         {
             esik,
             sonuclar = (await c.QueryAsync<KarSatiri>("SELECT u.Id, u.Ad, u.Barkod, CASE WHEN u.OrtalamaMaliyet>0 THEN u.OrtalamaMaliyet ELSE u.AlisFiyati END AS Maliyet,\n       u.SatisFiyati1, COALESCE((SELECT SUM(ss.Miktar) FROM SatisSatir ss JOIN Satis s ON s.Id=ss.SatisId\n         WHERE ss.UrunId=u.Id AND s.Durum=1 AND s.Tur=1 AND s.Tarih>=@otuz),0) AS Satis30\nFROM Urun u WHERE u.Silindi=0 AND u.Aktif=1 AND u.SatisFiyati1 > 0", new { otuz })).Select(u => new

@@ -21,7 +21,7 @@ public sealed partial class PatronIstekleri : IDisposable
     // Mesaj: patrondan kasalara kısa mesaj
     // ------------------------------------------------------------------------
 
-    public async Task<object> MesajAsync(Action<bool, string> izin, TelefonKaydi tel, JsonObject v, string cihaz)
+    private async Task<object> MesajAsync(Action<bool, string> izin, TelefonKaydi tel, JsonObject v, string cihaz)
     {
         izin(tel.Yetkiler.Mesaj, "mesaj gönderme");
         var metin = (v["metin"]?.ToString() ?? "").Trim();
@@ -38,7 +38,7 @@ public sealed partial class PatronIstekleri : IDisposable
         // till id.
         var kasaId = (int)Sayi(v["kasa_id"]);
         var kasaAd = kasaId > 0
-            ? await bvj.Vt.Oku(c => c.QueryFirstOrDefaultAsync<string>("SELECT Ad FROM Kasa WHERE Id=@id AND Aktif=1", new { id = kasaId })) ?? throw new IslemHatasi("Kasa bulunamadı.")
+            ? await _baglam.Vt.Oku(c => c.QueryFirstOrDefaultAsync<string>("SELECT Ad FROM Kasa WHERE Id=@id AND Aktif=1", new { id = kasaId })) ?? throw new IslemHatasi("Kasa bulunamadı.")
             : "tüm kasalar";
         lock (_mesajlar)
         {
@@ -62,16 +62,16 @@ public sealed partial class PatronIstekleri : IDisposable
     public async Task<object> GelirGiderTanimlarAsync()
     {
         // Type 2 selects expense categories.
-        var gider = await bvj.Vt.Oku(async c => (await c.QueryAsync<string>(
+        var gider = await _baglam.Vt.Oku(async c => (await c.QueryAsync<string>(
             "SELECT Ad FROM GelirGiderKategori WHERE Tur=@tur ORDER BY Ad", new { tur = 2 })).ToList());
-        var servis = new GelirGiderServisi(bvj);
+        var servis = new GelirGiderServisi(_baglam);
         var kayitlar = await servis.Liste(new GelirGiderFiltre
         {
             Baslangic = DateTime.Today.AddDays(-30),
             Bitis = DateTime.Today.AddDays(1).AddSeconds(-1),
             Tur = GelirGiderTur.Gider,
         });
-        var kasalar = await bvj.Vt.Oku(async c => (await c.QueryAsync<(long Id, string Ad)>(
+        var kasalar = await _baglam.Vt.Oku(async c => (await c.QueryAsync<(long Id, string Ad)>(
             "SELECT Id, Ad FROM Kasa WHERE Aktif=1 ORDER BY Id")).ToList());
         return new
         {
@@ -109,7 +109,7 @@ public sealed partial class PatronIstekleri : IDisposable
         {
             return kayit.Son;
         }
-        var merkez = bvj.Merkez ?? throw new IslemHatasi("CYTAREX merkez bağlantısı kapalı.");
+        var merkez = _baglam.Merkez ?? throw new IslemHatasi("CYTAREX merkez bağlantısı kapalı.");
         var d = await merkez.Istek("onay_durum", new() { ["id"] = id }, true);
         var durum = d["durum"]?.ToString() ?? "bekliyor";
         OnayDurumu sonuc;

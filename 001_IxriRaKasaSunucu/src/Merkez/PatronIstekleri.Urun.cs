@@ -26,7 +26,7 @@ public sealed partial class PatronIstekleri
         if (string.IsNullOrWhiteSpace(barkod)) return null;
         // The main barcode and the extra barcodes are searched together. Only one id is returned
         // even when several rows match.
-        return await _srv.Vt.Oku(c => c.ExecuteScalarAsync<int?>(
+        return await _baglam.Vt.Oku(c => c.ExecuteScalarAsync<int?>(
             "SELECT Id FROM Urun WHERE Barkod=@barkod AND Silindi=0\nUNION ALL SELECT u.Id FROM UrunBarkod x JOIN Urun u ON u.Id=x.UrunId WHERE x.Barkod=@barkod AND u.Silindi=0\nLIMIT 1",
             new { barkod = barkod.Trim() }));
     }
@@ -39,10 +39,10 @@ public sealed partial class PatronIstekleri
         // "new" answer.
         if (id <= 0) id = await UrunBul(barkod) ?? 0;
         if (id <= 0) return new { yeni = true, barkod };
-        var u = await new IxriRa.Kasa.Sunucu.Servisler.UrunServisi(_srv).Getir(id);
+        var u = await new IxriRa.Kasa.Sunucu.Servisler.UrunServisi(_baglam).Getir(id);
         // A product that exists but is flagged Silindi=1 is answered the same way as an unknown
         // one, as a new product for that barcode.
-        if (u is null || (await _srv.Vt.Oku(c => c.ExecuteScalarAsync<long>("SELECT Silindi FROM Urun WHERE Id=@id", new { id }))) == 1)
+        if (u is null || (await _baglam.Vt.Oku(c => c.ExecuteScalarAsync<long>("SELECT Silindi FROM Urun WHERE Id=@id", new { id }))) == 1)
             return new { yeni = true, barkod };
         return new { urun = UrunFormu(u) };
     }
@@ -54,7 +54,7 @@ public sealed partial class PatronIstekleri
         // clears the link.
         ad = Metin.BuyukHarf(Kisalt(ad, 60));
         if (ad.Length == 0) return null;
-        var id = await _srv.Vt.Yaz(async (c, t) =>
+        var id = await _baglam.Vt.Yaz(async (c, t) =>
         {
             // The lookup ignores letter case and runs inside the same write call as the insert, so
             // an existing definition is reused rather than added twice.
@@ -103,11 +103,11 @@ public sealed partial class PatronIstekleri
     async Task<object> UrunKaydet(JsonObject v, string cihaz, TelefonKaydi tel, Action<bool, string> izin)
     {
         izin(tel.Yetkiler.Urun, "ürün ekleme / düzenleme");
-        var us = new IxriRa.Kasa.Sunucu.Servisler.UrunServisi(_srv);
+        var us = new IxriRa.Kasa.Sunucu.Servisler.UrunServisi(_baglam);
         int id = (int)Sayi(v["id"]);
         Urun u = id > 0
             ? await us.Getir(id) ?? throw new IslemHatasi("Ürün bulunamadı (silinmiş olabilir).")
-            : new Urun { KdvOrani = (await _srv.Ayarlar()).Satis.VarsayilanKdv };
+            : new Urun { KdvOrani = (await _baglam.Ayarlar()).Satis.VarsayilanKdv };
         // The three sale prices are captured before the fields are applied, so the price
         // permission is asked only when an edit actually changes one of them. New products never
         // trigger it.
@@ -117,7 +117,7 @@ public sealed partial class PatronIstekleri
             izin(tel.Yetkiler.Fiyat, "fiyat değiştirme");
         // A product saved without a barcode gets a generated one, which is shown in the "added"
         // message.
-        if (u.Barkod.Length == 0) u.Barkod = await us.YeniBarkod();
+        if (u.Barkod.Length == 0) u.Barkod = await us.YeniBarkod(false);
         byte[]? foto = null;
         string? tamKare = v["foto"]?.ToString();
         if (tamKare is { Length: > 0 })
@@ -132,7 +132,7 @@ public sealed partial class PatronIstekleri
         }
         // The product save and the photo change run inside one TelefonAdina call. A photo is only
         // removed when no new photo came and foto_sil is true.
-        int yeniId = await TelefonAdina(cihaz, Yetki.Urun | Yetki.Fiyat, async () =>
+        int yeniId = await TelefonAdina(cihaz, Yetki.UrunGirisi | Yetki.FiyatDegistirme, async () =>
         {
             int x = await us.Kaydet(u);
             if (foto is not null) await us.ResimKaydet(x, foto);
@@ -154,8 +154,8 @@ public sealed partial class PatronIstekleri
             throw new IslemHatasi("Aktarılacak ürün yok.");
         // Batches are limited to 1 to 300 rows. An empty or missing array is rejected.
         if (dizi.Count > 300) throw new IslemHatasi("Bir seferde en fazla 300 ürün gönderilebilir.");
-        var us = new IxriRa.Kasa.Sunucu.Servisler.UrunServisi(_srv);
-        decimal kdv = (await _srv.Ayarlar()).Satis.VarsayilanKdv;
+        var us = new IxriRa.Kasa.Sunucu.Servisler.UrunServisi(_baglam);
+        decimal kdv = (await _baglam.Ayarlar()).Satis.VarsayilanKdv;
         int eklenen = 0, guncellenen = 0;
         var hatalar = new List<object>(); var sonuclar = new List<object>();
         // Barkodsuz satırlar adla eşleşsin diye ad anahtarına göre bellekte tutulan harita.
@@ -174,7 +174,7 @@ public sealed partial class PatronIstekleri
                     // The name map is loaded at most once per batch, and only when a row has
                     // neither id nor barcode. With ORDER BY Id, products sharing a name key map to
                     // the lowest id.
-                    adlar ??= await _srv.Vt.Oku(async c => (await c.QueryAsync<(long Id, string Ad)>(
+                    adlar ??= await _baglam.Vt.Oku(async c => (await c.QueryAsync<(long Id, string Ad)>(
                         "SELECT Id, Ad FROM Urun WHERE Silindi=0 ORDER BY Id")).GroupBy(x => IxriRa.Kasa.Sunucu.Servisler.UrunServisi.AdAnahtari(x.Ad)).ToDictionary(g => g.Key, g => (int)g.First().Id));
                     if (adlar.GetValueOrDefault(IxriRa.Kasa.Sunucu.Servisler.UrunServisi.AdAnahtari(badi)) is var bid && bid > 0) id = bid;
                 }
@@ -187,8 +187,8 @@ public sealed partial class PatronIstekleri
                 // continues and the error is reported with the row index.
                 if (id > 0 && eski != (u.SatisFiyati1, u.SatisFiyati2, u.SatisFiyati3) && !tel.Yetkiler.Fiyat)
                     throw new IslemHatasi("Bu telefonun fiyat değiştirme izni yok.");
-                if (u.Barkod.Length == 0) u.Barkod = await us.YeniBarkod();
-                int yeniId = await TelefonAdina(cihaz, Yetki.Urun, () => us.Kaydet(u));
+                if (u.Barkod.Length == 0) u.Barkod = await us.YeniBarkod(false);
+                int yeniId = await TelefonAdina(cihaz, Yetki.UrunGirisi, () => us.Kaydet(u));
                 // Every row saved after the map exists is written into it, so a later barcodeless
                 // row with the same name updates this product instead of adding a duplicate.
                 if (adlar is not null) adlar[IxriRa.Kasa.Sunucu.Servisler.UrunServisi.AdAnahtari(u.Ad)] = yeniId;
@@ -209,7 +209,7 @@ public sealed partial class PatronIstekleri
         int adet = Math.Clamp((int)Sayi(v["adet"]), 1, 1000);
         string? grup = Kisalt(v["grup"]?.ToString(), 60);
         string? ara = Kisalt(v["ara"]?.ToString(), 60);
-        return _srv.Vt.Oku(async c =>
+        return _baglam.Vt.Oku(async c =>
         {
             var p = new DynamicParameters(new { grup, adet, atla = sayfa * adet });
             string kosul = "u.Silindi=0" + (grup.Length > 0 ? " AND g.Ad=@grup COLLATE NOCASE" : "");

@@ -21,10 +21,10 @@ public sealed class AlisServisi(SunucuBaglami b) : ServisTabani(b), IAlisServisi
     public Task<int> Kaydet(AlisKayit k)
     {
         // Returns need the return permission. Plain purchases need no extra check here.
-        if (k.Iade) YetkiGerekli(Yetki.Iade);
+        if (k.Iade) YetkiGerekli(Yetki.IadeEtme);
         if (k.Satirlar.Count == 0) throw Hata("Belgede ürün yok.");
         // A credit purchase must have a supplier to carry the debt.
-        if (k.OdemeTipi == OdemeTipi.AcikHesap && k.TedarikciId is null)
+        if (k.OdemeTipi == OdemeTipi.Veresiye && k.TedarikciId is null)
             throw Hata("Açık hesap (borç) için tedarikçi seçmelisiniz.");
         foreach (var s in k.Satirlar)
         {
@@ -118,7 +118,7 @@ public sealed class AlisServisi(SunucuBaglami b) : ServisTabani(b), IAlisServisi
                 // The movement is signed by direction, so a return reduces the stock. It is
                 // recorded at the net unit cost.
                 await UrunServisi.StokHareketiEkle(c, t, u.Id,
-                    k.Iade ? StokHareketTur.Iade : StokHareketTur.Alis, k.Iade ? -s.Miktar : s.Miktar, netBirim,
+                    k.Iade ? StokHareketTur.AlisIade : StokHareketTur.Alis, k.Iade ? -s.Miktar : s.Miktar, netBirim,
                     alisId, belgeNo, tedarikciAdi);
             }
 
@@ -130,14 +130,14 @@ public sealed class AlisServisi(SunucuBaglami b) : ServisTabani(b), IAlisServisi
                     INSERT INTO CariHareket(CariId,Tarih,Tur,Borc,Alacak,OdemeTipi,BelgeId,BelgeNo,Aciklama,KullaniciId,KasaId)
                     VALUES(@TedarikciId,@T,@tur,@borc,@alacak,@ot,@alisId,@belgeNo,@aciklama,@KullaniciId,@KasaId)
                     """, new { TedarikciId = tid2b, T = Vt.Simdi(),
-                        tur = k.Iade ? (int)CariHareketTur.AlisIadesi : (int)CariHareketTur.Alis,
+                        tur = k.Iade ? (int)CariHareketTur.AlisIade : (int)CariHareketTur.Alis,
                         borc = k.Iade ? toplam : 0, alacak = k.Iade ? 0 : toplam, ot = (int)k.OdemeTipi,
                         alisId, belgeNo, aciklama = k.Iade ? "Tedarikçiye iade" : "Ürün girişi",
                         o.KullaniciId, o.KasaId }, t);
                 // For non-credit payments a second, offsetting movement is written, so the
                 // supplier balance nets to zero. On credit only the first movement remains, as a
                 // debt.
-                if (k.OdemeTipi != OdemeTipi.AcikHesap)
+                if (k.OdemeTipi != OdemeTipi.Veresiye)
                     await c.ExecuteAsync("""
                         INSERT INTO CariHareket(CariId,Tarih,Tur,Borc,Alacak,OdemeTipi,BelgeId,BelgeNo,Aciklama,KullaniciId,KasaId)
                         VALUES(@TedarikciId,@T,@tur,@borc,@alacak,@ot,@alisId,@belgeNo,@aciklama,@KullaniciId,@KasaId)

@@ -15,7 +15,7 @@ public sealed class AyarServisi(SunucuBaglami b) : ServisTabani(b), IAyarServisi
         var ayarlar = JsonSerializer.Deserialize<GenelAyarlar>(
             JsonSerializer.Serialize(await B.Ayarlar(), RpcSabitleri.Json), RpcSabitleri.Json)!;
         // Yetki yoksa sır/anahtar istemciye gönderilmez.
-        if (!O.Yetkili(Yetki.AyarDegistirme)) { ayarlar.EBelge.Sifre = null!; ayarlar.EBelge.ApiAnahtari = null!; }
+        if (!O.Yetkili(Yetki.Ayarlar)) { ayarlar.EBelge.Sifre = null!; ayarlar.EBelge.ApiAnahtari = null!; }
         return ayarlar;
     }
 

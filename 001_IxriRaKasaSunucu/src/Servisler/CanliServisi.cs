@@ -126,7 +126,7 @@ public sealed class CanliServisi(SunucuBaglami b) : ServisTabani(b), ICanliServi
     {
         // A network failure returns a pending status with a waiting message instead of throwing,
         // so the caller can keep polling.
-        try { return await Patron.OnayDurum(O, id); }
+        try { return await Patron.OnayDurumAsync(id, O); }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         { return new() { Mesaj = "İnternet bağlantısı bekleniyor…" }; }
     }

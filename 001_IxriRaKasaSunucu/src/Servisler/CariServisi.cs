@@ -25,7 +25,7 @@ public sealed class CariServisi : ServisTabani, ICariServisi
         """;
     public CariServisi(SunucuBaglami b) : base(b) { }
 
-    private static void TurYetkisi(CariTur tur) => YetkiGerekli(tur == CariTur.Tedarikci ? Yetki.TedarikciIslemleri : Yetki.MusteriIslemleri);
+    private static void TurYetkisi(CariTur tur) => YetkiGerekli(tur == CariTur.Tedarikci ? Yetki.Tedarikciler : Yetki.Musteriler);
 
     public Task<List<Cari>> Liste(CariFiltre f) => Vt.Oku(async c =>
     {
@@ -146,14 +146,14 @@ public sealed class CariServisi : ServisTabani, ICariServisi
             {
                 CariHareketTur.Tahsilat => (0m, i.Tutar),
                 CariHareketTur.Odeme => (i.Tutar, 0m),
-                CariHareketTur.Borc => (i.Tutar, 0m),
-                CariHareketTur.Alacak => (0m, i.Tutar),
+                CariHareketTur.BorcEkle => (i.Tutar, 0m),
+                CariHareketTur.AlacakEkle => (0m, i.Tutar),
                 CariHareketTur.Devir => (i.Tutar, 0m),
                 _ => throw Hata("Bu işlem türü elle girilemez.")
             };
             // A payment type is kept only for collections and payments. Every other kind is stored
             // as Belirsiz, so it never triggers the cash-day check.
-            var odemeTipi = i.Tur is CariHareketTur.Tahsilat or CariHareketTur.Odeme ? i.OdemeTipi : OdemeTipi.Belirsiz;
+            var odemeTipi = i.Tur is CariHareketTur.Tahsilat or CariHareketTur.Odeme ? i.OdemeTipi : OdemeTipi.Belirtilmedi;
             var tarih = i.Tarih.HasValue ? Vt.Saniye(i.Tarih.Value) : Vt.Simdi();
 
             // This runs inside the write transaction before the insert, so a cash entry dated

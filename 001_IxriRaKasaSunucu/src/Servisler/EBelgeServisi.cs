@@ -46,7 +46,7 @@ public sealed class EBelgeServisi(SunucuBaglami b) : ServisTabani(b), IEBelgeSer
         {
             var satis = await SatisServisi.DetayGetir(c, t, "s.Id = @satisId", new { satisId })
                 ?? throw Hata("Satış bulunamadı.");
-            if (satis.Durum == SatisDurum.IptalEdildi) throw Hata("İptal edilmiş fiş için e-belge düzenlenemez.");
+            if (satis.Durum == SatisDurum.Iptal) throw Hata("İptal edilmiş fiş için e-belge düzenlenemez.");
             // Statuses 5 and 6 are excluded here, so a sale with a record in either status can be
             // issued again; any other status blocks a second document.
             var mevcut = await c.ExecuteScalarAsync<long?>("SELECT Id FROM EBelge WHERE SatisId=@satisId AND Durum NOT IN (5,6)", new { satisId }, t);
@@ -139,7 +139,7 @@ public sealed class EBelgeServisi(SunucuBaglami b) : ServisTabani(b), IEBelgeSer
         });
         // Approved or already transferred documents are refused; failed or draft ones may be
         // resent.
-        if (kayit.Durum is EBelgeDurum.Onaylandi or EBelgeDurum.SaglayiciyaAktarildi)
+        if (kayit.Durum is EBelgeDurum.Onaylandi or EBelgeDurum.Gonderildi)
             throw Hata("Bu belge zaten gönderilmiş.");
 
         // Unlike DurumSorgula, sending uses the currently configured provider, not the one stored
@@ -160,7 +160,7 @@ public sealed class EBelgeServisi(SunucuBaglami b) : ServisTabani(b), IEBelgeSer
         catch (IslemHatasi) { throw; }
         catch (Exception ex)
         {
-            await DurumYaz(id, EBelgeDurum.HataAldi, ex.Message, null);
+            await DurumYaz(id, EBelgeDurum.Hata, ex.Message, null);
             throw Hata("e-Belge gönderilemedi: " + ex.Message);
         }
         return await KayitGetir(id);

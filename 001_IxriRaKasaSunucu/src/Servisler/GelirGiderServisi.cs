@@ -34,7 +34,7 @@ ORDER BY g.Tarih DESC, g.Id DESC",
         if (g.Tutar <= 0) throw Hata("Tutar sıfırdan büyük olmalı.");
         // Card and transfer payments are stored as cash, so every entry saved here goes through
         // the day-close check below.
-        if ((int)g.OdemeTipi == (int)OdemeTipi.KrediKarti || (int)g.OdemeTipi == (int)OdemeTipi.Havale)
+        if ((int)g.OdemeTipi == (int)OdemeTipi.Kart || (int)g.OdemeTipi == (int)OdemeTipi.Havale)
             g.OdemeTipi = OdemeTipi.Nakit;
         return Vt.Yaz(async (c, t) =>
         {

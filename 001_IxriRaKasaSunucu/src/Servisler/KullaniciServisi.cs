@@ -3,6 +3,7 @@ using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Servisler;
 using IxriRa.Kasa.Core.Yardimcilar;
 using IxriRa.Kasa.Sunucu.Altyapi;
+using IxriRa.Kasa.Sunucu.Veri;
 
 namespace IxriRa.Kasa.Sunucu.Servisler;
 
@@ -34,19 +35,19 @@ public sealed class KullaniciServisi : ServisTabani, IKullaniciServisi
         if (!string.IsNullOrEmpty(yeniSifre) && yeniSifre.Length < 4)
             throw Hata("Şifre en az 4 karakter olmalı.");
         var ben = O;
-        bool benYonetici = ben.Yetkiler.Has(Yetki.Yonetici);
+        bool benYonetici = ben.Yetkiler.HasFlag(Yetki.Yonetici);
         // An administrator saving their own record cannot drop the administrator permission, so at
         // least that account keeps it.
-        if (k.Id == ben.KullaniciId && !k.Yetkiler.Has(Yetki.Yonetici) && benYonetici)
+        if (k.Id == ben.KullaniciId && !k.Yetkiler.HasFlag(Yetki.Yonetici) && benYonetici)
             throw Hata("Kendi yönetici yetkinizi kaldıramazsınız.");
-        if (k.Yetkiler.Has(Yetki.Yonetici) && !benYonetici)
+        if (k.Yetkiler.HasFlag(Yetki.Yonetici) && !benYonetici)
             throw Hata("Yönetici yetkisini yalnızca yöneticiler verebilir.");
         // Sahip olmadığı bir yetkiyi veremez (yani yetki zinciri yalnızca düşülür).
         if (!benYonetici && (k.Yetkiler & ~ben.Yetkiler) != 0)
         {
             // Lists each missing single permission by name so the message says exactly which ones
             // were refused.
-            var yok = SabitMetinler.TekliYetkiler.Where(y => (k.Yetkiler & y) != 0 && !ben.Yetkiler.Has(y))
+            var yok = SabitMetinler.TekliYetkiler.Where(y => (k.Yetkiler & y) != 0 && !ben.Yetkiler.HasFlag(y))
                 .Select(y => SabitMetinler.Ad(y));
             throw Hata("Sizde olmayan yetkileri veremezsiniz: " + string.Join(", ", yok));
         }
@@ -55,11 +56,7 @@ public sealed class KullaniciServisi : ServisTabani, IKullaniciServisi
         {
             string? hash = null, eski = null;
             if (!string.IsNullOrEmpty(yeniSifre))
-            {
-                var (h, u) = Guvenlik.SifreUret(yeniSifre);
-                // Hash and salt are stored together in one column, separated by a colon.
-                hash = h + ":" + u;
-            }
+                hash = SifreYardimci.Hashle(yeniSifre);
             // The old name is read inside the same transaction so the log can record a rename.
             if (k.Id > 0)
                 eski = await c.ExecuteScalarAsync<string>("SELECT AdSoyad FROM Kullanici WHERE Id=@Id", k, t);
@@ -68,9 +65,9 @@ public sealed class KullaniciServisi : ServisTabani, IKullaniciServisi
             if (k.Id == 0)
             {
                 id = await c.ExecuteScalarAsync<long>(
-                    "INSERT INTO Kullanici (AdSoyad,KullaniciAdi,SifreHash,Yetkiler,Aktif,Renk,Tarih) VALUES " +
+                    "INSERT INTO Kullanici (AdSoyad,KullaniciAdi,SifreHash,Yetkiler,Aktif,Renk,OlusturmaTarihi) VALUES " +
                     "(@AdSoyad,@KullaniciAdi,@SifreHash,@Yetkiler,@Aktif,@Renk,@t);SELECT last_insert_rowid();",
-                    new { k.AdSoyad, k.KullaniciAdi, SifreHash = hash, k.Yetkiler, k.Aktif, k.Renk, t = VtArac.ZamanDamgasi() }, t);
+                    new { k.AdSoyad, k.KullaniciAdi, SifreHash = hash, k.Yetkiler, k.Aktif, k.Renk, t = Vt.Simdi() }, t);
             }
             else
             {
@@ -80,10 +77,10 @@ public sealed class KullaniciServisi : ServisTabani, IKullaniciServisi
                 await c.ExecuteAsync(sql + " WHERE Id=@Id", new { k.AdSoyad, k.KullaniciAdi, k.Yetkiler, k.Aktif, k.Renk, hash, k.Id }, t);
                 id = k.Id;
             }
-            await IslemLog.Ekle(c, t, KullaniciOlarak(ben), "Kullanıcı " + (k.Id == 0 ? "eklendi" : "güncellendi"),
+            await Logla(c, t, "Kullanıcı " + (k.Id == 0 ? "eklendi" : "güncellendi"),
                 k.KullaniciAdi + " (" + k.AdSoyad + ")" + (k.Id > 0 && eski != k.AdSoyad ? ", eski ad: " + eski : ""));
             // Changing a password closes that user's open sessions.
-            if (hash != null) await VtArac.OturumlariKapat(t, userId: (int)id);
+            if (hash != null) B.Oturumlar.YetkiGuncelle((int)id, k.Yetkiler, aktif: false);
             return (int)id;
         });
     }
@@ -96,12 +93,12 @@ public sealed class KullaniciServisi : ServisTabani, IKullaniciServisi
         {
             // Throws when the id does not exist, so no log entry is written for an unknown user.
             var k = await c.QuerySingleOrDefaultAsync<KullaniciSatiri>("SELECT * FROM Kullanici WHERE Id=@id", new { id }, t)
-                ?? throw Bilinmiyor("Kullanıcı");
+                ?? throw Hata("Kullanıcı bulunamadı.");
             // Soft delete: the row stays so log entries keep their user name; it also disappears
             // from the lists, which filter on Silindi=0.
             await c.ExecuteAsync("UPDATE Kullanici SET Silindi=1, Aktif=0 WHERE Id=@id", new { id }, t);
-            await VtArac.OturumlariKapat(t, userId: id);
-            await IslemLog.Ekle(c, t, KullaniciOlarak(ben), "Kullanıcı silindi", k.KullaniciAdi + " (" + k.AdSoyad + ")");
+            B.Oturumlar.YetkiGuncelle(id, Yetki.Yok, aktif: false);
+            await Logla(c, t, "Kullanıcı silindi", k.KullaniciAdi + " (" + k.AdSoyad + ")");
         });
     }
 

@@ -83,7 +83,7 @@ public sealed class OturumServisi(SunucuBaglami b) : ServisTabani(b), IOturumSer
                 "SELECT * FROM Kasa WHERE Kod=@kasaKodu", new { kasaKodu }, t);
 
             // Kasa sınırı: bu kasadan önce açılmış etkin kasalar sayılır.
-            if (lisans.Tur == LisansTuru.Kasa && lisans.KasaSiniri > 0)
+            if (lisans.Tur == LisansTuru.Lisansli && lisans.KasaSiniri > 0)
             {
                 // Counts active registers with a lower Id than this one. A new register has a null
                 // Id, so it counts every active register. The earliest-created registers therefore

@@ -239,13 +239,13 @@ GROUP BY ca.Tur, h.OdemeTipi", k.P))
     {
         Kosullar k = KosulOlustur(f);
         List<string> parcalar = [];
-        // Outside Satis and Iade this stays empty, so Hepsi returns both sales and returns. The
+        // Outside Satislar and IadeAlinanlar this stays empty, so Tumu returns both sales and returns. The
         // code is built from constants only and never from user input.
-        string satisK = f.HareketTuru is RaporHareketTuru.Satis or RaporHareketTuru.Iade
-            ? " AND s.Tur=" + (f.HareketTuru == RaporHareketTuru.Satis ? 1 : 2) : "";
-        string alisK = f.HareketTuru is RaporHareketTuru.AlisGiris or RaporHareketTuru.AlisIade
-            ? " AND a.Iade=" + (f.HareketTuru == RaporHareketTuru.AlisIade ? 1 : 0) : "";
-        if (f.HareketTuru is RaporHareketTuru.Hepsi or RaporHareketTuru.Satis or RaporHareketTuru.Iade)
+        string satisK = f.HareketTuru is RaporHareketTuru.Satislar or RaporHareketTuru.IadeAlinanlar
+            ? " AND s.Tur=" + (f.HareketTuru == RaporHareketTuru.Satislar ? 1 : 2) : "";
+        string alisK = f.HareketTuru is RaporHareketTuru.Alislar or RaporHareketTuru.IadeEdilenler
+            ? " AND a.Iade=" + (f.HareketTuru == RaporHareketTuru.IadeEdilenler ? 1 : 0) : "";
+        if (f.HareketTuru is RaporHareketTuru.Tumu or RaporHareketTuru.Satislar or RaporHareketTuru.IadeAlinanlar)
         {
 #pragma warning disable format
             parcalar.Add($"SELECT s.Tarih, s.FisNo AS BelgeNo, ss.Barkod, CASE WHEN s.Tur=1 THEN 'Satış' ELSE 'İade Alındı' END AS IslemTuru,\n"
@@ -257,7 +257,7 @@ GROUP BY ca.Tur, h.OdemeTipi", k.P))
                 + "WHERE " + k.Satis + satisK);
 #pragma warning restore format
         }
-        if (f.HareketTuru is RaporHareketTuru.Hepsi or RaporHareketTuru.AlisGiris or RaporHareketTuru.AlisIade)
+        if (f.HareketTuru is RaporHareketTuru.Tumu or RaporHareketTuru.Alislar or RaporHareketTuru.IadeEdilenler)
         {
 #pragma warning disable format
             parcalar.Add($"SELECT a.Tarih, a.BelgeNo, u.Barkod, CASE WHEN a.Iade=0 THEN 'Ürün Girişi' ELSE 'İade Edildi' END AS IslemTuru,\n"
@@ -407,7 +407,7 @@ WHERE {k.Satis} GROUP BY COALESCE(kl.AdSoyad, '?') ORDER BY Deger DESC", k.P)).T
 
     public async Task<PanoVerisi> Pano(bool anaMenu = false)
     {
-        bool finans = O.Yetkili(Yetki.FinansRaporlari);
+        bool finans = O.Yetkili(Yetki.Raporlar);
         PanoVerisi o = await PanoTam(anaMenu, finans);
         o.SonYedek = await SonYedekZamani();
         // Every money figure is left out of the copy below. The 30-day series keeps only the dates
@@ -489,7 +489,7 @@ WHERE {k.Satis} GROUP BY COALESCE(kl.AdSoyad, '?') ORDER BY Deger DESC", k.P)).T
             o.Kasalar.Add(new()
             {
                 Id = (int)id, Ad = ad, Fis = gun?.Fis ?? 0, Ciro = R(gun?.Ciro ?? 0),
-                Baglanti = durum switch { "bagli" => KasaBaglantisi.Yazilimda, "cevrimdisi" => KasaBaglantisi.Cevrimdisi, _ => KasaBaglantisi.BaglantiYok }
+                Baglanti = durum switch { "bagli" => KasaBaglantisi.Bagli, "cevrimdisi" => KasaBaglantisi.Cevrimdisi, _ => KasaBaglantisi.Kapali }
             });
         }
 

@@ -7,7 +7,7 @@ using IxriRa.Kasa.Core.Servisler;
 using IxriRa.Kasa.Core.Yardimcilar;
 using IxriRa.Kasa.Sunucu.Altyapi;
 
-using static IxriRa.Kasa.Sunucu.Veri.Vt;
+using IxriRa.Kasa.Sunucu.Veri;
 
 namespace IxriRa.Kasa.Sunucu.Servisler;
 
@@ -29,8 +29,8 @@ LEFT JOIN Cari c ON c.Id = s.CariId";
     /// <summary>Çevrimdışı satışın aktarılabilmesi için son tarih (lisans süresinin bittiği an).</summary>
     private static DateTime? LisansBitisi(LisansDurum l) => l switch
     {
-        { Iptal: false, Tur: LisansTuru.Deneme, Bitis: { } b } => b.Date.AddDays(1),
-        { Iptal: false, Tur: LisansTuru.Aylik } => l.KurulumTarihi.Date.AddDays(15),
+        { Iptal: false, Tur: LisansTuru.SuresiDoldu, Bitis: { } b } => b.Date.AddDays(1),
+        { Iptal: false, Tur: LisansTuru.DemoBitti } => l.KurulumTarihi.Date.AddDays(15),
         _ => null
     };
 
@@ -50,10 +50,10 @@ LEFT JOIN Cari c ON c.Id = s.CariId";
                 throw Hata(lisans.Mesaj + "\nBu çevrimdışı satış lisans / deneme süresi bittikten sonra yapılmış; aktarılamaz.");
         }
         else if (!lisans.SatisAcik) throw Hata(lisans.Mesaj);
-        if (k.Tur == SatisTur.Iade) YetkiGerekli(Yetki.Iade);
+        if (k.Tur == SatisTur.Iade) YetkiGerekli(Yetki.IadeAlma);
         if (k.Veresiye != 0)
         {
-            YetkiGerekli(Yetki.Veresiye);
+            YetkiGerekli(Yetki.VeresiyeSatis);
             if (k.CariId is null) throw Hata("Veresiye işlem için müşteri seçmelisiniz.");
         }
         if (k.Nakit < 0 || k.Kart < 0 || k.Veresiye < 0 || k.Havale < 0 || k.YemekKarti < 0) throw Hata("Ödeme tutarları negatif olamaz.");
@@ -90,14 +90,14 @@ LEFT JOIN Cari c ON c.Id = s.CariId";
         {
             0 => OdemeTipi.Nakit,
             1 => tipler[0],
-            _ => OdemeTipi.Karisik
+            _ => OdemeTipi.Karma
         };
 
         return await Vt.Yaz(async (c, t) =>
         {
             void YetkiDenetle(Core.Modeller.Yetki y, string ne, ref List<string> a)
             {
-                if (cevrimdisi ? o.Yetkiler.HasFlag(Core.Modeller.Yetki.IstemciMesaj) || (o.Yetkiler & y) == y : o.Yetkili(y)) return;
+                if (cevrimdisi ? o.Yetkiler.HasFlag(Core.Modeller.Yetki.Yonetici) || (o.Yetkiler & y) == y : o.Yetkili(y)) return;
                 if (cevrimdisi) a.Add($"{ne} (yetkisiz, çevrimdışı satış)");
                 else throw new YetkiHatasi($"{ne}: bunun için \"{SabitMetinler.Ad(y)}\" yetkisi ya da yetkili onayı gerekir.");
             }
@@ -136,7 +136,7 @@ LEFT JOIN Cari c ON c.Id = s.CariId";
             {
                 var azami = cari is { IskontoOrani: > 0 } ? Hesap.Yuvarla(araToplam * Math.Min(cari.IskontoOrani, 100m) / 100m) : 0m;
                 if (iskonto > azami + 0.01m)
-                    YetkiDenetle(Yetki.SatisIskonto, $"Satışta {Metin.ParaTl(iskonto)} indirim yapılmış", ref uyarilar);
+                    YetkiDenetle(Yetki.SatisIndirim, $"Satışta {Metin.ParaTl(iskonto)} indirim yapılmış", ref uyarilar);
             }
             foreach (var p in k.Satirlar)
             {
@@ -145,7 +145,7 @@ LEFT JOIN Cari c ON c.Id = s.CariId";
                 // ürün oturum açıldıktan sonra güncellenmişse → sadece uyar, yetki sorma
                 if (!cevrimdisi && u.GuncellemeTarihi >= Vt.Saniye(o.Baslangic))
                     uyarilar.Add($"\"{u.Ad}\" {Metin.ParaTl(p.BirimFiyat)} fiyatla satıldı (liste {Metin.ParaTl(u.Fiyat(k.FiyatSeviyesi))}; ürün bu arada güncellenmiş)");
-                else YetkiDenetle(Yetki.FiyatDegistir, $"\"{u.Ad}\" liste fiyatından ({Metin.ParaTl(u.Fiyat(k.FiyatSeviyesi))}) farklı, {Metin.ParaTl(p.BirimFiyat)} fiyatla satılıyor", ref uyarilar);
+                else YetkiDenetle(Yetki.FiyatDegistirme, $"\"{u.Ad}\" liste fiyatından ({Metin.ParaTl(u.Fiyat(k.FiyatSeviyesi))}) farklı, {Metin.ParaTl(p.BirimFiyat)} fiyatla satılıyor", ref uyarilar);
             }
 
             // 3) stok denetimi (eksi stoka izin yoksa)
@@ -215,7 +215,7 @@ VALUES(@satisId,@UrunId,@Barkod,@UrunAdi,@Birim,@Miktar,@BirimFiyat,@IskontoTuta
                 if (u is not null && u.StokTakibi)
                 {
                     var delta = k.Tur == SatisTur.Satis ? -p.Miktar : p.Miktar;
-                    await UrunServisi.StokHareketiEkle(c, t, u.Id, k.Tur == SatisTur.Satis ? StokHareketTur.Satis : StokHareketTur.Iade, delta, p.BirimFiyat, satisId, fisNo, null);
+                    await UrunServisi.StokHareketiEkle(c, t, u.Id, k.Tur == SatisTur.Satis ? StokHareketTur.Satis : StokHareketTur.SatisIade, delta, p.BirimFiyat, satisId, fisNo, null);
                 }
             }
             // 6) veresiye cari hareketi
@@ -304,14 +304,14 @@ VALUES(@CariId,@tarih,@tur,@borc,@alacak,@ot,@satisId,@fisNo,@aciklama,@Kullanic
         {
             var d = await DetayGetir(c, t, "s.Id = @id", new { id }) ?? throw Hata("Fiş bulunamadı.");
             if (d.Durum == SatisDurum.Iptal) throw Hata("Bu fiş zaten iptal edilmiş.");
-            if (d.EBelgeDurum is EBelgeDurum.Onaylandi or EBelgeDurum.Gonderiliyor)
+            if (d.EBelgeDurum is EBelgeDurum.Onaylandi or EBelgeDurum.Gonderildi)
                 throw Hata("Bu fiş için e-belge düzenlenmiş. Önce e-belgeyi entegratör panelinden iptal etmelisiniz.");
             foreach (var s in d.Satirlar.Where(k => k.UrunId.HasValue))
             {
                 var stokTakibi = await c.ExecuteScalarAsync<bool>("SELECT StokTakibi FROM Urun WHERE Id=@UrunId", new { s.UrunId }, t);
                 if (!stokTakibi) continue;
                 var adet = d.Tur == SatisTur.Satis ? s.Miktar : -s.Miktar;
-                await UrunServisi.StokHareketiEkle(c, t, s.UrunId!.Value, StokHareketTur.Iptal, adet, s.BirimFiyat, d.Id, d.FisNo, "Fiş iptali: " + neden);
+                await UrunServisi.StokHareketiEkle(c, t, s.UrunId!.Value, StokHareketTur.SatisIptal, adet, s.BirimFiyat, d.Id, d.FisNo, "Fiş iptali: " + neden);
             }
             await c.ExecuteAsync("DELETE FROM CariHareket WHERE BelgeId=@Id AND Tur IN (1,2)", new { d.Id }, t);
             await c.ExecuteAsync("UPDATE Satis SET Durum=2, IptalNedeni=@neden, IptalTarihi=@T, IptalEdenId=@K WHERE Id=@Id",

@@ -51,7 +51,7 @@ public sealed class UrunServisi(SunucuBaglami b) : ServisTabani(b), IUrunServisi
             p.Add("limit", f.Limit <= 0 ? 5000 : f.Limit);
             // siralama and where are built only from fixed strings inside this class. User text
             // reaches the query only through parameters.
-            return (await c.QueryAsync<Urun>($"{Secim} WHERE {where} ORDER BY {siralama} LIMIT @limit")).ToList();
+            return (await c.QueryAsync<Urun>($"{Secim} WHERE {where} ORDER BY {siralama} LIMIT @limit", p)).ToList();
         });
 
     /// <summary>Listeleme, özet ve toplu fiyat değişikliğinde ortak kullanılan WHERE koşulu.</summary>
@@ -222,7 +222,7 @@ INSERT INTO Urun(Barkod,Ad,StokKodu,RafNo,GrupId,MarkaId,BirimId,TedarikciId,Ali
 VALUES(@Barkod,@Ad,@StokKodu,@RafNo,@GrupId,@MarkaId,@BirimId,@TedarikciId,@AlisFiyati,@SatisFiyati1,@SatisFiyati2,@SatisFiyati3,
     @KdvOrani,@AsgariStok,0,@AlisFiyati,@Tartili,@TeraziKodu,@StokTakibi,@Aktif,@Aciklama,@arama,1,@simdi,@simdi);
 SELECT last_insert_rowid();", p, t);
-                if (u.Stok != 0) await StokHareketiEkle(c, t, id, StokHareketTur.AcilisStogu, u.Stok, u.AlisFiyati, null, null, "Ürün kartı açılış stoğu");
+                if (u.Stok != 0) await StokHareketiEkle(c, t, id, StokHareketTur.Acilis, u.Stok, u.AlisFiyati, null, null, "Ürün kartı açılış stoğu");
                 await Logla(c, t, "Ürün eklendi", u.Barkod + " " + u.Ad);
             }
             else
@@ -245,7 +245,7 @@ WHERE Id=@Id", p, t);
                 }
                 // A stock change from the product card is applied only if the user has stock
                 // rights. Without them, the other fields save but the stock stays the same.
-                if (mevcut.Stok != u.Stok && O.Yetkili(Yetki.StokIslemleri))
+                if (mevcut.Stok != u.Stok && O.Yetkili(Yetki.Stoklar))
                     await StokHareketiEkle(c, t, id, StokHareketTur.Duzeltme, u.Stok - mevcut.Stok, u.AlisFiyati, null, null, "Ürün kartından stok düzeltme");
             }
 
@@ -610,7 +610,7 @@ VALUES(@Barkod,@Ad,@StokKodu,@RafNo,@GrupId,@MarkaId,@BirimId,@AlisFiyati,@Satis
     @AsgariStok,0,@AlisFiyati,1,1,@arama,@T,@T);
 SELECT last_insert_rowid();",
                             new { u.Barkod, u.Ad, u.StokKodu, u.RafNo, u.GrupId, u.MarkaId, u.BirimId, u.AlisFiyati, u.SatisFiyati1, u.SatisFiyati2, u.SatisFiyati3, u.KdvOrani, u.AsgariStok, arama, T = Vt.Simdi() }, t);
-                        if (u.Stok != 0) await StokHareketiEkle(c, t, id, StokHareketTur.AcilisStogu, u.Stok, u.AlisFiyati, null, null, "Excel'den aktarım");
+                        if (u.Stok != 0) await StokHareketiEkle(c, t, id, StokHareketTur.Acilis, u.Stok, u.AlisFiyati, null, null, "Excel'den aktarım");
                         adlar[anahtar] = (id, u.Ad, u.Barkod);
                         sonuc.Eklenen++;
                     }
@@ -626,7 +626,7 @@ SELECT last_insert_rowid();",
     EtiketBekliyor = CASE WHEN SatisFiyati1<>@SatisFiyati1 THEN 1 ELSE EtiketBekliyor END, GuncellemeTarihi=@T
 WHERE Id=@Id",
                             new { mevcut.Id, u.Ad, u.StokKodu, u.RafNo, u.GrupId, u.MarkaId, u.BirimId, u.AlisFiyati, u.SatisFiyati1, u.SatisFiyati2, u.SatisFiyati3, u.KdvOrani, u.AsgariStok, arama, T = Vt.Simdi() }, t);
-                        if (u.Stok != mevcut.Stok && O.Yetkili(Yetki.StokIslemleri))
+                        if (u.Stok != mevcut.Stok && O.Yetkili(Yetki.Stoklar))
                             await StokHareketiEkle(c, t, mevcut.Id, StokHareketTur.Duzeltme, u.Stok - mevcut.Stok, u.AlisFiyati, null, null, "Excel'den aktarım");
                         var eskiAnahtar = AdAnahtari(mevcut.Ad);
                         if (adlar.TryGetValue(eskiAnahtar, out var eski) && eski.Id == mevcut.Id)

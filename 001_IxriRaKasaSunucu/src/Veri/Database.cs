@@ -10,7 +10,7 @@ namespace IxriRa.Kasa.Sunucu.Veri;
 /// Uygulamanın tek SQLite veritabanı. Okuma bağlantıları bağlantı havuzundan alınır; yazma
 /// işlemleri tek bir işlem kilidinden geçirilerek sıraya konur.
 /// </summary>
-public sealed class Database
+public sealed class Vt
 {
     /// <summary>Şema sürümü (user_version). Şemayı değiştirdiğinde artırılır.</summary>
     public const int SemaSurumu = 4;
@@ -19,7 +19,7 @@ public sealed class Database
     private readonly string _baglanti;
     private readonly SemaphoreSlim _yazmaKilidi = new(1, 1);
 
-    static Database()
+    static Vt()
     {
         // These handlers are process-wide and apply to every Dapper call, not only this class.
         SqlMapper.AddTypeHandler(new TarihIsleyici());
@@ -27,7 +27,7 @@ public sealed class Database
         SqlMapper.AddTypeHandler(new OndalikIsleyici());
     }
 
-    public Database(string yol)
+    public Vt(string yol)
     {
         Yol = yol;
         _baglanti = new SqliteConnectionStringBuilder
@@ -125,7 +125,7 @@ public sealed class Database
 
     private static string SemaMetni()
     {
-        var derleme = typeof(Database).Assembly;
+        var derleme = typeof(Vt).Assembly;
         // Throws if no embedded resource ends with Sema.sql.
         var ad = derleme.GetManifestResourceNames().First(n => n.EndsWith("Sema.sql"));
         using var akim = derleme.GetManifestResourceStream(ad)!;

@@ -1,6 +1,7 @@
 using Dapper;
 using Microsoft.Data.Sqlite;
 using IxriRa.Kasa.Core.Yardimcilar;
+using IxriRa.Kasa.Core.Modeller;
 
 namespace IxriRa.Kasa.Sunucu.Veri;
 
@@ -169,13 +170,13 @@ internal static class TemelVeri
             // overwrite the earlier Id.
             urunIdleri[ad] = urunId;
 
-            // Only products with nonzero opening stock get an adjustment movement, whose
+            // Only products with nonzero opening stock get an opening movement, whose
             // StokSonrasi equals the opening quantity because it is the first movement. Ekmek and
             // simit start at 0 and get none.
             if (stok != 0)
                 await c.ExecuteAsync(
                     "INSERT INTO StokHareket(UrunId,Tarih,Tur,Miktar,BirimFiyat,StokSonrasi,Aciklama) VALUES(@id,@T,@Tur,@Stok,@Alis,@Stok,'Örnek veri açılış stoğu')",
-                    new { id = urunId, T = Vt.Simdi(), Tur = (int)StokHareketTur.Ayarlama, Stok = stok, Alis = alis }, t);
+                    new { id = urunId, T = Vt.Simdi(), Tur = (int)StokHareketTur.Acilis, Stok = stok, Alis = alis }, t);
         }
 
         // Hızlı tuşlar: ilk grup temel ürünlere, eklenen iki grup manav ve kasap ürünlerine ayrılır.

@@ -212,7 +212,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
     private async Task<LisansDurum> LisansDenetle()
     {
         var l = await _baglam.Lisans.Durum(false);
-        if (l.Iptal || l.Tur == LisansTuru.DenemeBitti || l.Tur == LisansTuru.SuresiDoldu)
+        if (l.Iptal || l.Tur == LisansTuru.DemoBitti || l.Tur == LisansTuru.SuresiDoldu)
             throw new IslemHatasi("Şube zinciri için geçerli bir lisans ya da deneme süresi gerekir. " + l.Mesaj);
         return l;
     }
@@ -287,7 +287,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
         if (a.Rol != ZincirRolu.Yok)
             d.Subeler = await Subeler(a);
 
-        if (a.Rol == ZincirRolu.Merkez && davetlerle && _baglam.Merkez != null)
+        if (a.Rol == ZincirRolu.GenelMerkez && davetlerle && _baglam.Merkez != null)
         {
             // A failure to fetch invitations does not break the status screen, and it does not
             // hide an earlier round error.
@@ -348,12 +348,12 @@ public sealed partial class ZincirYoneticisi : IDisposable
             "SELECT COUNT(*) FROM Sube WHERE Aktif=1 AND Merkez=0"));
         var d = new JsonObject
         {
-            ["rol"] = a.Rol == ZincirRolu.Merkez ? "merkez" : "sube",
+            ["rol"] = a.Rol == ZincirRolu.GenelMerkez ? "merkez" : "sube",
             ["ad"] = a.ZincirAdi,
             ["sube_kodu"] = a.SubeKodu,
             ["sube_sayisi"] = subeSayisi
         };
-        if (a.Rol == ZincirRolu.Merkez)
+        if (a.Rol == ZincirRolu.GenelMerkez)
         {
             d["subeler"] = new JsonArray((await Subeler(a))
                 .Where(s => !s.Merkez || a.MerkezSatisYapar)
@@ -405,7 +405,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
 
             a = new Ayar
             {
-                Rol = ZincirRolu.Merkez,
+                Rol = ZincirRolu.GenelMerkez,
                 ZincirId = d["zincir"]!.ToString(),
                 ZincirAdi = ad,
                 SubeKodu = kod,
@@ -444,7 +444,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
     private async Task<ZincirYoneticisi.Ayar> GenelMerkezGerekli()
     {
         var a = await AyarOku();
-        if (a.Rol != ZincirRolu.Merkez)
+        if (a.Rol != ZincirRolu.GenelMerkez)
             throw new IslemHatasi("Bu işlem yalnızca genel merkezde yapılabilir.");
         return a;
     }
@@ -679,6 +679,59 @@ public sealed partial class ZincirYoneticisi : IDisposable
         finally { _kilit.Release(); }
     }
 
+    /// <summary>Bekleyen katılım isteğinin cevabını genel merkezden sorar. Onay geldiyse cevap şubenin
+    /// özel anahtarıyla açılır ve bu kurulum şube olur; red ya da süresi dolan kod durum olarak yazılır.</summary>
+    private async Task KatilimKontrol(Ayar a)
+    {
+        var k = a.Katilim!;
+        var d = await Istek("zincir_katilim", new() { ["kod"] = k.Kod });
+        switch (d["durum"]?.ToString())
+        {
+            case "onay":
+                JsonNode icerik;
+                try
+                {
+                    // The signature is checked against the head-office key received when joining,
+                    // so only the head office that issued the code can make this installation a
+                    // branch.
+                    icerik = JsonNode.Parse(ZincirKripto.KatilimCevabiAc(d["cevap"]?.ToString() ?? "",
+                        Convert.ToBase64String(ZincirKripto.KorumayiAc(k.SubeOzel)), k.SubeAcik, k.GmAcik, k.Kod))!;
+                }
+                catch (Exception ex) when (ex is CryptographicException or JsonException or FormatException)
+                {
+                    k.Durum = "hata";
+                    k.Mesaj = "Genel merkezin cevabı doğrulanamadı (" + ex.Message + "). Katılım kodunu yeniden isteyin.";
+                    await AyarYaz(a);
+                    return;
+                }
+                var yeni = new Ayar
+                {
+                    Rol = ZincirRolu.Sube,
+                    ZincirId = icerik["zincir"]!.ToString(),
+                    ZincirAdi = icerik["ad"]?.ToString() ?? k.ZincirAdi,
+                    SubeKodu = icerik["sube_kodu"]?.ToString() ?? k.SubeKodu,
+                    SubeAdi = icerik["sube_ad"]?.ToString() ?? k.SubeAdi,
+                    GmAcik = k.GmAcik,
+                    Anahtar = ZincirKripto.Koru(Convert.FromBase64String(icerik["anahtar"]!.ToString()))
+                };
+                await AyarYaz(yeni);
+                await Logla("Şube zincirine katılındı", $"{yeni.ZincirAdi} — şube {yeni.SubeKodu} {yeni.SubeAdi}");
+                await UyeleriYenile(yeni, zorla: true);
+                break;
+            case "red":
+                k.Durum = "reddedildi";
+                k.Mesaj = "Genel merkez katılım isteğini reddetti.";
+                await AyarYaz(a);
+                break;
+            case "yok":
+                k.Durum = "hata";
+                k.Mesaj = "Katılım kodunun süresi doldu ya da kod silindi. Genel merkezden yeni kod isteyin.";
+                await AyarYaz(a);
+                break;
+            // Any other answer means the head office has not decided yet.
+        }
+    }
+
     /// <summary>Zincirden ayrılır; genel merkezde zinciri kapatır. Yerel şube listesi pasif yapılır.</summary>
     public async Task Ayril()
     {
@@ -699,7 +752,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
             // server errors stop the operation before any local state changes.
             try { await Istek("zincir_ayril", new()); }
             catch (MerkezHatasi ex) when (ex.Kod == "zincir_yok") { /* zaten yok */ }
-            var gm = a.Rol == ZincirRolu.Merkez;
+            var gm = a.Rol == ZincirRolu.GenelMerkez;
             await Logla(gm ? "Şube zinciri kapatıldı" : "Şube zincirinden ayrılındı", a.ZincirAdi);
             // All keys and roles are dropped. Only the message for the status screen is kept.
             await AyarYaz(new Ayar
@@ -730,7 +783,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
         try
         {
             var a = await AyarOku();
-            if (a.Rol == ZincirRolu.Merkez)
+            if (a.Rol == ZincirRolu.GenelMerkez)
                 throw new IslemHatasi("Bu kurulum zaten genel merkez.");
             // A branch of the same chain may take over as head office. A branch of another chain
             // must leave first.
@@ -757,7 +810,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
 
             var yeni = new Ayar
             {
-                Rol = ZincirRolu.Merkez,
+                Rol = ZincirRolu.GenelMerkez,
                 ZincirId = zid,
                 ZincirAdi = d["ad"]?.ToString(),
                 SubeKodu = d["sube_kodu"]?.ToString() ?? "00",
@@ -966,7 +1019,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
         {
             // A branch that receives a day summary acknowledges and logs it without storing
             // anything. Only the head office keeps branch summaries.
-            if (a.Rol == ZincirRolu.Merkez)
+            if (a.Rol == ZincirRolu.GenelMerkez)
                 await GunOzetleriniYaz(gonderen, OzetleriOku(zarf["govde"]?["gunler"]));
         }
         else
@@ -1123,7 +1176,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
 
     private async Task OzetleriGonder(Ayar a, bool zorla)
     {
-        var gm = a.Rol == ZincirRolu.Merkez;
+        var gm = a.Rol == ZincirRolu.GenelMerkez;
         if (gm && !a.MerkezSatisYapar) return; // satış yapmayan genel merkezin özeti yok
         var bugun = DateTime.Today.ToString("yyyy-MM-dd");
         // The first send of each calendar day covers the last 7 days, so corrections to earlier
@@ -1172,7 +1225,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
     public async Task<SubeRaporu> Rapor(DateTime baslangic, DateTime bitis)
     {
         var a = await AyarOku();
-        if (a.Rol != ZincirRolu.Merkez)
+        if (a.Rol != ZincirRolu.GenelMerkez)
             throw new IslemHatasi("Şube raporu yalnızca genel merkezde alınabilir.");
         var (bas, bit) = (baslangic.Date, bitis.Date);
         if (bit < bas) (bas, bit) = (bit, bas);

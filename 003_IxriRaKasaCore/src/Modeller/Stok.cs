@@ -15,6 +15,8 @@ public enum StokHareketTur
     /// renumbered.
     /// </summary>
     SatisIptal = 9,
+    /// <summary>Silinen alış belgesinin stok etkisinin geri alınması.</summary>
+    BelgeSilme = 10,
 }
 
 /// <summary>Tanim tablosundaki kayıt (grup, marka, birim)</summary>

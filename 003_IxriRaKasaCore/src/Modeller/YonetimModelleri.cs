@@ -342,6 +342,7 @@ namespace IxriRa.Kasa.Core.Modeller
             StokHareketTur.Fire => "Fire",
             StokHareketTur.Acilis => "Açılış",
             StokHareketTur.SatisIptal => "Fiş İptali",
+            StokHareketTur.BelgeSilme => "Belge Silme",
             _ => t.ToString()
         };
         /// <summary>
