@@ -12,5 +12,6 @@ public enum CihazTuru
     Terazi = 3,
     UsbSeri = 4,
     Bluetooth = 5,
-    YerlesikSeri = 6
+    YerlesikSeri = 6,
+    UsbBilinmeyen = 7
 }

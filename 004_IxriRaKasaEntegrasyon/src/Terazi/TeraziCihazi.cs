@@ -19,15 +19,6 @@ public sealed record TeraziOkuma(decimal Kg, bool Kararli, bool Asiri = false)
     public string Metin => Asiri ? "aşırı yük" : Kg.ToString("0.000", System.Globalization.CultureInfo.GetCultureInfo("tr-TR")) + " kg" + (Kararli ? "" : " (sabitlenmedi)");
 }
 
-/// <summary>Ortak iletişim soyutlaması: gerçek port ya da test için sahte kanal.</summary>
-public interface ITeraziKanali
-{
-    void Yaz(params byte[] veri);
-    /// <summary>Gelen baytları topla; ms süresince ya da <paramref name="yeterli"/>, doğru dönünce biter.</summary>
-    byte[] Topla(int ms, Func<byte[], bool>? yeterli = null);
-    void Bosalt();
-}
-
 public sealed class SeriTeraziKanali : ITeraziKanali, IDisposable
 {
     private readonly System.IO.Ports.SerialPort _sp;

@@ -45,7 +45,7 @@ public sealed class EscPos
     public static int NoktaGenisligi(int kagitMm) => kagitMm < 80 ? 384 : 576;
 
     public EscPos Hizala(int h) { _b.AddRange(new byte[] { 0x1B, 0x61, (byte)Math.Clamp(h, 0, 2) }); return this; }
-    public EscPos Kalin(bool a) { _b.AddRange(new byte[] { 0x1B, 0x45, (byte)(a ? 1 : 0) }); return this; }
+    public EscPos Kalin(bool a = true) { _b.AddRange(new byte[] { 0x1B, 0x45, (byte)(a ? 1 : 0) }); return this; }
     public EscPos AltiCizili(bool a) { _b.AddRange(new byte[] { 0x1B, 0x2D, (byte)(a ? 1 : 0) }); return this; }
     public EscPos Ters(bool a) { _b.AddRange(new byte[] { 0x1D, 0x42, (byte)(a ? 1 : 0) }); return this; }
     public EscPos Boyut(int genislik, int yukseklik)
