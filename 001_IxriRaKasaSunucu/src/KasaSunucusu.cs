@@ -474,7 +474,7 @@ public sealed class KasaSunucusu : IAsyncDisposable
 
     #region Yedek
 
-    private async Task OtomatikYedek()
+    internal async Task OtomatikYedek()
     {
         // The timer can fire again while an earlier run is still backing up. This flag lets only
         // one run proceed and makes the others return at once. The finally block always resets it,
