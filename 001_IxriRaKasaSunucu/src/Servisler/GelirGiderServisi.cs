@@ -32,10 +32,6 @@ ORDER BY g.Tarih DESC, g.Id DESC",
         // Direction comes from Tur, so the amount must be positive. Zero and negative amounts are
         // rejected before any transaction opens.
         if (g.Tutar <= 0) throw Hata("Tutar sıfırdan büyük olmalı.");
-        // Card and transfer payments are stored as cash, so every entry saved here goes through
-        // the day-close check below.
-        if ((int)g.OdemeTipi == (int)OdemeTipi.Kart || (int)g.OdemeTipi == (int)OdemeTipi.Havale)
-            g.OdemeTipi = OdemeTipi.Nakit;
         return Vt.Yaz(async (c, t) =>
         {
             var p = new

@@ -267,18 +267,21 @@ public class CariAlisGelirGiderTestleri
         await s.Servis<IKasaServisi>().GunSonuYap(0, 0, "kapanış");
 
         await Assert.ThrowsAsync<IslemHatasi>(() => gg.Kaydet(new GelirGider { Tutar = 10, Tarih = saatOnce }));
+        // A card expense is not cash: it passes the closed day and stays a card record.
+        int kart = await gg.Kaydet(new GelirGider { Tutar = 10, Tarih = saatOnce, OdemeTipi = OdemeTipi.Kart });
         await Assert.ThrowsAsync<IslemHatasi>(() => cari.Islem(new CariIslemIstek { CariId = mus, Tur = CariHareketTur.Tahsilat, Tutar = 10, OdemeTipi = OdemeTipi.Nakit, Tarih = saatOnce }));
         await cari.Islem(new CariIslemIstek { CariId = mus, Tur = CariHareketTur.Tahsilat, Tutar = 10, OdemeTipi = OdemeTipi.Havale, Tarih = saatOnce });
         Assert.Equal(-10m, (await cari.Getir(mus))!.Bakiye);
 
         // A closed-day record keeps its cash fields; only the text may still change.
         var gun = new GelirGiderFiltre { Baslangic = saatOnce.AddMinutes(-1), Bitis = DateTime.Now.AddDays(1) };
-        var kayit = (await gg.Liste(gun)).Single();
+        var kayit = (await gg.Liste(gun)).Single(x => x.Id == id);
         kayit.Aciklama = "Çay ve şeker";
         await gg.Kaydet(kayit);
         kayit.Tutar = 45;
         await Assert.ThrowsAsync<IslemHatasi>(() => gg.Kaydet(kayit));
-        var son = (await gg.Liste(gun)).Single();
+        var son = (await gg.Liste(gun)).Single(x => x.Id == id);
+        Assert.Equal(OdemeTipi.Kart, (await gg.Liste(gun)).Single(x => x.Id == kart).OdemeTipi);
         Assert.Equal((id, "Çay ve şeker", 40m), (son.Id, son.Aciklama, son.Tutar));
     }
 
