@@ -120,7 +120,7 @@ public partial class App : Application
         {
             if (!Durum.Yerel.Kuruldu)
             {
-                KurulumPenceresi kur = new(yeniden: false);
+                KurulumPenceresi kur = new(yalnizcaBaglanti: false);
                 // On first run, the setup window's result alone decides whether startup continues.
                 return kur.ShowDialog() == true;
             }
@@ -176,7 +176,7 @@ public partial class App : Application
             }
             if (cevap == 1)
             {
-                KurulumPenceresi kur = new(yeniden: true);
+                KurulumPenceresi kur = new(yalnizcaBaglanti: true);
                 // Cancelling the settings window goes back to the start of the loop.
                 if (kur.ShowDialog() != true) continue;
                 Cevrimdisi.Baglan(Durum.Istemci);

@@ -161,15 +161,15 @@ public static partial class Cevrimdisi
     {
         try
         {
-            var urunler = await Api.Urun.Tumu(null, null);
+            var urunler = await Api.Urun.CevrimdisiListe();
             var gruplar = await Api.HizliTus.Gruplar();
             var ayarlar = await Api.Ayar.Getir();
             var lisans = await Api.Lisans.Durum();
-            var sunucu = await Api.Sunucu.Bilgi();
-            var logo = await Api.Lokal.Ayar(IxriRa.Kasa.Core.Servisler.LokalAyarAnahtarlari.Logo);
+            var sunucu = await Api.Oturum.Bilgi();
+            var logo = await Api.Ayar.Logo();
             var tanimlar = new Dictionary<IxriRa.Kasa.Core.Modeller.TanimTur, List<IxriRa.Kasa.Core.Modeller.Tanim>>();
             foreach (var tur in Enum.GetValues<IxriRa.Kasa.Core.Modeller.TanimTur>())
-                tanimlar[tur] = await Api.Tanim.Liste(tur, true);
+                tanimlar[tur] = await Api.Urun.Tanimlar(tur);
             var kullanicilar = await Api.Oturum.GirisKullanicilari();
             var paket = new CevrimdisiPaket
             {
@@ -564,7 +564,7 @@ public static partial class Cevrimdisi
         var paraUstu = k.AlinanPara > k.Nakit ? Hesap.Yuvarla(k.AlinanPara - k.Nakit) : 0;
         var detay = new SatisDetay
         {
-            Id = -sira, FisNo = fisNo, Tarih = tarih, Tur = k.Tur, Durum = SatisDurum.Aktif,
+            Id = -sira, FisNo = fisNo, Tarih = tarih, Tur = k.Tur, Durum = SatisDurum.Tamam,
             KasaId = kasa.Id, KasaAdi = kasa.Ad, KullaniciId = Durum.Kullanici.Id, KullaniciAdi = Durum.Kullanici.AdSoyad,
             AraToplam = ara, IskontoTutari = indirim, Toplam = toplam, KdvToplam = kdv,
             Nakit = k.Nakit, Kart = k.Kart, Havale = k.Havale, YemekKarti = k.YemekKarti, AlinanPara = k.AlinanPara, ParaUstu = paraUstu,

@@ -82,3 +82,11 @@ public sealed class IsaretRengi : IValueConverter
     }
     public object ConvertBack(object? v, Type t, object? p, CultureInfo c) => Binding.DoNothing;
 }
+
+/// <summary>bool → "Evet" / "Hayır".</summary>
+public sealed class EvetHayir : IValueConverter
+{
+    public static readonly EvetHayir Ornek = new();
+    public object Convert(object? v, Type t, object? p, CultureInfo c) => v is true ? "Evet" : "Hayır";
+    public object ConvertBack(object? v, Type t, object? p, CultureInfo c) => v as string == "Evet";
+}

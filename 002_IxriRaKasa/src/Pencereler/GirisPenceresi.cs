@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using MaterialDesignThemes.Wpf;
 using IxriRa.Kasa.Altyapi;
-using IxriRa.Kasa.Altyapi.Api;
+using static IxriRa.Kasa.Altyapi.Api;
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Kontroller;

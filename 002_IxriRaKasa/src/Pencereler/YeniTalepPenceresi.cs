@@ -78,7 +78,7 @@ public sealed class YeniTalepPenceresi : SsPencere
         _ekBilgi = new TextBlock
         {
             Text = "Ekran görüntüsü eklemek isteğe bağlı.",
-            Foreground = Yardim.Renk("MetinRengiIkincil"),
+            Foreground = Yardim.Renk("MetinIkincil"),
             VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(14, 0, 14, 0)
@@ -87,7 +87,7 @@ public sealed class YeniTalepPenceresi : SsPencere
         {
             Metin = "Ekle…",
             Ikon = PackIconKind.Paperclip,
-            Style = Yardim.Stil("DugmeIkincilStili")
+            Style = Yardim.Stil("BtnIkincil")
         };
         ekleDugmesi.Click += DosyaSec;
 
@@ -96,7 +96,7 @@ public sealed class YeniTalepPenceresi : SsPencere
             Metin = "Görsel Ekle",
             Ikon = PackIconKind.ChevronRight,
             IkonBoyutu = 19,
-            Style = Yardim.Stil("DugmeIkincilStili"),
+            Style = Yardim.Stil("BtnIkincil"),
             Margin = new Thickness(10, 0, 0, 0)
         };
         ekran.Click += delegate { DestekEki.GorselMenusu(ekran, this, GorselEklendi); };
@@ -106,7 +106,6 @@ public sealed class YeniTalepPenceresi : SsPencere
         {
             Metin = "Gönder",
             Ikon = PackIconKind.Send,
-            Style = Yardim.Stil("DugmeStili"),
             Margin = new Thickness(10, 0, 0, 0)
         };
         gonder.Click += Gonder;
@@ -114,7 +113,7 @@ public sealed class YeniTalepPenceresi : SsPencere
         {
             Metin = "İptal",
             IsCancel = true,
-            Style = Yardim.Stil("DugmeIkincilStili")
+            Style = Yardim.Stil("BtnIkincil")
         };
 
         Icerik = new StackPanel

@@ -1,7 +1,7 @@
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Yardimcilar;
 using IxriRa.Kasa.Altyapi;
-using IxriRa.Kasa.Altyapi.Api;
+using static IxriRa.Kasa.Altyapi.Api;
 using IxriRa.Kasa.Kontroller;
 using MaterialDesignThemes.Wpf;
 using System.Windows;
@@ -83,7 +83,7 @@ public sealed partial class AnaMenuSayfasi : Sayfa
         var c = tanimlar.ToList();
         // _izinli drives the tiles and settings search; _tumKutular holds every visible tile
         // regardless of permission so saving the layout keeps them all.
-        _izinli = c.Where(t => t.Yetki == Yetki.Acik || Durum.Yetkili(t.Yetki)).ToList();
+        _izinli = c.Where(t => t.Yetki == Yetki.Yok || Durum.Yetkili(t.Yetki)).ToList();
         _kutular = _izinli.Where(t => !t.Gizli).ToList();
         _tumKutular = c.Where(t => !t.Gizli).ToList();
 
@@ -454,9 +454,9 @@ partial class AnaMenuSayfasi
     private void Gorunum(Kutucuk k, string grup, bool satisKati, bool ana, double daralma)
     {
         k.Tur = grup == SistemGrubu ? KutucukTuru.Kompakt
-            : grup == "YARDIM" ? KutucukTuru.Dikey
-            : ana ? KutucukTuru.SatisKoyu : KutucukTuru.SatisAcik;
-        if (k.Tur is KutucukTuru.SatisKoyu or KutucukTuru.SatisAcik) k.Background = BugunPaneli.Firca(ana ? SatisKutuRengi : GrupRengi(grup));
+            : grup == "YARDIM" ? KutucukTuru.Sade
+            : ana ? KutucukTuru.Ana : KutucukTuru.Renkli;
+        if (k.Tur is KutucukTuru.Ana or KutucukTuru.Renkli) k.Background = BugunPaneli.Firca(ana ? SatisKutuRengi : GrupRengi(grup));
         else k.ClearValue(Control.BackgroundProperty);
         if (k.Tur == KutucukTuru.Kompakt)
         {
@@ -704,9 +704,9 @@ partial class AnaMenuSayfasi
         if (lk is not null)
         {
             var l = Durum.Lisans;
-            (lk.Bilgi, lk.BilgiRengi) = l.Tur == LisansTuru.Deneme
+            (lk.Bilgi, lk.BilgiRengi) = l.Tur == LisansTuru.Demo
                 ? ($"Demo · {l.KalanGun} gün", BugunPaneli.Firca("#B45309"))
-                : l.Tur is LisansTuru.Aktif
+                : l.Tur is LisansTuru.Lisansli
                 ? ("Lisanslı", BugunPaneli.K("BasariKoyu"))
                 : (l.Iptal ? "İptal edildi" : l.Demo ? "Demo bitti" : "Süre doldu", BugunPaneli.K("Tehlike"));
         }
@@ -744,9 +744,9 @@ partial class AnaMenuSayfasi
 
     private void KutulariDoldur(PanoVerisi p)
     {
-        // Money figures are shown only with KasaOzet permission; without it the register tile
+        // Money figures are shown only with Raporlar permission; without it the register tile
         // shows cash on hand alone.
-        bool finans = Durum.Yetkili(Yetki.KasaOzet);
+        bool finans = Durum.Yetkili(Yetki.Raporlar);
 
         var satis = CanliKutu("satis");
         if (satis is not null)
@@ -794,7 +794,7 @@ partial class AnaMenuSayfasi
     private void PaneliGoster()
     {
         _sonAsama = Guncelleyici.Asama;
-        bool finans = Durum.Yetkili(Yetki.KasaOzet);
+        bool finans = Durum.Yetkili(Yetki.Raporlar);
         _bugun.Goster(_pano, finans, Dikkatler(finans), _veriZamani,
             _baglantiYok || Cevrimdisi.Acik, Cevrimdisi.Acik ? Durum.Kasa.Id : null);
         _durum.Goster(DurumParcalari());
@@ -809,10 +809,10 @@ partial class AnaMenuSayfasi
             liste.Add(new DikkatOgesi(PackIconKind.CalendarRemoveOutline, DikkatTonu.Tehlike,
                 lisans.Demo ? "Demo süresi doldu" : lisans.Iptal ? "Lisans iptal edildi" : "Lisans süresi doldu",
                 "Satış kapalı", "Lisans", _eylem.Lisans));
-        else if (lisans.Tur == LisansTuru.Deneme)
+        else if (lisans.Tur == LisansTuru.Demo)
             liste.Add(new DikkatOgesi(PackIconKind.Clock, DikkatTonu.Uyari, "Demo sürüm",
                 $"{lisans.KalanGun} gün kaldı", "Lisans al", _eylem.Lisans));
-        else if (lisans.Tur == LisansTuru.Aktif && lisans.Bitis is not null && lisans.KalanGun <= 30)
+        else if (lisans.Tur == LisansTuru.Lisansli && lisans.Bitis is not null && lisans.KalanGun <= 30)
             liste.Add(new DikkatOgesi(PackIconKind.Clock, DikkatTonu.Uyari, "Lisans bitiyor",
                 $"{lisans.KalanGun} gün kaldı", "Lisans", _eylem.Lisans));
 
@@ -827,23 +827,23 @@ partial class AnaMenuSayfasi
 
         if (_pano is { KritikStokSayisi: > 0 } stok)
         {
-            bool yetkili = Durum.Yetkili(Yetki.StokRaporlar);
+            bool yetkili = Durum.Yetkili(Yetki.Stoklar);
             liste.Add(new DikkatOgesi(PackIconKind.PackageVariantClosedRemove, DikkatTonu.Uyari,
                 "Kritik stok", $"{stok.KritikStokSayisi} ürün", yetkili ? "Ürünlere git" : null,
                 yetkili ? _eylem.KritikStok : null));
         }
         if (finans && _pano is { GecikenVeresiye: > 0 } mus2)
         {
-            bool yetkili = Durum.Yetkili(Yetki.MusteriVeresiye);
+            bool yetkili = Durum.Yetkili(Yetki.Musteriler);
             liste.Add(new DikkatOgesi(PackIconKind.AccountAlertOutline, DikkatTonu.Tehlike,
                 "30 günü geçen veresiye", $"{mus2.GecikenVeresiye} müşteri",
                 yetkili ? "Müşterilere git" : null, yetkili ? _eylem.Veresiye : null));
         }
 
         var guncelleme = Guncelleyici.Yeni;
-        if (guncelleme is not null && Durum.Yetkili(Yetki.Hizmet)
+        if (guncelleme is not null && Durum.Yetkili(Yetki.Ayarlar)
             && Guncelleyici.Asama is GuncellemeAsamasi.Hazir or GuncellemeAsamasi.Indiriliyor
-            or GuncellemeAsamasi.Hata or GuncellemeAsamasi.Hazirlaniyor)
+            or GuncellemeAsamasi.Hata or GuncellemeAsamasi.Var)
         {
             var (baslik, sekme) = Guncelleyici.Asama switch
             {
@@ -864,7 +864,7 @@ partial class AnaMenuSayfasi
         // The backup alert appears on the main register only, when there is no backup or it is
         // older than two days.
         if (_pano is not null && Durum.Yerel.Mod == KasaModu.AnaKasa
-            && Durum.Yetkili(Yetki.Yedek)
+            && Durum.Yetkili(Yetki.Yedekleme)
             && (_pano.SonYedek is not { } yedek || DateTime.Now - yedek > TimeSpan.FromDays(2)))
             liste.Add(new DikkatOgesi(PackIconKind.DatabaseAlertOutline, DikkatTonu.Tehlike,
                 _pano.SonYedek is null ? "Yedek alınmamış" : "Yedek eski",
@@ -883,10 +883,10 @@ partial class AnaMenuSayfasi
         var l = Durum.Lisans;
         p.Add(l.Tur switch
         {
-            LisansTuru.Aktif when l.Bitis is not null && l.KalanGun <= 30 => new DurumParcasi(PackIconKind.CalendarCheckOutline, $"Lisans bitişine {l.KalanGun} gün", "Uyari"),
-            LisansTuru.Aktif => new DurumParcasi(PackIconKind.CalendarCheckOutline, "Lisanslı", "Basari"),
-            LisansTuru.Deneme => new DurumParcasi(PackIconKind.Clock, $"Demo · {l.KalanGun} gün kaldı", "Uyari"),
-            LisansTuru.Bitmis => new DurumParcasi(PackIconKind.CalendarRemoveOutline, l.Iptal ? "Lisans iptal edildi" : "Lisans süresi doldu", "Tehlike"),
+            LisansTuru.Lisansli when l.Bitis is not null && l.KalanGun <= 30 => new DurumParcasi(PackIconKind.CalendarCheckOutline, $"Lisans bitişine {l.KalanGun} gün", "Uyari"),
+            LisansTuru.Lisansli => new DurumParcasi(PackIconKind.CalendarCheckOutline, "Lisanslı", "Basari"),
+            LisansTuru.Demo => new DurumParcasi(PackIconKind.Clock, $"Demo · {l.KalanGun} gün kaldı", "Uyari"),
+            LisansTuru.SuresiDoldu => new DurumParcasi(PackIconKind.CalendarRemoveOutline, l.Iptal ? "Lisans iptal edildi" : "Lisans süresi doldu", "Tehlike"),
             _ => new DurumParcasi(PackIconKind.CalendarRemoveOutline, "Demo süresi doldu", "Tehlike"),
         });
         if (_pano is not null && Durum.Yerel.Mod == KasaModu.AnaKasa)
@@ -902,7 +902,7 @@ partial class AnaMenuSayfasi
 
         p.Add(new DurumParcasi(PackIconKind.DesktopTowerOutline, KasaMetni()));
         p.Add(new DurumParcasi(PackIconKind.AccountOutline,
-            Durum.Kullanici.AdSoyad + " (" + (Durum.Yetkili(Yetki.Kurulum) ? "Yönetici" : "Kullanıcı") + ")"));
+            Durum.Kullanici.AdSoyad + " (" + (Durum.Yetkili(Yetki.Yonetici) ? "Yönetici" : "Kullanıcı") + ")"));
         return p;
     }
 

@@ -1,7 +1,5 @@
 using IxriRa.Kasa.Core.Rpc;
-using IxriRa.Kasa.Core.Sirketler;
 using IxriRa.Kasa.Entegrasyon.Yazici;
-using IxriRa.Kasa.Yazdirma;
 
 namespace IxriRa.Kasa.Sayfalar;
 

@@ -316,7 +316,7 @@ internal sealed class BugunPaneli : DockPanel
             Ekle(ad, 0);
             // A register reported as cut off is shown with no connection whatever its own status
             // says.
-            Ekle(BaglantiHucresi(k.Id == kopukKasaId ? KasaBaglantisi.KopukVeri : k.Baglanti), 1);
+            Ekle(BaglantiHucresi(k.Id == kopukKasaId ? KasaBaglantisi.Cevrimdisi : k.Baglanti), 1);
             Ekle(Hucre($"{k.Fis:N0}", true, true), 2);
             if (finans) Ekle(Hucre(Metin.ParaTl(k.Ciro), true, true), 3);
             satir++;
@@ -361,8 +361,8 @@ internal sealed class BugunPaneli : DockPanel
     {
         var (metin, renk, koyu) = b switch
         {
-            KasaBaglantisi.Cevrimici => ("Çevrimiçi", K("Basari"), K("BasariKoyu")),
-            KasaBaglantisi.KopukVeri => ("Bağlantı yok", K("Uyari"), Firca("#B45309")),
+            KasaBaglantisi.Bagli => ("Çevrimiçi", K("Basari"), K("BasariKoyu")),
+            KasaBaglantisi.Cevrimdisi => ("Bağlantı yok", K("Uyari"), Firca("#B45309")),
             _ => ("Kapalı", K("MetinSoluk"), K("MetinIkincil")),
         };
         var panel = new StackPanel
