@@ -12,7 +12,8 @@ public static partial class Cevrimdisi
     /// </summary>
     public static async Task Esitle()
     {
-        if (!Etkin || _istemci == null) return;
+        // Nothing is sent while offline; the poll starts a sync when the main till answers again.
+        if (!Etkin || _istemci is not { Cevrimdisi: false }) return;
         // Only one sync runs at a time; a call made meanwhile returns at once, the running one
         // already reads the queue in order.
         if (!await EsitlemeKilidi.WaitAsync(0)) return;
@@ -31,8 +32,8 @@ public static partial class Cevrimdisi
                 }
                 try
                 {
-                    // While offline the local answer refuses an already queued sale with a
-                    // connection error, so nothing is sent until the main till answers.
+                    // If the link drops meanwhile, the local answer refuses an already queued
+                    // sale with a connection error, which ends this round below.
                     await Api.Satis.Kaydet(b.Kayit);
                     lock (Kilit) Tasi(dosya, GonderilenKlasoru);
                     gonderilen++;

@@ -49,7 +49,7 @@ public sealed class AnaPencere : Window
         foreach (var t in _kutucuklar.Where(t => t.Kisayol is not null))
         {
             try { if (new KeyGestureConverter().ConvertFromInvariantString(t.Kisayol) is KeyGesture g) _kisayollar.Add((g, t)); }
-            catch (NotSupportedException) { }
+            catch (Exception ex) when (ex is NotSupportedException or ArgumentException) { }
         }
         // Deep links of the menu's alerts: each opens its tile's screen. The page steps
         // (UrunlerSayfasi.KritikleriGoster, CarilerSayfasi.BakiyelileriGoster,
@@ -99,11 +99,12 @@ public sealed class AnaPencere : Window
         kok.Children.Add(_alan);
         Content = kok;
 
-        SayfaGoster(_menu, _menu.Baslik, PackIconKind.ViewGridPlus);
+        SayfaGoster(_menu, _menu.Baslik, PackIconKind.Storefront);
         PreviewKeyDown += TusBasildi;
         Loaded += (_, _) =>
         {
-            LisansGostergesiniGuncelle();
+            // The licence was read at login (Durum.AyarlariYenile).
+            LisansGoster();
             // Background duties of a logged-in till, started once the main window stands.
             CanliBildirim.Baslat();
             if (Durum.Istemci is { } istemci) _ = AgKesif.KimlikSirriniGuncelle(istemci);
@@ -155,7 +156,7 @@ public sealed class AnaPencere : Window
         return sayfa;
     }
 
-    private void MenuyeDon() => SayfaGoster(_menu, _menu.Baslik, PackIconKind.ViewGridPlus);
+    private void MenuyeDon() => SayfaGoster(_menu, _menu.Baslik, PackIconKind.Storefront);
 
     /// <summary>Pencere türünden açık olanı öne getirir, yoksa yenisini açar (satış ekranı gibi tek örnekli pencereler).</summary>
     private static void PencereAc<T>() where T : Window, new()
@@ -175,8 +176,19 @@ public sealed class AnaPencere : Window
         if (_kutucuklar.FirstOrDefault(k => k.CanliAnahtar == "satis") is { } k && Durum.Yetkili(k.Yetki)) k.Eylem();
     }
 
-    /// <summary>Üst çubuktaki lisans göstergesini <see cref="Durum.Lisans"/>'a göre yeniler.</summary>
-    public void LisansGostergesiniGuncelle()
+    /// <summary>Lisans durumunu sunucudan yeniden okur (<see cref="Durum.Lisans"/>) ve üst çubuktaki
+    /// göstergeyi yeniler; anahtar etkinleştirildikten sonra Ayarlar sayfası çağırır.</summary>
+    public void LisansGostergesiniGuncelle() => _ = LisansYenile();
+
+    private async Task LisansYenile()
+    {
+        // A failed read keeps the last known state, as Durum.AyarlariYenile does.
+        try { Durum.Lisans = await Api.Lisans.Durum(); }
+        catch (Exception ex) { Gunluk.Yaz("Lisans durumu okunamadı: " + ex.Message); }
+        LisansGoster();
+    }
+
+    private void LisansGoster()
     {
         var l = Durum.Lisans;
         (_lisans.Metin, var stil) = l.Tur switch
