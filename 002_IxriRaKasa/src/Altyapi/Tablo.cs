@@ -10,6 +10,44 @@ namespace IxriRa.Kasa.Altyapi;
 /// <summary>Tablo (DataGrid) yardımcıları.</summary>
 public static class Tablo
 {
+    public enum Hiza { Sol, Orta, Sag }
+
+    /// <summary>
+    /// Metin sütunu ekler. Genişlik 0 ise ya da dolgu istenirse sütun kalan yeri paylaşır (genişlik
+    /// o zaman en az genişliktir). Düzenlenebilirlik verilmezse tablonun kendi ayarı geçerlidir.
+    /// </summary>
+    public static DataGridTextColumn Kolon(this DataGrid tablo, string baslik, string yol, double genislik = 0, string? bicim = null,
+        Hiza hiza = Hiza.Sol, bool kalin = false, bool? duzenlenebilir = null, bool dolgu = false, bool kaydirma = false)
+    {
+        var kolon = new DataGridTextColumn
+        {
+            Header = baslik,
+            Binding = new Binding(yol) { StringFormat = bicim },
+            Width = genislik <= 0 || dolgu ? new DataGridLength(1, DataGridLengthUnitType.Star) : new DataGridLength(genislik),
+        };
+        if (dolgu && genislik > 0) kolon.MinWidth = genislik;
+        if (duzenlenebilir is { } d) kolon.IsReadOnly = !d;
+        var hucre = new Style(typeof(TextBlock));
+        hucre.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center));
+        if (hiza != Hiza.Sol)
+        {
+            var yatay = hiza == Hiza.Sag ? HorizontalAlignment.Right : HorizontalAlignment.Center;
+            hucre.Setters.Add(new Setter(FrameworkElement.HorizontalAlignmentProperty, yatay));
+            var ust = new Style(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader));
+            ust.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, yatay));
+            kolon.HeaderStyle = ust;
+        }
+        if (kalin) hucre.Setters.Add(new Setter(TextBlock.FontWeightProperty, FontWeights.SemiBold));
+        if (kaydirma) hucre.Setters.Add(new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap));
+        kolon.ElementStyle = hucre;
+        tablo.Columns.Add(kolon);
+        return kolon;
+    }
+
+    /// <summary>Sağa yaslı, iki ondalıklı para sütunu.</summary>
+    public static DataGridTextColumn Para(this DataGrid tablo, string baslik, string yol, double genislik = 100, bool kalin = false)
+        => tablo.Kolon(baslik, yol, genislik, "N2", Hiza.Sag, kalin);
+
     /// <summary>Tablonun görünen sütunlarını ekrandaki sırasıyla, bütün satırlarıyla Excel'e yazar
     /// ve kaydedilen dosyayı açar.</summary>
     public static void ExceleAktar(this DataGrid tablo, string dosyaAdi)

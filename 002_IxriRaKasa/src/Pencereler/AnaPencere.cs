@@ -121,6 +121,14 @@ public sealed class AnaPencere : Window
     /// </summary>
     private List<KutucukTanimi> Kutucuklar() =>
     [
+        SayfaKutusu("SATIŞ", "Özet", PackIconKind.TimelineText, () => new HazirlaniyorSayfasi("Günün satış, kâr ve kasa özeti burada toplanacak; şimdilik bu rakamlar Raporlar ekranında."), Yetki.Raporlar, canliAnahtar: "ozet"),
+        SayfaKutusu("FİNANS", "Raporlar", PackIconKind.ChartLineVariant, () => new RaporlarSayfasi(), Yetki.Raporlar, canliAnahtar: "raporlar"),
+        SayfaKutusu("FİNANS", "Gelir-Gider", PackIconKind.BankTransfer, () => new GelirGiderSayfasi(), Yetki.GelirGider),
+        SayfaKutusu("YARDIM", "Yardım ve Destek", PackIconKind.Headset, () => new DestekSayfasi(), canliAnahtar: "destek"),
+        SayfaKutusu("YARDIM", "Özellikler", PackIconKind.Sparkle, () => new OzelliklerSayfasi()),
+        SayfaKutusu("SİSTEM", "Kullanıcılar", PackIconKind.AccountTie, () => new KullanicilarSayfasi(), Yetki.Kullanicilar),
+        SayfaKutusu("SİSTEM", "Yedekleme", PackIconKind.DatabaseExport, () => new YedekSayfasi(), Yetki.Yedekleme),
+        SayfaKutusu("SİSTEM", "Patron Telefonu", PackIconKind.Cellphone, () => new PatronSayfasi(), Yetki.Yonetici),
         Kutu("SİSTEM", "Kullanıcı Değiştir", PackIconKind.AccountOutline, KullaniciDegistir, gizli: true),
         Kutu("SİSTEM", "Programı Kapat", PackIconKind.Logout, Close, gizli: true),
     ];

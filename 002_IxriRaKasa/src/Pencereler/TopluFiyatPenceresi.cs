@@ -193,7 +193,7 @@ public sealed class TopluFiyatPenceresi : SsPencere
         string aksiyon = _indirim.IsChecked == true ? "indirim" : "zam";
         // The sign is dropped for display because the action word already says raise or discount.
         string miktar = _yuzde.IsChecked == true ? "%" + Metin.Miktar(Math.Abs(Deger)) : Metin.ParaTl(Math.Abs(Deger));
-        if (!Mesaj.Sor($"{_hedef.Count} ürünün {_alan.SelectedItem} değerine {miktar} {aksiyon} uygulansın mı?", "Toplu fiyat değişikliği", "Uygula", "Vazgeç", koyu: false)) return;
+        if (!Mesaj.Sor($"{_hedef.Count} ürünün {_alan.SelectedItem} değerine {miktar} {aksiyon} uygulansın mı?", "Toplu fiyat değişikliği", "Uygula", "Vazgeç", tehlikeli: false)) return;
         TopluFiyatIstek istek = new() { FiyatAlani = Alan, Yuzde = _yuzde.IsChecked == true, Deger = Deger, Yuvarlama = _yuvarla.SelectedIndex };
         // Group and brand scopes send only the id, so the server chooses the products itself; the
         // selected and listed scopes send explicit ids, and the all-products scope sends no

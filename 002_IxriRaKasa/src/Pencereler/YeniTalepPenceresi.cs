@@ -32,8 +32,8 @@ public sealed class YeniTalepPenceresi : SsPencere
     public YeniTalepPenceresi()
     {
         Title = "Yeni Destek Talebi";
-        Genislik = 600;
-        Yukseklik = 560;
+        Width = 600;
+        Height = 560;
 
         // — Kategori —
         _kategoriler = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 16) };
@@ -78,7 +78,7 @@ public sealed class YeniTalepPenceresi : SsPencere
         _ekBilgi = new TextBlock
         {
             Text = "Ekran görüntüsü eklemek isteğe bağlı.",
-            Foreground = Yardim.Renk("MetinIkincil"),
+            Foreground = (System.Windows.Media.Brush)FindResource("MetinIkincil"),
             VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(14, 0, 14, 0)
@@ -87,7 +87,7 @@ public sealed class YeniTalepPenceresi : SsPencere
         {
             Metin = "Ekle…",
             Ikon = PackIconKind.Paperclip,
-            Style = Yardim.Stil("BtnIkincil")
+            Style = (Style)FindResource("BtnIkincil")
         };
         ekleDugmesi.Click += DosyaSec;
 
@@ -96,7 +96,7 @@ public sealed class YeniTalepPenceresi : SsPencere
             Metin = "Görsel Ekle",
             Ikon = PackIconKind.ChevronRight,
             IkonBoyutu = 19,
-            Style = Yardim.Stil("BtnIkincil"),
+            Style = (Style)FindResource("BtnIkincil"),
             Margin = new Thickness(10, 0, 0, 0)
         };
         ekran.Click += delegate { DestekEki.GorselMenusu(ekran, this, GorselEklendi); };
@@ -113,15 +113,24 @@ public sealed class YeniTalepPenceresi : SsPencere
         {
             Metin = "İptal",
             IsCancel = true,
-            Style = Yardim.Stil("BtnIkincil")
+            Style = (Style)FindResource("BtnIkincil")
         };
 
-        Icerik = new StackPanel
+        Content = new StackPanel
         {
             Margin = new Thickness(24),
             Children =
             {
-                Yardim.Baslik(1, PackIconKind.Headset, "Yardım Talebi"),
+                new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Margin = new Thickness(0, 0, 0, 16),
+                    Children =
+                    {
+                        new PackIcon { Kind = PackIconKind.Headset, Width = 26, Height = 26, Foreground = (System.Windows.Media.Brush)FindResource("Birincil"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) },
+                        new TextBlock { Text = "Yardım Talebi", Style = (Style)FindResource("KartBaslik"), FontSize = 20, VerticalAlignment = VerticalAlignment.Center }
+                    }
+                },
                 Etiket("Talebin konusu nedir?"), _kategoriler,
                 Etiket("Başlık"), _konu,
                 Etiket("Detaylı Açıklama"), _metin,
@@ -201,6 +210,9 @@ public sealed class YeniTalepPenceresi : SsPencere
         };
         Tamam();
     }
+
+    /// <summary>Alanın üstündeki küçük başlık.</summary>
+    private TextBlock Etiket(string metin) => new() { Text = metin, Style = (Style)FindResource("Etiket"), Margin = new Thickness(0, 0, 0, 6) };
 
     private void Acildi(object sender, RoutedEventArgs e)
     {

@@ -44,7 +44,7 @@ public sealed class AlisListesiPenceresi : SsPencere
 
         var sil = new IkonButon { Metin = "Belgeyi sil", Ikon = MaterialDesignThemes.Wpf.PackIconKind.Delete,
             Style = (Style)FindResource("BtnTehlikeAcik"), HorizontalAlignment = HorizontalAlignment.Left,
-            Margin = new Thickness(0, 10, 0, 0), Visibility = Durum.Yetkili(Manifest.YAksesuarManage) ? Visibility.Visible : Visibility.Collapsed };
+            Margin = new Thickness(0, 10, 0, 0), Visibility = Durum.Yetkili(Yetki.Yonetici) ? Visibility.Visible : Visibility.Collapsed };
         sil.Click += async (_, _) =>
         {
             // Nothing happens without a selected document or when the user declines the

@@ -55,7 +55,7 @@ public sealed class GelirGiderPenceresi : SsPencere
 			Kayit.KategoriId = k?.Id > 0 ? k.Id : null;
 			Kayit.Tutar = t;
 			// Index 0 and any unexpected index fall back to cash, matching the first list item.
-			Kayit.OdemeTipi = odeme.SelectedIndex switch { 1 => OdemeTipi.KrediKarti, 2 => OdemeTipi.Havale, _ => OdemeTipi.Nakit };
+			Kayit.OdemeTipi = odeme.SelectedIndex switch { 1 => OdemeTipi.Kart, 2 => OdemeTipi.Havale, _ => OdemeTipi.Nakit };
 			var d = tarih.SelectedDate ?? DateTime.Today;
 			// A date picked as today keeps the current time so the entry sorts among today's
 			// records; any other day is stored at noon, e.g. a pick of the 3rd gives 3rd 12:00,

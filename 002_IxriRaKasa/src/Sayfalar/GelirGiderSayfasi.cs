@@ -31,16 +31,16 @@ public sealed class GelirGiderSayfasi : TabloSayfasi
         Dugme("Sil", PackIconKind.DeleteOutline, Sil, "BtnTehlikeAcik");
         ExcelDugmesi("GelirGider");
 
-        Tablo.Kolon(Tablo, "Tarih", nameof(GelirGider.Tarih), 140, "dd.MM.yyyy HH:mm");
-        Tablo.Kolon(Tablo, "Tür", nameof(GelirGider.TurAdi), 70);
-        Tablo.Kolon(Tablo, "Kategori", nameof(GelirGider.KategoriAdi), 160, null, Tablo.Hiza.Sol, true);
-        Tablo.Kolon(Tablo, "Açıklama", nameof(GelirGider.Aciklama));
-        Tablo.Kolon(Tablo, "Belge", nameof(GelirGider.BelgeNo), 100);
-        Tablo.Kolon(Tablo, "Foto", nameof(GelirGider.FotoMetni), 60);
-        Tablo.Kolon(Tablo, "Ödeme", nameof(GelirGider.OdemeAdi), 100);
-        Tablo.Para(Tablo, "Tutar", nameof(GelirGider.Tutar), 120);
-        Tablo.Kolon(Tablo, "Kasa", nameof(GelirGider.KasaAdi), 100);
-        Tablo.Kolon(Tablo, "Kullanıcı", nameof(GelirGider.KullaniciAdi), 130);
+        Tablo.Kolon("Tarih", nameof(GelirGider.Tarih), 140, "dd.MM.yyyy HH:mm");
+        Tablo.Kolon("Tür", nameof(GelirGider.TurAdi), 70);
+        Tablo.Kolon("Kategori", nameof(GelirGider.KategoriAdi), 160, null, Altyapi.Tablo.Hiza.Sol, true);
+        Tablo.Kolon("Açıklama", nameof(GelirGider.Aciklama));
+        Tablo.Kolon("Belge", nameof(GelirGider.BelgeNo), 100);
+        Tablo.Kolon("Foto", nameof(GelirGider.FotoMetni), 60);
+        Tablo.Kolon("Ödeme", nameof(GelirGider.OdemeAdi), 100);
+        Tablo.Para("Tutar", nameof(GelirGider.Tutar), 120);
+        Tablo.Kolon("Kasa", nameof(GelirGider.KasaAdi), 100);
+        Tablo.Kolon("Kullanıcı", nameof(GelirGider.KullaniciAdi), 130);
     }
 
     public override async Task Yenile()
@@ -99,7 +99,7 @@ public sealed class GelirGiderSayfasi : TabloSayfasi
         if (Secili<GelirGider>() is not { } k) return;
         // Deletion goes ahead only after the user confirms a prompt showing the type, amount and
         // description.
-        if (!Mesaj.Sor($"{k.TurAdi}: {Metin.ParaTl(k.Tutar)} {k.Aciklama} silinsin mi?", "Sil", "Sil", destruktif: true)) return;
+        if (!Mesaj.Sor($"{k.TurAdi}: {Metin.ParaTl(k.Tutar)} {k.Aciklama} silinsin mi?", "Sil", "Sil", tehlikeli: true)) return;
         await Api.GelirGider.Sil(k.Id);
         await Yenile();
     }

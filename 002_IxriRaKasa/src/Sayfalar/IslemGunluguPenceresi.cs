@@ -25,6 +25,6 @@ public sealed class IslemGunluguPenceresi : SsPencere
         // entries are included.
         Loaded += async (_, _) =>
             dg.ItemsSource = await Guvenli.Getir(() =>
-                Api.Kullanici.Loglar(DateTime.Today.AddDays(-30), DateTime.Today.AddDays(1)));
+                Api.Kullanici.Loglar(DateTime.Today.AddDays(-30), DateTime.Today.AddDays(1), null));
     }
 }

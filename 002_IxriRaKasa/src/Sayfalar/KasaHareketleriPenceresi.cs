@@ -42,7 +42,7 @@ public sealed class KasaHareketleriPenceresi : SsPencere
         {
             // A null result is treated as a failed fetch and leaves the grid and summary
             // untouched; an empty list still shows the no-movements message.
-            var l = await Guvenli.Getir(() => Api.Kasa.Hareketler(bas: bas, son: son));
+            var l = await Guvenli.Getir(() => Api.Kasa.Hareketler(null, bas, son));
             if (l is null) return;
             dg.ItemsSource = l;
             ozet.Text = l.Count == 0 ? "Bu tarih aralığında kasa hareketi yok." :

@@ -31,7 +31,7 @@ public sealed class KullanicilarSayfasi : TabloSayfasi
         AltBaslik = "Kasiyerler, yöneticiler ve yetkileri";
         Dugme("Yeni kullanıcı", PackIconKind.AccountPlus, () => { Yeni(); return Task.CompletedTask; });
         Dugme("Sil", PackIconKind.AccountRemove, Sil, "BtnTehlikeAcik");
-        if (Durum.Yetkili(Yetki.IslemGunlugu))
+        if (Durum.Yetkili(Yetki.Yonetici))
             Dugme("İşlem günlüğü", PackIconKind.History,
                 async () => { new IslemGunluguPenceresi().ShowDialog(); await Task.CompletedTask; }, "BtnIkincil");
 
@@ -80,7 +80,7 @@ public sealed class KullanicilarSayfasi : TabloSayfasi
             Metin = "Kasiyer şablonu", Style = (Style)FindResource("BtnHayalet"),
             Padding = new Thickness(6, 4, 6, 4)
         };
-        sablon.Click += (_, _) => YetkileriYaz(Yetki.FullKasiyerYetkisi);
+        sablon.Click += (_, _) => YetkileriYaz(Yetki.Kasiyer);
         var tumu = new IkonButon
         {
             Metin = "Tümünü seç", Style = (Style)FindResource("BtnHayalet"),
@@ -125,7 +125,7 @@ public sealed class KullanicilarSayfasi : TabloSayfasi
         _aktif.IsChecked = true;
         _renk.SelectedIndex = 0;
         // New users start with the cashier template rather than no permissions.
-        YetkileriYaz(Yetki.FullKasiyerYetkisi);
+        YetkileriYaz(Yetki.Kasiyer);
         _ad.Focus();
     }
 
@@ -152,7 +152,7 @@ public sealed class KullanicilarSayfasi : TabloSayfasi
     {
         // Permissions are rebuilt only from the checkboxes, starting from none, so the saved set
         // is exactly what is ticked.
-        var yetki = Yetki.Hicbiri;
+        var yetki = Yetki.Yok;
         foreach ((Yetki y, CheckBox c) in _yetkiler)
             if (c.IsChecked == true) yetki |= y;
         var k = new Kullanici

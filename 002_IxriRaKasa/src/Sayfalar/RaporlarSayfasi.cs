@@ -8,7 +8,7 @@ using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.WPF;
 using SkiaSharp;
 using IxriRa.Kasa.Altyapi;
-using IxriRa.Kasa.Altyapi.Api;
+using static IxriRa.Kasa.Altyapi.Api;
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Yardimcilar;
 using IxriRa.Kasa.Kontroller;
@@ -45,7 +45,7 @@ public sealed class RaporlarSayfasi : TabloSayfasi
         _kasa = SecimKutusu("Kasa", 130, Array.Empty<object>(), "Ad");
         _kullanici = SecimKutusu("Kullanıcı", 150, Array.Empty<object>(), "AdSoyad");
         _grup = SecimKutusu("Ürün grubu", 150, Array.Empty<object>(), "Ad");
-        _hareket = SecimKutusu("Hareket", 140, ["Tümü", "Sadece satışlar", "Sadece alışlar", "İade alınanlar", "İade edilenler"]);
+        _hareket = SecimKutusu("Hareket", 140, new[] { "Tümü", "Sadece satışlar", "Sadece alışlar", "İade alınanlar", "İade edilenler" });
         _hareket.SelectedIndex = 0;
         _urun = AramaKutusu("Ürün adı / barkod", 180);
         Dugme("Özet rapor yazdır", MaterialDesignThemes.Wpf.PackIconKind.Printer, () => { OzetYazdir(); return Task.CompletedTask; }, "BtnIkincil");
@@ -115,9 +115,9 @@ public sealed class RaporlarSayfasi : TabloSayfasi
             // Each list gets an Id 0 entry at the top; Filtre maps any Id that is not above zero
             // to null, so this entry means no filter on that field.
             kasalar.Insert(0, new() { Id = 0, Ad = "Tüm kasalar" });
-            var kullanicilar = await Kullanici.Basit();
+            var kullanicilar = await Altyapi.Api.Kullanici.Basit();
             kullanicilar.Insert(0, new() { Id = 0, AdSoyad = "Tüm kullanıcılar" });
-            var gruplar = await Urun.Tanimlar(TanimTur.Urun);
+            var gruplar = await Altyapi.Api.Urun.Tanimlar(TanimTur.Grup);
             gruplar.Insert(0, new() { Id = 0, Ad = "Tüm gruplar" });
             _kasa.ItemsSource = kasalar;
             _kullanici.ItemsSource = kullanicilar;
@@ -265,7 +265,7 @@ public sealed class RaporlarSayfasi : TabloSayfasi
                 Tablo.Kolon("Satılan miktar", nameof(UrunSatisOzet.Miktar), 120, "#,0.###", Altyapi.Tablo.Hiza.Sag);
                 Tablo.Para("Ciro", nameof(UrunSatisOzet.Tutar), 120, true);
                 Tablo.Para("Kâr", nameof(UrunSatisOzet.Kar), 110, false);
-                var urunler = await Rapor.UrunBazinda(f);
+                var urunler = await Rapor.UrunBazinda(f, 0);
                 Tablo.ItemsSource = urunler;
                 Ozet.Text = $"{urunler.Count} farklı ürün satıldı";
                 break;

@@ -16,7 +16,7 @@ using SkiaSharp;
 using MaterialDesignThemes.Wpf;
 
 using IxriRa.Kasa.Altyapi;
-using IxriRa.Kasa.Altyapi.Api;
+using static IxriRa.Kasa.Altyapi.Api;
 using Metin = IxriRa.Kasa.Core.Yardimcilar.Metin;
 
 namespace IxriRa.Kasa.Sayfalar;
@@ -59,7 +59,7 @@ public sealed class SubeRaporuPaneli : TabloSayfasi
         Tablo.CanUserAddRows = false;
         Tablo.Kolon("Kod", "Kod", 45);
         Tablo.Kolon("Şube", "Ad", 0, null, Altyapi.Tablo.Hiza.Sol, true);
-        Tablo.Para("Ciro", "Ciro", 105, bold: true);
+        Tablo.Para("Ciro", "Ciro", 105, kalin: true);
         Tablo.Kolon("Pay %", "Pay", 55, "0.0", Altyapi.Tablo.Hiza.Sag);
         Tablo.Para("Kâr", "Kar", 95);
         Tablo.Kolon("Kâr %", "KarYuzde", 55, "0.0", Altyapi.Tablo.Hiza.Sag);
