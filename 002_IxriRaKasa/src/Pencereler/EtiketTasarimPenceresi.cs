@@ -370,10 +370,10 @@ public sealed class EtiketTasarimPenceresi : SsPencere
         EtiketAlanTuru.BirimFiyat => "Birim fiyatı",
         EtiketAlanTuru.BarkodNo => "Barkod no",
         EtiketAlanTuru.Grup => "Grup",
-        EtiketAlanTuru.KdvOrani => "KDV",
+        EtiketAlanTuru.Kdv => "KDV",
         EtiketAlanTuru.Logo => "Logo",
-        EtiketAlanTuru.Metin => "Yazı",
-        EtiketAlanTuru.Dikdortgen => "Kutu / bant",
+        EtiketAlanTuru.SabitMetin => "Yazı",
+        EtiketAlanTuru.Kutu => "Kutu / bant",
         _ => EtiketCizici.Ad(t),
     };
 
@@ -570,7 +570,7 @@ public sealed class EtiketTasarimPenceresi : SsPencere
         for (int i = Sablon.Alanlar.Count - 1; i >= 0; i--)
         {
             EtiketAlani a = Sablon.Alanlar[i];
-            string yazi = a.Tur == EtiketAlanTuru.Metin && !string.IsNullOrWhiteSpace(a.Metin)
+            string yazi = a.Tur == EtiketAlanTuru.SabitMetin && !string.IsNullOrWhiteSpace(a.Metin)
                 ? "Yazı: " + a.Metin.Replace('\n', ' ')
                 : EtiketCizici.Ad(a.Tur);
             var item = new ListBoxItem
@@ -942,7 +942,7 @@ public sealed class EtiketTasarimPenceresi : SsPencere
             EtiketAlanTuru.BirimFiyat => (w * 0.40, Math.Min(8, h * 0.2)),
             EtiketAlanTuru.Barkod => (Math.Min(w - 4, 40), Math.Min(12, h * 0.35)),
             EtiketAlanTuru.Logo => (Math.Min(20, w * 0.30), Math.Min(12, h * 0.30)),
-            EtiketAlanTuru.Dikdortgen => (w, Math.Min(9, h * 0.25)),
+            EtiketAlanTuru.Kutu => (w, Math.Min(9, h * 0.25)),
             EtiketAlanTuru.Cizgi => (w - 4, 2.0),
             _ => (w * 0.50, Math.Min(5.0, h * 0.15)),
         };
@@ -953,19 +953,19 @@ public sealed class EtiketTasarimPenceresi : SsPencere
             case EtiketAlanTuru.EskiFiyat: a.YaziBoyutu = 14; a.YaziTipi = "Bahnschrift"; a.Renk = "#555555"; break;
             case EtiketAlanTuru.BirimFiyat: a.YaziBoyutu = 7; a.SatirSayisi = 2; a.Metin = "Birim fiyatı: "; break;
             case EtiketAlanTuru.Barkod: a.YaziBoyutu = 7; break;
-            case EtiketAlanTuru.KdvOrani: a.Metin = "KDV dahil "; a.YaziBoyutu = 7; break;
-            case EtiketAlanTuru.Metin: a.Metin = "YENİ YAZI"; a.Kalin = true; break;
-            case EtiketAlanTuru.Dikdortgen: a.ZeminRengi = "#D32F2F"; a.Renk = "#00000000"; a.Kalinlik = 0; break;
+            case EtiketAlanTuru.Kdv: a.Metin = "KDV dahil "; a.YaziBoyutu = 7; break;
+            case EtiketAlanTuru.SabitMetin: a.Metin = "YENİ YAZI"; a.Kalin = true; break;
+            case EtiketAlanTuru.Kutu: a.ZeminRengi = "#D32F2F"; a.Renk = "#00000000"; a.Kalinlik = 0; break;
             case EtiketAlanTuru.Cizgi: a.Renk = "#111111"; a.Kalinlik = 0.4; break;
         }
         // At least 2 × 1 mm, so very small labels still get a visible element.
         a.Gen = Math.Round(Math.Max(2, a.Gen), 1);
         a.Yuk = Math.Round(Math.Max(1, a.Yuk), 1);
-        a.X = t == EtiketAlanTuru.Dikdortgen ? 0 : Yuvarla((w - a.Gen) / 2);
-        a.Y = t == EtiketAlanTuru.Dikdortgen ? 0 : Yuvarla((h - a.Yuk) / 2);
+        a.X = t == EtiketAlanTuru.Kutu ? 0 : Yuvarla((w - a.Gen) / 2);
+        a.Y = t == EtiketAlanTuru.Kutu ? 0 : Yuvarla((h - a.Yuk) / 2);
         // Boxes/bands go to index 0, the back layer, at the top-left, so they act as a background
         // behind text added later.
-        if (t == EtiketAlanTuru.Dikdortgen) Sablon.Alanlar.Insert(0, a); else Sablon.Alanlar.Add(a);
+        if (t == EtiketAlanTuru.Kutu) Sablon.Alanlar.Insert(0, a); else Sablon.Alanlar.Add(a);
         _secili = a;
         HepsiniCiz();
         _ust.Focus(); // Del/çoğalt kısayolu çalışsın diye önizleme odakta kalsın
@@ -1403,7 +1403,7 @@ public sealed class EtiketTasarimPenceresi : SsPencere
 
         switch (a.Tur)
         {
-            case EtiketAlanTuru.Dikdortgen:
+            case EtiketAlanTuru.Kutu:
                 Bolum("Görünüm");
                 Ekle(RenkSec("Dolgu rengi", a.ZeminRengi, r => a.ZeminRengi = r, true));
                 Ekle(RenkSec("Kenar rengi", a.Renk, r => a.Renk = r ?? "#00000000", true));
@@ -1422,11 +1422,11 @@ public sealed class EtiketTasarimPenceresi : SsPencere
                 break;
             default:
                 {
-                    Bolum(a.Tur == EtiketAlanTuru.Metin ? "Yazı" : "İçerik");
+                    Bolum(a.Tur == EtiketAlanTuru.SabitMetin ? "Yazı" : "İçerik");
                     // Fiyat türlerinde ön yazı fiyatın önüne yazılır.
                     bool onekKullanilir = EtiketCizici.FiyatTuru(a.Tur);
                     if (a.Tur == EtiketAlanTuru.EskiFiyat) EskiFiyatKutusu();
-                    if (a.Tur == EtiketAlanTuru.Metin)
+                    if (a.Tur == EtiketAlanTuru.SabitMetin)
                     {
                         Ekle(Yazi("Yazı", a.Metin, v => a.Metin = v, "metin", cokSatir: true));
                     }

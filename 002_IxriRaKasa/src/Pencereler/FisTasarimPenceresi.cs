@@ -266,7 +266,7 @@ public sealed class FisTasarimPenceresi : SsPencere
     /// <summary>Fiş tasarımı penceresini açar; kaydedilince ayarlar yazılır ve yenilenir.</summary>
     public static async Task Ac()
     {
-        if (!Durum.Yetkili(Yetki.FisTasarimi))
+        if (!Durum.Yetkili(Yetki.Ayarlar))
         {
             Mesaj.Uyari("Fiş tasarımını değiştirme yetkiniz yok.", "Dikkat");
             return;
@@ -397,7 +397,7 @@ public sealed class FisTasarimPenceresi : SsPencere
         p.Children.Add(ortala);
 
         // Tam lisansta kaldırılabilir; demo sürümde her fişte basılır.
-        var tamLisans = Durum.Lisans.Tur == LisansTuru.Tam;
+        var tamLisans = Durum.Lisans.Tur == LisansTuru.Lisansli;
         p.Children.Add(new TextBlock { Text = "Fişin en altındaki yazı", FontWeight = FontWeights.SemiBold, FontSize = 14, Margin = new Thickness(0, 16, 0, 4) });
         var imza = new System.Windows.Controls.CheckBox
         {
@@ -718,12 +718,12 @@ public sealed class FisTasarimPenceresi : SsPencere
         var yeni = new FisBlogu
         {
             Tur = t,
-            Hiza = t is FisBlokTuru.TarihSaat or FisBlokTuru.FisNo or FisBlokTuru.Kasiyer or FisBlokTuru.Urunler or FisBlokTuru.Toplam or FisBlokTuru.Odeme ? 0 : 1,
+            Hiza = t is FisBlokTuru.TarihSaat or FisBlokTuru.FisNoKasa or FisBlokTuru.Kasiyer or FisBlokTuru.Urunler or FisBlokTuru.Toplam or FisBlokTuru.Odemeler ? 0 : 1,
             Boyut = t == FisBlokTuru.Toplam ? 1.45 : 1,
             Kalin = t is FisBlokTuru.FirmaAdi or FisBlokTuru.FisBasligi or FisBlokTuru.Toplam,
             Metin = t switch
             {
-                FisBlokTuru.Yazi => "YENİ YAZI",
+                FisBlokTuru.Metin => "YENİ YAZI",
                 FisBlokTuru.Telefon => "Tel: ",
                 FisBlokTuru.QrKod => "https://",
                 _ => null
@@ -906,7 +906,7 @@ public sealed class FisTasarimPenceresi : SsPencere
             var m = new TextBox
             {
                 Text = b.Metin ?? "", Margin = new Thickness(0, 0, 0, 12),
-                AcceptsReturn = b.Tur == FisBlokTuru.Yazi, TextWrapping = TextWrapping.Wrap, MaxHeight = 120
+                AcceptsReturn = b.Tur == FisBlokTuru.Metin, TextWrapping = TextWrapping.Wrap, MaxHeight = 120
             };
             HintAssist.SetHint(m, metinIpucu);
             // An empty text is stored as null, not as an empty string.
@@ -975,7 +975,7 @@ public sealed class FisTasarimPenceresi : SsPencere
             c.Click += (_, _) => Degistir(() => ata(c.IsChecked == true));
             return c;
         }
-        if (b.Tur is not (FisBlokTuru.Logo or FisBlokTuru.Cizgi or FisBlokTuru.Bosluk or FisBlokTuru.Barkod or FisBlokTuru.QrKod))
+        if (b.Tur is not (FisBlokTuru.Logo or FisBlokTuru.Cizgi or FisBlokTuru.Bosluk or FisBlokTuru.FisBarkodu or FisBlokTuru.QrKod))
         {
             var stil = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
             stil.Children.Add(Secim("Kalın", b.Kalin, v => b.Kalin = v, 16));

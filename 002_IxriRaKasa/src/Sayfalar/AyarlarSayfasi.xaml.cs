@@ -122,7 +122,7 @@ public partial class AyarlarSayfasi : Sayfa
     /// <summary>Genel ayarları (işletme, satış, terazi, e-belge) değiştirme yetkisi.
     /// Yazıcı/ekran gibi cihaz ayarları her kasa kendi bilgisayarında tutar;
     /// kilitlenmez.</summary>
-    bool GenelYetki => Durum.Yetkili(Yetki.AyarDegistir);
+    bool GenelYetki => Durum.Yetkili(Yetki.Ayarlar);
 
     public override async Task Yenile()
     {
@@ -997,7 +997,7 @@ public partial class AyarlarSayfasi : Sayfa
         {
             LisansTuru.Lisansli => ("Lisanslı sürüm — " + l.Musteri, PackIconKind.ShieldCheck, "Basari", "BasariAcik"),
             LisansTuru.Demo     => ($"Deneme sürümü — {l.KalanGun} gün kaldı", PackIconKind.TimerSand, "Uyari", "UyariAcik"),
-            LisansTuru.Suresi   => ("Lisans süresi doldu", PackIconKind.ShieldAlert, "Tehlike", "TehlikeAcik"),
+            LisansTuru.SuresiDoldu => ("Lisans süresi doldu", PackIconKind.ShieldAlert, "Tehlike", "TehlikeAcik"),
             _                   => ("Deneme süresi doldu", PackIconKind.TimerSandComplete, "Tehlike", "TehlikeAcik"),
         };
         if (l.Tur == LisansTuru.Demo)

@@ -107,7 +107,7 @@ public partial class CarilerSayfasi : Sayfa
 
     private async void Yeni_Click(object sender, RoutedEventArgs e)
     {
-        if (new CariPenceresi(_tur).ShowDialog() == true) await Guvenli.Calistir(Yenile);
+        if (new CariPenceresi(_tur, null).ShowDialog() == true) await Guvenli.Calistir(Yenile);
     }
 
     private async void Duzenle_Click(object sender, RoutedEventArgs e)
@@ -123,18 +123,18 @@ public partial class CarilerSayfasi : Sayfa
     private async Task Islem(CariHareketTur tur, string baslik)
     {
         if (liste.SelectedItem is not Cari c) { Mesaj.Uyari("Önce listeden bir kayıt seçin."); return; }
-        decimal? tutar = Girdi.Sayi(baslik, "Tutar (₺)", minimum: 0.01m, altyazi: c.Ad + "  •  Bakiye: " + Metin.ParaTl(c.Bakiye));
+        decimal? tutar = Girdi.Sayi(baslik, "Tutar (₺)", min: 0.01m, aciklama: c.Ad + "  •  Bakiye: " + Metin.ParaTl(c.Bakiye));
         if (tutar == null) return;
 
         var odeme = OdemeTipi.Nakit;
         // Only money actually changing hands asks for a payment method. A new debt is always
         // recorded as cash.
-        if (tur is CariHareketTur.TahsilatMusteriden or CariHareketTur.TedarikciyeOdeme)
+        if (tur is CariHareketTur.Tahsilat or CariHareketTur.Odeme)
         {
             int secim = Mesaj.Secenek("Ödeme şekli", "", "Nakit", "Kredi kartı", "Havale / EFT");
             // A negative choice means the dialog was closed, so the whole operation is dropped.
             if (secim < 0) return;
-            odeme = secim switch { 1 => OdemeTipi.KrediKarti, 2 => OdemeTipi.Havale, _ => OdemeTipi.Nakit };
+            odeme = secim switch { 1 => OdemeTipi.Kart, 2 => OdemeTipi.Havale, _ => OdemeTipi.Nakit };
         }
         string aciklama = Girdi.Yazi(baslik, "Açıklama (isteğe bağlı)") ?? "";
 
@@ -151,11 +151,11 @@ public partial class CarilerSayfasi : Sayfa
     }
 
     private async void Tahsilat_Click(object sender, RoutedEventArgs e)
-        => await Islem(_tur == CariTur.Musteri ? CariHareketTur.TahsilatMusteriden : CariHareketTur.TedarikciyeOdeme,
+        => await Islem(_tur == CariTur.Musteri ? CariHareketTur.Tahsilat : CariHareketTur.Odeme,
                        _tur == CariTur.Musteri ? "Tahsilat" : "Tedarikçiye ödeme");
 
     private async void Borc_Click(object sender, RoutedEventArgs e)
-        => await Islem(_tur == CariTur.Musteri ? CariHareketTur.Veresiye : CariHareketTur.TedarikciBorcu,
+        => await Islem(_tur == CariTur.Musteri ? CariHareketTur.BorcEkle : CariHareketTur.AlacakEkle,
                        _tur == CariTur.Musteri ? "Hesaba borç ekle" : "Tedarikçiye borçlan");
 
     private async void Sil_Click(object sender, RoutedEventArgs e)

@@ -218,7 +218,7 @@ public sealed class EtiketSayfasi : TabloSayfasi
         try { _ozel = await Api.Ayar.EtiketSablonlari(); } catch { _ozel = []; }
         SablonlariDoldur(Yerel.SonEtiketSablonu);
 
-        try { _grup.ItemsSource = await Api.Urun.Tanimlar(TanimTur.UrunGrubu); } catch { }
+        try { _grup.ItemsSource = await Api.Urun.Tanimlar(TanimTur.Grup); } catch { }
     }
 
     /// <summary>Önizleme ve baskı kalibrasyonu.</summary>

@@ -29,20 +29,20 @@ public sealed class FislerSayfasi : TabloSayfasi
         Dugme("Fiş detayı", PackIconKind.TableEye, () => { CiftTik(); return Task.CompletedTask; });
         ExcelDugmesi("Fisler");
 
-        Tablo.Kolon(Tablo, "Fiş No", nameof(SatisOzet.FisNo), 100, null, Tablo.Hiza.Sol, true);
-        Tablo.Kolon(Tablo, "Tarih", nameof(SatisOzet.Tarih), 135, "dd.MM.yyyy HH:mm");
-        Tablo.Kolon(Tablo, "Kasa", nameof(SatisOzet.KasaAdi), 100);
-        Tablo.Kolon(Tablo, "Kasiyer", nameof(SatisOzet.KullaniciAdi), 130);
-        Tablo.Kolon(Tablo, "Müşteri", nameof(SatisOzet.CariAdi));
-        Tablo.Kolon(Tablo, "Tür", nameof(SatisOzet.TurAdi), 60);
-        Tablo.Kolon(Tablo, "Ödeme", nameof(SatisOzet.OdemeAdi), 100);
-        Tablo.Kolon(Tablo, "Kalem", nameof(SatisOzet.SatirSayisi), 60, align: Tablo.Hiza.Orta);
-        Tablo.Para(Tablo, "İndirim", nameof(SatisOzet.IskontoTutari), 90, ozelRenk: false);
-        Tablo.Para(Tablo, "Toplam", nameof(SatisOzet.Toplam), 110);
+        Tablo.Kolon("Fiş No", nameof(SatisOzet.FisNo), 100, null, Altyapi.Tablo.Hiza.Sol, true);
+        Tablo.Kolon("Tarih", nameof(SatisOzet.Tarih), 135, "dd.MM.yyyy HH:mm");
+        Tablo.Kolon("Kasa", nameof(SatisOzet.KasaAdi), 100);
+        Tablo.Kolon("Kasiyer", nameof(SatisOzet.KullaniciAdi), 130);
+        Tablo.Kolon("Müşteri", nameof(SatisOzet.CariAdi));
+        Tablo.Kolon("Tür", nameof(SatisOzet.TurAdi), 60);
+        Tablo.Kolon("Ödeme", nameof(SatisOzet.OdemeAdi), 100);
+        Tablo.Kolon("Kalem", nameof(SatisOzet.SatirSayisi), 60, hiza: Altyapi.Tablo.Hiza.Orta);
+        Tablo.Para("İndirim", nameof(SatisOzet.IskontoTutari), 90);
+        Tablo.Para("Toplam", nameof(SatisOzet.Toplam), 110);
         // The profit column is added only for users with profit viewing rights.
-        if (Durum.Yetkili(Yetki.KarGorme)) Tablo.Para(Tablo, "Kâr", nameof(SatisOzet.Kar), 90, ozelRenk: false);
-        Tablo.Kolon(Tablo, "Durum", nameof(SatisOzet.DurumAdi), 70);
-        Tablo.Kolon(Tablo, "e-Belge", nameof(SatisOzet.EBelgeDurum), 90);
+        if (Durum.Yetkili(Yetki.Raporlar)) Tablo.Para("Kâr", nameof(SatisOzet.Kar), 90);
+        Tablo.Kolon("Durum", nameof(SatisOzet.DurumAdi), 70);
+        Tablo.Kolon("e-Belge", nameof(SatisOzet.EBelgeDurum), 90);
     }
 
     public override async Task Yenile()
@@ -74,7 +74,7 @@ public sealed class FislerSayfasi : TabloSayfasi
 
         // Totals count only active receipts; cancelled ones are listed and counted separately.
         // Returns are subtracted, so sales 500 and returns 120 give a net of 380.
-        var aktif = liste.Where(s => s.Durum == SatisDurum.Aktif).ToList();
+        var aktif = liste.Where(s => s.Durum == SatisDurum.Tamam).ToList();
         var satis = aktif.Where(s => s.Tur == SatisTur.Satis).Sum(s => s.Toplam);
         var iade = aktif.Where(s => s.Tur == SatisTur.Iade).Sum(s => s.Toplam);
         Ozet.Text = $"{liste.Count} fiş   •   Satış: {Metin.ParaTl(satis)}   •   İade: {Metin.ParaTl(iade)}" +

@@ -155,11 +155,11 @@ public sealed class MalKabulSayfasi : TabloSayfasi
         // the saved lines.
         Tablo.CommitEdit(DataGridEditingUnit.Row, true);
         if (_satirlar.Count == 0) { Mesaj.Uyari("Belgeye ürün ekleyin."); return; }
-        var odeme = _odeme.SelectedIndex switch { 1 => OdemeTipi.Nakit, 2 => OdemeTipi.KrediKarti, 3 => OdemeTipi.HavaleEft, _ => OdemeTipi.Acik };
+        var odeme = _odeme.SelectedIndex switch { 1 => OdemeTipi.Nakit, 2 => OdemeTipi.Kart, 3 => OdemeTipi.Havale, _ => OdemeTipi.Veresiye };
         var ted = _tedarikci.SelectedItem as Cari;
         // The placeholder entry with Id 0 counts as no supplier and is sent as a null supplier id.
         var secilenTed = ted is { Id: > 0 } ? ted : null;
-        if (odeme == OdemeTipi.Acik && secilenTed is null) { Mesaj.Uyari("Açık hesap için tedarikçi seçin ya da ödeme şeklini değiştirin."); return; }
+        if (odeme == OdemeTipi.Veresiye && secilenTed is null) { Mesaj.Uyari("Açık hesap için tedarikçi seçin ya da ödeme şeklini değiştirin."); return; }
         var toplam = _satirlar.Sum(s => s.Tutar);
         if (!Mesaj.Sor($"{(_iade.IsChecked == true ? "İade" : "Giriş")} belgesi kaydedilsin mi?\n\n{_satirlar.Count} kalem — {toplam.ParaTl()}\n{secilenTed?.Ad}", "Belgeyi kaydet", "Kaydet", "Vazgeç"))
         { return; }

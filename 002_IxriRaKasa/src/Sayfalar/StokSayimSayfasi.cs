@@ -35,7 +35,7 @@ public sealed class StokSayimSayfasi : TabloSayfasi
 {
     public override async Task Yenile()
     {
-        List<Tanim> gruplar = await Altyapi.Api.Urun.Tanimlar(TanimTur.UrunGrubu);
+        List<Tanim> gruplar = await Altyapi.Api.Urun.Tanimlar(TanimTur.Grup);
         // Id 0 stands for "all products". GrupYukle turns it into a null group filter.
         gruplar.Insert(0, new Tanim { Id = 0, Ad = "Tüm ürünler" });
         _grup.ItemsSource = gruplar;

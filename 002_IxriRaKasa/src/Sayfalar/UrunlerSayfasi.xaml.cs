@@ -51,7 +51,7 @@ public partial class UrunlerSayfasi : Sayfa
         // The earlier category is kept by Id, so the selection survives a reload; if that category
         // is gone, it falls back to "Tüm kategoriler".
         var onceki = (grup.SelectedItem as Tanim)?.Id ?? 0;
-        var tanimlar = await Api.Urun.Tanimlar(TanimTur.UrunGrubu);
+        var tanimlar = await Api.Urun.Tanimlar(TanimTur.Grup);
         // Id 0 is the "all categories" entry; Filtre turns it into a null GrupId.
         tanimlar.Insert(0, new Tanim { Id = 0, Ad = "Tüm kategoriler" });
         // The flag stops Filtre_Degisti from starting a second listing while ItemsSource and
@@ -180,7 +180,7 @@ public partial class UrunlerSayfasi : Sayfa
 
     private async void Kategoriler_Click(object sender, RoutedEventArgs e)
     {
-        var pencere = new KategorilerPenceresi(TanimTur.UrunGrubu);
+        var pencere = new KategorilerPenceresi(TanimTur.Grup);
         pencere.ShowDialog();
         if (!pencere.Degisti)
         {
@@ -202,7 +202,7 @@ public partial class UrunlerSayfasi : Sayfa
 
     private async void Yeni_Click(object sender, RoutedEventArgs e)
     {
-        var pencere = new UrunPenceresi();
+        var pencere = new UrunPenceresi(null);
         pencere.ShowDialog();
         if (pencere.KaydedilenSayisi > 0)
         {
