@@ -108,7 +108,7 @@ FROM Satis WHERE KasaId=@kasaId AND Durum=1 AND Tarih > @bas", p, t);
             var id = (int)await c.ExecuteScalarAsync<long>(
                 @"INSERT INTO KasaHareket(KasaId,Tarih,Tur,Tutar,Aciklama,KullaniciId) VALUES(@KasaId,@T,@tur,@tutar,@aciklama,@K);
 SELECT last_insert_rowid();",
-                new { O.KasaId, T = Vt.Simdi(), tur = (int)tur, tutar, aciklama, O.KullaniciId }, t);
+                new { O.KasaId, T = Vt.Simdi(), tur = (int)tur, tutar, aciklama, K = O.KullaniciId }, t);
             await Logla(c, t, tur == KasaHareketTur.Acilis ? "Kasa açılışı" : tur == KasaHareketTur.Giris ? "Kasaya para girişi" : "Kasadan para çıkışı",
                 $"{IxriRa.Kasa.Core.Yardimcilar.Metin.ParaTl(tutar)} {aciklama}");
             return id;

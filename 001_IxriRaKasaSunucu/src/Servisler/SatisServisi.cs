@@ -201,7 +201,7 @@ SELECT last_insert_rowid();",
                 {
                     fisNo, k.IstemciNo, tarih, Tur = (int)k.Tur, o.KasaId, KullaniciId = satisKullaniciId,
                     k.CariId, k.FiyatSeviyesi, araToplam, iskonto, toplam, kdv, maliyetToplam = Hesap.Yuvarla(maliyetToplam), k.Nakit, k.Kart, k.Veresiye, k.Havale, k.YemekKarti, k.AlinanPara,
-                    paraUstu, OdemeTipi = (int)odemeTipi, adet, k.Not, k.PosOnayKodu, k.OkcFisNo
+                    paraUstu, odemeTipi = (int)odemeTipi, adet, k.Not, k.PosOnayKodu, k.OkcFisNo
                 }, t);
 
             // 5) satırlar + stok
