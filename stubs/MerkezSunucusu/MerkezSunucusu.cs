@@ -566,11 +566,14 @@ public sealed class MerkezSunucusu : IAsyncDisposable
         };
     }
 
+    // The branch's poll for the answer to its join request: onay (with the head office's cevap), red,
+    // yok (the code was deleted or ran out) or bekliyor.
     private JsonObject Katilim(Kurulum k, string kod)
     {
-        var d = _davetler.GetValueOrDefault(kod) is { } x && x.SubeNo == k.No ? x : throw new Red("Katılım isteği bulunamadı.");
-        if (d.Durum is "onaylandi" or "reddedildi") d.Alindi = true;
-        return new() { ["durum"] = d.Bitis <= Simdi() && d.Durum == "istek" ? "sure_doldu" : d.Durum, ["cevap"] = d.Cevap };
+        if (_davetler.GetValueOrDefault(kod) is not { } d || d.SubeNo != k.No || d.Durum == "istek" && d.Bitis <= Simdi())
+            return new() { ["durum"] = "yok" };
+        d.Alindi = d.Durum != "istek";
+        return new() { ["durum"] = d.Durum switch { "onaylandi" => "onay", "reddedildi" => "red", _ => "bekliyor" }, ["cevap"] = d.Cevap };
     }
 
     private JsonObject Ayril(Kurulum k)
