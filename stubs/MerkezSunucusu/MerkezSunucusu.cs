@@ -202,7 +202,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
         public string Id = "", KurulumNo = "", Konu = "", Kategori = "", Durum = "acik";
         public DateTime Olusturma, Guncelleme;
         public List<Mesaj> Mesajlar = [];
-        public int Okunmamis => Mesajlar.Count(m => m.Yazan == "destek" && !m.Okundu);
+        public int Okunmamis => Mesajlar.Count(m => m.Yazan == "ixrira" && !m.Okundu);
     }
     private sealed class Mesaj
     {
@@ -255,8 +255,8 @@ public sealed class MerkezSunucusu : IAsyncDisposable
             Id = YeniId(), Yazan = yazan, Ad = S(f, "ad") ?? "", Metin = A(f, "metin"), Tarih = DateTime.Now,
             EkAdi = S(f, "ek_adi"), Ek = S(f, "ek") is { Length: > 0 } ek ? Convert.FromBase64String(ek) : null,
         });
-        // A new message opens a closed ticket again.
-        t.Durum = "acik";
+        // A support reply marks the ticket answered; the customer's message opens it again.
+        t.Durum = yazan == "ixrira" ? "yanitlandi" : "acik";
         t.Guncelleme = DateTime.Now;
         return new();
     }
@@ -686,7 +686,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
     public void DestekYaniti(int talepId, string metin)
     {
         lock (_kilit)
-            TalepYanit(_talepler[talepId.ToString()], new() { ["metin"] = metin, ["ad"] = "Destek" }, "destek");
+            TalepYanit(_talepler[talepId.ToString()], new() { ["metin"] = metin, ["ad"] = "Destek" }, "ixrira");
     }
 
     /// <summary>Pairs a phone from the till's QR text (ixrira-patron://eslestir?m=..&amp;k=..&amp;s=..).</summary>

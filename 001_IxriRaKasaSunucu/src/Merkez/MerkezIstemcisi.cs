@@ -28,7 +28,7 @@ public sealed class MerkezIstemcisi : IAsyncDisposable
 
     private readonly HttpClient _http;
     private readonly CancellationTokenSource _kapat;
-    private readonly SemaphoreSlim _uyandir;
+    internal readonly SemaphoreSlim _uyandir;
     private readonly SemaphoreSlim _kayitKilidi;
     private Task? _dongu;
     private string? _no, _gizli;

@@ -28,10 +28,11 @@ public sealed class TestSunucusu : IAsyncDisposable
     private TestSunucusu(string klasor) => Klasor = klasor;
 
     /// <param name="klasor">An existing data folder (e.g. with a prepared database); default a new temporary one.</param>
-    public static async Task<TestSunucusu> Baslat(bool kur = true, bool ornekVeri = false, string? klasor = null)
+    /// <param name="merkezAdresi">The head-office address (the stand-in's); default none.</param>
+    public static async Task<TestSunucusu> Baslat(bool kur = true, bool ornekVeri = false, string? klasor = null, string? merkezAdresi = null)
     {
         var t = new TestSunucusu(klasor ?? YeniKlasor());
-        await t.Sunucu.Baslat(new SunucuSecenekleri { VeriKlasoru = t.Klasor, Port = BosPort(), Surum = "test" });
+        await t.Sunucu.Baslat(new SunucuSecenekleri { VeriKlasoru = t.Klasor, Port = BosPort(), Surum = "test", MerkezAdresi = merkezAdresi });
         t.Istemci = t.YeniIstemci();
         if (kur)
         {
