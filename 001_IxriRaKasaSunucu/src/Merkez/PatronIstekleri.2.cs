@@ -254,7 +254,7 @@ public sealed partial class PatronIstekleri : IDisposable
     {
         var ayar = await _baglam.Ayarlar();
         var tanimlar = (await c.QueryAsync<(long Tur, string Ad)>("SELECT Tur, Ad FROM Tanim ORDER BY Sira, Ad")).ToList();
-        var kasalar = await c.QueryAsync<(long Id, string Ad, string Tel)>("SELECT Id, Ad, COALESCE(NULLIF(Telefon1,''), Telefon2) FROM Cari WHERE Tur=@tur AND Silindi=0 AND Aktif=1 ORDER BY Ad", new { tur = (int)CariTur.Musteri });
+        var kasalar = await c.QueryAsync<(long Id, string Ad, string Tel)>("SELECT Id, Ad, COALESCE(NULLIF(Telefon1,''), Telefon2) FROM Cari WHERE Tur=@tur AND Silindi=0 AND Aktif=1 ORDER BY Ad", new { tur = (int)CariTur.Tedarikci });
         return new
         {
             kategoriler = Ad(TanimTur.Grup), uretici = Ad(TanimTur.Marka), etiketler = Ad(TanimTur.Birim),
