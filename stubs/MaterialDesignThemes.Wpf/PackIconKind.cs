@@ -3,9 +3,7 @@
 namespace MaterialDesignThemes.Wpf;
 
 /// <summary>
-/// Icon names used by the client. The client also casts numbers to this type
-/// ((PackIconKind)103 … (PackIconKind)6410), which follow the real package's numbering; the
-/// names here start at 10000 so that none of those numbers falls on a named icon.
+/// Icon names used by the client (by name only; the values are not the real package's numbering).
 /// </summary>
 public enum PackIconKind
 {

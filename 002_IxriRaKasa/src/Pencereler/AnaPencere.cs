@@ -121,6 +121,7 @@ public sealed class AnaPencere : Window
     /// </summary>
     private List<KutucukTanimi> Kutucuklar() =>
     [
+        Kutu("SATIŞ", "SATIŞ", PackIconKind.CashRegister, PencereAc<SatisPenceresi>, Yetki.Satis, canliAnahtar: "satis"),
         Kutu("SİSTEM", "Kullanıcı Değiştir", PackIconKind.AccountOutline, KullaniciDegistir, gizli: true),
         Kutu("SİSTEM", "Programı Kapat", PackIconKind.Logout, Close, gizli: true),
     ];

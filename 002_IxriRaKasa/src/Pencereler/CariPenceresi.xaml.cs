@@ -135,7 +135,7 @@ public partial class CariPenceresi : SsPencere
                 await Api.Cari.Islem(new CariIslemIstek
                 {
                     CariId = KaydedilenId,
-                    Tur = _tur == CariTur.Musteri ? CariHareketTur.Faaliyet : CariHareketTur.Harcama,
+                    Tur = _tur == CariTur.Musteri ? CariHareketTur.BorcEkle : CariHareketTur.AlacakEkle,
                     Tutar = acilisTutari,
                     Aciklama = "Açılış bakiyesi",
                 });

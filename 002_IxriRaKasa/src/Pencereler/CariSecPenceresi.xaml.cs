@@ -29,7 +29,7 @@ public partial class CariSecPenceresi : SsPencere
             yeniDugme.Metin = "Yeni tedarikçi";
         }
         // Yeni kayıt butonu sadece ilgili cari ekleme yetkisi varsa gösterilir.
-        yeniDugme.Visibility = Durum.Yetkili(tur == CariTur.Musteri ? Yetki.CariMusteriEkle : Yetki.CariTedarikciEkle)
+        yeniDugme.Visibility = Durum.Yetkili(tur == CariTur.Musteri ? Yetki.Musteriler : Yetki.Tedarikciler)
             ? Visibility.Visible : Visibility.Collapsed;
 
         // The timer is stopped first so it fires once per pause instead of repeating.

@@ -22,7 +22,7 @@ public sealed class EBelgeAliciPenceresi : SsPencere
 
     public EBelgeAliciPenceresi(SatisDetay d, EBelgeTur tur)
     {
-        Title = tur == EBelgeTur.EArsivFatura ? "e-Arşiv fatura — alıcı" : "e-Fatura — alıcı";
+        Title = tur == EBelgeTur.EArsiv ? "e-Arşiv fatura — alıcı" : "e-Fatura — alıcı";
         AltBaslik = "Fiş " + d.FisNo + " — " + Metin.ParaTl(d.Toplam);
         Ikon = PackIconKind.AccountBoxOutline;
         Width = 620; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;

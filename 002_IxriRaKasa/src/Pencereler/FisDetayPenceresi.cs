@@ -45,12 +45,12 @@ public sealed class FisDetayPenceresi : SsPencere
         // Buttons stack in the order they are added, and the e-Belge and return buttons appear
         // only when the user has that permission.
         Dugme("Yazdır", PackIconKind.PrinterOutline, null, async () => { if (_d != null) await FisYazdirici.Yazdir(_d, false); });
-        if (Durum.Yetkili(Yetki.EBelgeGonder))
+        if (Durum.Yetkili(Yetki.EBelge))
         {
-            Dugme("e-Arşiv fatura", PackIconKind.FileDocumentOutline, "BtnAcik", () => EBelge(EBelgeTur.EArsivFatura));
+            Dugme("e-Arşiv fatura", PackIconKind.FileDocumentOutline, "BtnAcik", () => EBelge(EBelgeTur.EArsiv));
             Dugme("e-Fatura", PackIconKind.FileDocumentMultipleOutline, "BtnAcik", () => EBelge(EBelgeTur.EFatura));
         }
-        if (Durum.Yetkili(Yetki.Iade))
+        if (Durum.Yetkili(Yetki.IadeAlma))
             Dugme("Bu fişten iade al", PackIconKind.KeyboardReturn, "BtnIkincil", async () =>
             {
                 Mesaj.Bilgi("Satış ekranında F9 ile iade moduna geçip ürünleri okutun. Müşteri seçiliyse ödeme şeklini (nakit / hesaptan düş) seçebilirsiniz.", "Bilgi");
@@ -95,7 +95,7 @@ public sealed class FisDetayPenceresi : SsPencere
         // A negative id marks a sale not yet sent to the main register, which the server cannot
         // cancel.
         if (_d.Id < 0) { Mesaj.Bilgi("Bu çevrimdışı satış henüz ana kasaya aktarılmadı. Aktarıldıktan sonra \"Son fişler\"den açıp iptal edebilirsiniz.", "Çevrimdışı satış"); return; }
-        if (!Onay.Al(Yetki.SatisIptal, "Fiş iptali", "Fiş " + _d.FisNo, _d.Toplam)) return;
+        if (!Onay.Al(Yetki.FisIptal, "Fiş iptali", "Fiş " + _d.FisNo, _d.Toplam)) return;
         var neden = Girdi.Yazi("Fiş iptali", "İptal nedeni", aciklama: _d.FisNo + " — " + Metin.ParaTl(_d.Toplam) + ". Stoklar ve müşteri hesabı geri alınır.");
         // An empty or whitespace reason aborts the cancel even after approval was given.
         if (string.IsNullOrWhiteSpace(neden)) return;

@@ -101,7 +101,7 @@ namespace IxriRa.Kasa.Pencereler
             DoluKutu.TumunuSec(miktar); // odaklanınca içerik seçili gelsin
 
             // İçeriği 1520x830 sanal sahneye kur, ekran büyüklüğüne göre ölçekle
-            var icerik = Content;
+            var icerik = (UIElement)Content;
             // The existing content must be detached from the window first. A WPF element can have
             // only one logical parent, so it could not become the child of OlcekliAlan while still
             // attached here.
@@ -116,7 +116,7 @@ namespace IxriRa.Kasa.Pencereler
             _aktifKutu = barkod;
             // Profit can only be shown if the user has the right. The stored preference is ANDed
             // with it, so a saved "show" does not leak profit to an unauthorised user.
-            var karYetkisi = Durum.Yetkili(Yetki.KarOraniniGor);
+            var karYetkisi = Durum.Yetkili(Yetki.Raporlar);
             karGoster.Visibility = karYetkisi ? Visibility.Visible : Visibility.Collapsed;
             karGoster.IsChecked = Durum.Yerel.KarGoster && karYetkisi;
             barkodSesi.IsChecked = Durum.Yerel.BarkodSesi;
@@ -316,9 +316,9 @@ namespace IxriRa.Kasa.Pencereler
                         return;
                     }
                     Ses.HataSesi();
-                    // Only users with the product-search right are offered to register the code.
+                    // Only users with the product-entry right are offered to register the code.
                     // Other users just get a not-found warning.
-                    if (Durum.Yetkili(Yetki.UrunAra) && Mesaj.Sor($"{girdi} barkodlu ürün kayıtlı değil.\n\nYeni ürün olarak kaydetmek ister misiniz?",
+                    if (Durum.Yetkili(Yetki.UrunGirisi) && Mesaj.Sor($"{girdi} barkodlu ürün kayıtlı değil.\n\nYeni ürün olarak kaydetmek ister misiniz?",
                         "Ürün bulunamadı", evet: "Ürünü kaydet", hayir: "Vazgeç"))
                     {
                         var yeni = new UrunPenceresi(null, girdi) { Owner = this };
@@ -329,7 +329,7 @@ namespace IxriRa.Kasa.Pencereler
                                 await UrunEkle(kayitli, carpan);
                         }
                     }
-                    else if (!Durum.Yetkili(Yetki.UrunAra))
+                    else if (!Durum.Yetkili(Yetki.UrunGirisi))
                         Mesaj.Uyari($"{girdi} barkodlu ürün bulunamadı.", "Ürün bulunamadı");
                     return;
                 }
@@ -398,7 +398,7 @@ namespace IxriRa.Kasa.Pencereler
                     var notlar = (teraziNotu is not null ? teraziNotu + "\n" : "") + "Birim fiyat: " + Metin.ParaTl(u.Fiyat(_sepet.FiyatSeviyesi));
                     // No default is given, so the cashier must type a weight. Cancelling returns
                     // without adding anything.
-                    var s = Girdi.Sayi(u.Ad, $"Miktar ({u.BirimAdi ?? "KG"})", varsayilan: null, notlar: notlar, artir: 0.001m);
+                    var s = Girdi.Sayi(u.Ad, $"Miktar ({u.BirimAdi ?? "KG"})", varsayilan: null, aciklama: notlar);
                     if (s is null) return; miktarDegeri = s.Value;
                 }
             }
@@ -406,7 +406,7 @@ namespace IxriRa.Kasa.Pencereler
             // basket's current level is zero or less.
             if (fiyat is null && u.Fiyat(_sepet.FiyatSeviyesi) <= 0)
             {
-                var f = Girdi.Sayi(u.Ad, "Satış fiyatı (₺)", varsayilan: null, notlar: "Bu ürünün fiyatı girilmemiş.", artir: 0.01m);
+                var f = Girdi.Sayi(u.Ad, "Satış fiyatı (₺)", varsayilan: null, aciklama: "Bu ürünün fiyatı girilmemiş.");
                 if (f is null) return; fiyat = f;
             }
             // The settings flag decides whether a repeat scan merges into the existing row or adds
@@ -434,7 +434,7 @@ namespace IxriRa.Kasa.Pencereler
             // A failed fetch gives an empty list, and the strip then shows only the empty cells.
             _gruplar = await Guvenli.Getir(() => Api.HizliTus.Gruplar()) ?? new();
             gruplar.Children.Clear();
-            var yetkili = Durum.Yetkili(Yetki.UrunAra);
+            var yetkili = Durum.Yetkili(Yetki.UrunGirisi);
             if (yetkili)
             {
                 var ekle = new Button { Style = (Style)FindResource("GrupEkleDugmesi") };
@@ -541,9 +541,9 @@ namespace IxriRa.Kasa.Pencereler
                 hedef.BorderBrush = Firca("#D9D97A");
                 hedef.Content = new TextBlock { Text = "HIZLI TUŞ SEÇ", FontSize = 13, FontWeight = FontWeights.Bold, Foreground = Firca("#9A9A55"), TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4) };
                 AutomationProperties.SetName(hedef, "Hızlı tuş seç");
-                // Only an empty slot inside a real group, for a user with the product-search
+                // Only an empty slot inside a real group, for a user with the product-entry
                 // right, opens the assign dialog.
-                if (g is not null && Durum.Yetkili(Yetki.UrunAra)) hedef.Click += async (_, _) => await TusAta(g, sira);
+                if (g is not null && Durum.Yetkili(Yetki.UrunGirisi)) hedef.Click += async (_, _) => await TusAta(g, sira);
                 else hedef.Cursor = Cursors.Arrow;
                 return hedef;
             }
@@ -614,10 +614,10 @@ namespace IxriRa.Kasa.Pencereler
                 miktar.Text = "1";
                 barkod.Focus();
             };
-            var adminEditor = Durum.Yetkili(Yetki.HizliTusDuzenle);
+            var adminEditor = Durum.Yetkili(Yetki.UrunGirisi);
             // The context menu exists only for keys in a real group. Its items depend on the
             // rights held.
-            if (g is not null && (Durum.Yetkili(Yetki.UrunAra) || adminEditor))
+            if (g is not null && (Durum.Yetkili(Yetki.UrunGirisi) || adminEditor))
             {
                 var menu = new ContextMenu();
                 if (adminEditor)
@@ -627,7 +627,7 @@ namespace IxriRa.Kasa.Pencereler
                     resimMenu.Click += async (_, _) => await TusResmi(t);
                     menu.Items.Add(resimMenu);
                 }
-                if (Durum.Yetkili(Yetki.UrunAra))
+                if (Durum.Yetkili(Yetki.UrunGirisi))
                 {
                     var atama = new MenuItem { Header = "Bu tuşa başka ürün ata" };
                     atama.Icon = new PackIcon { Kind = PackIconKind.SwapHorizontal }; atama.Click += async (_, _) => await TusAta(g!, sira);
@@ -730,8 +730,8 @@ namespace IxriRa.Kasa.Pencereler
 
         private void GrupMenusu(HizliTusGrup g, FrameworkElement hedef)
         {
-            // Right-click on a group does nothing for users without the product-search right.
-            if (!Durum.Yetkili(Yetki.UrunAra)) return;
+            // Right-click on a group does nothing for users without the product-entry right.
+            if (!Durum.Yetkili(Yetki.UrunGirisi)) return;
             var menu = new ContextMenu { PlacementTarget = hedef };
             var adlandir = new MenuItem { Header = "Yeniden adlandır" };
             adlandir.Click += async (_, _) =>
@@ -748,7 +748,7 @@ namespace IxriRa.Kasa.Pencereler
             sil.Click += async (_, _) =>
             {
                 // Deletion needs a confirmation that highlights the "Sil" button.
-                if (!Mesaj.Sor($"\"{g.Ad}\" tuş grubu silinsin mi?", "Grubu sil", "Sil", "Vazgeç", evetVurgulu: true)) return;
+                if (!Mesaj.Sor($"\"{g.Ad}\" tuş grubu silinsin mi?", "Grubu sil", "Sil", "Vazgeç", tehlikeli: true)) return;
                 await Guvenli.Calistir(() => Api.HizliTus.GrupSil(g.Id));
                 await HizliTuslariYukle();
             };
@@ -764,7 +764,7 @@ namespace IxriRa.Kasa.Pencereler
             // Acts on the selected row or, with none selected, on the last row.
             var s = Secili;
             if (s is null || SepetKilitli()) { barkod.Focus(); return; }
-            var yeni = Girdi.Sayi(s.Ad, "Miktar", s.Miktar, artir: 0.001m);
+            var yeni = Girdi.Sayi(s.Ad, "Miktar", s.Miktar);
             if (yeni is not null)
                 s.Miktar = yeni.Value;
             barkod.Focus();
@@ -1005,8 +1005,8 @@ namespace IxriRa.Kasa.Pencereler
             if (s is null || SepetKilitli()) { barkod.Focus(); return; }
             // A price change needs approval under the price-change right. The current price is
             // shown to the approver.
-            if (!Onay.Al(Yetki.FiyatDegistir, "Satışta fiyat değiştirme", s.Ad + " · şu an " + Metin.ParaTl(s.BirimFiyat))) return;
-            var yeni = Girdi.Sayi(s.Ad, "Yeni birim fiyat (₺)", s.BirimFiyat, artir: 0m);
+            if (!Onay.Al(Yetki.FiyatDegistirme, "Satışta fiyat değiştirme", s.Ad + " · şu an " + Metin.ParaTl(s.BirimFiyat))) return;
+            var yeni = Girdi.Sayi(s.Ad, "Yeni birim fiyat (₺)", s.BirimFiyat);
             if (yeni is not null) s.BirimFiyat = yeni.Value;
             barkod.Focus();
         }
@@ -1016,7 +1016,7 @@ namespace IxriRa.Kasa.Pencereler
             if (_sepet.Bos || SepetKilitli()) { barkod.Focus(); return; }
             // Discounts need approval. The basket's item count and total are passed to the
             // approver.
-            if (!Onay.Al(Yetki.IskontoYap, "Satışta indirim", $"Sepet {_sepet.UrunAdedi:0.###} ürün", _sepet.Toplam)) return;
+            if (!Onay.Al(Yetki.SatisIndirim, "Satışta indirim", $"Sepet {_sepet.UrunAdedi:0.###} ürün", _sepet.Toplam)) return;
             // The dialog edits the basket directly. Guncelle runs afterwards because the dialog's
             // result is not checked.
             new IskontoPenceresi(_sepet, sepetTablo.SelectedItem as SepetSatiri, tutarla) { Owner = this }.ShowDialog();
@@ -1032,7 +1032,7 @@ namespace IxriRa.Kasa.Pencereler
             if (SepetKilitli()) return;
             var ad = Girdi.Yazi("Stoksuz ürün", "Ürün / açıklama", "ÇEŞİTLİ");
             if (string.IsNullOrWhiteSpace(ad)) return;
-            var tutar = Girdi.Sayi(ad, "Tutar (₺)", artir: 0.01m);
+            var tutar = Girdi.Sayi(ad, "Tutar (₺)");
             if (tutar is null) return;
             // stoksuz ürün adı büyük harfle kaydedilir
             _sepet.StoksuzEkle(Metin.BuyukHarf(ad), tutar.Value, Metin.Sayi(miktar.Text, 1), Durum.Ayarlar.Satis.VarsayilanKdv);
@@ -1055,7 +1055,7 @@ namespace IxriRa.Kasa.Pencereler
                     ? $"Bu satış için ödeme alınmıştı ({yarim.Aciklama}) ama satış kaydedilememişti.\n\n" +
                       "İptal ederseniz kart çekimini POS cihazından, yazarkasa fişini yazarkasadan ayrıca iptal etmeniz gerekir.\n\nSepet silinsin mi?"
                     : "Sepetteki tüm ürünler silinsin mi?",
-                "Satışı iptal et", "Evet, iptal et", "Vazgeç", evetVurgulu: true)) return;
+                "Satışı iptal et", "Evet, iptal et", "Vazgeç", tehlikeli: true)) return;
             // Device references are logged so the card charge and the fiscal receipt can be voided
             // by hand.
             if (yarim is not null)
@@ -1215,7 +1215,7 @@ namespace IxriRa.Kasa.Pencereler
 
         private async void EFatura_Click(object sender, RoutedEventArgs e)
         {
-            if (!Durum.Yetkili(Yetki.EFatura))
+            if (!Durum.Yetkili(Yetki.EBelge))
             {
                 Mesaj.Uyari("e-Fatura düzenleme yetkiniz yok.", "Dikkat");
                 return;
@@ -1237,8 +1237,8 @@ namespace IxriRa.Kasa.Pencereler
         private void Alinan_Click(object sender, MouseButtonEventArgs e)
         {
             if (_sepet.Bos) return;
-            var yeni = Girdi.Sayi("Müşteriden alınan para", "Alınan (₺)", notlar: "Toplam: " + Metin.ParaTl(_sepet.Toplam), artir: 0m,
-                secenekler: new[] { 50m, 100, 200, 500, 1000 }.Where(x => x >= _sepet.Toplam).Take(4).Prepend(Math.Ceiling(_sepet.Toplam)).Distinct());
+            var yeni = Girdi.Sayi("Müşteriden alınan para", "Alınan (₺)", aciklama: "Toplam: " + Metin.ParaTl(_sepet.Toplam),
+                hizli: new[] { 50m, 100, 200, 500, 1000 }.Where(x => x >= _sepet.Toplam).Take(4).Prepend(Math.Ceiling(_sepet.Toplam)).Distinct());
             // Cancelling keeps the previous amount received.
             if (yeni is not null) _sepet.AlinanPara = yeni;
             Guncelle();
@@ -1355,15 +1355,15 @@ namespace IxriRa.Kasa.Pencereler
                 case OdemeSecimi.Veresiye:
                     // Approval is asked before the customer picker, so the name may still be empty
                     // here.
-                    if (!Onay.Al(Yetki.VeresiyeSat, "Veresiye satış", s.Musteri?.Ad, toplam)) return;
+                    if (!Onay.Al(Yetki.VeresiyeSatis, "Veresiye satış", s.Musteri?.Ad, toplam)) return;
                     if (!MusteriGerekli()) return; // müşteri seçildiyse kayıt yeniden oluşturulur
                     kayit = s.KayitOlustur();
                     kayit.Veresiye = toplam;
                     break;
                 case OdemeSecimi.NakitVeresiye:
-                    if (!Onay.Al(Yetki.VeresiyeSat, "Veresiye satış", s.Musteri?.Ad, toplam)) return;
+                    if (!Onay.Al(Yetki.VeresiyeSatis, "Veresiye satış", s.Musteri?.Ad, toplam)) return;
                     if (!MusteriGerekli()) return;
-                    var peşin = Girdi.Sayi("Nakit + veresiye", "Peşin alınan nakit (₺)", notlar: $"Toplam {Metin.ParaTl(toplam)} — kalanı müşterinin hesabına yazılır.", artir: 0m, sifir: toplam);
+                    var peşin = Girdi.Sayi("Nakit + veresiye", "Peşin alınan nakit (₺)", aciklama: $"Toplam {Metin.ParaTl(toplam)} — kalanı müşterinin hesabına yazılır.", max: toplam);
                     if (peşin is null) return;
                     kayit = s.KayitOlustur();
                     kayit.Nakit = peşin.Value;
@@ -1376,7 +1376,7 @@ namespace IxriRa.Kasa.Pencereler
                     var pencere = new OdemePenceresi(toplam, s.Musteri, s.Iade, s.AlinanPara) { Owner = this };
                     if (pencere.ShowDialog() != true) { barkod.Focus(); return; }
                     // Only a split that includes credit needs the credit approval.
-                    if (pencere.Veresiye > 0 && !Onay.Al(Yetki.VeresiyeSat, "Veresiye satış", s.Musteri?.Ad, pencere.Veresiye)) return;
+                    if (pencere.Veresiye > 0 && !Onay.Al(Yetki.VeresiyeSatis, "Veresiye satış", s.Musteri?.Ad, pencere.Veresiye)) return;
                     kayit.Nakit = pencere.Nakit;
                     kayit.Kart = pencere.Kart;
                     kayit.Veresiye = pencere.Veresiye;
@@ -1486,7 +1486,7 @@ namespace IxriRa.Kasa.Pencereler
                 MusteriEkrani.SatisBitti(sonuc2.Toplam, sonuc2.ParaUstu);
 
                 // Yazarkasa bağlıyken fiş yerel yazıcıdan çıkmaz; nakit alındıysa çekmece açılır.
-                var xPrinterdaCikar = Durum.Yerel.Yazici.Yazdirma == YerelAyarlar.YazdirmaSecenek.Acik;
+                var xPrinterdaCikar = Durum.Yerel.Yazici.Yazdirma == FisYazdirmaSecenegi.HerZaman;
                 // A local receipt prints only when printing is on and no fiscal register is
                 // configured, because the register already prints the receipt.
                 var yerelYaz = xPrinterdaCikar && Durum.Yerel.Okc.Saglayici == "YOK";
@@ -1496,7 +1496,7 @@ namespace IxriRa.Kasa.Pencereler
                     {
                         var fis = await Cevrimdisi.SatisGetir(sonuc2.Id);
                         if (fis is not null)
-                            await FisYazdirici.Yazdir(fis, nakitVar: kayit.Nakit > 0 && Durum.Yerel.Yazici.CekmeceAc);
+                            await FisYazdirici.Yazdir(fis, cekmeceAc: kayit.Nakit > 0 && Durum.Yerel.Yazici.CekmeceAc);
                     }
                     catch (Exception ex) { Bildirim.Hata("Fiş yazdırılamadı: " + ex.Message); }
                 }
@@ -1649,7 +1649,7 @@ namespace IxriRa.Kasa.Pencereler
                 : dolu == 1
                 ? "Sepette ürün var. Satış ekranı kapatılırsa sepet silinir."
                 : "İki satış sayfasında da ürün var. Satış ekranı kapatılırsa sepetler silinir.";
-            if (dolu > 0 && !Mesaj.Sor(soru, "Satış ekranını kapat", "Kapat", "Vazgeç", evetVurgulu: true))
+            if (dolu > 0 && !Mesaj.Sor(soru, "Satış ekranını kapat", "Kapat", "Vazgeç", tehlikeli: true))
             { e.Cancel = true; return; }
             // Device references of half-saved baskets are logged before they are discarded, for
             // manual voiding.

@@ -7,7 +7,6 @@ using MaterialDesignThemes.Wpf;
 using IxriRa.Kasa.Altyapi;
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Kontroller;
-using IxriRa.Kasa.Ortak;
 using IxriRa.Kasa.Yazdirma;
 
 namespace IxriRa.Kasa.Pencereler;
@@ -50,7 +49,7 @@ public sealed class SonFislerPenceresi : SsPencere
             // The approval check comes before the reason prompt, so an unauthorised user is never
             // asked for a reason; no selection or a refused approval ends the handler quietly.
             if (_liste.SelectedItem is not SatisOzet s
-                || !Onay.Al(Yetki.FisIptali, "Fiş iptali", "Fiş " + s.FisNo, s.Toplam)) return;
+                || !Onay.Al(Yetki.FisIptal, "Fiş iptali", "Fiş " + s.FisNo, s.Toplam)) return;
             string? neden = Girdi.Yazi("Fiş iptali", "İptal nedeni", null,
                 $"{s.FisNo} — {s.Toplam:N2} ₺. Stoklar ve müşteri hesabı geri alınır.");
             // A cancelled prompt or a blank reason stops here, so no cancel request is sent

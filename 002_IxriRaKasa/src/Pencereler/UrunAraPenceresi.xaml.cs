@@ -27,7 +27,7 @@ public partial class UrunAraPenceresi : SsPencere
     public UrunAraPenceresi(string? baslangic = null)
     {
         InitializeComponent();
-        yeniDugme.Visibility = Durum.Yetkili(Yetki.UrunDuzenleme) ? Visibility.Visible : Visibility.Collapsed;
+        yeniDugme.Visibility = Durum.Yetkili(Yetki.UrunGirisi) ? Visibility.Visible : Visibility.Collapsed;
 
         // The timer is stopped before searching so one pause in typing triggers one search.
         // Arama_TextChanged restarts it on every keystroke, so a search runs 250 ms after the last
@@ -36,7 +36,7 @@ public partial class UrunAraPenceresi : SsPencere
 
         Loaded += async (_, _) =>
         {
-            var gruplar = await Guvenli.Getir(() => Api.Urun.Tanimlar(TanimTur.UrunGrubu)) ?? [];
+            var gruplar = await Guvenli.Getir(() => Api.Urun.Tanimlar(TanimTur.Grup)) ?? [];
             // Id 0 stands for "all groups" and is sent as a null GrupId; if loading groups fails,
             // this is the only entry.
             gruplar.Insert(0, new Tanim { Id = 0, Ad = "Tüm gruplar" });

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using IxriRa.Kasa.Altyapi;
-using IxriRa.Kasa.Altyapi.Api;
+using static IxriRa.Kasa.Altyapi.Api;
 using IxriRa.Kasa.Core.Yardimcilar;
 using IxriRa.Kasa.Kontroller;
 

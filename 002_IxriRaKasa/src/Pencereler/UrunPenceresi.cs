@@ -152,7 +152,7 @@ public partial class UrunPenceresi : SsPencere
             }
             // Editing stock directly needs its own permission; new products always get an editable
             // stock box.
-            stok.IsReadOnly = !Durum.Yetkili(Yetki.StokDuzelt);
+            stok.IsReadOnly = !Durum.Yetkili(Yetki.StokSayim);
         }
         else
         {
@@ -374,7 +374,7 @@ public partial class UrunPenceresi : SsPencere
 
     private static bool ResimYetkisi()
     {
-        if (Durum.Yetkili(Yetki.UrunResimEkle))
+        if (Durum.Yetkili(Yetki.UrunResmi))
         {
             return true;
         }
@@ -722,7 +722,7 @@ public partial class UrunPenceresi : SsPencere
                 var kime = sahibi != null ? $"\"{sahibi.Ad}\" ürününde" : "başka bir üründe";
                 // Opening the owner is offered only while entering a new product and with
                 // permission to view products.
-                if (!_id.HasValue && sahibi != null && Durum.Yetkili(Yetki.UrunlerGoster))
+                if (!_id.HasValue && sahibi != null && Durum.Yetkili(Yetki.Stoklar))
                 {
                     if (Mesaj.Secenek("Barkod zaten kayıtlı",
                             $"{b} barkodu zaten {kime} kayıtlı.\n\nAynı barkodla ikinci ürün eklenemez.",

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using IxriRa.Kasa.Altyapi;
-using IxriRa.Kasa.Altyapi.Api;
+using static IxriRa.Kasa.Altyapi.Api;
 using IxriRa.Kasa.Core.Modeller;
 
 namespace IxriRa.Kasa.Pencereler;

@@ -28,21 +28,21 @@ public static class EtiketCizici
     public static string Ad(EtiketAlanTuru t) => t switch
     {
         EtiketAlanTuru.UrunAdi         => "Ürün adı",
-        EtiketAlanTuru.SatisFiyati     => "Satış fiyatı",
+        EtiketAlanTuru.Fiyat     => "Satış fiyatı",
         EtiketAlanTuru.EskiFiyat       => "Eski fiyat (indirim)",
-        EtiketAlanTuru.BirimFiyati     => "Birim fiyatı (₺/KG, ₺/LT)",
+        EtiketAlanTuru.BirimFiyat     => "Birim fiyatı (₺/KG, ₺/LT)",
         EtiketAlanTuru.Barkod          => "Barkod",
         EtiketAlanTuru.BarkodNo        => "Barkod numarası",
         EtiketAlanTuru.Tarih           => "Tarih",
         EtiketAlanTuru.Birim           => "Birim",
         EtiketAlanTuru.StokKodu        => "Stok kodu",
         EtiketAlanTuru.RafNo           => "Raf no",
-        EtiketAlanTuru.MarkaAdi        => "Marka",
-        EtiketAlanTuru.UrunGrubu       => "Ürün grubu",
-        EtiketAlanTuru.KdvOrani        => "KDV oranı",
+        EtiketAlanTuru.Marka        => "Marka",
+        EtiketAlanTuru.Grup       => "Ürün grubu",
+        EtiketAlanTuru.Kdv        => "KDV oranı",
         EtiketAlanTuru.FirmaAdi        => "Firma adı",
         EtiketAlanTuru.Logo            => "Firma logosu",
-        EtiketAlanTuru.SerbestMetin    => "Serbest yazı",
+        EtiketAlanTuru.SabitMetin    => "Serbest yazı",
         EtiketAlanTuru.Kutu            => "Kutu / renkli bant",
         EtiketAlanTuru.Cizgi           => "Çizgi",
         _ => t.ToString()
@@ -51,21 +51,21 @@ public static class EtiketCizici
     public static MaterialDesignThemes.Wpf.PackIconKind Ikon(EtiketAlanTuru t) => t switch
     {
         EtiketAlanTuru.UrunAdi      => MaterialDesignThemes.Wpf.PackIconKind.FormatTitle,
-        EtiketAlanTuru.SatisFiyati  => MaterialDesignThemes.Wpf.PackIconKind.CurrencyTry,
+        EtiketAlanTuru.Fiyat  => MaterialDesignThemes.Wpf.PackIconKind.CurrencyTry,
         EtiketAlanTuru.EskiFiyat    => MaterialDesignThemes.Wpf.PackIconKind.TagArrowDown,
-        EtiketAlanTuru.BirimFiyati  => MaterialDesignThemes.Wpf.PackIconKind.ScaleBalance,
+        EtiketAlanTuru.BirimFiyat  => MaterialDesignThemes.Wpf.PackIconKind.ScaleBalance,
         EtiketAlanTuru.Barkod       => MaterialDesignThemes.Wpf.PackIconKind.BarcodeScan,
         EtiketAlanTuru.BarkodNo     => MaterialDesignThemes.Wpf.PackIconKind.Numeric,
         EtiketAlanTuru.Tarih        => MaterialDesignThemes.Wpf.PackIconKind.CalendarRange,
         EtiketAlanTuru.Birim        => MaterialDesignThemes.Wpf.PackIconKind.Weight,
         EtiketAlanTuru.StokKodu     => MaterialDesignThemes.Wpf.PackIconKind.Pound,
         EtiketAlanTuru.RafNo        => MaterialDesignThemes.Wpf.PackIconKind.Bookshelf,
-        EtiketAlanTuru.MarkaAdi     => MaterialDesignThemes.Wpf.PackIconKind.Tag,
-        EtiketAlanTuru.UrunGrubu    => MaterialDesignThemes.Wpf.PackIconKind.Shape,
-        EtiketAlanTuru.KdvOrani     => MaterialDesignThemes.Wpf.PackIconKind.Percent,
+        EtiketAlanTuru.Marka     => MaterialDesignThemes.Wpf.PackIconKind.Tag,
+        EtiketAlanTuru.Grup    => MaterialDesignThemes.Wpf.PackIconKind.Shape,
+        EtiketAlanTuru.Kdv     => MaterialDesignThemes.Wpf.PackIconKind.Percent,
         EtiketAlanTuru.FirmaAdi     => MaterialDesignThemes.Wpf.PackIconKind.Storefront,
         EtiketAlanTuru.Logo         => MaterialDesignThemes.Wpf.PackIconKind.Image,
-        EtiketAlanTuru.SerbestMetin => MaterialDesignThemes.Wpf.PackIconKind.FormatText,
+        EtiketAlanTuru.SabitMetin => MaterialDesignThemes.Wpf.PackIconKind.FormatText,
         EtiketAlanTuru.Kutu         => MaterialDesignThemes.Wpf.PackIconKind.SquareOutline,
         EtiketAlanTuru.Cizgi        => MaterialDesignThemes.Wpf.PackIconKind.MinusThick,
         _ => MaterialDesignThemes.Wpf.PackIconKind.HelpBox
@@ -76,7 +76,7 @@ public static class EtiketCizici
 
     /// <summary>Satış fiyatı ya da eski fiyat mı?</summary>
     public static bool FiyatTuru(EtiketAlanTuru t) =>
-        t is EtiketAlanTuru.SatisFiyati or EtiketAlanTuru.EskiFiyat;
+        t is EtiketAlanTuru.Fiyat or EtiketAlanTuru.EskiFiyat;
 
     /// <summary>"#RRGGBB" ya da "Black" gibi — boşsa veya geçersizse null (şeffaf).</summary>
     public static Brush? Firca(string? renk)
@@ -208,7 +208,7 @@ public static class EtiketCizici
                 break;
             }
 
-            case EtiketAlanTuru.SatisFiyati:
+            case EtiketAlanTuru.Fiyat:
                 e = FiyatCiz(a, v.Fiyat, u, w - Bosluk(a) * 2, h);
                 break;
 
@@ -242,7 +242,7 @@ public static class EtiketCizici
                 }
 
                 // Serbest metin zaten tam cümledir. Diğer alanlarda "Metin" değerin önüne eklenir.
-                string metin = a.Tur == EtiketAlanTuru.SerbestMetin ? dey : a.Metin + dey;
+                string metin = a.Tur == EtiketAlanTuru.SabitMetin ? dey : a.Metin + dey;
                 e = YaziCiz(a, a.BuyukHarf ? Metin.BuyukHarf(metin) : metin, w - Bosluk(a) * 2, h);
                 break;
             }
@@ -278,14 +278,14 @@ public static class EtiketCizici
             EtiketAlanTuru.Birim        => u.Tartili ? "KG" : u.BirimAdi,
             EtiketAlanTuru.StokKodu     => u.StokKodu,
             EtiketAlanTuru.RafNo        => u.RafNo,
-            EtiketAlanTuru.MarkaAdi     => u.MarkaAdi,
-            EtiketAlanTuru.UrunGrubu    => u.GrupAdi,
-            EtiketAlanTuru.KdvOrani     => "%" + Metin.Miktar(u.KdvOrani),
+            EtiketAlanTuru.Marka     => u.MarkaAdi,
+            EtiketAlanTuru.Grup    => u.GrupAdi,
+            EtiketAlanTuru.Kdv     => "%" + Metin.Miktar(u.KdvOrani),
             EtiketAlanTuru.FirmaAdi     => Durum.FirmaAdi,
-            EtiketAlanTuru.SerbestMetin => a.Metin,
+            EtiketAlanTuru.SabitMetin => a.Metin,
 
             // ₺/KG, ₺/LT — yalnızca hesaplanabiliyorsa
-            EtiketAlanTuru.BirimFiyati =>
+            EtiketAlanTuru.BirimFiyat =>
                 BirimFiyat.Hesapla(u, v.Fiyat) is { } bf
                     ? Metin.ParaTl(bf.Item1) + "/" + bf.Item2
                     : null,

@@ -18,11 +18,11 @@ public static class FisTasarimAdlari
     {
         FisBlokTuru.Logo => "Logo",
         FisBlokTuru.FirmaAdi => "Firma adı",
-        FisBlokTuru.TicariUnvan => "Ticari ünvan",
+        FisBlokTuru.Unvan => "Ticari ünvan",
         FisBlokTuru.Adres => "Adres",
         FisBlokTuru.Telefon => "Telefon",
-        FisBlokTuru.VergiDairesi => "Vergi dairesi / no",
-        FisBlokTuru.Serbest => "Serbest yazı",
+        FisBlokTuru.VergiBilgisi => "Vergi dairesi / no",
+        FisBlokTuru.Metin => "Serbest yazı",
         FisBlokTuru.Cizgi => "Çizgi",
         FisBlokTuru.Bosluk => "Boşluk",
         FisBlokTuru.FisBasligi => "Fiş başlığı",
@@ -31,66 +31,65 @@ public static class FisTasarimAdlari
         FisBlokTuru.Kasiyer => "Kasiyer",
         FisBlokTuru.Musteri => "Müşteri",
         FisBlokTuru.Urunler => "Ürün satırları",
-        FisBlokTuru.AraToplam => "Ara toplam / indirim",
+        FisBlokTuru.AraToplamIndirim => "Ara toplam / indirim",
         FisBlokTuru.Toplam => "TOPLAM",
-        FisBlokTuru.UrunAdediKdv => "Ürün adedi ve KDV",
+        FisBlokTuru.AdetKdv => "Ürün adedi ve KDV",
         FisBlokTuru.KdvDokumu => "KDV dökümü",
         FisBlokTuru.Odemeler => "Ödemeler",
-        FisBlokTuru.Para => "Alınan / para üstü",
-        FisBlokTuru.MusteriBakiye => "Müşteri bakiyesi",
-        FisBlokTuru.FisNoBarkod => "Fiş no barkodu",
+        FisBlokTuru.ParaUstu => "Alınan / para üstü",
+        FisBlokTuru.MusteriBakiyesi => "Müşteri bakiyesi",
+        FisBlokTuru.FisBarkodu => "Fiş no barkodu",
         FisBlokTuru.BilgiNotu => "Bilgi fişi notu",
         FisBlokTuru.OkcFisNo => "ÖKC fiş no",
-        FisBlokTuru.Qr => "QR kod",
+        FisBlokTuru.QrKod => "QR kod",
         _ => t.ToString()
     };
 
     /// <summary>
-    /// The icons are numeric PackIconKind values, so they depend on the enum numbering of the
-    /// MaterialDesignThemes version in use. Any unlisted type gets the fallback icon.
+    /// Any unlisted type gets the fallback icon.
     /// </summary>
     public static PackIconKind Ikon(FisBlokTuru t) => t switch
     {
-        FisBlokTuru.Logo => (PackIconKind)3949,
-        FisBlokTuru.FirmaAdi => (PackIconKind)6410,
-        FisBlokTuru.TicariUnvan => (PackIconKind)2490,
-        FisBlokTuru.Adres => (PackIconKind)4440,
-        FisBlokTuru.Telefon => (PackIconKind)5251,
-        FisBlokTuru.VergiDairesi => (PackIconKind)1422,
-        FisBlokTuru.Serbest => (PackIconKind)3339,
-        FisBlokTuru.Cizgi => (PackIconKind)4621,
-        FisBlokTuru.Bosluk => (PackIconKind)533,
-        FisBlokTuru.FisBasligi => (PackIconKind)3353,
-        FisBlokTuru.TarihSaat => (PackIconKind)1271,
-        FisBlokTuru.FisNoKasa => (PackIconKind)5393,
-        FisBlokTuru.Kasiyer => (PackIconKind)103,
-        FisBlokTuru.Musteri => (PackIconKind)119,
-        FisBlokTuru.Urunler => (PackIconKind)3308,
-        FisBlokTuru.AraToplam => (PackIconKind)5824,
-        FisBlokTuru.Toplam => (PackIconKind)6068,
-        FisBlokTuru.UrunAdediKdv => (PackIconKind)2169,
-        FisBlokTuru.KdvDokumu => (PackIconKind)5208,
-        FisBlokTuru.Odemeler => (PackIconKind)1548,
-        FisBlokTuru.Para => (PackIconKind)1551,
-        FisBlokTuru.MusteriBakiye => (PackIconKind)5837,
-        FisBlokTuru.FisNoBarkod => (PackIconKind)763,
-        FisBlokTuru.BilgiNotu => (PackIconKind)3988,
-        FisBlokTuru.OkcFisNo => (PackIconKind)1552,
-        FisBlokTuru.Qr => (PackIconKind)5537,
-        _ => (PackIconKind)3738
+        FisBlokTuru.Logo => PackIconKind.Image,
+        FisBlokTuru.FirmaAdi => PackIconKind.Storefront,
+        FisBlokTuru.Unvan => PackIconKind.OfficeBuilding,
+        FisBlokTuru.Adres => PackIconKind.Crosshairs,
+        FisBlokTuru.Telefon => PackIconKind.Telephone,
+        FisBlokTuru.VergiBilgisi => PackIconKind.FileDocumentOutline,
+        FisBlokTuru.Metin => PackIconKind.FormatText,
+        FisBlokTuru.Cizgi => PackIconKind.Minus,
+        FisBlokTuru.Bosluk => PackIconKind.SquareOutline,
+        FisBlokTuru.FisBasligi => PackIconKind.FormatTitle,
+        FisBlokTuru.TarihSaat => PackIconKind.Clock,
+        FisBlokTuru.FisNoKasa => PackIconKind.Pound,
+        FisBlokTuru.Kasiyer => PackIconKind.AccountTie,
+        FisBlokTuru.Musteri => PackIconKind.Account,
+        FisBlokTuru.Urunler => PackIconKind.ClipboardList,
+        FisBlokTuru.AraToplamIndirim => PackIconKind.Percent,
+        FisBlokTuru.Toplam => PackIconKind.CurrencyTry,
+        FisBlokTuru.AdetKdv => PackIconKind.Numeric,
+        FisBlokTuru.KdvDokumu => PackIconKind.ReceiptText,
+        FisBlokTuru.Odemeler => PackIconKind.CreditCardOutline,
+        FisBlokTuru.ParaUstu => PackIconKind.Cash,
+        FisBlokTuru.MusteriBakiyesi => PackIconKind.AccountBoxOutline,
+        FisBlokTuru.FisBarkodu => PackIconKind.Barcode,
+        FisBlokTuru.BilgiNotu => PackIconKind.InformationOutline,
+        FisBlokTuru.OkcFisNo => PackIconKind.CashRegister,
+        FisBlokTuru.QrKod => PackIconKind.Link,
+        _ => PackIconKind.Shape
     };
 
     /// <summary>Seçili blokun Metin kutusuna ipucu (placeholder); bloğun Metin'i kullanmıyorsa null.</summary>
     public static string? MetinIpucu(FisBlokTuru t) => t switch
     {
-        FisBlokTuru.Serbest => "Yazı (birden çok satır olabilir)",
-        FisBlokTuru.FirmaAdi or FisBlokTuru.TicariUnvan or FisBlokTuru.Adres
-            or FisBlokTuru.VergiDairesi => "Önüne yazılacak (isteğe bağlı)",
+        FisBlokTuru.Metin => "Yazı (birden çok satır olabilir)",
+        FisBlokTuru.FirmaAdi or FisBlokTuru.Unvan or FisBlokTuru.Adres
+            or FisBlokTuru.VergiBilgisi => "Önüne yazılacak (isteğe bağlı)",
         FisBlokTuru.Telefon => "Önüne yazılacak (isteğe bağlı, ör. \"Tel: \")",
         FisBlokTuru.FisBasligi => "Başlık (boş = SATIŞ FİŞİ)",
         FisBlokTuru.Toplam => "Etiket (boş = TOPLAM)",
         FisBlokTuru.BilgiNotu => "Not (boş = Bilgi fişidir — mali değeri yoktur)",
-        FisBlokTuru.Qr => "QR içeriği: web adresi, Instagram, Google yorum bağlantısı … "
+        FisBlokTuru.QrKod => "QR içeriği: web adresi, Instagram, Google yorum bağlantısı … "
                           + "({FISNO}, {TOPLAM}, {TARIH} fişin bilgisiyle değişir)",
         _ => null
     };

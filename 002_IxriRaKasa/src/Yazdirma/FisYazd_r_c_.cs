@@ -240,10 +240,10 @@ public static class FisYazdirici
             case FisBlokTuru.Unvan: Adz(f.Unvan, true); break;
             case FisBlokTuru.Adres: Adz($"{f.Adres} {f.Ilce} {f.Il}".Trim(), true); break;
             case FisBlokTuru.Telefon: Adz(f.Telefon, true); break;
-            case FisBlokTuru.VergiNo:
+            case FisBlokTuru.VergiBilgisi:
                 if (!string.IsNullOrWhiteSpace(f.VergiNo)) Adz($"{f.VergiDairesi} V.D. {f.VergiNo}", true);
                 break;
-            case FisBlokTuru.Serbest: Adz(b.Metin); break;
+            case FisBlokTuru.Metin: Adz(b.Metin); break;
             case FisBlokTuru.Bosluk:
                 blok.Children.Add(new Border { Height = Math.Max(4, 10 * b.Boyut * olc) });
                 break;
@@ -276,13 +276,13 @@ public static class FisYazdirici
                 }
                 blok.Children.Add(cizgi);
                 break;
-            case FisBlokTuru.Tur: Adz(s.Tur == SatisTur.Iade ? "İADE FİŞİ" : b.Metin is { Length: > 0 } ? b.Metin : "SATIŞ FİŞİ"); break;
-            case FisBlokTuru.Tarih: Adet($"Tarih: {s.Tarih:dd.MM.yyyy}", $"Saat: {s.Tarih:HH:mm}"); break;
+            case FisBlokTuru.FisBasligi: Adz(s.Tur == SatisTur.Iade ? "İADE FİŞİ" : b.Metin is { Length: > 0 } ? b.Metin : "SATIŞ FİŞİ"); break;
+            case FisBlokTuru.TarihSaat: Adet($"Tarih: {s.Tarih:dd.MM.yyyy}", $"Saat: {s.Tarih:HH:mm}"); break;
             case FisBlokTuru.FisNoKasa: Adet($"Fiş No: {s.FisNo}", s.KasaAdi ?? ""); break;
             case FisBlokTuru.Kasiyer: Adet("Kasiyer:", s.KullaniciAdi ?? ""); break;
-            case FisBlokTuru.Cari:
+            case FisBlokTuru.Musteri:
                 if (s.CariAdi != null) Adet("Müşteri:", s.CariAdi);
-                if (s.Durum == SatisDurum.IptalEdildi)
+                if (s.Durum == SatisDurum.Iptal)
                     Adz("*** İPTAL EDİLMİŞ FİŞ ***");
                 break;
             case FisBlokTuru.Urunler:
@@ -310,7 +310,7 @@ public static class FisYazdirici
                     if (st.IskontoTutari > 0) Adet("  İndirim", "-" + Metin.Para(st.IskontoTutari));
                 }
                 break;
-            case FisBlokTuru.Indirim:
+            case FisBlokTuru.AraToplamIndirim:
                 if (s.IskontoTutari > 0)
                 {
                     Adet("Ara toplam", Metin.Para(s.AraToplam));
@@ -318,13 +318,13 @@ public static class FisYazdirici
                 }
                 break;
             case FisBlokTuru.Toplam: Adet(b.Metin is { Length: > 0 } ? b.Metin : "TOPLAM", Metin.ParaTl(s.Toplam)); break;
-            case FisBlokTuru.Ozet: Adet("Ürün adedi: " + Metin.Miktar(s.UrunAdedi), "KDV: " + Metin.Para(s.KdvToplam)); break;
-            case FisBlokTuru.KdvDokum:
+            case FisBlokTuru.AdetKdv: Adet("Ürün adedi: " + Metin.Miktar(s.UrunAdedi), "KDV: " + Metin.Para(s.KdvToplam)); break;
+            case FisBlokTuru.KdvDokumu:
                 Adet("KDV %   Matrah", "KDV");
                 foreach (KdvDokum d in s.KdvDokumu())
                     Adet($"%{Metin.Miktar(d.Oran),-5} {Metin.Para(d.Matrah)}", Metin.Para(d.Kdv));
                 break;
-            case FisBlokTuru.Odeme:
+            case FisBlokTuru.Odemeler:
                 if (s.Nakit != 0) Adet("Nakit", Metin.Para(s.Nakit));
                 if (s.Kart != 0) Adet("Kredi kartı" + (string.IsNullOrEmpty(s.PosOnayKodu) ? "" : " (Onay " + s.PosOnayKodu + ")"), Metin.Para(s.Kart));
                 if (s.Veresiye != 0) Adet(s.Tur == SatisTur.Iade ? "Hesaptan düşülen" : "Veresiye (hesaba)", Metin.Para(s.Veresiye));
@@ -340,10 +340,10 @@ public static class FisYazdirici
                     Adet("PARA ÜSTÜ", Metin.Para(s.ParaUstu));
                 }
                 break;
-            case FisBlokTuru.CariBakiye:
+            case FisBlokTuru.MusteriBakiyesi:
                 if (s.CariId != null) Adet("Güncel bakiye", Metin.ParaTl(s.CariBakiye));
                 break;
-            case FisBlokTuru.Barkod:
+            case FisBlokTuru.FisBarkodu:
                 {
                     // The barcode width is a fraction of the receipt width. At size 1 and scale 1
                     // it is 0.8 × width. The factor is clamped to between 0.4 and 1.25 before the
@@ -356,12 +356,12 @@ public static class FisYazdirici
                     });
                     break;
                 }
-            case FisBlokTuru.MaliDegil:
+            case FisBlokTuru.BilgiNotu:
                 // The non-fiscal notice prints only when there is no fiscal receipt number.
                 if (string.IsNullOrEmpty(s.OkcFisNo))
                     Adz(b.Metin is { Length: > 0 } ? b.Metin : "BİLGİ FİŞİDİR — MALİ DEĞERİ YOKTUR");
                 break;
-            case FisBlokTuru.OkcNo:
+            case FisBlokTuru.OkcFisNo:
                 if (!string.IsNullOrEmpty(s.OkcFisNo)) Adz("ÖKC Fiş No: " + s.OkcFisNo);
                 break;
             case FisBlokTuru.QrKod:
@@ -471,8 +471,8 @@ public static class FisYazdirici
                 case FisBlokTuru.Unvan: Adz(f.Unvan, true); break;
                 case FisBlokTuru.Adres: Adz($"{f.Adres} {f.Ilce} {f.Il}".Trim(), true); break;
                 case FisBlokTuru.Telefon: Adz(f.Telefon, true); break;
-                case FisBlokTuru.VergiNo: if (!string.IsNullOrWhiteSpace(f.VergiNo)) Adz($"{f.VergiDairesi} V.D. {f.VergiNo}", true); break;
-                case FisBlokTuru.Serbest: Adz(b.Metin); break;
+                case FisBlokTuru.VergiBilgisi: if (!string.IsNullOrWhiteSpace(f.VergiNo)) Adz($"{f.VergiDairesi} V.D. {f.VergiNo}", true); break;
+                case FisBlokTuru.Metin: Adz(b.Metin); break;
                 // One blank line is printed, and a second one is added when the size is 1.5 or
                 // more.
                 case FisBlokTuru.Bosluk: p.Satir(""); if (bol >= 1.5) p.Satir(""); break;
@@ -482,13 +482,13 @@ public static class FisYazdirici
                     p.Kalin(b.CizgiStili == 3).Satir(b.CizgiStili == 1 ? string.Concat(Enumerable.Repeat("- ", chr / 2)).TrimEnd() : new string(b.CizgiStili == 2 ? '=' : '-', chr));
                     p.Kalin(false);
                     break;
-                case FisBlokTuru.Tur: Adz(s.Tur == SatisTur.Iade ? "İADE FİŞİ" : b.Metin is { Length: > 0 } ? b.Metin : "SATIŞ FİŞİ"); break;
-                case FisBlokTuru.Tarih: Adet($"Tarih: {s.Tarih:dd.MM.yyyy}", $"Saat: {s.Tarih:HH:mm}"); break;
+                case FisBlokTuru.FisBasligi: Adz(s.Tur == SatisTur.Iade ? "İADE FİŞİ" : b.Metin is { Length: > 0 } ? b.Metin : "SATIŞ FİŞİ"); break;
+                case FisBlokTuru.TarihSaat: Adet($"Tarih: {s.Tarih:dd.MM.yyyy}", $"Saat: {s.Tarih:HH:mm}"); break;
                 case FisBlokTuru.FisNoKasa: Adet($"Fiş No: {s.FisNo}", s.KasaAdi ?? ""); break;
                 case FisBlokTuru.Kasiyer: Adet("Kasiyer:", s.KullaniciAdi ?? ""); break;
-                case FisBlokTuru.Cari:
+                case FisBlokTuru.Musteri:
                     if (s.CariAdi != null) Adet("Müşteri:", s.CariAdi);
-                    if (s.Durum == SatisDurum.IptalEdildi) { p.Hizala(1).Kalin().Satir("*** İPTAL EDİLMİŞ FİŞ ***"); Sifirla(); }
+                    if (s.Durum == SatisDurum.Iptal) { p.Hizala(1).Kalin().Satir("*** İPTAL EDİLMİŞ FİŞ ***"); Sifirla(); }
                     break;
                 case FisBlokTuru.Urunler:
                     foreach (SatisSatir st in s.Satirlar)
@@ -508,16 +508,16 @@ public static class FisYazdirici
                         if (st.IskontoTutari > 0) Adet("  İndirim", "-" + Metin.Para(st.IskontoTutari));
                     }
                     break;
-                case FisBlokTuru.Indirim:
+                case FisBlokTuru.AraToplamIndirim:
                     if (s.IskontoTutari > 0) { Adet("Ara toplam", Metin.Para(s.AraToplam)); Adet("Toplam indirim", "-" + Metin.Para(s.IskontoTutari)); }
                     break;
                 case FisBlokTuru.Toplam: Adet(b.Metin is { Length: > 0 } ? b.Metin : "TOPLAM", Metin.ParaTl(s.Toplam)); break;
-                case FisBlokTuru.Ozet: Adet("Ürün adedi: " + Metin.Miktar(s.UrunAdedi), "KDV: " + Metin.Para(s.KdvToplam)); break;
-                case FisBlokTuru.KdvDokum:
+                case FisBlokTuru.AdetKdv: Adet("Ürün adedi: " + Metin.Miktar(s.UrunAdedi), "KDV: " + Metin.Para(s.KdvToplam)); break;
+                case FisBlokTuru.KdvDokumu:
                     Adet("KDV %   Matrah", "KDV");
                     foreach (KdvDokum d in s.KdvDokumu()) Adet($"%{Metin.Miktar(d.Oran),-5} {Metin.Para(d.Matrah)}", Metin.Para(d.Kdv));
                     break;
-                case FisBlokTuru.Odeme:
+                case FisBlokTuru.Odemeler:
                     if (s.Nakit != 0) Adet("Nakit", Metin.Para(s.Nakit));
                     if (s.Kart != 0) Adet("Kredi kartı" + (string.IsNullOrEmpty(s.PosOnayKodu) ? "" : " (Onay " + s.PosOnayKodu + ")"), Metin.Para(s.Kart));
                     if (s.Veresiye != 0) Adet(s.Tur == SatisTur.Iade ? "Hesaptan düşülen" : "Veresiye (hesaba)", Metin.Para(s.Veresiye));
@@ -528,8 +528,8 @@ public static class FisYazdirici
                     if (s.AlinanPara > s.Nakit && s.Nakit > 0)
                     { Adet("Alınan", Metin.Para(s.AlinanPara), false); Adet("PARA ÜSTÜ", Metin.Para(s.ParaUstu)); }
                     break;
-                case FisBlokTuru.CariBakiye: if (s.CariId != null) Adet("Güncel bakiye", Metin.ParaTl(s.CariBakiye)); break;
-                case FisBlokTuru.Barkod:
+                case FisBlokTuru.MusteriBakiyesi: if (s.CariId != null) Adet("Güncel bakiye", Metin.ParaTl(s.CariBakiye)); break;
+                case FisBlokTuru.FisBarkodu:
                     // This is the estimated barcode width in modules for the receipt number. The
                     // module width starts at 3 (or 2 for sizes below 1) and is reduced until the
                     // barcode fits the allowed dots, but never below 1.
@@ -539,10 +539,10 @@ public static class FisYazdirici
                     p.Hizala(1).Barkod(s.FisNo, (int)Math.Clamp(60 * bol, 32, 160), inceltme);
                     p.Hizala(0);
                     break;
-                case FisBlokTuru.MaliDegil:
+                case FisBlokTuru.BilgiNotu:
                     if (string.IsNullOrEmpty(s.OkcFisNo)) Adz(b.Metin is { Length: > 0 } ? b.Metin : "BİLGİ FİŞİDİR — MALİ DEĞERİ YOKTUR");
                     break;
-                case FisBlokTuru.OkcNo: if (!string.IsNullOrEmpty(s.OkcFisNo)) Adz("ÖKC Fiş No: " + s.OkcFisNo); break;
+                case FisBlokTuru.OkcFisNo: if (!string.IsNullOrEmpty(s.OkcFisNo)) Adz("ÖKC Fiş No: " + s.OkcFisNo); break;
                 case FisBlokTuru.QrKod:
                     if (FisResmi.QrMatris(QrMetni(b, s)) is { } mat)
                     {
@@ -595,8 +595,8 @@ public static class FisYazdirici
             .IkiYana("Kâğıt:", $"{y.Genislik} mm, {chr} karakter", chr)
             .IkiYana("Karakter:", y.Karakter switch
             {
-                EscKarakter.Cp1254 => $"Windows-1254 (ESC t {y.KodSayfasi})",
-                EscKarakter.DuzHarf => "Düz harf",
+                EscKarakter.Win1254 => $"Windows-1254 (ESC t {y.KodSayfasi})",
+                EscKarakter.Duz => "Düz harf",
                 _ => $"PC857 (ESC t {y.KodSayfasi})"
             }, chr)
             .IkiYana("Kesme:", y.KesmeTuru switch { 1 => "Tam", 2 => "Kesici yok", _ => "Kısmi" } + $", {y.KesmeBoslugu} satır boşluk", chr)

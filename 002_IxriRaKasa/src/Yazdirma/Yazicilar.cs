@@ -99,7 +99,7 @@ public static class Yazicilar
 
 		// An empty name would silently fall back to the default printer, so the drawer command
 		// could go to an unrelated device; fail with guidance instead.
-		if (durum.Yazici.Baglanti == YaziciBaglantisi.WindowsYazici && string.IsNullOrWhiteSpace(durum.Yazici.YaziciAdi))
+		if (durum.Yazici.Baglanti == YaziciBaglantisi.Windows && string.IsNullOrWhiteSpace(durum.Yazici.YaziciAdi))
 			throw new IslemHatasi("Çekmece için fiş yazıcısı seçilmemiş. Ayarlar > Yazıcı ve Cihazlar bölümünden seçin.");
 		await HamGonder(EscPos.CekmeceKomutu(durum.Yazici.CekmecePini));
 	}
@@ -114,7 +114,7 @@ public static class Yazicilar
 		var ayar = Durum.Yerel.Yazici;
 		// With no printer name, the Windows default is resolved here so the error message below
 		// can name the queue actually used.
-		var hedef = ayar.Hedef(ayar.Baglanti == YaziciBaglantisi.WindowsYazici && string.IsNullOrWhiteSpace(ayar.YaziciAdi)
+		var hedef = ayar.Hedef(ayar.Baglanti == YaziciBaglantisi.Windows && string.IsNullOrWhiteSpace(ayar.YaziciAdi)
 			? VarsayilanAdi() : null);
 		try
 		{
@@ -145,7 +145,7 @@ public static class Yazicilar
         var f = Durum.Yerel.Yazici;
         // Non-Windows connections are queried directly over the raw channel, giving real device
         // feedback.
-        if (f.Baglanti != YaziciBaglantisi.WindowsYazici)
+        if (f.Baglanti != YaziciBaglantisi.Windows)
             return await Task.Run(() => HamYazici.DurumSorgula(f.Hedef(null)));
 
         try
