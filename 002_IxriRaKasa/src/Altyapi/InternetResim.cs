@@ -35,16 +35,17 @@ public static class InternetResim
         {
             using var yanit = await _http.GetAsync($"{Adres}/api/v2/product/{Uri.EscapeDataString(barkod.Trim())}.json?fields={Alanlar}");
             // An unknown barcode answers 404; the text search still runs.
-            if (yanit.IsSuccessStatusCode
-                && JsonDocument.Parse(await yanit.Content.ReadAsStringAsync()).RootElement.TryGetProperty("product", out var u)
-                && Oku(u) is { } s)
-                liste.Add(s);
+            if (yanit.IsSuccessStatusCode)
+            {
+                using var belge = JsonDocument.Parse(await yanit.Content.ReadAsStringAsync());
+                if (belge.RootElement.TryGetProperty("product", out var u) && Oku(u) is { } s) liste.Add(s);
+            }
         }
         if (!string.IsNullOrWhiteSpace(metin))
         {
-            var json = await _http.GetStringAsync($"{Adres}/cgi/search.pl?search_terms={Uri.EscapeDataString(metin.Trim())}"
-                + $"&search_simple=1&action=process&json=1&page_size={SayfaBoyu}&page={sayfa + 1}&fields={Alanlar}");
-            if (JsonDocument.Parse(json).RootElement.TryGetProperty("products", out var urunler))
+            using var belge = JsonDocument.Parse(await _http.GetStringAsync($"{Adres}/cgi/search.pl?search_terms={Uri.EscapeDataString(metin.Trim())}"
+                + $"&search_simple=1&action=process&json=1&page_size={SayfaBoyu}&page={sayfa + 1}&fields={Alanlar}"));
+            if (belge.RootElement.TryGetProperty("products", out var urunler))
                 foreach (var u in urunler.EnumerateArray())
                     if (Oku(u) is { } s) liste.Add(s);
         }
