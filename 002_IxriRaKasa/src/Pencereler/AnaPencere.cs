@@ -5,6 +5,7 @@ using System.Windows.Input;
 using MaterialDesignThemes.Wpf;
 using IxriRa.Kasa.Altyapi;
 using IxriRa.Kasa.Core.Modeller;
+using IxriRa.Kasa.Ekran;
 using IxriRa.Kasa.Kontroller;
 using IxriRa.Kasa.Sayfalar;
 
@@ -51,13 +52,13 @@ public sealed class AnaPencere : Window
             try { if (new KeyGestureConverter().ConvertFromInvariantString(t.Kisayol) is KeyGesture g) _kisayollar.Add((g, t)); }
             catch (Exception ex) when (ex is NotSupportedException or ArgumentException) { }
         }
-        // Deep links of the menu's alerts: each opens its tile's screen. The page steps
-        // (UrunlerSayfasi.KritikleriGoster, CarilerSayfasi.BakiyelileriGoster,
-        // AyarlarSayfasi.LisansSekmesiniAc) join here together with their pages (issue 12).
+        // Deep links of the menu's alerts: each opens its tile's screen, then takes the page's own
+        // step (the critical-stock filter, the accounts with a balance; the Lisans tile opens the
+        // settings on their licence tab itself).
         _menu = new AnaMenuSayfasi(_kutucuklar, new AnaMenuEylemleri(
-            KritikStok: () => KutuAc("Ürünler"),
+            KritikStok: () => { KutuAc("Ürünler"); (_sayfa as UrunlerSayfasi)?.KritikleriGoster(); },
             Guncelleme: () => _ = Guncelleyici.Denetle(true),
-            Veresiye: () => KutuAc("Müşteriler"),
+            Veresiye: () => { KutuAc("Müşteriler"); (_sayfa as CarilerSayfasi)?.BakiyelileriGoster(); },
             Lisans: () => KutuAc("Lisans"),
             Destek: () => KutuAc("Yardım ve Destek"),
             Yedek: () => KutuAc("Yedekleme")));
@@ -115,19 +116,36 @@ public sealed class AnaPencere : Window
     /// <summary>
     /// Kutucuklar: grup, başlık, ikon, eylem, yetki. Başlıklar tekildir (menü düzeni başlıkla saklanır).
     /// Gruplar SATIŞ, STOK, CARİ, FİNANS, YARDIM ve SİSTEM; Gizli olanlar üst çubukta durur.
-    /// A screen joins the menu with one line here: the sale screen (SATIŞ, canlı "satis", via
-    /// <see cref="PencereAc{T}"/>) with issue 11, the back-office pages (via
-    /// <see cref="SayfaKutusu"/>) with issue 12.
+    /// A screen joins the menu with one line here: a window via <see cref="PencereAc{T}"/> or its
+    /// dialog, a page via <see cref="SayfaKutusu"/>.
     /// </summary>
     private List<KutucukTanimi> Kutucuklar() =>
     [
+        Kutu("SATIŞ", "SATIŞ", PackIconKind.CashRegister, PencereAc<SatisPenceresi>, Yetki.Satis, canliAnahtar: "satis"),
+        SayfaKutusu("SATIŞ", "Kasa", PackIconKind.Cash, () => new KasaSayfasi(), Yetki.KasaIslemleri, canliAnahtar: "kasa"),
+        SayfaKutusu("SATIŞ", "Fişler", PackIconKind.ReceiptTextOutline, () => new FislerSayfasi(), canliAnahtar: "fisler"),
         SayfaKutusu("SATIŞ", "Özet", PackIconKind.TimelineText, () => new HazirlaniyorSayfasi("Günün satış, kâr ve kasa özeti burada toplanacak; şimdilik bu rakamlar Raporlar ekranında."), Yetki.Raporlar, canliAnahtar: "ozet"),
+        Kutu("SATIŞ", "Fiyat Gör", PackIconKind.BarcodeScan, () => new FiyatGorPenceresi { Owner = this }.ShowDialog()),
+        SayfaKutusu("STOK", "Ürünler", PackIconKind.Package, () => new UrunlerSayfasi(), Yetki.Stoklar, canliAnahtar: "urunler"),
+        SayfaKutusu("STOK", "Mal Kabul", PackIconKind.TruckOutline, () => new MalKabulSayfasi(), Yetki.UrunGirisi),
+        SayfaKutusu("STOK", "Stok Sayım", PackIconKind.ClipboardList, () => new StokSayimSayfasi(), Yetki.StokSayim),
+        SayfaKutusu("STOK", "Etiket ve Barkod", PackIconKind.Barcode, () => new EtiketSayfasi(), Yetki.UrunGirisi),
+        Kutu("STOK", "Ürün kategorileri", PackIconKind.Shape, () => new KategorilerPenceresi(TanimTur.Grup) { Owner = this }.ShowDialog(), Yetki.UrunGirisi),
+        SayfaKutusu("CARİ", "Müşteriler", PackIconKind.AccountBoxOutline, () => new CarilerSayfasi(CariTur.Musteri), Yetki.Musteriler, canliAnahtar: "musteriler"),
+        SayfaKutusu("CARİ", "Tedarikçiler", PackIconKind.Truck, () => new CarilerSayfasi(CariTur.Tedarikci), Yetki.Tedarikciler, canliAnahtar: "tedarikciler"),
         SayfaKutusu("FİNANS", "Raporlar", PackIconKind.ChartLineVariant, () => new RaporlarSayfasi(), Yetki.Raporlar, canliAnahtar: "raporlar"),
         SayfaKutusu("FİNANS", "Gelir-Gider", PackIconKind.BankTransfer, () => new GelirGiderSayfasi(), Yetki.GelirGider),
+        SayfaKutusu("FİNANS", "e-Fatura / e-Arşiv", PackIconKind.Invoice, () => new EBelgeSayfasi(), Yetki.EBelge),
         SayfaKutusu("YARDIM", "Yardım ve Destek", PackIconKind.Headset, () => new DestekSayfasi(), canliAnahtar: "destek"),
         SayfaKutusu("YARDIM", "Özellikler", PackIconKind.Sparkle, () => new OzelliklerSayfasi()),
+        SayfaKutusu("SİSTEM", "Ayarlar", PackIconKind.CogOutline, () => new AyarlarSayfasi()),
+        Kutu("SİSTEM", "Lisans", PackIconKind.ShieldKey, () => SayfaGoster(new AyarlarSayfasi(), "Lisans", PackIconKind.ShieldKey).LisansSekmesiniAc(), canliAnahtar: "lisans"),
         SayfaKutusu("SİSTEM", "Kullanıcılar", PackIconKind.AccountTie, () => new KullanicilarSayfasi(), Yetki.Kullanicilar),
         SayfaKutusu("SİSTEM", "Yedekleme", PackIconKind.DatabaseExport, () => new YedekSayfasi(), Yetki.Yedekleme),
+        Kutu("SİSTEM", "Fiş Tasarla", PackIconKind.ReceiptText, () => _ = Guvenli.Calistir(FisTasarimPenceresi.Ac), Yetki.Ayarlar),
+        Kutu("SİSTEM", "Müşteri Ekranı", PackIconKind.MonitorMultiple, () => { if (MusteriEkrani.Acik) MusteriEkrani.OneGetir(); else MusteriEkrani.Ac(true); }),
+        Kutu("SİSTEM", "Müşteri Ekranı Tasarla", PackIconKind.MonitorEye, MusteriEkrani.Tasarla),
+        SayfaKutusu("SİSTEM", "Şubeler", PackIconKind.OfficeBuilding, () => new SubelerSayfasi(), Yetki.Ayarlar),
         SayfaKutusu("SİSTEM", "Patron Telefonu", PackIconKind.Cellphone, () => new PatronSayfasi(), Yetki.Yonetici),
         Kutu("SİSTEM", "Kullanıcı Değiştir", PackIconKind.AccountOutline, KullaniciDegistir, gizli: true),
         Kutu("SİSTEM", "Programı Kapat", PackIconKind.Logout, Close, gizli: true),
