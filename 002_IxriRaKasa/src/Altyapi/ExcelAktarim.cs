@@ -141,7 +141,7 @@ public static class ExcelAktarim
     /// Kullanıcıdan dosya sormaz; verilen yolu okur.</summary>
     public static List<Urun>? UrunleriDosyadanOku(string yol) => OkuDosya(UrunSutunlari, yol, "Barkod", "Ürün adı");
 
-    private static void Kaydet<T>(Sutun<T>[] sutunlar, IEnumerable<T> satirlar, string dosyaAdi, string sayfaAdi, bool sablon = false)
+    internal static void Kaydet<T>(Sutun<T>[] sutunlar, IEnumerable<T> satirlar, string dosyaAdi, string sayfaAdi, bool sablon = false)
     {
         var dilog = new SaveFileDialog
         {
@@ -252,5 +252,5 @@ public static class ExcelAktarim
         return liste;
     }
 
-    private sealed record Sutun<T>(string Baslik, string[] Takma, Func<T, object?> Oku, Action<T, string> Yaz);
+    internal sealed record Sutun<T>(string Baslik, string[] Takma, Func<T, object?> Oku, Action<T, string> Yaz);
 }
