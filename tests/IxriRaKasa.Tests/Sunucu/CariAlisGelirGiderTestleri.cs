@@ -4,7 +4,7 @@ using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Core.Servisler;
 using Microsoft.Data.Sqlite;
 
-namespace IxriRa.Tests.Sunucu;
+namespace IxriRaKasa.Tests.Sunucu;
 
 /// <summary>Customers and suppliers, goods receipt and purchase returns, income and expense, over RPC.</summary>
 public class CariAlisGelirGiderTestleri

@@ -2,11 +2,11 @@ using System.Text.Json.Nodes;
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Core.Servisler;
-using IxriRa.Tests.Sunucu;
+using IxriRaKasa.Tests.Sunucu;
 using MerkezSunucusu;
 using Stand = MerkezSunucusu.MerkezSunucusu;
 
-namespace IxriRa.Tests.Merkez;
+namespace IxriRaKasa.Tests.Merkez;
 
 /// <summary>The owner's phone through the head-office stand-in: pairing, signed requests, approvals
 /// and the live feed.</summary>

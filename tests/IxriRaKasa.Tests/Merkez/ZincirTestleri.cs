@@ -1,10 +1,10 @@
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Core.Servisler;
-using IxriRa.Tests.Sunucu;
+using IxriRaKasa.Tests.Sunucu;
 using Stand = MerkezSunucusu.MerkezSunucusu;
 
-namespace IxriRa.Tests.Merkez;
+namespace IxriRaKasa.Tests.Merkez;
 
 /// <summary>The branch chain: head office and branches as separate servers through the same
 /// head-office stand-in.</summary>

@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using Xunit;
 using IxriRa.Kasa.Entegrasyon.Yazici;
 
-namespace IxriRa.Tests.Entegrasyon;
+namespace IxriRaKasa.Tests.Entegrasyon;
 
 public class YaziciTestleri
 {

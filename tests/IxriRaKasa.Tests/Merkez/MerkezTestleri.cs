@@ -5,10 +5,10 @@ using Dapper;
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Core.Servisler;
-using IxriRa.Tests.Sunucu;
+using IxriRaKasa.Tests.Sunucu;
 using Stand = MerkezSunucusu.MerkezSunucusu;
 
-namespace IxriRa.Tests.Merkez;
+namespace IxriRaKasa.Tests.Merkez;
 
 /// <summary>The head-office jobs (support, error reports, link) with the server pointed at the
 /// head-office stand-in (stubs/MerkezSunucusu).</summary>

@@ -1,7 +1,7 @@
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Yardimcilar;
 
-namespace IxriRa.Tests.Core;
+namespace IxriRaKasa.Tests.Core;
 
 public class HesapTestleri
 {

@@ -3,7 +3,7 @@ using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Core.Servisler;
 using IxriRa.Kasa.Core.Yardimcilar;
 
-namespace IxriRa.Tests.Sunucu;
+namespace IxriRaKasa.Tests.Sunucu;
 
 /// <summary>Products, definitions, stock and quick keys (IUrunServisi, IHizliTusServisi), over RPC.</summary>
 public class UrunTestleri

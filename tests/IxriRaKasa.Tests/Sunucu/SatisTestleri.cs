@@ -2,7 +2,7 @@ using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Core.Servisler;
 
-namespace IxriRa.Tests.Sunucu;
+namespace IxriRaKasa.Tests.Sunucu;
 
 /// <summary>
 /// Sales and returns, till cash and day end, and reports, over RPC. Receipts are built by hand the

@@ -2,7 +2,7 @@ using Xunit;
 using IxriRa.Kasa.Entegrasyon.Okc;
 using IxriRa.Kasa.Entegrasyon.Pos;
 
-namespace IxriRa.Tests.Entegrasyon;
+namespace IxriRaKasa.Tests.Entegrasyon;
 
 public class OkcPosTestleri
 {

@@ -1,9 +1,9 @@
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Servisler;
 using IxriRa.Kasa.Satis;
-using IxriRa.Tests.Sunucu;
+using IxriRaKasa.Tests.Sunucu;
 
-namespace IxriRa.Tests.Istemci;
+namespace IxriRaKasa.Tests.Istemci;
 
 /// <summary>The sale screen's basket (Satis/SatisSepet.cs, compiled in from the client) and its record, saved on the server.</summary>
 public class SepetTestleri

@@ -6,7 +6,7 @@ using IxriRa.Kasa.Sunucu.Altyapi;
 using IxriRa.Kasa.Sunucu.Veri;
 using Microsoft.Data.Sqlite;
 
-namespace IxriRa.Tests.Sunucu;
+namespace IxriRaKasa.Tests.Sunucu;
 
 /// <summary>The till server's setup, login, users, settings, licence and database jobs, over RPC.</summary>
 public class SunucuTestleri

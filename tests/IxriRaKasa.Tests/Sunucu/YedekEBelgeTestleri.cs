@@ -5,7 +5,7 @@ using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Core.Servisler;
 using Microsoft.Data.Sqlite;
 
-namespace IxriRa.Tests.Sunucu;
+namespace IxriRaKasa.Tests.Sunucu;
 
 /// <summary>Backup and restore, and the e-archive / e-invoice documents of a receipt, over RPC.</summary>
 public class YedekEBelgeTestleri

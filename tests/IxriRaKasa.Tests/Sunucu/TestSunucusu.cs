@@ -5,7 +5,7 @@ using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Core.Servisler;
 using IxriRa.Kasa.Sunucu;
 
-namespace IxriRa.Tests.Sunucu;
+namespace IxriRaKasa.Tests.Sunucu;
 
 /// <summary>
 /// A till server started as the till program starts it (KasaSunucusu.Baslat on loopback), in a

@@ -3,7 +3,7 @@ using Xunit;
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Entegrasyon.Terazi;
 
-namespace IxriRa.Tests.Entegrasyon;
+namespace IxriRaKasa.Tests.Entegrasyon;
 
 /// <summary>Sahte terazi: ENQ'ya ACK verir; her okumada sıradaki cevabı (sonuncusu tekrarlanır) yollar.</summary>
 sealed class SahteTeraziKanali(params string[] cevaplar) : ITeraziKanali
