@@ -106,9 +106,9 @@ public sealed class MalKabulSayfasi : TabloSayfasi
 
         var sonuc = await Api.Urun.BarkodCoz(okunan);
         var u = sonuc?.Urun;
-        // A resolved code multiplies the typed quantity by its own quantity unless it is a scale
-        // barcode. For example, 3*code with a resolved quantity of 6 adds 18.
-        if (sonuc is not null) { miktar *= sonuc.TeraziBarkodu ? 1m : sonuc.Miktar; }
+        // A resolved code multiplies the typed quantity by its own quantity; a scale barcode's own
+        // weight is used as is. For example, 3*code with a resolved quantity of 6 adds 18.
+        if (sonuc is not null) { miktar = sonuc.TeraziBarkodu ? sonuc.Miktar : miktar * sonuc.Miktar; }
         if (u is null)
         {
             // An all-digit code that was not found opens the search empty, since digits are not
