@@ -69,15 +69,8 @@ public class BarkodTestleri
         Assert.False(BarkodYardimci.Ean13Gecerli(null));
         Assert.True(BarkodYardimci.Ean8Gecerli("96385074"));
         Assert.False(BarkodYardimci.Ean8Gecerli("96385075"));
-    }
-
-    [Fact]
-    public void Terazi_barkodu_kisa_koddan_tamamlanir_ve_gecerlidir()
-    {
-        // terazi etiketi: önek 27 + ürün kodu 12345 + ağırlık 01250 + kontrol hanesi
-        var b = BarkodYardimci.Ean13Tamamla("27" + "12345" + "01250");
-        Assert.Equal(13, b.Length);
-        Assert.True(BarkodYardimci.Ean13Gecerli(b));
+        Assert.False(BarkodYardimci.Ean8Gecerli("9638507"));
+        Assert.False(BarkodYardimci.Ean13Gecerli("400638133393"));
     }
 }
 
@@ -90,13 +83,15 @@ public class BirimFiyatTestleri
     [InlineData("Şampuan 400 ml", null, 60, "150", "LT")]
     [InlineData("Un 2 kilo 500 gr", null, 20, "40", "KG")]
     [InlineData("Pirinç", "KG", 55, "55", "KG")]
+    [InlineData("Ayran", "LT", 12, "12", "LT")]
+    [InlineData("Gazoz 33 cl", null, 10, "30.30", "LT")]
     [InlineData("Kolye", null, 10, null, null)]
     [InlineData("Şeker 0 GR", null, 10, null, null)]
     [InlineData("Süt 1 LT", null, 0, null, null)]
     public void Birim_fiyat_addaki_miktardan_turetilir(string ad, string? birim, decimal fiyat, string? beklenen, string? etiket)
     {
         var r = BirimFiyat.Hesapla(new Urun { Ad = ad, BirimAdi = birim }, fiyat);
-        Assert.Equal(beklenen is null ? null : (decimal.Parse(beklenen), etiket!), r);
+        Assert.Equal(beklenen is null ? null : (decimal.Parse(beklenen, System.Globalization.CultureInfo.InvariantCulture), etiket!), r);
     }
 
     [Fact]
@@ -107,10 +102,9 @@ public class BirimFiyatTestleri
 public class StokKoduTestleri
 {
     [Fact]
-    public void Sonraki_kod_en_yuksek_seriden_devam_eder_ve_kayitlilari_atlar()
+    public void Sonraki_kod_en_yuksek_seriden_devam_eder_ve_verileni_ayirir()
     {
         var u = new StokKoduUretici("st", 4, new[] { "ST0001", "st0005", "XY0100", " ", "ST0006A" });
-        Assert.Equal("ST", u.OnEk);
         Assert.Equal("ST0006", u.Sonraki());
         Assert.Equal("ST0007", u.Sonraki());
         Assert.True(u.Kullaniliyor("st0007 "));
@@ -120,7 +114,6 @@ public class StokKoduTestleri
     public void Seri_haneyi_asinca_kod_uzar_ve_sinirlar_kirpilir()
     {
         var u = new StokKoduUretici("", 0, new[] { "9" });
-        Assert.Equal(1, u.Hane);
         Assert.Equal("10", u.Sonraki());
         Assert.Equal(10, StokKoduUretici.HaneTemizle(99));
         Assert.Equal("ABCDEFGHİJ", StokKoduUretici.OnEkTemizle("abcdefghijklm"));

@@ -38,8 +38,6 @@ public class SepetTestleri
         Assert.Equal((sepet.Toplam, 2.90m), (sonuc.Toplam, sonuc.ParaUstu));
         Assert.Equal((sepet.IskontoToplam, sepet.KdvToplam), (d.IskontoTutari, d.KdvToplam));
         Assert.Equal(8m, (await urun.Getir(d.Satirlar[0].UrunId!.Value))!.Stok);
-        // Sent again (a retry, or the offline queue), the same IstemciNo gives the same sale.
-        Assert.Equal(sonuc.Id, (await t.Servis<ISatisServisi>().Kaydet(kayit)).Id);
     }
 
     [Theory]

@@ -81,6 +81,10 @@ public class CariAlisGelirGiderTestleri
         await Assert.ThrowsAsync<YetkiHatasi>(() => cari.IceAktar([new Cari { Ad = "A" }, new Cari { Tur = CariTur.Tedarikci, Ad = "B" }]));
         Assert.Equal("Toptancı", (await cari.Getir(ted))!.Ad);
         Assert.Equal([mus], (await cari.Liste(new CariFiltre())).Select(x => x.Id));
+        // The supplier right alone works the other way round.
+        var alimci = (await Kullanici(s, "alimci", Yetki.Tedarikciler)).Servis<ICariServisi>();
+        await Cari(alimci, CariTur.Tedarikci, "Yeni toptancı");
+        await Assert.ThrowsAsync<YetkiHatasi>(() => Cari(alimci, CariTur.Musteri, "Yeni müşteri"));
     }
 
     [Fact]

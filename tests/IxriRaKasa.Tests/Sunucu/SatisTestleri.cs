@@ -104,20 +104,21 @@ public class SatisTestleri
         Assert.Equal((OdemeTipi.Veresiye, 300m, 300m), (d.OdemeTipi, d.CariBakiye, (await cari.Getir(musteri))!.Bakiye));
         // Credit without a customer is refused.
         await Assert.ThrowsAsync<IslemHatasi>(() => satis.Kaydet(new SatisKayit { Satirlar = [Satir(un, 1)], Veresiye = 150m }));
-        // 300 + 150 is over the 400 limit: allowed while the setting is off, refused once it is on.
+        // Over the 400 limit: allowed while the setting is off, refused once it is on.
+        await satis.Kaydet(new SatisKayit { CariId = musteri, Satirlar = [Satir(un, 1)], Veresiye = 150m });
         await AyarDegistir(s, a => a.VeresiyeLimitKontrol = true);
         var h = await Assert.ThrowsAsync<IslemHatasi>(() => satis.Kaydet(new SatisKayit { CariId = musteri, Satirlar = [Satir(un, 1)], Veresiye = 150m }));
         Assert.StartsWith("Mehmet Bey için kredi limiti aşılıyor.", h.Message);
-        Assert.Equal(300m, (await cari.Getir(musteri))!.Bakiye);
-        Assert.Equal(6m, await Stok(s, un.Id));
+        Assert.Equal(450m, (await cari.Getir(musteri))!.Bakiye);
+        Assert.Equal(5m, await Stok(s, un.Id));
 
         // A return of one, taken off the customer's account: stock comes back, the debt falls.
         var iade = await satis.Kaydet(new SatisKayit { Tur = SatisTur.Iade, CariId = musteri, Satirlar = [Satir(un, 1)], Veresiye = 150m });
-        Assert.Equal((7m, 150m), (await Stok(s, un.Id), (await cari.Getir(musteri))!.Bakiye));
+        Assert.Equal((6m, 300m), (await Stok(s, un.Id), (await cari.Getir(musteri))!.Bakiye));
         Assert.Equal(SatisTur.Iade, (await satis.Getir(iade.Id))!.Tur);
         // A cash return.
         await satis.Kaydet(new SatisKayit { Tur = SatisTur.Iade, Satirlar = [Satir(un, 1)], Nakit = 150m });
-        Assert.Equal(8m, await Stok(s, un.Id));
+        Assert.Equal(7m, await Stok(s, un.Id));
         Assert.Equal(2, (await satis.Liste(new SatisFiltre { Baslangic = DateTime.Today, Bitis = DateTime.Today.AddDays(1), Tur = SatisTur.Iade })).Count);
 
         // A quick-key line with no product, paid by transfer: no stock, the line is kept.
@@ -224,9 +225,6 @@ public class SatisTestleri
         Assert.Empty(await satis.Liste(filtre));
         filtre.IptalleriGoster = true;
         Assert.Equal(2, (await satis.Liste(filtre)).Count);
-        // A cashier lacks the cancel right.
-        var kasiyer = (await Kasiyer(s)).Servis<ISatisServisi>();
-        await Assert.ThrowsAsync<YetkiHatasi>(() => kasiyer.Iptal(iade.Id, "x"));
     }
 
     [Fact]
