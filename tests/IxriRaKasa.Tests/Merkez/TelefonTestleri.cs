@@ -1,9 +1,11 @@
 using System.Text.Json.Nodes;
+using Dapper;
 using IxriRa.Kasa.Core.Modeller;
 using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Core.Servisler;
 using IxriRaKasa.Tests.Sunucu;
 using MerkezSunucusu;
+using Microsoft.Data.Sqlite;
 using Stand = MerkezSunucusu.MerkezSunucusu;
 
 namespace IxriRaKasa.Tests.Merkez;
@@ -81,8 +83,18 @@ public class TelefonTestleri
         var urunler = await t.Servis<IUrunServisi>().Ara(new UrunFiltre());
         var urun = urunler.First(u => u.SatisFiyati1 > 0);
         var satis = await Sat(t.Istemci, urun, 2);
+        // A day end, a customer's debt, products added a month ago (dead stock needs an older card) and a low-margin product.
+        var gs = await t.Servis<IKasaServisi>().GunSonuYap(satis.Toplam, 0, "Akşam");
+        var mus = (await t.Servis<ICariServisi>().Liste(new CariFiltre())).First();
+        await t.Servis<ICariServisi>().Islem(new CariIslemIstek { CariId = mus.Id, Tur = CariHareketTur.BorcEkle, Tutar = 75 });
+        using (var v = new SqliteConnection("Data Source=" + Path.Combine(t.Klasor, "ixrira-kasa.db") + ";Pooling=False"))
+            v.Execute("UPDATE Urun SET OlusturmaTarihi=@T", new { T = DateTime.Now.AddDays(-30) });
+        var olu = urunler.First(u => u.Id != urun.Id && u.StokTakibi && u.Stok > 0);
+        var dusuk = urunler.First(u => u.AlisFiyati > u.SatisFiyati1 * 0.9m && u.AlisFiyati < u.SatisFiyati1);
+        var admin = Assert.Single(await t.Servis<IKullaniciServisi>().Liste()).Id;
         var tel = await Eslestir(m, t);
         var gun = DateTime.Today.ToString("yyyy-MM-dd");
+        static bool Var(JsonNode y, string ad, Func<JsonNode, bool> kosul) => D(y, ad).Any(x => kosul(x!));
         await Yanitlar(tel,
             ("izinler", new { }, y => (bool)y["izinler"]!["Personel"]!),
             ("rapor", new { bas = gun, bit = gun }, y => (decimal)y["ciro"]! == satis.Toplam && (int)y["fis"]! == 1),
@@ -94,16 +106,18 @@ public class TelefonTestleri
             ("urun_getir", new { barkod = urun.Barkod }, y => (int)y["urun"]!["id"]! == urun.Id),
             ("urun_liste", new { adet = 5 }, y => (int)y["toplam"]! == urunler.Count && D(y, "urunler").Count == 5),
             ("urun_bilgi", new { }, y => D(y, "kategoriler").Count > 0),
-            ("veresiye", new { }, y => (string?)y["firma"] == TestSunucusu.Firma),
+            ("veresiye", new { }, y => (string?)y["firma"] == TestSunucusu.Firma && (decimal)y["toplam"]! == 75
+                && Var(y, "kayitlar", k => (int)k["id"]! == mus.Id && (string?)k["ad"] == mus.Ad && (decimal)k["bakiye"]! == 75)),
             ("masraf_bilgi", new { }, y => D(y, "giderKategorileri").Count > 0 && D(y, "kasalar").Count == 1),
             ("siparis", new { }, y => D(y, "gruplar").Count > 0),
             ("kasiyer", new { }, y => D(y, "kasiyerler").Any(k => (string?)k!["ad"] == "Yönetici")),
+            ("kasiyer", new { id = admin, bas = gun, bit = gun }, y => (string?)y["ad"] == "Yönetici" && (int)y["fis_adedi"]! == 1 && (decimal)y["ciro"]! == satis.Toplam),
             ("islem_kaydi", new { gun }, y => D(y, "kayitlar").Any(k => (string?)k!["Islem"] == "Giriş")),
-            ("gunsonlari", new { }, y => D(y, "kayitlar").Count == 0),
+            ("gunsonlari", new { }, y => D(y, "kayitlar").Single()! is var g && (int)g["Id"]! == gs.Id && (decimal)g["ToplamSatis"]! == satis.Toplam && (int)g["FisSayisi"]! == 1),
             ("uyari_ayar", new { }, y => (int)y["IndirimYuzde"]! == 10),
             ("aylik", new { }, y => D(y, "aylar").Count == 12),
-            ("olu_stok", new { gun = 3 }, y => (int)y["gun"]! == 7),
-            ("dusuk_kar", new { esik = 10 }, y => D(y, "sonuclar").All(u => (decimal)u!["karOran"]! < 10)));
+            ("olu_stok", new { gun = 3 }, y => (int)y["gun"]! == 7 && Var(y, "sonuclar", u => (int)u["Id"]! == olu.Id) && !Var(y, "sonuclar", u => (int)u["Id"]! == urun.Id)),
+            ("dusuk_kar", new { esik = 10 }, y => Var(y, "sonuclar", u => (int)u["id"]! == dusuk.Id) && D(y, "sonuclar").All(u => (decimal)u!["karOran"]! < 10)));
         // A receipt that does not exist, and the branch report outside a chain, are answered with their message.
         foreach (var (tur, hata) in new[] { ("fis", "Fiş bulunamadı."), ("sube_rapor", "Şube raporu yalnızca genel merkezde alınabilir.") })
             Assert.Equal(("hata", hata), await tel.Yanit(tel.Iste(tur, new { fis = "YOK" })) is var y ? (y.Durum, (string?)y.Sonuc!["hata"]) : default);

@@ -45,6 +45,12 @@ public class ZincirTestleri
         var satir = Assert.Single((await gm.Rapor(DateTime.Today, DateTime.Today)).Satirlar);
         Assert.Equal(("02", "Çarşı", false, satis.Toplam, 1), (satir.Kod, satir.Ad, satir.VeriEski, satir.Ciro, satir.FisSayisi));
         Assert.NotNull(satir.SonVeri);
+        // The owner's phone paired with the head office gets the same report.
+        var tel = await TelefonTestleri.Eslestir(m, merkez);
+        var gun = DateTime.Today.ToString("yyyy-MM-dd");
+        var y = await tel.Yanit(tel.Iste("sube_rapor", new { bas = gun, bit = gun }));
+        var s = y.Sonuc!["subeler"]!.AsArray().Single()!;
+        Assert.Equal(("tamam", "02", "Çarşı", satis.Toplam, 1), (y.Durum, (string?)s["Kod"], (string?)s["Ad"], (decimal)s["Ciro"]!, (int)s["FisSayisi"]!));
 
         // Withdrawing a join request locally, then joining again with the same code.
         var davet = await gm.SubeDavetEt("03", "Sahil", false);
