@@ -47,11 +47,8 @@ public sealed partial class PatronIstekleri : IDisposable
             "       COALESCE(u.GuncellemeTarihi, u.OlusturmaTarihi) AS GuncellemeTarihi\n" +
             "FROM Urun u LEFT JOIN Tanim g ON g.Id=u.GrupId LEFT JOIN Tanim m ON m.Id=u.MarkaId LEFT JOIN Tanim br ON br.Id=u.BirimId\n" +
             "WHERE u.Id=@id AND u.Silindi=0", new { id }) ?? throw new IslemHatasi("Ürün bulunamadı (silinmiş olabilir).");
-        // Son 30 günün satışı: iadeler düşülür, kâr satırdaki maliyetle hesaplanır.
-        var satis = await c.QuerySingleAsync<SatisOzetSatiri>(
-            "SELECT TOTAL(CASE WHEN s.Tur=1 THEN ss.Miktar ELSE -ss.Miktar END) AS Miktar, TOTAL(CASE WHEN s.Tur=1 THEN ss.Tutar ELSE -ss.Tutar END) AS Tutar,\n" +
-            "       TOTAL(CASE WHEN s.Tur=1 THEN 1 ELSE -1 END * (ss.Tutar - ss.MaliyetFiyati * ss.Miktar)) AS Kar\n" +
-            "FROM SatisSatir ss JOIN Satis s ON s.Id=ss.SatisId WHERE ss.UrunId=@id AND s.Durum=1 AND s.Tarih>=@otuz", new { id, otuz = DateTime.Today.AddDays(-30) });
+        // Son 30 günün satışı.
+        var satis = await c.QuerySingleAsync<SatisOzetSatiri>(SatisOzetSecimi + "WHERE ss.UrunId=@id AND s.Durum=1 AND s.Tarih>=@otuz", new { id, otuz = DateTime.Today.AddDays(-30) });
         return new
         {
             id = u.Id, barkod = u.Barkod, ad = u.Ad, stokKodu = u.StokKodu, raf = u.RafNo, grup = u.Grup, marka = u.Marka, birim = u.Birim,

@@ -9,6 +9,12 @@ public sealed partial class PatronIstekleri
 {
     // Patron telefonunun raporları: dönem özeti, fişler, stok durumu ve şube raporu.
 
+    /// <summary>Satış satırlarının miktar, tutar ve kâr toplamı; iadeler düşülür, kâr satırdaki maliyetle.</summary>
+    private const string SatisOzetSecimi =
+        "SELECT TOTAL(CASE WHEN s.Tur=1 THEN ss.Miktar ELSE -ss.Miktar END) AS Miktar, TOTAL(CASE WHEN s.Tur=1 THEN ss.Tutar ELSE -ss.Tutar END) AS Tutar,\n" +
+        "       TOTAL(CASE WHEN s.Tur=1 THEN 1 ELSE -1 END * (ss.Tutar - ss.MaliyetFiyati * ss.Miktar)) AS Kar\n" +
+        "FROM SatisSatir ss JOIN Satis s ON s.Id=ss.SatisId ";
+
     /// <summary>Dönemin satış özeti, ödeme dağılımı ve kasiyerleri; tek gün için geçen haftanın aynı günü.</summary>
     private async Task<object> Rapor(JsonObject v)
     {
@@ -16,10 +22,7 @@ public sealed partial class PatronIstekleri
         var t = await Toplamlar(bas, son);
         var (satis, kasiyerler) = await _baglam.Vt.Oku(async c =>
         {
-            var s = await c.QuerySingleAsync<SatisOzetSatiri>(
-                "SELECT TOTAL(CASE WHEN s.Tur=1 THEN ss.Miktar ELSE -ss.Miktar END) AS Miktar, TOTAL(CASE WHEN s.Tur=1 THEN ss.Tutar ELSE -ss.Tutar END) AS Tutar,\n" +
-                "       TOTAL(CASE WHEN s.Tur=1 THEN 1 ELSE -1 END * (ss.Tutar - ss.MaliyetFiyati * ss.Miktar)) AS Kar\n" +
-                "FROM SatisSatir ss JOIN Satis s ON s.Id=ss.SatisId WHERE s.Durum=1 AND s.Tarih BETWEEN @bas AND @son", new { bas, son });
+            var s = await c.QuerySingleAsync<SatisOzetSatiri>(SatisOzetSecimi + "WHERE s.Durum=1 AND s.Tarih BETWEEN @bas AND @son", new { bas, son });
             var k = (await c.QueryAsync<KasiyerSatiri>(
                 "SELECT k.Id, k.AdSoyad AS Ad, COUNT(CASE WHEN s.Tur=1 THEN 1 END) AS Fis, COALESCE(SUM(CASE WHEN s.Tur=1 THEN s.Toplam END),0) AS Ciro,\n" +
                 "       COALESCE(SUM(CASE WHEN s.Tur=2 THEN s.Toplam END),0) AS Iade, COALESCE(SUM(CASE WHEN s.Tur=1 THEN s.IskontoTutari END),0) AS Iskonto,\n" +

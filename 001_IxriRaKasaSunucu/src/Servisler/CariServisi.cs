@@ -152,7 +152,7 @@ public sealed class CariServisi : ServisTabani, ICariServisi
                 _ => throw Hata("Bu işlem türü elle girilemez.")
             };
             // A payment type is kept only for collections and payments. Every other kind is stored
-            // as Belirsiz, so it never triggers the cash-day check.
+            // as Belirtilmedi, so it never triggers the cash-day check.
             var odemeTipi = i.Tur is CariHareketTur.Tahsilat or CariHareketTur.Odeme ? i.OdemeTipi : OdemeTipi.Belirtilmedi;
             var tarih = i.Tarih.HasValue ? Vt.Saniye(i.Tarih.Value) : Vt.Simdi();
 

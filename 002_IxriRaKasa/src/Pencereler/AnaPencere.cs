@@ -24,8 +24,6 @@ public sealed class AnaPencere : Window
     private readonly IkonButon _geri;
     private readonly IkonButon _lisans;
     private readonly List<KutucukTanimi> _kutucuklar;
-    /// <summary>The tiles' shortcut keys ("F2"), read once; a text that is no key gesture is skipped.</summary>
-    private readonly List<(KeyGesture Tus, KutucukTanimi Kutu)> _kisayollar = [];
     private readonly AnaMenuSayfasi _menu;
     private Sayfa? _sayfa;
     /// <summary>Set when the window closes for a user change rather than to end the program.</summary>
@@ -47,11 +45,6 @@ public sealed class AnaPencere : Window
         SetResourceReference(BackgroundProperty, "Zemin");
 
         _kutucuklar = Kutucuklar();
-        foreach (var t in _kutucuklar.Where(t => t.Kisayol is not null))
-        {
-            try { if (new KeyGestureConverter().ConvertFromInvariantString(t.Kisayol) is KeyGesture g) _kisayollar.Add((g, t)); }
-            catch (Exception ex) when (ex is NotSupportedException or ArgumentException) { }
-        }
         // Deep links of the menu's alerts: each opens its tile's screen, then takes the page's own
         // step (the critical-stock filter, the accounts with a balance; the Lisans tile opens the
         // settings on their licence tab itself).
@@ -152,13 +145,13 @@ public sealed class AnaPencere : Window
     ];
 
     private static KutucukTanimi Kutu(string grup, string baslik, PackIconKind ikon, Action eylem, Yetki yetki = Yetki.Yok,
-        bool genis = false, string? kisayol = null, string? canliAnahtar = null, bool gizli = false)
-        => new(grup, baslik, ikon, AnaMenuSayfasi.GrupRengi(grup), eylem, yetki, genis, kisayol!, canliAnahtar!, gizli);
+        string? canliAnahtar = null, bool gizli = false)
+        => new(grup, baslik, ikon, AnaMenuSayfasi.GrupRengi(grup), eylem, yetki, CanliAnahtar: canliAnahtar!, Gizli: gizli);
 
     /// <summary>Bir sayfayı açan kutucuk: her tıklamada sayfa yeniden kurulur ve başlığını kutucuktan alır.</summary>
     private KutucukTanimi SayfaKutusu(string grup, string baslik, PackIconKind ikon, Func<Sayfa> sayfa, Yetki yetki = Yetki.Yok,
-        bool genis = false, string? kisayol = null, string? canliAnahtar = null)
-        => Kutu(grup, baslik, ikon, () => SayfaGoster(sayfa(), baslik, ikon), yetki, genis, kisayol, canliAnahtar);
+        string? canliAnahtar = null)
+        => Kutu(grup, baslik, ikon, () => SayfaGoster(sayfa(), baslik, ikon), yetki, canliAnahtar);
 
     /// <summary>Başlığı verilen kutucuğun eylemini çalıştırır; kutucuk yoksa ya da kullanıcının yetkisi yoksa bir şey yapmaz.</summary>
     private void KutuAc(string baslik)
@@ -167,7 +160,7 @@ public sealed class AnaPencere : Window
     }
 
     /// <summary>Sayfayı pencerede gösterir; başlığı ve ikonu verilenlerdir, alt başlığı sayfanın kendisinden.</summary>
-    public T SayfaGoster<T>(T sayfa, string baslik, PackIconKind ikon) where T : Sayfa
+    private T SayfaGoster<T>(T sayfa, string baslik, PackIconKind ikon) where T : Sayfa
     {
         // The outgoing screen's last look is kept for support tickets (DestekEki).
         if (_sayfa is { } eski && IsLoaded) EkranHafizasi.Sakla(this, eski.Baslik);
@@ -231,15 +224,8 @@ public sealed class AnaPencere : Window
 
     private void TusBasildi(object sender, KeyEventArgs e)
     {
-        // The page gets the key first (Ctrl+F on the menu); then the tiles' shortcut keys.
-        if (_sayfa?.TusIsle(e) == true) { e.Handled = true; return; }
-        foreach (var (tus, t) in _kisayollar)
-        {
-            if (!tus.Matches(null, e) || !Durum.Yetkili(t.Yetki)) continue;
-            e.Handled = true;
-            t.Eylem();
-            return;
-        }
+        // The page gets the key first (Ctrl+F on the menu).
+        if (_sayfa?.TusIsle(e) == true) e.Handled = true;
     }
 
     /// <summary>Diğer pencereleri kapatır; biri kapanmayı reddederse (satış sürerken) false.</summary>

@@ -614,7 +614,7 @@ namespace IxriRa.Kasa.Pencereler
                 miktar.Text = "1";
                 barkod.Focus();
             };
-            var adminEditor = Durum.Yetkili(Yetki.UrunGirisi);
+            var adminEditor = Durum.Yetkili(Yetki.UrunResmi);
             // The context menu exists only for keys in a real group. Its items depend on the
             // rights held.
             if (g is not null && (Durum.Yetkili(Yetki.UrunGirisi) || adminEditor))

@@ -1,11 +1,13 @@
 using System.Windows;
 using System.Windows.Media;
+using IxriRa.Kasa.Core.Yardimcilar;
 
 namespace IxriRa.Kasa.Yazdirma;
 
 /// <summary>
-/// Barkod çizimi: 12-13 haneli sayı EAN-13 (13. hane denetim hanesi), diğer her şey Code 128
-/// (çift sayıda rakam C kümesiyle, başka metin B kümesiyle). Çubuklar verilen alanı boydan boya doldurur.
+/// Barkod çizimi: 12-13 haneli sayı EAN-13 (13. hane denetim hanesi), geçerli 8 haneli sayı EAN-8,
+/// diğer her şey Code 128 (çift sayıda rakam C kümesiyle, başka metin B kümesiyle). Çubuklar
+/// verilen alanı boydan boya doldurur.
 /// </summary>
 public static class BarkodCizici
 {
@@ -33,7 +35,7 @@ public static class BarkodCizici
     public static ImageSource Cizim(string veri, double genislik, double yukseklik)
     {
         veri = (veri ?? "").Trim();
-        var moduller = Ean13(veri) ?? Code128(veri);
+        var moduller = Ean(veri) ?? Code128(veri);
         var grup = new GeometryGroup();
         double m = genislik / moduller.Length;
         for (int i = 0; i < moduller.Length; i++)
@@ -53,24 +55,24 @@ public static class BarkodCizici
         return resim;
     }
 
-    private static bool[]? Ean13(string v)
+    /// <summary>EAN-13 (12 haneye denetim hanesi eklenir) ya da EAN-8; geçerli değilse null.</summary>
+    private static bool[]? Ean(string v)
     {
-        if (v.Length is not (12 or 13) || !v.All(char.IsAsciiDigit)) return null;
-        int toplam = 0;
-        for (int i = 0; i < 12; i++) toplam += (v[i] - '0') * (i % 2 == 0 ? 1 : 3);
-        char denetim = (char)('0' + (10 - toplam % 10) % 10);
-        if (v.Length == 13 && v[12] != denetim) return null;
-        v = v[..12] + denetim;
+        if (v.Length == 12 && v.All(char.IsAsciiDigit)) v = BarkodYardimci.Ean13Tamamla(v);
+        var ean8 = BarkodYardimci.Ean8Gecerli(v);
+        if (!ean8 && !BarkodYardimci.Ean13Gecerli(v)) return null;
 
         static string Ters(string s) => new(s.Select(c => c == '0' ? '1' : '0').ToArray());
+        // EAN-8: four L and four R digits. EAN-13: the first digit picks the L/G order of the next six.
+        int bas = ean8 ? 0 : 1, yari = ean8 ? 4 : 6;
         var b = new System.Text.StringBuilder("101");
-        for (int i = 1; i <= 6; i++)
+        for (int i = 0; i < yari; i++)
         {
-            var l = EanL[v[i] - '0'];
-            b.Append(EanSira[v[0] - '0'][i - 1] == 'L' ? l : new string(Ters(l).Reverse().ToArray()));
+            var l = EanL[v[bas + i] - '0'];
+            b.Append(ean8 || EanSira[v[0] - '0'][i] == 'L' ? l : new string(Ters(l).Reverse().ToArray()));
         }
         b.Append("01010");
-        for (int i = 7; i <= 12; i++) b.Append(Ters(EanL[v[i] - '0']));
+        for (int i = bas + yari; i < v.Length; i++) b.Append(Ters(EanL[v[i] - '0']));
         b.Append("101");
         return b.ToString().Select(c => c == '1').ToArray();
     }
