@@ -245,7 +245,7 @@ WHERE Id=@Id", p, t);
                 }
                 // A stock change from the product card is applied only if the user has stock
                 // rights. Without them, the other fields save but the stock stays the same.
-                if (mevcut.Stok != u.Stok && O.Yetkili(Yetki.Stoklar))
+                if (mevcut.Stok != u.Stok && O.Yetkili(Yetki.StokSayim))
                     await StokHareketiEkle(c, t, id, StokHareketTur.Duzeltme, u.Stok - mevcut.Stok, u.AlisFiyati, null, null, "Ürün kartından stok düzeltme");
             }
 
@@ -626,7 +626,7 @@ SELECT last_insert_rowid();",
     EtiketBekliyor = CASE WHEN SatisFiyati1<>@SatisFiyati1 THEN 1 ELSE EtiketBekliyor END, GuncellemeTarihi=@T
 WHERE Id=@Id",
                             new { mevcut.Id, u.Ad, u.StokKodu, u.RafNo, u.GrupId, u.MarkaId, u.BirimId, u.AlisFiyati, u.SatisFiyati1, u.SatisFiyati2, u.SatisFiyati3, u.KdvOrani, u.AsgariStok, arama, T = Vt.Simdi() }, t);
-                        if (u.Stok != mevcut.Stok && O.Yetkili(Yetki.Stoklar))
+                        if (u.Stok != mevcut.Stok && O.Yetkili(Yetki.StokSayim))
                             await StokHareketiEkle(c, t, mevcut.Id, StokHareketTur.Duzeltme, u.Stok - mevcut.Stok, u.AlisFiyati, null, null, "Excel'den aktarım");
                         var eskiAnahtar = AdAnahtari(mevcut.Ad);
                         if (adlar.TryGetValue(eskiAnahtar, out var eski) && eski.Id == mevcut.Id)

@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Windows;
 using IxriRa.Kasa.Core.Rpc;
+using IxriRa.Kasa.Kontroller;
 using IxriRa.Kasa.Pencereler;
 
 namespace IxriRa.Kasa.Altyapi;
@@ -38,20 +39,31 @@ public static class Mesaj
         Hata(hata.Message, "Beklenmeyen hata");
     }
 
-    /// <summary>Evet/hayır sorusu; <paramref name="tehlikeli"/> ise evet düğmesi kırmızıdır.</summary>
-    public static bool Sor(string mesaj, string baslik = "Onay", string evet = "Evet", string hayir = "Vazgeç", bool tehlikeli = false)
-        => Goster(baslik, mesaj, tehlikeli ? MesajTuru.Hata : MesajTuru.Soru, evet, hayir) == 0;
+    /// <summary>Evet/hayır sorusu; <paramref name="tehlikeli"/> ise evet düğmesi kırmızıdır;
+    /// <paramref name="varsayilanEvet"/> false ise Enter hayır düğmesine basar.</summary>
+    public static bool Sor(string mesaj, string baslik = "Onay", string evet = "Evet", string hayir = "Vazgeç", bool tehlikeli = false, bool varsayilanEvet = true)
+        => Goster(baslik, mesaj, tehlikeli ? MesajTuru.Hata : MesajTuru.Soru, [evet, hayir], varsayilanEvet ? 0 : 1) == 0;
 
     /// <summary>Seçilen düğmenin sırası; pencere düğmeye basılmadan kapanırsa -1.</summary>
     public static int Secenek(string baslik, string mesaj, params string[] secenekler)
         => Goster(baslik, mesaj, MesajTuru.Soru, secenekler);
 
     private static int Goster(string baslik, string mesaj, MesajTuru tur, params string[] dugmeler)
+        => Goster(baslik, mesaj, tur, dugmeler, 0);
+
+    /// <param name="varsayilan">The button that Enter presses and that has the first focus.</param>
+    private static int Goster(string baslik, string mesaj, MesajTuru tur, string[] dugmeler, int varsayilan)
     {
         // Windows are built on the UI thread only, so calls from other threads are handed to it.
         if (Application.Current?.Dispatcher is { } d && !d.CheckAccess())
-            return d.Invoke(() => Goster(baslik, mesaj, tur, dugmeler));
+            return d.Invoke(() => Goster(baslik, mesaj, tur, dugmeler, varsayilan));
         var pencere = new MesajPenceresi(baslik, mesaj, tur, dugmeler);
+        if (varsayilan > 0 && pencere.dugmeler.Children[varsayilan] is IkonButon dugme)
+        {
+            ((IkonButon)pencere.dugmeler.Children[0]).IsDefault = false;
+            dugme.IsDefault = true;
+            pencere.Loaded += (_, _) => dugme.Focus();
+        }
         pencere.ShowDialog();
         return pencere.Secilen;
     }

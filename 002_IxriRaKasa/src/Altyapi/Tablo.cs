@@ -41,9 +41,15 @@ public static class Tablo
         return kolon;
     }
 
-    /// <summary>Sağa yaslı, iki ondalıklı para sütunu.</summary>
-    public static DataGridTextColumn Para(this DataGrid tablo, string baslik, string yol, double genislik = 100, bool kalin = false)
-        => tablo.Kolon(baslik, yol, genislik, "N2", Hiza.Sag, kalin);
+    /// <summary>Sağa yaslı, iki ondalıklı para sütunu; <paramref name="ozelRenk"/> ise tutar işaretine
+    /// göre renklenir (<see cref="IsaretRengi"/>: eksi → Tehlike).</summary>
+    public static DataGridTextColumn Para(this DataGrid tablo, string baslik, string yol, double genislik = 100, bool kalin = false, bool ozelRenk = true)
+    {
+        var kolon = tablo.Kolon(baslik, yol, genislik, "N2", Hiza.Sag, kalin);
+        if (ozelRenk)
+            kolon.ElementStyle.Setters.Add(new Setter(TextBlock.ForegroundProperty, new Binding(yol) { Converter = new IsaretRengi() }));
+        return kolon;
+    }
 
     /// <summary>Tablonun görünen sütunlarını ekrandaki sırasıyla, bütün satırlarıyla Excel'e yazar
     /// ve kaydedilen dosyayı açar.</summary>

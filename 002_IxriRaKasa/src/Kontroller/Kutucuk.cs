@@ -18,7 +18,7 @@ public class Kutucuk : Button
                 (d, e) => AutomationProperties.SetName(d, (e.NewValue as string) ?? "")));
     public static readonly DependencyProperty IkonProperty =
         DependencyProperty.Register(nameof(Ikon), typeof(PackIconKind), typeof(Kutucuk),
-            new PropertyMetadata(PackIconKind.SquareOutline));
+            new PropertyMetadata((PackIconKind)423));
     public static readonly DependencyProperty BilgiProperty =
         DependencyProperty.Register(nameof(Bilgi), typeof(string), typeof(Kutucuk));
     public static readonly DependencyProperty BuyukBilgiProperty =

@@ -15,7 +15,7 @@ public class Sayfa : UserControl
 
     public string? AltBaslik { get; set; }
     public string Baslik { get; set; } = "";
-    public PackIconKind Ikon { get; set; } = PackIconKind.FileDocumentOutline;
+    public PackIconKind Ikon { get; set; } = (PackIconKind)2917;
 
     public Sayfa()
     {

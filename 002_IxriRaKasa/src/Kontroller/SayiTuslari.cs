@@ -60,8 +60,8 @@ public class SayiTuslari : Grid
         // Throws if the "BtnTus" resource is absent from application resources, so the pad cannot
         // be built without it.
         var stil = (Style)Application.Current.FindResource("BtnTus");
-        const PackIconKind SilIkonu = PackIconKind.ArrowLeft;
-        const PackIconKind EnterIkonu = PackIconKind.KeyboardReturn;
+        const PackIconKind SilIkonu = (PackIconKind)713;
+        const PackIconKind EnterIkonu = (PackIconKind)4118;
         foreach (var (tus, sat, sut, span) in tuslar)
         {
             var btn = new IkonButon { Style = stil };

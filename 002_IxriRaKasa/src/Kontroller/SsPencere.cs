@@ -12,7 +12,7 @@ namespace IxriRa.Kasa.Kontroller;
 public class SsPencere : Window
 {
     public static readonly DependencyProperty IkonProperty =
-        DependencyProperty.Register(nameof(Ikon), typeof(MaterialDesignThemes.Wpf.PackIconKind), typeof(SsPencere), new PropertyMetadata(MaterialDesignThemes.Wpf.PackIconKind.CashRegister));
+        DependencyProperty.Register(nameof(Ikon), typeof(MaterialDesignThemes.Wpf.PackIconKind), typeof(SsPencere), new PropertyMetadata((MaterialDesignThemes.Wpf.PackIconKind)414));
 
     public static readonly DependencyProperty AltBaslikProperty =
         DependencyProperty.Register(nameof(AltBaslik), typeof(string), typeof(SsPencere), new PropertyMetadata(null));

@@ -103,6 +103,14 @@ public sealed class AnaPencere : Window
             CanliBildirim.Baslat();
             if (Durum.Istemci is { } istemci) _ = AgKesif.KimlikSirriniGuncelle(istemci);
             Guncelleyici.Baslat();
+            // The branch set-up chosen at first run (1: head office, 2: joining a chain) opens
+            // the Şubeler screen after the first login, once.
+            if (Durum.Yerel.SubeKurulumu is 1 or 2)
+            {
+                Durum.Yerel.SubeKurulumu = 0;
+                Durum.Yerel.Kaydet();
+                KutuAc("Şubeler");
+            }
         };
     }
 

@@ -37,10 +37,10 @@ public sealed class FislerSayfasi : TabloSayfasi
         Tablo.Kolon("Tür", nameof(SatisOzet.TurAdi), 60);
         Tablo.Kolon("Ödeme", nameof(SatisOzet.OdemeAdi), 100);
         Tablo.Kolon("Kalem", nameof(SatisOzet.SatirSayisi), 60, hiza: Altyapi.Tablo.Hiza.Orta);
-        Tablo.Para("İndirim", nameof(SatisOzet.IskontoTutari), 90);
+        Tablo.Para("İndirim", nameof(SatisOzet.IskontoTutari), 90, ozelRenk: false);
         Tablo.Para("Toplam", nameof(SatisOzet.Toplam), 110);
         // The profit column is added only for users with profit viewing rights.
-        if (Durum.Yetkili(Yetki.Raporlar)) Tablo.Para("Kâr", nameof(SatisOzet.Kar), 90);
+        if (Durum.Yetkili(Yetki.Raporlar)) Tablo.Para("Kâr", nameof(SatisOzet.Kar), 90, ozelRenk: false);
         Tablo.Kolon("Durum", nameof(SatisOzet.DurumAdi), 70);
         Tablo.Kolon("e-Belge", nameof(SatisOzet.EBelgeDurum), 90);
     }

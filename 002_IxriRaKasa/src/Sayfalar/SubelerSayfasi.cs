@@ -418,7 +418,7 @@ public sealed class SubelerSayfasi : Sayfa
             "Bu bilgisayar aynı zamanda satış yapan bir mağazanın ana kasası mı?\n\n" +
             "Evet: bu mağazanın cirosu da şube karşılaştırmasında yer alır.\n" +
             "Hayır: bu bilgisayar yalnızca yönetim (büro) bilgisayarıdır.",
-            "Genel merkez", "Evet, satış da yapıyor", "Hayır, yalnızca yönetim");
+            "Genel merkez", "Evet, satış da yapıyor", "Hayır, yalnızca yönetim", varsayilanEvet: false);
 
         string? mağza = null;
         if (satis)
@@ -466,7 +466,7 @@ public sealed class SubelerSayfasi : Sayfa
         if (!Mesaj.Sor(
             "Bu işlem genel merkez bilgisayarı değiştiğinde (arıza, yeni bilgisayar) kullanılır: bu kurulum genel merkez olur, eski genel merkez bilgisayarı zincirden çıkar.\n\n" +
             "Zincir numarası ve kurtarma kodu, zincir kurulurken verilen çıktıda yazar.",
-            "Genel merkezi geri al", "Devam", "Vazgeç"))
+            "Genel merkezi geri al", "Devam", "Vazgeç", varsayilanEvet: false))
         {
             return;
         }
@@ -705,7 +705,7 @@ public sealed class SubelerSayfasi : Sayfa
     private async Task YeniKurtarma()
     {
         if (!Mesaj.Sor("Yeni kurtarma kodu oluşturulsun mu?\n\nEski kurtarma kodu geçersiz olur. Kodunuzu kaybettiyseniz ya da başkasının gördüğünü düşünüyorsanız yenileyin.",
-            "Kurtarma kodu", "Yeni kod oluştur", "Vazgeç"))
+            "Kurtarma kodu", "Yeni kod oluştur", "Vazgeç", varsayilanEvet: false))
         {
             return;
         }

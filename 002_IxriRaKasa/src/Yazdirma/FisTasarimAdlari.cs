@@ -46,37 +46,38 @@ public static class FisTasarimAdlari
     };
 
     /// <summary>
-    /// Any unlisted type gets the fallback icon.
+    /// The icons are numeric PackIconKind values, so they depend on the enum numbering of the
+    /// MaterialDesignThemes version in use. Any unlisted type gets the fallback icon.
     /// </summary>
     public static PackIconKind Ikon(FisBlokTuru t) => t switch
     {
-        FisBlokTuru.Logo => PackIconKind.Image,
-        FisBlokTuru.FirmaAdi => PackIconKind.Storefront,
-        FisBlokTuru.Unvan => PackIconKind.OfficeBuilding,
-        FisBlokTuru.Adres => PackIconKind.Crosshairs,
-        FisBlokTuru.Telefon => PackIconKind.Telephone,
-        FisBlokTuru.VergiBilgisi => PackIconKind.FileDocumentOutline,
-        FisBlokTuru.Metin => PackIconKind.FormatText,
-        FisBlokTuru.Cizgi => PackIconKind.Minus,
-        FisBlokTuru.Bosluk => PackIconKind.SquareOutline,
-        FisBlokTuru.FisBasligi => PackIconKind.FormatTitle,
-        FisBlokTuru.TarihSaat => PackIconKind.Clock,
-        FisBlokTuru.FisNoKasa => PackIconKind.Pound,
-        FisBlokTuru.Kasiyer => PackIconKind.AccountTie,
-        FisBlokTuru.Musteri => PackIconKind.Account,
-        FisBlokTuru.Urunler => PackIconKind.ClipboardList,
-        FisBlokTuru.AraToplamIndirim => PackIconKind.Percent,
-        FisBlokTuru.Toplam => PackIconKind.CurrencyTry,
-        FisBlokTuru.AdetKdv => PackIconKind.Numeric,
-        FisBlokTuru.KdvDokumu => PackIconKind.ReceiptText,
-        FisBlokTuru.Odemeler => PackIconKind.CreditCardOutline,
-        FisBlokTuru.ParaUstu => PackIconKind.Cash,
-        FisBlokTuru.MusteriBakiyesi => PackIconKind.AccountBoxOutline,
-        FisBlokTuru.FisBarkodu => PackIconKind.Barcode,
-        FisBlokTuru.BilgiNotu => PackIconKind.InformationOutline,
-        FisBlokTuru.OkcFisNo => PackIconKind.CashRegister,
-        FisBlokTuru.QrKod => PackIconKind.Link,
-        _ => PackIconKind.Shape
+        FisBlokTuru.Logo => (PackIconKind)3949,
+        FisBlokTuru.FirmaAdi => (PackIconKind)6410,
+        FisBlokTuru.Unvan => (PackIconKind)2490,
+        FisBlokTuru.Adres => (PackIconKind)4440,
+        FisBlokTuru.Telefon => (PackIconKind)5251,
+        FisBlokTuru.VergiBilgisi => (PackIconKind)1422,
+        FisBlokTuru.Metin => (PackIconKind)3339,
+        FisBlokTuru.Cizgi => (PackIconKind)4621,
+        FisBlokTuru.Bosluk => (PackIconKind)533,
+        FisBlokTuru.FisBasligi => (PackIconKind)3353,
+        FisBlokTuru.TarihSaat => (PackIconKind)1271,
+        FisBlokTuru.FisNoKasa => (PackIconKind)5393,
+        FisBlokTuru.Kasiyer => (PackIconKind)103,
+        FisBlokTuru.Musteri => (PackIconKind)119,
+        FisBlokTuru.Urunler => (PackIconKind)3308,
+        FisBlokTuru.AraToplamIndirim => (PackIconKind)5824,
+        FisBlokTuru.Toplam => (PackIconKind)6068,
+        FisBlokTuru.AdetKdv => (PackIconKind)2169,
+        FisBlokTuru.KdvDokumu => (PackIconKind)5208,
+        FisBlokTuru.Odemeler => (PackIconKind)1548,
+        FisBlokTuru.ParaUstu => (PackIconKind)1551,
+        FisBlokTuru.MusteriBakiyesi => (PackIconKind)5837,
+        FisBlokTuru.FisBarkodu => (PackIconKind)763,
+        FisBlokTuru.BilgiNotu => (PackIconKind)3988,
+        FisBlokTuru.OkcFisNo => (PackIconKind)1552,
+        FisBlokTuru.QrKod => (PackIconKind)5537,
+        _ => (PackIconKind)3738
     };
 
     /// <summary>Seçili blokun Metin kutusuna ipucu (placeholder); bloğun Metin'i kullanmıyorsa null.</summary>

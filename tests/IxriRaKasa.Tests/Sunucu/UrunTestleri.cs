@@ -376,6 +376,10 @@ public class UrunTestleri
         (kart.Stok, kart.SatisFiyati1) = (50, 12);
         await giris.Kaydet(kart);
         Assert.Equal((5m, 12m), ((await u.Getir(id)).Stok, (await u.Getir(id)).SatisFiyati1));
+        // The right that StokDuzelt asks for lets the card's stock edit through.
+        var sayimci = await Kullanici(s, "sayim", Yetki.UrunGirisi | Yetki.StokSayim);
+        await sayimci.Kaydet(kart);
+        Assert.Equal(50m, (await u.Getir(id)).Stok);
         await Assert.ThrowsAsync<YetkiHatasi>(() => giris.TopluFiyatDegistir(new TopluFiyatIstek { Deger = 5 }));
         await Assert.ThrowsAsync<YetkiHatasi>(() => giris.ResimKaydet(id, [1]));
     }
