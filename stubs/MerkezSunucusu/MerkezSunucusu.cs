@@ -33,12 +33,12 @@ public sealed class MerkezSunucusu : IAsyncDisposable
 
     private MerkezSunucusu(WebApplication app) => _app = app;
 
-    /// <summary>Starts the stand-in on loopback (port 0: any free port).</summary>
-    public static async Task<MerkezSunucusu> Baslat(int port = 0)
+    /// <summary>Starts the stand-in on loopback, on any free port.</summary>
+    public static async Task<MerkezSunucusu> Baslat()
     {
         var b = WebApplication.CreateSlimBuilder();
         b.Logging.ClearProviders();
-        b.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
+        b.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0));
         var app = b.Build();
         var m = new MerkezSunucusu(app);
         app.MapPost("/merkez.php", m.Karsila);
@@ -134,7 +134,6 @@ public sealed class MerkezSunucusu : IAsyncDisposable
     private static JsonObject Ekle(List<JsonNode> liste, JsonArray yeni)
     {
         foreach (var x in yeni) liste.Add(x!.DeepClone());
-        if (liste.Count > 200) liste.RemoveRange(0, liste.Count - 200);
         return new();
     }
     private static string Hex(int bayt) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bayt)).ToLowerInvariant();
@@ -146,8 +145,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
     private sealed class Kurulum
     {
         public string No = "", Makine = "", Gizli = "";
-        public string? Firma;
-        public int Kayit, Yokla;
+        public int Kayit;
         public JsonNode? Bilgi;
         public List<JsonNode> Hatalar = [], Sonuclar = [], Canli = [];
         public List<(string Id, string Belge)> Komutlar = [];
@@ -162,7 +160,6 @@ public sealed class MerkezSunucusu : IAsyncDisposable
         if (_kurulumlar.TryGetValue(no, out var k) && k.Makine != makine)
             throw new Red("Bu kurulum numarası başka bir bilgisayara ait.", "makine");
         k ??= _kurulumlar[no] = new Kurulum { No = no, Makine = makine };
-        k.Firma = S(f, "firma");
         k.Kayit++;
         k.Gizli = Hex(32);
         return new() { ["gizli"] = k.Gizli };
@@ -174,13 +171,13 @@ public sealed class MerkezSunucusu : IAsyncDisposable
 
     private JsonObject Yokla(Kurulum k, Dictionary<string, string> f)
     {
-        k.Yokla++;
         k.Bilgi = JsonNode.Parse(A(f, "bilgi"));
         var cihazlar = _cihazlar.Values.Where(x => x.KurulumNo == k.No).ToList();
         return new()
         {
             ["okunmamis"] = _talepler.Values.Count(t => t.KurulumNo == k.No && t.Okunmamis > 0),
-            ["cep"] = new JsonObject { ["cihaz"] = cihazlar.Count, ["izleniyor"] = cihazlar.Any(x => x.Izliyor) },
+            // A paired phone is taken to be watching.
+            ["cep"] = new JsonObject { ["cihaz"] = cihazlar.Count, ["izleniyor"] = cihazlar.Count > 0 },
             ["zincir"] = new JsonObject { ["bekleyen"] = ZincirBekleyen(k.No) },
             // Commands stay until their result comes back.
             ["komutlar"] = Dizi(k.Komutlar.Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["belge"] = x.Belge })),
@@ -270,9 +267,10 @@ public sealed class MerkezSunucusu : IAsyncDisposable
 
     private sealed class Cihaz
     {
-        public string Id = "", KurulumNo = "", Ad = "", Platform = "", Kod = "";
+        public string Id = "", KurulumNo = "", Ad = "", Kod = "";
+        public string? Platform;
+        public bool Bildirim;
         public DateTime Olusturma, SonGorulme;
-        public bool Izliyor = true;
     }
     private sealed class Istek
     {
@@ -304,7 +302,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
     private static JsonNode CihazJson(Cihaz c) => new JsonObject
     {
         ["id"] = c.Id, ["ad"] = c.Ad, ["platform"] = c.Platform, ["olusturma"] = Z(c.Olusturma),
-        ["son_gorulme"] = Z(c.SonGorulme), ["bildirim"] = false, ["kod"] = c.Kod,
+        ["son_gorulme"] = Z(c.SonGorulme), ["bildirim"] = c.Bildirim, ["kod"] = c.Kod,
     };
 
     private JsonObject CihazSil(Kurulum k, string id)
@@ -321,7 +319,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
         return new()
         {
             ["cihaz"] = cihazlar.Count,
-            ["izleniyor"] = cihazlar.Values.Any(x => x.Izliyor),
+            ["izleniyor"] = cihazlar.Count > 0,
             ["istekler"] = Dizi(_istekler.Values.Where(i => i.Yanit == null && cihazlar.ContainsKey(i.CihazId)).Select(i => (JsonNode)new JsonObject
             {
                 ["id"] = i.Id, ["tur"] = i.Tur, ["veri"] = i.Veri, ["cihaz_ad"] = cihazlar[i.CihazId].Ad,
@@ -364,15 +362,15 @@ public sealed class MerkezSunucusu : IAsyncDisposable
     }
 
     // Telefon (the test's phone) reaches the state through these.
-    internal (string Id, string Kod) Eslestir(string kod, string ad)
+    internal string Eslestir(string kod, string ad, string? platform, bool bildirim)
     {
         lock (_kilit)
         {
             if (!_eslesmeKodlari.Remove(kod, out var e) || e.Bitis < DateTime.Now)
                 throw new InvalidOperationException("Eşleşme kodu geçersiz ya da süresi dolmuş.");
-            var c = new Cihaz { Id = YeniId(), KurulumNo = e.KurulumNo, Ad = ad, Platform = "test", Kod = kod, Olusturma = DateTime.Now, SonGorulme = DateTime.Now };
+            var c = new Cihaz { Id = YeniId(), KurulumNo = e.KurulumNo, Ad = ad, Platform = platform, Bildirim = bildirim, Kod = kod, Olusturma = DateTime.Now, SonGorulme = DateTime.Now };
             _cihazlar[c.Id] = c;
-            return (c.Id, c.Kod);
+            return c.Id;
         }
     }
 
@@ -416,11 +414,6 @@ public sealed class MerkezSunucusu : IAsyncDisposable
             o.Cihaz = c;
             o.Karar = karar;
         }
-    }
-
-    internal void Izle(string cihazId, bool izliyor)
-    {
-        lock (_kilit) CihazGerekli(cihazId).Izliyor = izliyor;
     }
 
     internal List<JsonNode> CanliAkisi(string cihazId)
@@ -637,7 +630,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
 
     private JsonObject PaketListele((Zincir Z, Uye U) m) => new()
     {
-        ["paketler"] = Dizi(Gelenler(m).Take(50).Select(p => (JsonNode)new JsonObject { ["id"] = p.Id, ["gonderen_kodu"] = p.Gonderen })),
+        ["paketler"] = Dizi(Gelenler(m).Select(p => (JsonNode)new JsonObject { ["id"] = p.Id, ["gonderen_kodu"] = p.Gonderen })),
     };
 
     private JsonObject PaketAl((Zincir Z, Uye U) m, string id) =>
@@ -664,16 +657,14 @@ public sealed class MerkezSunucusu : IAsyncDisposable
 
     // ---------- testler için ----------
 
-    public sealed record KurulumBilgisi(string No, string? Firma, int KayitSayisi, int YoklaSayisi, JsonNode? Bilgi,
-        JsonNode[] Hatalar, JsonNode[] Sonuclar, JsonNode[] CanliAkisi);
+    public sealed record KurulumBilgisi(string No, int KayitSayisi, JsonNode? Bilgi, JsonNode[] Hatalar, JsonNode[] Sonuclar);
 
     /// <summary>What the stand-in knows of each install (a copy).</summary>
     public List<KurulumBilgisi> Kurulumlar()
     {
         lock (_kilit)
-            return _kurulumlar.Values.Select(k => new KurulumBilgisi(k.No, k.Firma, k.Kayit, k.Yokla, k.Bilgi?.DeepClone(),
-                k.Hatalar.Select(x => x.DeepClone()).ToArray(), k.Sonuclar.Select(x => x.DeepClone()).ToArray(),
-                k.Canli.Select(x => x.DeepClone()).ToArray())).ToList();
+            return _kurulumlar.Values.Select(k => new KurulumBilgisi(k.No, k.Kayit, k.Bilgi?.DeepClone(),
+                k.Hatalar.Select(x => x.DeepClone()).ToArray(), k.Sonuclar.Select(x => x.DeepClone()).ToArray())).ToList();
     }
 
     /// <summary>Puts a command document into the install's next yokla answers, until its result comes.</summary>
@@ -689,13 +680,13 @@ public sealed class MerkezSunucusu : IAsyncDisposable
             TalepYanit(_talepler[talepId.ToString()], new() { ["metin"] = metin, ["ad"] = "Destek" }, "ixrira");
     }
 
-    /// <summary>Pairs a phone from the till's QR text (ixrira-patron://eslestir?m=..&amp;k=..&amp;s=..).</summary>
-    public Telefon TelefonEslestir(string qrMetni, string ad = "Test telefonu")
+    /// <summary>Pairs a phone from the till's QR text (ixrira-patron://eslestir?m=..&amp;k=..&amp;s=..);
+    /// the phone tells its name, platform and whether its notifications are on.</summary>
+    public Telefon TelefonEslestir(string qrMetni, string ad = "Test telefonu", string? platform = null, bool bildirim = false)
     {
         var q = QueryHelpers.ParseQuery(new Uri(qrMetni).Query);
         if (q["m"].ToString().TrimEnd('/') != Adres.TrimEnd('/'))
             throw new InvalidOperationException("QR başka bir merkez adresi gösteriyor: " + q["m"]);
-        var (id, kod) = Eslestir(q["k"].ToString(), ad);
-        return new Telefon(this, id, kod, q["s"].ToString());
+        return new Telefon(this, Eslestir(q["k"].ToString(), ad, platform, bildirim), q["s"].ToString());
     }
 }

@@ -18,14 +18,11 @@ public sealed class Telefon
     private readonly Dictionary<string, string> _nonce = [];
 
     public string Id { get; }
-    /// <summary>The pairing code the phone was paired with (the till's key for its record).</summary>
-    public string Kod { get; }
 
-    internal Telefon(MerkezSunucusu m, string id, string kod, string sirHex)
+    internal Telefon(MerkezSunucusu m, string id, string sirHex)
     {
         _m = m;
         Id = id;
-        Kod = kod;
         _sir = Convert.FromHexString(sirHex);
     }
 
@@ -73,9 +70,6 @@ public sealed class Telefon
         var imza = Imzala($"{t}\n{n}\nonay\n{onayId}\n{karar}\n{veri["r"]}\n{veri["ozet"]}");
         _m.KararVer(Id, onayId, new JsonObject { ["karar"] = karar, ["t"] = t, ["n"] = n, ["imza"] = imza });
     }
-
-    /// <summary>Opens or closes the live view (the head office reports it to the till as "izleniyor").</summary>
-    public void Izle(bool izliyor) => _m.Izle(Id, izliyor);
 
     /// <summary>The live feed posts ("canli") the phone's till has sent, oldest first.</summary>
     public List<JsonNode> Akis() => _m.CanliAkisi(Id);

@@ -2,7 +2,6 @@
 -- Yeni veritabanında tamamı tek işlemde çalışır; işlem içinde çalışamayan komut (PRAGMA journal_mode,
 -- VACUUM) bu dosyaya yazılmaz.
 -- Saklama: tarih TEXT 'yyyy-MM-dd HH:mm:ss', tutar REAL, bool INTEGER 0/1, enum INTEGER.
--- Kullanıcı ve kasa sütunlarına yabancı anahtar konmaz: telefon işlemleri 0 yazar.
 
 -- Ayarlar (anahtar/değer)
 CREATE TABLE IF NOT EXISTS Ayar (
@@ -26,12 +25,11 @@ CREATE TABLE IF NOT EXISTS Kullanici (
     SonGiris        TEXT,
     OlusturmaTarihi TEXT
 );
-CREATE INDEX IF NOT EXISTS IX_Kullanici_KullaniciAdi ON Kullanici(KullaniciAdi);
 
 -- Kasalar (istemci makineler)
 CREATE TABLE IF NOT EXISTS Kasa (
     Id         INTEGER PRIMARY KEY,
-    Kod        TEXT UNIQUE,
+    Kod        TEXT,
     Ad         TEXT,
     Aktif      INTEGER DEFAULT 1,
     SonGorulme TEXT,
@@ -48,7 +46,6 @@ CREATE TABLE IF NOT EXISTS Tanim (
     Ondalikli INTEGER DEFAULT 0,
     Sira      INTEGER DEFAULT 0
 );
-CREATE INDEX IF NOT EXISTS IX_Tanim_Tur ON Tanim(Tur, Ad);
 
 -- Cari hesaplar: 1 müşteri, 2 tedarikçi (silme yumuşaktır)
 CREATE TABLE IF NOT EXISTS Cari (
@@ -73,12 +70,11 @@ CREATE TABLE IF NOT EXISTS Cari (
     AramaMetni      TEXT,
     OlusturmaTarihi TEXT
 );
-CREATE INDEX IF NOT EXISTS IX_Cari_Tur ON Cari(Tur, Ad);
 
--- Cari hareketleri. BelgeId satışa ya da alışa bakar, bu yüzden yabancı anahtarı yoktur.
+-- Cari hareketleri. BelgeId satışa ya da alışa bakar.
 CREATE TABLE IF NOT EXISTS CariHareket (
     Id          INTEGER PRIMARY KEY,
-    CariId      INTEGER NOT NULL REFERENCES Cari(Id),
+    CariId      INTEGER NOT NULL,
     Tarih       TEXT,
     Tur         INTEGER,
     Borc        REAL,
@@ -90,21 +86,17 @@ CREATE TABLE IF NOT EXISTS CariHareket (
     KullaniciId INTEGER,
     KasaId      INTEGER
 );
-CREATE INDEX IF NOT EXISTS IX_CariHareket_Cari ON CariHareket(CariId, Tarih);
-CREATE INDEX IF NOT EXISTS IX_CariHareket_Belge ON CariHareket(BelgeId);
-CREATE INDEX IF NOT EXISTS IX_CariHareket_Kasa ON CariHareket(KasaId, Tarih);
 
--- Ürünler (silme yumuşaktır; silinen ürün barkodunu korur, bu yüzden Barkod benzersiz değildir).
--- Tanım silinmeden önce ürünlerdeki bağı boşaltılır. TedarikciId telefondan denetimsiz gelir.
+-- Ürünler (silme yumuşaktır; silinen ürün barkodunu korur).
 CREATE TABLE IF NOT EXISTS Urun (
     Id               INTEGER PRIMARY KEY,
     Barkod           TEXT,
     Ad               TEXT,
     StokKodu         TEXT,
     RafNo            TEXT,
-    GrupId           INTEGER REFERENCES Tanim(Id),
-    MarkaId          INTEGER REFERENCES Tanim(Id),
-    BirimId          INTEGER REFERENCES Tanim(Id),
+    GrupId           INTEGER,
+    MarkaId          INTEGER,
+    BirimId          INTEGER,
     TedarikciId      INTEGER,
     AlisFiyati       REAL,
     SatisFiyati1     REAL,
@@ -126,24 +118,19 @@ CREATE TABLE IF NOT EXISTS Urun (
     OlusturmaTarihi  TEXT,
     GuncellemeTarihi TEXT
 );
-CREATE INDEX IF NOT EXISTS IX_Urun_Barkod ON Urun(Barkod);
-CREATE INDEX IF NOT EXISTS IX_Urun_StokKodu ON Urun(StokKodu);
-CREATE INDEX IF NOT EXISTS IX_Urun_TeraziKodu ON Urun(TeraziKodu);
-CREATE INDEX IF NOT EXISTS IX_Urun_Grup ON Urun(GrupId);
 
 -- Ek barkodlar (çarpan: bir okutmanın kaç birim saydığı)
 CREATE TABLE IF NOT EXISTS UrunBarkod (
     Id     INTEGER PRIMARY KEY,
-    UrunId INTEGER NOT NULL REFERENCES Urun(Id),
-    Barkod TEXT UNIQUE,
+    UrunId INTEGER NOT NULL,
+    Barkod TEXT,
     Carpan REAL
 );
-CREATE INDEX IF NOT EXISTS IX_UrunBarkod_Urun ON UrunBarkod(UrunId);
 
 -- Stok hareketleri. BelgeId satışa ya da alışa bakar.
 CREATE TABLE IF NOT EXISTS StokHareket (
     Id          INTEGER PRIMARY KEY,
-    UrunId      INTEGER NOT NULL REFERENCES Urun(Id),
+    UrunId      INTEGER NOT NULL,
     Tarih       TEXT,
     Tur         INTEGER,
     Miktar      REAL,
@@ -155,7 +142,6 @@ CREATE TABLE IF NOT EXISTS StokHareket (
     KullaniciId INTEGER,
     KasaId      INTEGER
 );
-CREATE INDEX IF NOT EXISTS IX_StokHareket_Urun ON StokHareket(UrunId, Tarih);
 
 -- Satışlar ve iadeler: Tur 1 satış, 2 iade; Durum 1 tamam, 2 iptal.
 -- IstemciNo yeniden gönderilen satışı ayırır.
@@ -168,7 +154,7 @@ CREATE TABLE IF NOT EXISTS Satis (
     Durum         INTEGER,
     KasaId        INTEGER,
     KullaniciId   INTEGER,
-    CariId        INTEGER REFERENCES Cari(Id),
+    CariId        INTEGER,
     FiyatSeviyesi INTEGER,
     AraToplam     REAL,
     IskontoTutari REAL,
@@ -191,19 +177,12 @@ CREATE TABLE IF NOT EXISTS Satis (
     IptalTarihi   TEXT,
     IptalEdenId   INTEGER
 );
-CREATE UNIQUE INDEX IF NOT EXISTS UX_Satis_IstemciNo ON Satis(IstemciNo);
-CREATE INDEX IF NOT EXISTS IX_Satis_FisNo ON Satis(FisNo);
-CREATE INDEX IF NOT EXISTS IX_Satis_Tarih ON Satis(Tarih);
-CREATE INDEX IF NOT EXISTS IX_Satis_Kasa ON Satis(KasaId, Tarih);
-CREATE INDEX IF NOT EXISTS IX_Satis_Kullanici ON Satis(KullaniciId, Tarih);
-CREATE INDEX IF NOT EXISTS IX_Satis_Cari ON Satis(CariId);
-CREATE INDEX IF NOT EXISTS IX_Satis_IptalTarihi ON Satis(IptalTarihi);
 
 -- Satış satırları (UrunId boş: serbest satır)
 CREATE TABLE IF NOT EXISTS SatisSatir (
     Id            INTEGER PRIMARY KEY,
-    SatisId       INTEGER NOT NULL REFERENCES Satis(Id),
-    UrunId        INTEGER REFERENCES Urun(Id),
+    SatisId       INTEGER NOT NULL,
+    UrunId        INTEGER,
     Barkod        TEXT,
     UrunAdi       TEXT,
     Birim         TEXT,
@@ -214,8 +193,6 @@ CREATE TABLE IF NOT EXISTS SatisSatir (
     KdvOrani      REAL,
     MaliyetFiyati REAL
 );
-CREATE INDEX IF NOT EXISTS IX_SatisSatir_Satis ON SatisSatir(SatisId);
-CREATE INDEX IF NOT EXISTS IX_SatisSatir_Urun ON SatisSatir(UrunId);
 
 -- Ürün girişleri ve tedarikçiye iadeler
 CREATE TABLE IF NOT EXISTS Alis (
@@ -223,7 +200,7 @@ CREATE TABLE IF NOT EXISTS Alis (
     BelgeNo       TEXT,
     Tarih         TEXT,
     Iade          INTEGER,
-    TedarikciId   INTEGER REFERENCES Cari(Id),
+    TedarikciId   INTEGER,
     OdemeTipi     INTEGER,
     AraToplam     REAL,
     IskontoTutari REAL,
@@ -234,21 +211,18 @@ CREATE TABLE IF NOT EXISTS Alis (
     KasaId        INTEGER,
     KayitTarihi   TEXT
 );
-CREATE INDEX IF NOT EXISTS IX_Alis_Tarih ON Alis(Tarih);
-CREATE INDEX IF NOT EXISTS IX_Alis_Kasa ON Alis(KasaId, KayitTarihi);
 
 -- Alış satırları; belge silinince satırları da silinir.
 CREATE TABLE IF NOT EXISTS AlisSatir (
     Id           INTEGER PRIMARY KEY,
     AlisId       INTEGER NOT NULL REFERENCES Alis(Id) ON DELETE CASCADE,
-    UrunId       INTEGER NOT NULL REFERENCES Urun(Id),
+    UrunId       INTEGER NOT NULL,
     Miktar       REAL,
     BirimFiyat   REAL,
     IskontoOrani REAL,
     KdvOrani     REAL,
     Tutar        REAL
 );
-CREATE INDEX IF NOT EXISTS IX_AlisSatir_Alis ON AlisSatir(AlisId);
 
 -- Gelir/gider kategorileri: 1 gelir, 2 gider
 CREATE TABLE IF NOT EXISTS GelirGiderKategori (
@@ -262,7 +236,7 @@ CREATE TABLE IF NOT EXISTS GelirGider (
     Id          INTEGER PRIMARY KEY,
     Tarih       TEXT,
     Tur         INTEGER,
-    KategoriId  INTEGER REFERENCES GelirGiderKategori(Id),
+    KategoriId  INTEGER,
     Tutar       REAL,
     OdemeTipi   INTEGER,
     BelgeNo     TEXT,
@@ -271,8 +245,6 @@ CREATE TABLE IF NOT EXISTS GelirGider (
     KasaId      INTEGER,
     Belge       TEXT
 );
-CREATE INDEX IF NOT EXISTS IX_GelirGider_Tarih ON GelirGider(Tarih);
-CREATE INDEX IF NOT EXISTS IX_GelirGider_Kategori ON GelirGider(KategoriId);
 
 -- Gün sonu kapanışları
 CREATE TABLE IF NOT EXISTS GunSonu (
@@ -291,8 +263,6 @@ CREATE TABLE IF NOT EXISTS GunSonu (
     KullaniciId INTEGER,
     Aciklama    TEXT
 );
-CREATE INDEX IF NOT EXISTS IX_GunSonu_Kasa ON GunSonu(KasaId, Tarih);
-CREATE INDEX IF NOT EXISTS IX_GunSonu_Tarih ON GunSonu(Tarih);
 
 -- Kasa para hareketleri: 1 açılış, 2 giriş, 3 çıkış
 CREATE TABLE IF NOT EXISTS KasaHareket (
@@ -304,7 +274,6 @@ CREATE TABLE IF NOT EXISTS KasaHareket (
     Aciklama    TEXT,
     KullaniciId INTEGER
 );
-CREATE INDEX IF NOT EXISTS IX_KasaHareket_Kasa ON KasaHareket(KasaId, Tarih);
 
 -- Hızlı tuş grupları ve tuşları (bir grupta her sırada tek tuş)
 CREATE TABLE IF NOT EXISTS HizliTusGrup (
@@ -316,13 +285,11 @@ CREATE TABLE IF NOT EXISTS HizliTusGrup (
 
 CREATE TABLE IF NOT EXISTS HizliTus (
     Id     INTEGER PRIMARY KEY,
-    GrupId INTEGER NOT NULL REFERENCES HizliTusGrup(Id),
+    GrupId INTEGER NOT NULL,
     Sira   INTEGER NOT NULL,
-    UrunId INTEGER NOT NULL REFERENCES Urun(Id),
-    Renk   TEXT,
-    UNIQUE (GrupId, Sira)
+    UrunId INTEGER NOT NULL,
+    Renk   TEXT
 );
-CREATE INDEX IF NOT EXISTS IX_HizliTus_Urun ON HizliTus(UrunId);
 
 -- İşlem günlüğü
 CREATE TABLE IF NOT EXISTS IslemLogu (
@@ -333,15 +300,13 @@ CREATE TABLE IF NOT EXISTS IslemLogu (
     Islem       TEXT,
     Detay       TEXT
 );
-CREATE INDEX IF NOT EXISTS IX_IslemLogu_Tarih ON IslemLogu(Tarih);
-CREATE INDEX IF NOT EXISTS IX_IslemLogu_Kullanici ON IslemLogu(KullaniciId, Tarih);
 
 -- e-Arşiv / e-Fatura belgeleri (Durum: EBelgeDurum)
 CREATE TABLE IF NOT EXISTS EBelge (
     Id        INTEGER PRIMARY KEY,
-    SatisId   INTEGER NOT NULL REFERENCES Satis(Id),
+    SatisId   INTEGER NOT NULL,
     Tur       INTEGER,
-    Uuid      TEXT UNIQUE,
+    Uuid      TEXT,
     BelgeNo   TEXT,
     Tarih     TEXT,
     Durum     INTEGER,
@@ -353,8 +318,6 @@ CREATE TABLE IF NOT EXISTS EBelge (
     Xml       TEXT,
     Mesaj     TEXT
 );
-CREATE INDEX IF NOT EXISTS IX_EBelge_Satis ON EBelge(SatisId);
-CREATE INDEX IF NOT EXISTS IX_EBelge_Tarih ON EBelge(Tarih);
 
 -- Şube zinciri (şema 4)
 -- Bu bölüm dosyanın sonunda kalır: 3. sürümden yükseltmede yalnız buradan sonrası çalışır.
@@ -392,7 +355,6 @@ CREATE TABLE IF NOT EXISTS SubeGunOzeti (
     Guncelleme TEXT,
     PRIMARY KEY (SubeKod, Gun)
 );
-CREATE INDEX IF NOT EXISTS IX_SubeGunOzeti_Gun ON SubeGunOzeti(Gun);
 
 -- İşlenen zincir paketleri: Yon 1 gelen, 2 giden; her paket bir kez kaydedilir.
 CREATE TABLE IF NOT EXISTS ZincirPaket (
@@ -404,4 +366,3 @@ CREATE TABLE IF NOT EXISTS ZincirPaket (
     Durum TEXT,
     Hata  TEXT
 );
-CREATE INDEX IF NOT EXISTS IX_ZincirPaket_Zaman ON ZincirPaket(Zaman);

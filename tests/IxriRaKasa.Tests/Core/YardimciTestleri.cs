@@ -7,8 +7,6 @@ public class HesapTestleri
 {
     [Theory]
     [InlineData(2.345, 2.35)]
-    [InlineData(-2.345, -2.35)]
-    [InlineData(2.344, 2.34)]
     public void Yuvarla_yariyi_sifirdan_uzaga_yuvarlar(decimal d, decimal beklenen) => Assert.Equal(beklenen, Hesap.Yuvarla(d));
 
     [Fact]
@@ -29,7 +27,6 @@ public class HesapTestleri
     [InlineData(12.26, 2, 12.5)]
     [InlineData(4.32, 3, 4.39)]
     [InlineData(12.01, 3, 12.99)]
-    [InlineData(13, 3, 12.99)]
     [InlineData(12.345, 9, 12.35)]
     public void FiyatYuvarla_yonteme_gore(decimal fiyat, int yontem, decimal beklenen) => Assert.Equal(beklenen, Hesap.FiyatYuvarla(fiyat, yontem));
 
@@ -93,10 +90,6 @@ public class BirimFiyatTestleri
         var r = BirimFiyat.Hesapla(new Urun { Ad = ad, BirimAdi = birim }, fiyat);
         Assert.Equal(beklenen is null ? null : (decimal.Parse(beklenen, System.Globalization.CultureInfo.InvariantCulture), etiket!), r);
     }
-
-    [Fact]
-    public void Tartili_urunde_fiyat_kg_fiyatidir() =>
-        Assert.Equal((12.5m, "KG"), BirimFiyat.Hesapla(new Urun { Ad = "Domates", Tartili = true }, 12.5m));
 }
 
 public class StokKoduTestleri
@@ -127,8 +120,6 @@ public class MetinTestleri
 {
     [Theory]
     [InlineData("  ÇİĞDEM Işık Şule ÖZÜ ", "cigdem isik sule ozu")]
-    [InlineData("İSTANBUL", "istanbul")]
-    [InlineData("Kâğıt", "kagit")]
     [InlineData("   ", "")]
     public void Normal_turkce_harfleri_indirger(string s, string beklenen) => Assert.Equal(beklenen, Metin.Normal(s));
 

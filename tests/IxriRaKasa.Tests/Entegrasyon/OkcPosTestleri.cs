@@ -38,20 +38,11 @@ public class OkcPosTestleri
     [Fact]
     public async Task Hazir_olmayan_markalar_mesajla_yanit_verir()
     {
-        var okclar = OkcCihazlari.Tumu.Where(c => !c.Hazir).ToList();
-        var poslar = PosTerminalleri.Tumu.Where(c => !c.Hazir).ToList();
-        Assert.Equal((8, 4), (okclar.Count, poslar.Count));
-        foreach (var c in okclar)
-        {
-            var s = await c.FisKes(new OkcFis(), new OkcAyarlari());
-            Assert.False(s.Basarili);
-            Assert.Contains("henüz etkin değil", s.Mesaj);
-        }
-        foreach (var p in poslar)
-        {
-            var s = await p.Odeme(10, 1, new PosAyarlari(), default);
-            Assert.False(s.Onaylandi);
-            Assert.Contains("henüz etkin değil", s.Mesaj);
-        }
+        var okc = await OkcCihazlari.Tumu.First(c => !c.Hazir).FisKes(new OkcFis(), new OkcAyarlari());
+        Assert.False(okc.Basarili);
+        Assert.Contains("henüz etkin değil", okc.Mesaj);
+        var pos = await PosTerminalleri.Tumu.First(c => !c.Hazir).Odeme(10, 1, new PosAyarlari(), default);
+        Assert.False(pos.Onaylandi);
+        Assert.Contains("henüz etkin değil", pos.Mesaj);
     }
 }

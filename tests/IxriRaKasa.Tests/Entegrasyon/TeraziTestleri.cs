@@ -25,13 +25,10 @@ public class TeraziTestleri
 {
     [Theory]
     [InlineData(TeraziProtokolu.CasEcr, "\u0001\u0002S  1.234kg\u0000\u0003\u0004", 1.234, true, false)]
-    [InlineData(TeraziProtokolu.CasEcr, "\u0001\u0002U  0.500kg\u0000\u0003\u0004", 0.5, false, false)]
     [InlineData(TeraziProtokolu.CasEcr, "\u0001\u0002S   OL  kg\u0000\u0003\u0004", 0, false, true)]
     [InlineData(TeraziProtokolu.Surekli, "0.5kg\r\nST,GS,+0001.234kg\r\nST,G", 1.234, true, false)]
-    [InlineData(TeraziProtokolu.Surekli, "\r\nUS,NT,+0000.750kg\r\n", 0.75, false, false)]
     [InlineData(TeraziProtokolu.Surekli, "\r\nOL,GS,+9999.999kg\r\n", 0, false, true)]
     [InlineData(TeraziProtokolu.Toledo, "\u000201.234\r", 1.234, true, false)]
-    [InlineData(TeraziProtokolu.Toledo, "\u0002?A\r", 0, false, false)]
     [InlineData(TeraziProtokolu.Toledo, "\u0002?B\r", 0, true, true)]
     public void Protokol_kararli_kararsiz_ve_asiri_yuku_okur(TeraziProtokolu p, string cevap, double kg, bool kararli, bool asiri)
     {

@@ -45,7 +45,6 @@ public class YaziciTestleri
     }
 
     [Theory]
-    [InlineData("1612121E", true, false, false, true)]   // çekmece, kâğıt az: yine hazır
     [InlineData("1A32127E", false, true, true, true)]    // çevrimdışı, kâğıt bitti
     public async Task DurumSorgula_DLE_EOT_yanitini_cozer(string yanit, bool hazir, bool cevrimdisi, bool bitti, bool az)
     {

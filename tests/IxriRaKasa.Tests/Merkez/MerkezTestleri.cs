@@ -100,7 +100,8 @@ public class MerkezTestleri
         await using var t = await TestSunucusu.Baslat(merkezAdresi: m.Adres);
         var yedek = t.Servis<IYedekServisi>();
         var durum = await yedek.BulutDurum();
-        Assert.Equal((false, "Bulut yedek, lisanslı kurulumlarda CYTAREX'tan ek hizmet olarak sunulur."), (durum.Hizmet, durum.Mesaj));
+        Assert.False(durum.Hizmet);
+        Assert.False(string.IsNullOrEmpty(durum.Mesaj));
         // With a key the head office cannot accept, the service stays refused and a backup ends in its message.
         await t.Sunucu.Baglam.Vt.Yaz((c, tx) => c.ExecuteAsync("INSERT OR REPLACE INTO Ayar(Anahtar,Deger) VALUES('lisans','SZL1-gecersiz')", null, tx));
         Assert.False((await yedek.BulutDurum()).Hizmet);

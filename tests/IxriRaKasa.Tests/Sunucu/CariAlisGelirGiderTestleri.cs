@@ -14,12 +14,6 @@ public class CariAlisGelirGiderTestleri
 
     private static Task<int> Cari(ICariServisi c, CariTur tur, string ad) => c.Kaydet(new Cari { Tur = tur, Ad = ad });
 
-    private static async Task<RpcIstemci> Kullanici(TestSunucusu s, string ad, Yetki yetkiler)
-    {
-        await s.Servis<IKullaniciServisi>().Kaydet(new Kullanici { AdSoyad = ad, KullaniciAdi = ad, Yetkiler = yetkiler }, "1234");
-        return await s.Oturum(ad, "1234");
-    }
-
     private static SqliteConnection Vt(TestSunucusu s) => new("Data Source=" + Path.Combine(s.Klasor, "ixrira-kasa.db") + ";Pooling=False");
 
     [Fact]
@@ -72,7 +66,7 @@ public class CariAlisGelirGiderTestleri
     {
         await using var s = await TestSunucusu.Baslat();
         int ted = await Cari(s.Servis<ICariServisi>(), CariTur.Tedarikci, "Toptancı");
-        var cari = (await Kullanici(s, "kasiyer", Yetki.Musteriler)).Servis<ICariServisi>();
+        var cari = (await s.Kullanici("kasiyer", Yetki.Musteriler)).Servis<ICariServisi>();
         int mus = await Cari(cari, CariTur.Musteri, "Müşteri");
         await Assert.ThrowsAsync<YetkiHatasi>(() => Cari(cari, CariTur.Tedarikci, "Yeni toptancı"));
         // An update is checked against the stored type, not the one sent.
@@ -82,7 +76,7 @@ public class CariAlisGelirGiderTestleri
         Assert.Equal("Toptancı", (await cari.Getir(ted))!.Ad);
         Assert.Equal([mus], (await cari.Liste(new CariFiltre())).Select(x => x.Id));
         // The supplier right alone works the other way round.
-        var alimci = (await Kullanici(s, "alimci", Yetki.Tedarikciler)).Servis<ICariServisi>();
+        var alimci = (await s.Kullanici("alimci", Yetki.Tedarikciler)).Servis<ICariServisi>();
         await Cari(alimci, CariTur.Tedarikci, "Yeni toptancı");
         await Assert.ThrowsAsync<YetkiHatasi>(() => Cari(alimci, CariTur.Musteri, "Yeni müşteri"));
     }
@@ -170,7 +164,7 @@ public class CariAlisGelirGiderTestleri
 
         // A return to the supplier takes stock out and lowers the debt; cost and prices stay.
         var iade = new AlisKayit { TedarikciId = ted, Iade = true, OdemeTipi = OdemeTipi.Veresiye, Satirlar = [new AlisSatirKayit { UrunId = a, Miktar = 3, BirimFiyat = 12, AlisFiyatiniGuncelle = true }] };
-        var depocu = (await Kullanici(s, "depocu", Yetki.UrunGirisi)).Servis<IAlisServisi>();
+        var depocu = (await s.Kullanici("depocu", Yetki.UrunGirisi)).Servis<IAlisServisi>();
         await Assert.ThrowsAsync<YetkiHatasi>(() => depocu.Kaydet(iade));
         await alis.Kaydet(iade);
         ua = await urun.Getir(a);
@@ -206,7 +200,7 @@ public class CariAlisGelirGiderTestleri
         Assert.Equal(("8690000000011", "Ürün 8690000000011", 6m, 60m), (satir.Barkod, satir.UrunAdi, satir.Miktar, satir.Tutar));
         Assert.Null(await alis.Getir(999));
 
-        var depocu = await Kullanici(s, "depocu", Yetki.UrunGirisi);
+        var depocu = await s.Kullanici("depocu", Yetki.UrunGirisi);
         await Assert.ThrowsAsync<YetkiHatasi>(() => depocu.Servis<IAlisServisi>().Sil(id));
         await alis.Sil(id);
         // Stock, the supplier's account and the document lines are all gone with it.
@@ -254,7 +248,7 @@ public class CariAlisGelirGiderTestleri
         Assert.Equal("Kayıt bulunamadı.", (await Assert.ThrowsAsync<IslemHatasi>(() => gg.Sil(gider))).Message);
 
         // Any user reads the categories; the ledger itself needs its right.
-        var kasiyer = (await Kullanici(s, "kasiyer", Yetki.Kasiyer)).Servis<IGelirGiderServisi>();
+        var kasiyer = (await s.Kullanici("kasiyer", Yetki.Kasiyer)).Servis<IGelirGiderServisi>();
         Assert.Equal(kategoriler.Count, (await kasiyer.Kategoriler()).Count);
         await Assert.ThrowsAsync<YetkiHatasi>(() => kasiyer.Liste(new GelirGiderFiltre { Bitis = bugun }));
     }

@@ -29,20 +29,6 @@ public class SatisTestleri
 
     private static async Task<decimal> Stok(TestSunucusu s, int id) => (await s.Servis<IUrunServisi>().Getir(id)).Stok;
 
-    private static async Task<RpcIstemci> Kasiyer(TestSunucusu s)
-    {
-        await s.Servis<IKullaniciServisi>().Kaydet(new Kullanici { AdSoyad = "Ayşe Kasiyer", KullaniciAdi = "ayse", Yetkiler = Yetki.Kasiyer }, "1234");
-        return await s.Oturum("ayse", "1234");
-    }
-
-    private static async Task AyarDegistir(TestSunucusu s, Action<SatisAyarlari> degistir)
-    {
-        var ayar = s.Servis<IAyarServisi>();
-        var a = await ayar.Getir();
-        degistir(a.Satis);
-        await ayar.Kaydet(a);
-    }
-
     private static RaporFiltre Bugun(RaporHareketTuru tur = RaporHareketTuru.Tumu) =>
         new() { Baslangic = DateTime.Today, Bitis = DateTime.Today.AddDays(1).AddSeconds(-1), HareketTuru = tur };
 
@@ -106,7 +92,7 @@ public class SatisTestleri
         await Assert.ThrowsAsync<IslemHatasi>(() => satis.Kaydet(new SatisKayit { Satirlar = [Satir(un, 1)], Veresiye = 150m }));
         // Over the 400 limit: allowed while the setting is off, refused once it is on.
         await satis.Kaydet(new SatisKayit { CariId = musteri, Satirlar = [Satir(un, 1)], Veresiye = 150m });
-        await AyarDegistir(s, a => a.VeresiyeLimitKontrol = true);
+        await s.Ayarla(a => a.Satis.VeresiyeLimitKontrol = true);
         var h = await Assert.ThrowsAsync<IslemHatasi>(() => satis.Kaydet(new SatisKayit { CariId = musteri, Satirlar = [Satir(un, 1)], Veresiye = 150m }));
         Assert.StartsWith("Mehmet Bey için kredi limiti aşılıyor.", h.Message);
         Assert.Equal(450m, (await cari.Getir(musteri))!.Bakiye);
@@ -163,11 +149,10 @@ public class SatisTestleri
         var satis = s.Servis<ISatisServisi>();
         // The product is saved a second before the cashier logs in (times are kept to the second).
         await Task.Delay(1100);
-        var kasiyer = (await Kasiyer(s)).Servis<ISatisServisi>();
+        var kasiyer = (await s.Kullanici("ayse", Yetki.Kasiyer)).Servis<ISatisServisi>();
 
         // Returns and credit need their own rights.
-        await s.Servis<IKullaniciServisi>().Kaydet(new Kullanici { AdSoyad = "Ali", KullaniciAdi = "ali", Yetkiler = Yetki.Satis }, "1234");
-        var ali = (await s.Oturum("ali", "1234")).Servis<ISatisServisi>();
+        var ali = (await s.Kullanici("ali", Yetki.Satis)).Servis<ISatisServisi>();
         int musteri = await s.Servis<ICariServisi>().Kaydet(new Cari { Ad = "Mehmet Bey" });
         await Assert.ThrowsAsync<YetkiHatasi>(() => ali.Kaydet(new SatisKayit { Tur = SatisTur.Iade, Satirlar = [Satir(un, 1)], Nakit = 100m }));
         await Assert.ThrowsAsync<YetkiHatasi>(() => ali.Kaydet(new SatisKayit { CariId = musteri, Satirlar = [Satir(un, 1)], Veresiye = 100m }));
@@ -175,7 +160,7 @@ public class SatisTestleri
         // Discount: a cashier without the discount right is refused any discount; over the
         // settings' maximum is refused for everyone.
         await Assert.ThrowsAsync<YetkiHatasi>(() => kasiyer.Kaydet(Fis(95m, Satir(un, 1, 5m))));
-        await AyarDegistir(s, a => a.MaksimumIndirimYuzdesi = 10);
+        await s.Ayarla(a => a.Satis.MaksimumIndirimYuzdesi = 10);
         var h = await Assert.ThrowsAsync<IslemHatasi>(() => satis.Kaydet(Fis(80m, Satir(un, 1, 20m))));
         Assert.Equal("İndirim oranı izin verilen en yüksek değeri (%10) aşıyor.", h.Message);
         await satis.Kaydet(Fis(90m, Satir(un, 1, 10m)));
@@ -183,7 +168,7 @@ public class SatisTestleri
         // Stock: 1 left; selling 2 is refused until the setting allows selling below zero.
         h = await Assert.ThrowsAsync<IslemHatasi>(() => kasiyer.Kaydet(Fis(200m, Satir(un, 2))));
         Assert.StartsWith("\"UN 5 KG\" için yeterli stok yok.", h.Message);
-        await AyarDegistir(s, a => a.EksiStokIzin = true);
+        await s.Ayarla(a => a.Satis.EksiStokIzin = true);
         await kasiyer.Kaydet(Fis(200m, Satir(un, 2)));
         Assert.Equal(-1m, await Stok(s, un.Id));
 
@@ -272,7 +257,7 @@ public class SatisTestleri
         Assert.Equal((g.Id, "Ana kasa", "Yönetici", -10m), (gs.Id, gs.KasaAdi, gs.KullaniciAdi, gs.Fark));
 
         // A cashier has no till rights.
-        var kasiyer = (await Kasiyer(s)).Servis<IKasaServisi>();
+        var kasiyer = (await s.Kullanici("ayse", Yetki.Kasiyer)).Servis<IKasaServisi>();
         await Assert.ThrowsAsync<YetkiHatasi>(() => kasiyer.Hareket(KasaHareketTur.Giris, 5m, ""));
         await Assert.ThrowsAsync<YetkiHatasi>(() => kasiyer.GunSonuYap(0m, 0m, ""));
         await Assert.ThrowsAsync<YetkiHatasi>(() => kasiyer.KasaKaydet(k));
@@ -286,7 +271,7 @@ public class SatisTestleri
         var cay = await UrunEkle(s, "8690000000011", "ÇAY 1 KG", 100m, 20m, 10m, 60m, gida);
         var sut = await UrunEkle(s, "8690000000028", "SÜT 1 L", 25m, 10m, 20m, 15m);
         var satis = s.Servis<ISatisServisi>();
-        var kasiyer = await Kasiyer(s);
+        var kasiyer = await s.Kullanici("ayse", Yetki.Kasiyer);
         // The day: 2 tea for cash (admin), 6 milk by card (cashier), 1 tea returned for cash,
         // a cancelled tea sale, then a cash purchase of 10 milk and 2 milk sent back.
         await satis.Kaydet(Fis(200m, Satir(cay, 2)));
@@ -325,7 +310,7 @@ public class SatisTestleri
         Assert.Equal((DateTime.Today, 250m, 100m, 2), (gun.Gun, gun.Ciro, gun.Kar, gun.FisSayisi));
         Assert.Equal(3, (await rapor.Gunluk(new RaporFiltre { Baslangic = DateTime.Today.AddDays(-2), Bitis = DateTime.Today })).Count);
         Assert.Equal([("GRUPSUZ", 150m, 60m), ("GIDA", 100m, 40m)], (await rapor.GrupBazinda(Bugun())).Select(g => (g.Etiket, g.Deger, g.Ek)));
-        Assert.Equal([("Ayşe Kasiyer", 150m, 1m), ("Yönetici", 100m, 1m)], (await rapor.KullaniciBazinda(Bugun())).Select(g => (g.Etiket, g.Deger, g.Ek)));
+        Assert.Equal([("ayse", 150m, 1m), ("Yönetici", 100m, 1m)], (await rapor.KullaniciBazinda(Bugun())).Select(g => (g.Etiket, g.Deger, g.Ek)));
         var saatlik = await rapor.Saatlik(Bugun());
         Assert.Equal((24, 250m), (saatlik.Length, saatlik.Sum()));
 

@@ -61,6 +61,22 @@ public sealed class TestSunucusu : IAsyncDisposable
         return i;
     }
 
+    /// <summary>Saves a user with these rights (password "1234") and logs in as that user on a new client.</summary>
+    public async Task<RpcIstemci> Kullanici(string ad, Yetki yetkiler)
+    {
+        await Servis<IKullaniciServisi>().Kaydet(new Kullanici { AdSoyad = ad, KullaniciAdi = ad, Yetkiler = yetkiler }, "1234");
+        return await Oturum(ad, "1234");
+    }
+
+    /// <summary>Reads the settings, changes them and saves them.</summary>
+    public async Task Ayarla(Action<GenelAyarlar> degistir)
+    {
+        var ayar = Servis<IAyarServisi>();
+        var a = await ayar.Getir();
+        degistir(a);
+        await ayar.Kaydet(a);
+    }
+
     public static async Task<OturumSonuc> Giris(RpcIstemci i, string kullaniciAdi, string sifre)
     {
         var s = await i.Servis<IOturumServisi>().Giris(kullaniciAdi, sifre, i.KasaKodu, "Test kasası", "test-makinesi");

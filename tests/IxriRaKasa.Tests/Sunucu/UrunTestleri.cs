@@ -13,20 +13,6 @@ public class UrunTestleri
 
     private static async Task<int> Birim(IUrunServisi u, string ad) => (await u.Tanimlar(TanimTur.Birim)).Single(t => t.Ad == ad).Id;
 
-    private static async Task<IUrunServisi> Kullanici(TestSunucusu s, string ad, Yetki yetki)
-    {
-        await s.Servis<IKullaniciServisi>().Kaydet(new Kullanici { AdSoyad = ad, KullaniciAdi = ad, Yetkiler = yetki }, "1234");
-        return (await s.Oturum(ad, "1234")).Servis<IUrunServisi>();
-    }
-
-    private static async Task Ayarla(TestSunucusu s, Action<GenelAyarlar> degistir)
-    {
-        var ayar = s.Servis<IAyarServisi>();
-        var a = await ayar.Getir();
-        degistir(a);
-        await ayar.Kaydet(a);
-    }
-
     [Fact]
     public async Task Urun_karti_kaydet_getir_duzenle_ve_sil()
     {
@@ -137,13 +123,13 @@ public class UrunTestleri
 
         // Scale labels are read only when the scale is on.
         Assert.Null(await u.BarkodCoz("2700001012500"));
-        await Ayarla(s, a => { a.Terazi.Aktif = true; a.Terazi.Onekler = "27, 28"; a.Terazi.UrunKoduUzunlugu = 5; });
+        await s.Ayarla(a => { a.Terazi.Aktif = true; a.Terazi.Onekler = "27, 28"; a.Terazi.UrunKoduUzunlugu = 5; });
         var tartim = await u.BarkodCoz("2700001012505");
         Assert.Equal((elma, 1.25m, true, (decimal?)null), (tartim.Urun.Id, tartim.Miktar, tartim.TeraziBarkodu, tartim.Tutar));
         Assert.Null(await u.BarkodCoz("2900001012505"));
         Assert.Null(await u.BarkodCoz("2700099012505"));
         // Price labels: 00450 is 4.50 TL; at 30 TL a kilo that is 0.15 kg. A 4-digit code too.
-        await Ayarla(s, a => { a.Terazi.DegerAgirlik = false; a.Terazi.UrunKoduUzunlugu = 4; });
+        await s.Ayarla(a => { a.Terazi.DegerAgirlik = false; a.Terazi.UrunKoduUzunlugu = 4; });
         var fiyat = await u.BarkodCoz("2800010004505");
         Assert.Equal((elma, 0.15m, (decimal?)4.50m), (fiyat.Urun.Id, fiyat.Miktar, fiyat.Tutar));
     }
@@ -157,7 +143,7 @@ public class UrunTestleri
         var bos2 = await u.Kaydet(Yeni("2", "Kodsuz İki"));
         Assert.Null((await u.Getir(bos1)).StokKodu);
 
-        await Ayarla(s, a => { a.Satis.StokKoduOtomatik = true; a.Satis.StokKoduOnEki = "ab"; a.Satis.StokKoduHane = 3; });
+        await s.Ayarla(a => { a.Satis.StokKoduOtomatik = true; a.Satis.StokKoduOnEki = "ab"; a.Satis.StokKoduHane = 3; });
         await u.Kaydet(new Urun { Barkod = "3", Ad = "Elle", StokKodu = "AB007", SatisFiyati1 = 1 });
         Assert.Equal("AB008", await u.YeniStokKodu());
         Assert.Equal("AB008", (await u.Getir(await u.Kaydet(Yeni("4", "Otomatik")))).StokKodu);
@@ -361,7 +347,7 @@ public class UrunTestleri
         var id = await u.Kaydet(Yeni("1", "Çay", 10, 5));
         var grup = (await s.Servis<IHizliTusServisi>().Gruplar())[0].Id;
 
-        var kasiyer = await Kullanici(s, "kasiyer", Yetki.Kasiyer);
+        var kasiyer = (await s.Kullanici("kasiyer", Yetki.Kasiyer)).Servis<IUrunServisi>();
         Assert.Single(await kasiyer.Ara(new UrunFiltre()));
         await Assert.ThrowsAsync<YetkiHatasi>(() => kasiyer.Kaydet(Yeni("2", "Kahve")));
         await Assert.ThrowsAsync<YetkiHatasi>(() => kasiyer.TanimKaydet(new Tanim { Tur = TanimTur.Grup, Ad = "X" }));
@@ -371,13 +357,13 @@ public class UrunTestleri
         await Assert.ThrowsAsync<YetkiHatasi>(() => kasiyerTus.TusAta(grup, 0, id));
 
         // Product entry alone saves the card but not its stock, prices in bulk or pictures.
-        var giris = await Kullanici(s, "giris", Yetki.UrunGirisi);
+        var giris = (await s.Kullanici("giris", Yetki.UrunGirisi)).Servis<IUrunServisi>();
         var kart = await giris.Getir(id);
         (kart.Stok, kart.SatisFiyati1) = (50, 12);
         await giris.Kaydet(kart);
         Assert.Equal((5m, 12m), ((await u.Getir(id)).Stok, (await u.Getir(id)).SatisFiyati1));
         // The right that StokDuzelt asks for lets the card's stock edit through.
-        var sayimci = await Kullanici(s, "sayim", Yetki.UrunGirisi | Yetki.StokSayim);
+        var sayimci = (await s.Kullanici("sayim", Yetki.UrunGirisi | Yetki.StokSayim)).Servis<IUrunServisi>();
         await sayimci.Kaydet(kart);
         Assert.Equal(50m, (await u.Getir(id)).Stok);
         await Assert.ThrowsAsync<YetkiHatasi>(() => giris.TopluFiyatDegistir(new TopluFiyatIstek { Deger = 5 }));

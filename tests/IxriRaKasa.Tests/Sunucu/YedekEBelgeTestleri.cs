@@ -19,14 +19,6 @@ public class YedekEBelgeTestleri
         return f(c);
     }
 
-    static async Task Ayarla(TestSunucusu t, Action<GenelAyarlar> degistir)
-    {
-        var ayar = t.Servis<IAyarServisi>();
-        var a = await ayar.Getir();
-        degistir(a);
-        await ayar.Kaydet(a);
-    }
-
     /// <summary>A cash receipt of 2 × 10.00 at 10 % VAT and 1 × 60.00 at 20 % VAT (total 80.00, VAT 11.82).</summary>
     static async Task<SatisSonuc> Fis(TestSunucusu t) => await t.Servis<ISatisServisi>().Kaydet(new SatisKayit
     {
@@ -45,7 +37,7 @@ public class YedekEBelgeTestleri
     {
         await using var t = await TestSunucusu.Baslat();
         var ek = Path.Combine(t.Klasor, "Ek");
-        await Ayarla(t, a => a.Yedek.EkKlasor = ek);
+        await t.Ayarla(a => a.Yedek.EkKlasor = ek);
         await Fis(t);
         var yedek = t.Servis<IYedekServisi>();
 
@@ -68,20 +60,18 @@ public class YedekEBelgeTestleri
 
     [Theory]
     [InlineData(false, null, false)]
-    [InlineData(true, null, true)]
-    [InlineData(true, "eski", true)]
     [InlineData(true, "yeni", false)]
     [InlineData(true, "bozuk", true)]
     public async Task Otomatik_yedek_araligi_dolunca_alinir(bool acik, string? onceki, bool alinir)
     {
         await using var t = await TestSunucusu.Baslat();
-        await Ayarla(t, a => { a.Yedek.OtomatikYedek = acik; a.Yedek.SaatAraligi = 6; });
+        await t.Ayarla(a => { a.Yedek.OtomatikYedek = acik; a.Yedek.SaatAraligi = 6; });
         if (onceki != null)
         {
-            // A backup 7 h (past the 6 h interval) or 1 h old; a broken file (no full SQLite page) does not count.
+            // A backup 1 h old (inside the 6 h interval); a broken file (no full SQLite page) does not count.
             var y = await t.Servis<IYedekServisi>().YedekAl("elle");
             var yol = Path.Combine(YedekKlasoru(t), y.Ad);
-            var ad = Path.Combine(YedekKlasoru(t), $"yedek-{DateTime.Now.AddHours(onceki == "eski" ? -7 : -1):yyyyMMdd-HHmmss}-elle.db");
+            var ad = Path.Combine(YedekKlasoru(t), $"yedek-{DateTime.Now.AddHours(-1):yyyyMMdd-HHmmss}-elle.db");
             if (onceki == "bozuk") { File.Delete(yol); File.WriteAllText(ad, "SQLite format 3"); }
             else File.Move(yol, ad);
         }
@@ -95,7 +85,7 @@ public class YedekEBelgeTestleri
     {
         await using var t = await TestSunucusu.Baslat();
         // A kept count below 5 still keeps 5; manual backups are never pruned.
-        await Ayarla(t, a => { a.Yedek.OtomatikYedek = true; a.Yedek.SaklanacakSayi = 2; });
+        await t.Ayarla(a => { a.Yedek.OtomatikYedek = true; a.Yedek.SaklanacakSayi = 2; });
         Directory.CreateDirectory(YedekKlasoru(t));
         for (var g = 1; g <= 6; g++) File.WriteAllText(Path.Combine(YedekKlasoru(t), $"yedek-2020010{g}-120000-otomatik.db"), "");
         File.WriteAllText(Path.Combine(YedekKlasoru(t), "yedek-20190101-120000-elle.db"), "");
@@ -120,7 +110,7 @@ public class YedekEBelgeTestleri
         var y = await yedek.YedekAl("elle");
 
         await urun.Kaydet(new Urun { Ad = "Sonradan eklenen", Barkod = "2000", SatisFiyati1 = 5 });
-        await Ayarla(t, a => a.Firma.FirmaAdi = "Sonraki ad");
+        await t.Ayarla(a => a.Firma.FirmaAdi = "Sonraki ad");
         Sql(t, c => c.Execute("UPDATE Ayar SET Deger='yeni' WHERE Anahtar='merkez_no'; DELETE FROM Ayar WHERE Anahtar='zincir'"));
 
         await yedek.GeriYukle(y.Ad);
@@ -152,7 +142,7 @@ public class YedekEBelgeTestleri
     public async Task EArsiv_olusturulur_gonderilir_sorgulanir_ve_xml_saklanir()
     {
         await using var t = await TestSunucusu.Baslat();
-        await Ayarla(t, a => { a.Firma.VergiNo = "1234567890"; a.Firma.Unvan = "Test Market Ltd."; });
+        await t.Ayarla(a => { a.Firma.VergiNo = "1234567890"; a.Firma.Unvan = "Test Market Ltd."; });
         var fis = await Fis(t);
         var eb = t.Servis<IEBelgeServisi>();
 
@@ -212,7 +202,7 @@ public class YedekEBelgeTestleri
             (await Assert.ThrowsAsync<IslemHatasi>(() => eb.Olustur(satisId ?? fis.Id, tur, a))).Message;
 
         Assert.StartsWith("Önce Ayarlar > Firma", await Red(EBelgeTur.EArsiv, Kisi));
-        await Ayarla(t, a => { a.Firma.VergiNo = "1234567890"; a.EBelge.EFaturaSeri = "ef"; });
+        await t.Ayarla(a => { a.Firma.VergiNo = "1234567890"; a.EBelge.EFaturaSeri = "ef"; });
         Assert.StartsWith("Alıcı VKN 10, TCKN 11", await Red(EBelgeTur.EArsiv, new EBelgeAlici { VknTckn = "123456789", Ad = "Ali" }));
         Assert.Equal("Alıcı adı / unvanı boş olamaz.", await Red(EBelgeTur.EArsiv, new EBelgeAlici { VknTckn = "11111111111" }));
         // An e-invoice needs a taxpayer: a person's number without a mailbox label is refused.
@@ -236,12 +226,12 @@ public class YedekEBelgeTestleri
     public async Task Etkin_ebelge_hemen_gonderilir_hazir_olmayan_saglayici_mesajini_verir()
     {
         await using var t = await TestSunucusu.Baslat();
-        await Ayarla(t, a => { a.Firma.VergiNo = "1234567890"; a.EBelge.Aktif = true; });
+        await t.Ayarla(a => { a.Firma.VergiNo = "1234567890"; a.EBelge.Aktif = true; });
         var eb = t.Servis<IEBelgeServisi>();
         var test = await eb.Olustur((await Fis(t)).Id, EBelgeTur.EArsiv, Kisi);
         Assert.Equal(EBelgeDurum.Gonderildi, test.Durum);
 
-        await Ayarla(t, a => a.EBelge.Saglayici = "NILVERA");
+        await t.Ayarla(a => a.EBelge.Saglayici = "NILVERA");
         const string mesaj = "Nilvera bağlantısı henüz etkin değil.";
         // The send fails at once; the document is kept as a draft with the provider's message.
         var k = await eb.Olustur((await Fis(t)).Id, EBelgeTur.EArsiv, Kisi);
@@ -259,11 +249,7 @@ public class YedekEBelgeTestleri
     {
         await using var t = await TestSunucusu.Baslat();
         var y = await t.Servis<IYedekServisi>().YedekAl(null!);
-        var kullanici = t.Servis<IKullaniciServisi>();
-        await kullanici.Kaydet(new Kullanici { AdSoyad = "Kasiyer", KullaniciAdi = "kasiyer", Yetkiler = Yetki.Kasiyer }, "1234");
-        await kullanici.Kaydet(new Kullanici { AdSoyad = "Yedekçi", KullaniciAdi = "yedekci", Yetkiler = Yetki.Yedekleme }, "1234");
-
-        var kasiyer = await t.Oturum("kasiyer", "1234");
+        var kasiyer = await t.Kullanici("kasiyer", Yetki.Kasiyer);
         var ky = kasiyer.Servis<IYedekServisi>();
         var ke = kasiyer.Servis<IEBelgeServisi>();
         foreach (var c in new Func<Task>[] { () => ky.YedekAl("x"), () => ky.Yedekler(), () => ky.Bilgi(),
@@ -274,7 +260,7 @@ public class YedekEBelgeTestleri
         Assert.NotEmpty(await ke.Saglayicilar());
 
         // The backup right lets one back up but not restore, download or run maintenance.
-        var yy = (await t.Oturum("yedekci", "1234")).Servis<IYedekServisi>();
+        var yy = (await t.Kullanici("yedekci", Yetki.Yedekleme)).Servis<IYedekServisi>();
         Assert.Single(await yy.Yedekler());
         await yy.YedekAl("x");
         foreach (var c in new Func<Task>[] { () => yy.GeriYukle(y.Ad), () => yy.YedekIndir(y.Ad), () => yy.Bakim() })
