@@ -126,7 +126,8 @@ public static class BulutYedek
         // WaitAsync(0) does not wait. A second backup or restore fails at once instead of queuing
         // behind the first.
         if (!await Kilit.WaitAsync(0)) throw new IslemHatasi("Bulut yedeği şu an zaten gönderiliyor; biraz sonra yeniden deneyin.");
-        var gecici = GeciciKlasor(b);
+        string gecici;
+        try { gecici = GeciciKlasor(b); } catch { Kilit.Release(); throw; }
         _islem = "Buluta yedekleniyor";
         _yuzde = 0;
         try
@@ -287,7 +288,8 @@ public static class BulutYedek
     {
         // This shares the lock with Yedekle, so a restore never runs alongside an upload.
         if (!await Kilit.WaitAsync(0)) throw new IslemHatasi("Bulut yedeği şu an gönderiliyor; bittikten sonra yeniden deneyin.");
-        var gecici = GeciciKlasor(b);
+        string gecici;
+        try { gecici = GeciciKlasor(b); } catch { Kilit.Release(); throw; }
         _islem = "Bulut yedeği indiriliyor";
         _yuzde = 0;
         try
