@@ -139,6 +139,7 @@ public sealed class CanliYayinci : IDisposable
             // 10 seconds while watched, or every 5 minutes while not.
             if (!_acil && DateTime.Now - _sonGonderim < (m.Izleniyor ? IzlenirkenAralik : NormalAralik)) return;
 
+            var ozet = await Ozet();
             // The order is previously unsent events, then new database rows, then in-memory
             // events. This keeps older items ahead of newer ones in the list.
             var olaylar = new List<JsonObject>(_gonderilemeyen);
@@ -146,7 +147,7 @@ public sealed class CanliYayinci : IDisposable
             while (_kuyruk.TryDequeue(out var o)) olaylar.Add(o);
             _gonderilemeyen.Clear();
 
-            var veri = new JsonObject { ["ozet"] = await Ozet(),
+            var veri = new JsonObject { ["ozet"] = ozet,
                 ["olaylar"] = new JsonArray(olaylar.Select(o => (JsonNode)o.DeepClone()).ToArray()) };
             try
             {
