@@ -179,6 +179,8 @@ public sealed class CariServisi : ServisTabani, ICariServisi
         // The permission check runs before this test, so a user without rights gets the permission
         // error first.
         if (h.BelgeId != null) throw Hata("Satış veya alış belgesine bağlı hareketler buradan silinemez. Belgeyi iptal edin.");
+        if (h.OdemeTipi == OdemeTipi.Nakit)
+            await KasaServisi.GunSonuOncesiOlamaz(c, t, h.KasaId ?? 0, h.Tarih, h.Tur == CariHareketTur.Tahsilat ? "Nakit tahsilat" : "Nakit ödeme");
         await c.ExecuteAsync("DELETE FROM CariHareket WHERE Id=@hareketId", new { hareketId }, t);
         await Logla(c, t, "Cari hareket silindi", SabitMetinler.Ad(h.Tur) + " " + Metin.ParaTl(h.Borc + h.Alacak));
     });
