@@ -59,7 +59,12 @@ public sealed class KullaniciServisi : ServisTabani, IKullaniciServisi
                 hash = SifreYardimci.Hashle(yeniSifre);
             // The old name is read inside the same transaction so the log can record a rename.
             if (k.Id > 0)
+            {
                 eski = await c.ExecuteScalarAsync<string>("SELECT AdSoyad FROM Kullanici WHERE Id=@Id", k, t);
+                var mevcut = await c.QuerySingleOrDefaultAsync<KullaniciSatiri>("SELECT * FROM Kullanici WHERE Id=@Id", new { k.Id }, t);
+                if (!benYonetici && mevcut != null && mevcut.Model().Yetkiler.HasFlag(Yetki.Yonetici))
+                    throw Hata("Yönetici hesabını yalnızca yöneticiler değiştirebilir.");
+            }
 
             long id;
             if (k.Id == 0)
@@ -94,6 +99,8 @@ public sealed class KullaniciServisi : ServisTabani, IKullaniciServisi
             // Throws when the id does not exist, so no log entry is written for an unknown user.
             var k = await c.QuerySingleOrDefaultAsync<KullaniciSatiri>("SELECT * FROM Kullanici WHERE Id=@id", new { id }, t)
                 ?? throw Hata("Kullanıcı bulunamadı.");
+            if (!ben.Yetkiler.HasFlag(Yetki.Yonetici) && k.Model().Yetkiler.HasFlag(Yetki.Yonetici))
+                throw Hata("Yönetici hesabını yalnızca yöneticiler silebilir.");
             // Soft delete: the row stays so log entries keep their user name; it also disappears
             // from the lists, which filter on Silindi=0.
             await c.ExecuteAsync("UPDATE Kullanici SET Silindi=1, Aktif=0 WHERE Id=@id", new { id }, t);
