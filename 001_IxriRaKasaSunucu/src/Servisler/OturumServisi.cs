@@ -240,11 +240,12 @@ public sealed class OturumServisi(SunucuBaglami b) : ServisTabani(b), IOturumSer
             await Vt.Yaz(async (c, t) => await Logla(c, t, "Yönetici onayı hatalı", kullaniciAdi + " → " + SabitMetinler.Ad(gereken)));
             return false;
         }
-        _onaySiniri.Basarili(anahtar);
         var k = satir.Model();
-        // A correct password without the needed permission still returns false, but the counter
-        // has already been reset above.
+        // A correct password without the needed permission still returns false and leaves the
+        // counter as it is.
         bool ok = k.Yetkili(gereken);
+        // The counter is reset only by a granted approval from a user other than the session user.
+        if (ok && k.Id != O.KullaniciId) _onaySiniri.Basarili(anahtar);
         if (ok)
         {
             // The temporary permission goes to the current session, not to the approving user.
