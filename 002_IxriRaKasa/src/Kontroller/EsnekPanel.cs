@@ -14,7 +14,7 @@ public sealed class EsnekPanel : Panel
     /// </summary>
     public static readonly DependencyProperty AgirlikProperty =
         DependencyProperty.RegisterAttached("Agirlik", typeof(double), typeof(EsnekPanel),
-            new FrameworkPropertyMetadata(1d, FrameworkPropertyMetadataOptions.AffectsMeasure));
+            new FrameworkPropertyMetadata(1d, FrameworkPropertyMetadataOptions.AffectsParentMeasure));
 
     public static double GetAgirlik(UIElement e) => (double)e.GetValue(AgirlikProperty);
     public static void SetAgirlik(UIElement e, double deger) => e.SetValue(AgirlikProperty, deger);
