@@ -194,7 +194,9 @@ public partial class ResimSecPenceresi
         // A file drop takes priority over bitmap data, and only the first dropped file is used.
         if (e.Data.GetData(DataFormats.FileDrop) is string[] dosyalar && dosyalar.Length > 0)
         {
-            if (!Ekle(File.ReadAllBytes(dosyalar[0])))
+            byte[]? veri = null;
+            try { veri = File.ReadAllBytes(dosyalar[0]); } catch { }
+            if (veri == null || !Ekle(veri))
                 Mesaj.Uyari("Bu dosya bir resim olarak açılamadı.");
             return;
         }
