@@ -204,8 +204,10 @@ public sealed class TopluFiyatPenceresi : SsPencere
         // An explicit but empty id list would change nothing, so the request is not sent.
         if (istek.UrunIdler is { Count: 0 }) return;
         int sayi = 0;
-        // The count stays 0 if the call fails, yet the success notice and closing below still run.
-        await Guvenli.Calistir(async () => { sayi = await Api.Urun.TopluFiyatDegistir(istek); });
+        bool basarili = false;
+        // If the call fails, the window stays open and no success notice is shown.
+        await Guvenli.Calistir(async () => { sayi = await Api.Urun.TopluFiyatDegistir(istek); basarili = true; });
+        if (!basarili) return;
         Bildirim.Basari($"{sayi} ürünün fiyatı değiştirildi");
         Tamam();
     }
