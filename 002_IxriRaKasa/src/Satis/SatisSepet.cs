@@ -423,6 +423,8 @@ public sealed class Sepet : Gozlemlenebilir
         // The discount fields are reset directly, then Hesapla below recomputes once.
         _genelIskontoOrani = 0;
         _genelIskontoTutari = 0;
+        Bildir(nameof(GenelIskontoOrani));
+        Bildir(nameof(GenelIskontoTutari));
         AlinanPara = null;
         // Yeni satış, yeni istemci numarası.
         IstemciNo = Guid.NewGuid().ToString("N");
