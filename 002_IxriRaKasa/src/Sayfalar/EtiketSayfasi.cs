@@ -818,12 +818,12 @@ public sealed class EtiketSayfasi : TabloSayfasi
         }
 
         // Only products still waiting for a label are reported as printed. The API is not called
-        // when there are none. The local flag is cleared for every row after the call succeeds.
-        var basilacak = _liste.Where(x => x.Urun.EtiketBekliyor).Select(x => x.Urun.Id).ToList();
+        // when there are none. The local flag is cleared for those rows after the call succeeds.
+        var basilacak = _liste.Where(x => x.Urun.EtiketBekliyor && x.Adet > 0).Select(x => x.Urun.Id).ToList();
         if (basilacak.Count > 0)
         {
             await Api.Urun.EtiketBasildi(basilacak);
-            foreach (var o in _liste) o.Urun.EtiketBekliyor = false;
+            foreach (var o in _liste.Where(x => basilacak.Contains(x.Urun.Id))) o.Urun.EtiketBekliyor = false;
         }
         Onizle();
         Bildirim.Basari($"{etiketler.Count} etiket yazıcıya gönderildi"
