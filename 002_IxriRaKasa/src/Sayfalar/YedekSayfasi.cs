@@ -253,6 +253,7 @@ public sealed class YedekSayfasi : TabloSayfasi
         // Görülmemiş bulut sonuçlarını bir kez göster.
         if (_gorulenSonuc is long g && _bulut.SonucNo != g && _bulut.Sonuc != null)
         {
+            _gorulenSonuc = _bulut.SonucNo;
             if (_bulut.SonucHata) Mesaj.Uyari(_bulut.Sonuc, "Bulut yedek");
             else if (_bulut.Sonuc.Contains("geri yüklendi"))
             {
