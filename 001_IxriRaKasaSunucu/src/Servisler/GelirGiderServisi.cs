@@ -91,6 +91,9 @@ SELECT last_insert_rowid();", p, t);
     {
         var eski = await c.QuerySingleOrDefaultAsync<GelirGider>("SELECT * FROM GelirGider WHERE Id=@id", new { id }, t)
                    ?? throw Hata("Kayıt bulunamadı.");
+        if (eski.OdemeTipi == OdemeTipi.Nakit)
+            await KasaServisi.GunSonuOncesiOlamaz(c, t, await c.ExecuteScalarAsync<int>("SELECT COALESCE(KasaId,0) FROM GelirGider WHERE Id=@id", new { id }, t),
+                eski.Tarih, eski.Tur == GelirGiderTur.Gelir ? "Nakit gelir" : "Nakit gider");
         await c.ExecuteAsync("DELETE FROM GelirGider WHERE Id=@id", new { id }, t);
         await Logla(c, t, "Gelir/gider silindi", $"{eski.TurAdi} {Metin.ParaTl(eski.Tutar)} {eski.Aciklama}");
         // Fotoğrafı da temizle.
