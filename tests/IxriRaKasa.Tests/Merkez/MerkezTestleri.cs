@@ -108,6 +108,16 @@ public class MerkezTestleri
         await yedek.BulutaYedekle();
         await Bekle(async () => (await yedek.BulutDurum()).SonucNo > durum.SonucNo);
         Assert.True((await yedek.BulutDurum()).SonucHata);
+        // A backup folder that cannot hold the work folder fails that backup only; the next one starts.
+        var klasor = t.Sunucu.Baglam.YedekKlasoru;
+        if (Directory.Exists(klasor)) Directory.Delete(klasor, true);
+        File.WriteAllText(klasor, "");
+        var onceki = (await yedek.BulutDurum()).SonucNo;
+        await yedek.BulutaYedekle();
+        await Bekle(async () => (await yedek.BulutDurum()).SonucNo > onceki);
+        File.Delete(klasor);
+        await yedek.BulutaYedekle();
+        await Bekle(async () => (await yedek.BulutDurum()).SonucNo > onceki + 1);
 
         // A command signed with any key but the maker's is answered "hata" and not carried out.
         var no = m.Kurulumlar().Single().No;

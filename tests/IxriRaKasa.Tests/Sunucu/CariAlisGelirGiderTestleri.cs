@@ -262,7 +262,11 @@ public class CariAlisGelirGiderTestleri
         int mus = await Cari(cari, CariTur.Musteri, "Ayşe");
         var saatOnce = DateTime.Now.AddHours(-1);
         int id = await gg.Kaydet(new GelirGider { Tutar = 40, Tarih = saatOnce, Aciklama = "Çay" });
+        int nakit = await cari.Islem(new CariIslemIstek { CariId = await Cari(cari, CariTur.Musteri, "Veli"), Tur = CariHareketTur.Tahsilat, Tutar = 5, OdemeTipi = OdemeTipi.Nakit, Tarih = saatOnce });
         await s.Servis<IKasaServisi>().GunSonuYap(0, 0, "kapanış");
+        // Deleting a closed day's cash entry would change that day's cash too.
+        await Assert.ThrowsAsync<IslemHatasi>(() => cari.HareketSil(nakit));
+        await Assert.ThrowsAsync<IslemHatasi>(() => gg.Sil(id));
 
         await Assert.ThrowsAsync<IslemHatasi>(() => gg.Kaydet(new GelirGider { Tutar = 10, Tarih = saatOnce }));
         // A card expense is not cash: it passes the closed day and stays a card record.

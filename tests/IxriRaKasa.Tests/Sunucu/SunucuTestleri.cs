@@ -67,6 +67,19 @@ public class SunucuTestleri
         Assert.True(await kasiyer.Servis<IOturumServisi>().YoneticiOnayi("admin", TestSunucusu.AdminSifre, Yetki.FisIptal));
         var h = await Assert.ThrowsAsync<IslemHatasi>(() => satis.Iptal(999, "deneme"));
         Assert.Equal("Fiş bulunamadı.", h.Message);
+        // The cashier's own password does not refill the guess budget: the fifth wrong guess
+        // locks approvals, a right one included.
+        var onay = kasiyer.Servis<IOturumServisi>();
+        for (int i = 0; i < 4; i++) Assert.False(await onay.YoneticiOnayi("admin", "yanlis", Yetki.FisIptal));
+        Assert.False(await onay.YoneticiOnayi("ayse", "5678", Yetki.FisIptal));
+        Assert.False(await onay.YoneticiOnayi("admin", "yanlis", Yetki.FisIptal));
+        await Assert.ThrowsAsync<IslemHatasi>(() => onay.YoneticiOnayi("admin", TestSunucusu.AdminSifre, Yetki.FisIptal));
+
+        // A user manager without the administrator right can neither change nor delete an administrator.
+        var admin = (await kullanicilar.Liste()).Single(k => k.KullaniciAdi == "admin");
+        var yonetmen = (await t.Kullanici("yonetmen", Yetki.Kullanicilar)).Servis<IKullaniciServisi>();
+        await Assert.ThrowsAsync<IslemHatasi>(() => yonetmen.Kaydet(new Kullanici { Id = admin.Id, AdSoyad = admin.AdSoyad, KullaniciAdi = "admin", Yetkiler = Yetki.Kullanicilar }, "9999"));
+        await Assert.ThrowsAsync<IslemHatasi>(() => yonetmen.Sil(admin.Id));
 
         await kullanicilar.Sil(id);
         // Deleting a user ends their open sessions.
