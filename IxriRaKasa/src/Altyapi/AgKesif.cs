@@ -47,13 +47,13 @@ public static class AgKesif
 			EnableBroadcast = true
 		};
 		byte[] istek = Encoding.UTF8.GetBytes("IXRIRA-KASA-KESIF");
-		foreach (System.Net.IPAddress hedef2 in YayinAdresleri())
+		foreach (System.Net.IPAddress hedef in YayinAdresleri())
 		{
 			// A send failure on one broadcast address is ignored so the remaining addresses still
 			// get the probe.
 			try
 			{
-				await udp.SendAsync(istek, istek.Length, new System.Net.IPEndPoint(hedef2, 5898));
+				await udp.SendAsync(istek, istek.Length, new System.Net.IPEndPoint(hedef, 5898));
 			}
 			catch
 			{
@@ -132,16 +132,15 @@ public static class AgKesif
 		}
 		try
 		{
-			List<KesifYaniti> liste;
+			List<KesifYaniti> kesifler;
 			if (adaylar == null)
 			{
-				liste = await Ara(TimeSpan.FromSeconds(2.0));
+				kesifler = await Ara(TimeSpan.FromSeconds(2.0));
 			}
 			else
 			{
-				liste = await adaylar();
+				kesifler = await adaylar();
 			}
-			List<KesifYaniti> kesifler = liste;
 			if (!string.IsNullOrEmpty(yerel.AnaKasaMakineAdi))
 			{
 				// When a main register machine name is known, only replies with that name count,

@@ -108,12 +108,12 @@ public static class Bildirim
 			{
 				// A maximized window's Left and Top can lie outside the screen, so the work area
 				// is used instead.
-				double num = ((sahip.WindowState == WindowState.Maximized) ? SystemParameters.WorkArea.Left : sahip.Left);
-				double num2 = ((sahip.WindowState == WindowState.Maximized) ? SystemParameters.WorkArea.Top : sahip.Top);
-				double num3 = ((sahip.WindowState == WindowState.Maximized) ? SystemParameters.WorkArea.Width : sahip.ActualWidth);
-				double num4 = ((sahip.WindowState == WindowState.Maximized) ? SystemParameters.WorkArea.Height : sahip.ActualHeight);
-				f.Left = num + num3 - f.ActualWidth - 8.0;
-				f.Top = num2 + num4 - f.ActualHeight - 8.0;
+				double sol = ((sahip.WindowState == WindowState.Maximized) ? SystemParameters.WorkArea.Left : sahip.Left);
+				double ust = ((sahip.WindowState == WindowState.Maximized) ? SystemParameters.WorkArea.Top : sahip.Top);
+				double genislik = ((sahip.WindowState == WindowState.Maximized) ? SystemParameters.WorkArea.Width : sahip.ActualWidth);
+				double yukseklik = ((sahip.WindowState == WindowState.Maximized) ? SystemParameters.WorkArea.Height : sahip.ActualHeight);
+				f.Left = sol + genislik - f.ActualWidth - 8.0;
+				f.Top = ust + yukseklik - f.ActualHeight - 8.0;
 			}
 			else
 			{
@@ -126,13 +126,13 @@ public static class Bildirim
 		f.Show();
 		DispatcherTimer zaman = new DispatcherTimer
 		{
-			Interval = TimeSpan.FromSeconds(Math.Clamp((double)metin.Length / 15.0, 2.2, 6.0))
+			Interval = TimeSpan.FromSeconds(Math.Clamp(metin.Length / 15.0, 2.2, 6.0))
 		};
 		zaman.Tick += delegate
 		{
 			zaman.Stop();
-			DoubleAnimation hayvan = new DoubleAnimation(1.0, 0.0, TimeSpan.FromMilliseconds(250.0));
-			hayvan.Completed += delegate
+			DoubleAnimation solma = new DoubleAnimation(1.0, 0.0, TimeSpan.FromMilliseconds(250.0));
+			solma.Completed += delegate
 			{
 				f.Close();
 				// A newer notice may already have replaced this one; only the field's own window
@@ -142,7 +142,7 @@ public static class Bildirim
 					_acik = null;
 				}
 			};
-			f.BeginAnimation(UIElement.OpacityProperty, hayvan);
+			f.BeginAnimation(UIElement.OpacityProperty, solma);
 		};
 		zaman.Start();
 	}

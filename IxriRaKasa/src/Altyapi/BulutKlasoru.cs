@@ -18,8 +18,8 @@ public static class BulutKlasoru
 		foreach (DriveInfo surucu in DriveInfo.GetDrives().Where((DriveInfo d) => d.IsReady))
 		{
 			// Localized names of the Google Drive root folder, checked at every drive root.
-			string[] array = new string[5] { "My Drive", "Drive'ım", "Drive’ım", "Il mio Drive", "Meine Ablage" };
-			foreach (string ad in array)
+			string[] driveAdlari = new string[5] { "My Drive", "Drive'ım", "Drive’ım", "Il mio Drive", "Meine Ablage" };
+			foreach (string ad in driveAdlari)
 			{
 				string aday = Path.Combine(surucu.RootDirectory.FullName, ad);
 				if (Directory.Exists(aday))
@@ -28,23 +28,23 @@ public static class BulutKlasoru
 				}
 			}
 		}
-		string[] array2 = new string[2]
+		string[] driveKlasorleri = new string[2]
 		{
 			Path.Combine(ev, "Google Drive"),
 			Path.Combine(ev, "Google Drive", "My Drive")
 		};
-		foreach (string yol2 in array2)
+		foreach (string yol in driveKlasorleri)
 		{
 			// Skipped when the same path is already listed, compared case-sensitively.
-			if (Directory.Exists(yol2) && bulunan.All((Bulunan x) => x.Yol != yol2))
+			if (Directory.Exists(yol) && bulunan.All((Bulunan x) => x.Yol != yol))
 			{
-				bulunan.Add(new Bulunan("Google Drive", yol2));
+				bulunan.Add(new Bulunan("Google Drive", yol));
 			}
 		}
-		string[] array3 = new string[3] { "OneDrive", "OneDriveConsumer", "OneDriveCommercial" };
-		for (int i = 0; i < array3.Length; i++)
+		string[] oneDriveDegiskenleri = new string[3] { "OneDrive", "OneDriveConsumer", "OneDriveCommercial" };
+		for (int i = 0; i < oneDriveDegiskenleri.Length; i++)
 		{
-			string yol = Environment.GetEnvironmentVariable(array3[i]);
+			string yol = Environment.GetEnvironmentVariable(oneDriveDegiskenleri[i]);
 			// Several OneDrive variables often point to the same folder, so paths are compared
 			// case-insensitively.
 			if (!string.IsNullOrEmpty(yol) && Directory.Exists(yol) && bulunan.All((Bulunan x) => !string.Equals(x.Yol, yol, StringComparison.OrdinalIgnoreCase)))
@@ -52,16 +52,16 @@ public static class BulutKlasoru
 				bulunan.Add(new Bulunan("OneDrive", yol));
 			}
 		}
-		string[] array4 = new string[2]
+		string[] digerKlasorler = new string[2]
 		{
 			Path.Combine(ev, "Dropbox"),
 			Path.Combine(ev, "Yandex.Disk")
 		};
-		foreach (string yol3 in array4)
+		foreach (string yol in digerKlasorler)
 		{
-			if (Directory.Exists(yol3))
+			if (Directory.Exists(yol))
 			{
-				bulunan.Add(new Bulunan((Path.GetFileName(yol3) == "Dropbox") ? "Dropbox" : "Yandex Disk", yol3));
+				bulunan.Add(new Bulunan((Path.GetFileName(yol) == "Dropbox") ? "Dropbox" : "Yandex Disk", yol));
 			}
 		}
 		return bulunan;

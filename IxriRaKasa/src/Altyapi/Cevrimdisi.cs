@@ -339,14 +339,13 @@ public static partial class Cevrimdisi
             Gunluk.Yaz("Sessiz giriş yapılamadı: bu oturumda kullanıcı bilgisi yok.");
             return false;
         }
-        var onceki = reddedilen;
         // Birden çok çağrı aynı anda sessiz girişi dener; yarışı önlemek için bekleme kuyruğu tutulur.
         await GirisKilidi.WaitAsync();
         try
         {
             // If the token has changed since the rejected one, another caller has already logged
             // in again, and this call succeeds without a new request.
-            if (!string.IsNullOrEmpty(_istemci.Token) && _istemci.Token != onceki)
+            if (!string.IsNullOrEmpty(_istemci.Token) && _istemci.Token != reddedilen)
                 return true; // O sırada başka çağrı zaten yeniledi, sadece ona devrediliyor.
             for (var deneme = 1; ; deneme++)
             {

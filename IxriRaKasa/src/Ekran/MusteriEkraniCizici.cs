@@ -91,7 +91,7 @@ public static class MusteriEkraniCizici
             MusteriAlanTuru.Indirim => v.Indirim > 0 ? Metin.ParaTl(v.Indirim) : "—",
             MusteriAlanTuru.Stok => v.Stok is { } st ? Metin.Para(st) + " " + (v.Birim ?? "ADET") : null,
             // genel indirim oranı (%)
-            MusteriAlanTuru.IndirimOrani => v.IndirimOrani is { } ox ? Metin.Para(ox) : (v.Fiyat is null ? null : Metin.Para(0m)),
+            MusteriAlanTuru.IndirimOrani => v.IndirimOrani is { } oran ? Metin.Para(oran) : (v.Fiyat is null ? null : Metin.Para(0m)),
             MusteriAlanTuru.Aciklama => v.Mesaj ?? (string.IsNullOrWhiteSpace(v.Aciklama) ? Altyapi.Durum.Yerel.MusteriEkraniMesaji : v.Aciklama),
             MusteriAlanTuru.Mesaj => v.Mesaj ?? Altyapi.Durum.Yerel.MusteriEkraniMesaji,
             // Metin DOLUYSA o yazı gösterilir; BOŞSA "ad | telefon | web" birleşimi.
@@ -132,9 +132,9 @@ public static class MusteriEkraniCizici
         {
             // The logo is decoded at 600 wide; if there is no logo or it fails to decode, the
             // field shows the "LOGO" hint, which is visible only in design mode.
-            kutu.Child = Altyapi.Durum.Logo is { } red && Altyapi.Resimler.Coz(red, 600) is { } img
+            kutu.Child = Altyapi.Durum.Logo is { } logo && Altyapi.Resimler.Coz(logo, 600) is { } img
                 ? new System.Windows.Controls.Image { Source = img, Stretch = Stretch.Uniform, Margin = new Thickness(6) }
-                : (UIElement)Bilgi("LOGO", renk, tasarim);
+                : Bilgi("LOGO", renk, tasarim);
             return kutu;
         }
         var deger = Deger(a, v, tasarim);
@@ -305,7 +305,7 @@ public static class MusteriEkraniCizici
         if (dosyalar.Length == 0)
             return tasarim
                 ? Bilgi("REKLAM RESİMLERİNİZ\nbelirlediğiniz saniye aralıklarında\nve okutulan ürünün fotoğrafı\nbu alanda gösterilir", renk, true)
-                : (Altyapi.Durum.Logo is { } red && Altyapi.Resimler.Coz(red, 800) is { } lg
+                : (Altyapi.Durum.Logo is { } logo && Altyapi.Resimler.Coz(logo, 800) is { } lg
                     ? new System.Windows.Controls.Image { Source = lg, Stretch = Stretch.Uniform, Margin = new Thickness(40) }
                     : (FrameworkElement)new Border());
         // İlk resim hemen gösterilir; açılamayan dosya atlanır.

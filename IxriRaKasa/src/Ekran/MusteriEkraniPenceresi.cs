@@ -114,11 +114,11 @@ public sealed class MusteriEkraniPenceresi : Window
         }
 
         // Tek ekran varsa pencere, çalışma alanının sağ alt köşesine yerleştirilir.
-        var ext = SystemParameters.WorkArea;
-        Width = Math.Min(Width, ext.Width * 0.6);
-        Height = Math.Min(Height, ext.Height * 0.6);
-        Left = ext.Right - Width - 20;
-        Top = ext.Bottom - Height - 20;
+        var calismaAlani = SystemParameters.WorkArea;
+        Width = Math.Min(Width, calismaAlani.Width * 0.6);
+        Height = Math.Min(Height, calismaAlani.Height * 0.6);
+        Left = calismaAlani.Right - Width - 20;
+        Top = calismaAlani.Bottom - Height - 20;
     }
 
     /// <summary>sakla=false ise konum kaydedilmez.</summary>
@@ -140,12 +140,12 @@ public sealed class MusteriEkraniPenceresi : Window
     {
         // When maximized, RestoreBounds is saved so the next launch gets the normal size; full
         // screen is kept as a separate flag.
-        var bas = WindowState == WindowState.Normal ? new Rect(Left, Top, ActualWidth, ActualHeight) : RestoreBounds;
+        var sinir = WindowState == WindowState.Normal ? new Rect(Left, Top, ActualWidth, ActualHeight) : RestoreBounds;
         // The size limits match the check on load, so a rejected rectangle is never saved.
-        if (_deneme || !IsLoaded || bas.IsEmpty || bas.Width < MinWidth || bas.Height < MinHeight) return;
+        if (_deneme || !IsLoaded || sinir.IsEmpty || sinir.Width < MinWidth || sinir.Height < MinHeight) return;
 
         var y = IxriRa.Kasa.Altyapi.Durum.Yerel;
-        y.MusteriEkraniKonum = [Math.Round(bas.Left), Math.Round(bas.Top), Math.Round(bas.Width), Math.Round(bas.Height)];
+        y.MusteriEkraniKonum = [Math.Round(sinir.Left), Math.Round(sinir.Top), Math.Round(sinir.Width), Math.Round(sinir.Height)];
         y.MusteriEkraniTamEkran = TamEkran;
         // A failed save is ignored so moving or closing the window never throws.
         try { y.Kaydet(); } catch { }

@@ -94,8 +94,7 @@ public class MusteriEkraniTasarimi
     {
         // Round-tripping through JSON gives a copy whose region list and regions are separate
         // objects, so edits to it do not touch the original until saved.
-        var j = JsonSerializer.Serialize(this, RpcSabitleri.Json);
-        return JsonSerializer.Deserialize<MusteriEkraniTasarimi>(j, RpcSabitleri.Json)!;
+        return JsonSerializer.Deserialize<MusteriEkraniTasarimi>(JsonSerializer.Serialize(this, RpcSabitleri.Json), RpcSabitleri.Json)!;
     }
 
     /// <summary>

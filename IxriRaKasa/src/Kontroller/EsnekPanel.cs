@@ -28,7 +28,7 @@ public sealed class EsnekPanel : Panel
     {
         var cocuklar = InternalChildren;
         _boylar = new double[cocuklar.Count];
-        double taban = 0, enAzMilik = 0, toplamAgirlik = 0;
+        double taban = 0, enAzGenislik = 0, toplamAgirlik = 0;
         int gorunen = 0;
         for (int i = 0; i < cocuklar.Count; i++)
         {
@@ -41,7 +41,7 @@ public sealed class EsnekPanel : Panel
             if (c.Visibility == Visibility.Collapsed) continue;
             _boylar[i] = c.DesiredSize.Height;
             taban += _boylar[i];
-            enAzMilik = Math.Max(enAzMilik, c.DesiredSize.Width);
+            enAzGenislik = Math.Max(enAzGenislik, c.DesiredSize.Width);
             toplamAgirlik += GetAgirlik(c);
             gorunen++;
         }
@@ -63,7 +63,7 @@ public sealed class EsnekPanel : Panel
             taban = alan.Height;
         }
 
-        return new Size(double.IsInfinity(alan.Width) ? enAzMilik : alan.Width, taban);
+        return new Size(double.IsInfinity(alan.Width) ? enAzGenislik : alan.Width, taban);
     }
 
     protected override Size ArrangeOverride(Size son)

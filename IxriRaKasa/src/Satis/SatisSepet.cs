@@ -343,11 +343,11 @@ public sealed class Sepet : Gozlemlenebilir
         {
             // Only an undiscounted line with the same price is merged, so an existing discount or
             // a manual price is never spread over the added quantity.
-            var var = Satirlar.FirstOrDefault(s => s.UrunId == u.Id && s.BirimFiyat == fiyat && s.SatirIskonto == 0);
-            if (var != null)
+            var mevcut = Satirlar.FirstOrDefault(s => s.UrunId == u.Id && s.BirimFiyat == fiyat && s.SatirIskonto == 0);
+            if (mevcut != null)
             {
-                var.Miktar += miktar;
-                return var;
+                mevcut.Miktar += miktar;
+                return mevcut;
             }
         }
         var satir = new SepetSatiri

@@ -202,9 +202,9 @@ public static class EtiketCizici
 
             case EtiketAlanTuru.Barkod:
             {
-                var r = u.Barkod;
-                if (string.IsNullOrWhiteSpace(r)) return tasarim ? YerTutucu(w, h, "Barkod") : null;
-                e = BarkodCiz(a, r, w - Bosluk(a) * 2, h);
+                var barkod = u.Barkod;
+                if (string.IsNullOrWhiteSpace(barkod)) return tasarim ? YerTutucu(w, h, "Barkod") : null;
+                e = BarkodCiz(a, barkod, w - Bosluk(a) * 2, h);
                 break;
             }
 
@@ -229,9 +229,9 @@ public static class EtiketCizici
 
             default:
             {
-                string? dey = Deger(a, v);
+                string? deger = Deger(a, v);
 
-                if (string.IsNullOrWhiteSpace(dey))
+                if (string.IsNullOrWhiteSpace(deger))
                 {
                     if (!tasarim) return null;                              // tasarımda yer tutucu
                     // The placeholder is the field name in brackets, faded, and shown only in
@@ -242,7 +242,7 @@ public static class EtiketCizici
                 }
 
                 // Serbest metin zaten tam cümledir. Diğer alanlarda "Metin" değerin önüne eklenir.
-                string metin = a.Tur == EtiketAlanTuru.SabitMetin ? dey : a.Metin + dey;
+                string metin = a.Tur == EtiketAlanTuru.SabitMetin ? deger : a.Metin + deger;
                 e = YaziCiz(a, a.BuyukHarf ? Metin.BuyukHarf(metin) : metin, w - Bosluk(a) * 2, h);
                 break;
             }
@@ -495,7 +495,7 @@ public static class EtiketCizici
         kok.RowDefinitions.Add(new RowDefinition());                        // barkod çizimi
 
         // Numara gösterilecekse çizimin yüksekliği numaranın yüksekliği kadar azalır.
-        double baloklar = h;
+        double cubukYuksekligi = h;
 
         if (a.BarkodNoGoster)
         {
@@ -511,14 +511,14 @@ public static class EtiketCizici
 
             // The bars get whatever height the number leaves, but at least 4 px. The number is
             // measured first so its height is known before the bars are drawn.
-            baloklar = Math.Max(4, h - num.DesiredSize.Height);
+            cubukYuksekligi = Math.Max(4, h - num.DesiredSize.Height);
         }
 
         kok.Children.Add(new Image
         {
-            Source = BarkodCizici.Cizim(barkod, Math.Max(10, w), baloklar),
+            Source = BarkodCizici.Cizim(barkod, Math.Max(10, w), cubukYuksekligi),
             Stretch = Stretch.Fill,
-            Height = baloklar
+            Height = cubukYuksekligi
         });
         // Aliased edges stop gray, anti-aliased bar edges, which make the code harder for scanners
         // to read.

@@ -17,7 +17,7 @@ public static class FisResmi
 
     // Aynı logonun her fiş için baştan çözülüp taranmaması için son sonucun önbelleği.
     // Bayt dizisi referansla karşılaştırılır.
-    private static (byte[] Hedef, int HedefGen, int HedefYuk, byte[] Kaynak, int KaynakG, int KaynakY)? _logoOnbellek;
+    private static (byte[] Girdi, int HedefGen, int HedefYuk, byte[] Sonuc, int SonucGen, int SonucYuk)? _logoOnbellek;
 
     /// <summary>Logoyu gri (0 = siyah, 255 = beyaz) düz bir diziye çevirir; şeffaf alanlar beyaz
     /// kabul edilir. Hedef kutusuna en-boy oranını koruyarak sığdırır (gerekirse büyütür ya da küçültür).</summary>
@@ -26,11 +26,11 @@ public static class FisResmi
     {
         // Aynı dizi ve aynı hedef kutu istenirse önbellekteki sonuç döner.
         if (_logoOnbellek is { } onbellek
-            && onbellek.Hedef == veri && onbellek.HedefGen == maksGenislik && onbellek.HedefYuk == maksYukseklik)
+            && onbellek.Girdi == veri && onbellek.HedefGen == maksGenislik && onbellek.HedefYuk == maksYukseklik)
         {
             // Only the input array's reference and the target box are compared, so changing the
             // bytes inside the same array still returns the old result.
-            return (onbellek.Kaynak, onbellek.KaynakG, onbellek.KaynakY);
+            return (onbellek.Sonuc, onbellek.SonucGen, onbellek.SonucYuk);
         }
 
         try

@@ -13,7 +13,7 @@ public static class HazirEtiketler
     /// <summary>
     /// Font used for every large price field, so all designs share the same price look.
     /// </summary>
-    private const string Fiyat = "Bahnschrift";
+    private const string FiyatYaziTipi = "Bahnschrift";
     private const string Kirmizi = "#D32F2F";
     private const string Gri = "#555555";
 
@@ -130,7 +130,7 @@ public static class HazirEtiketler
                 Kutu(0, 0, 70, 9.5, Kirmizi),
                 A(EtiketAlanTuru.UrunAdi, 2, 0.4, 66, 8.7, 10, true, renk: "#FFFFFF", satir: 2),
                 A(EtiketAlanTuru.BirimFiyat, 2, 11, 23, 9, 6.5, false, renk: Gri, metin: "Birim fiyatı:\n", satir: 3),
-                A(EtiketAlanTuru.Fiyat, 25, 10, 43.5, 16.5, 40, true, 2, renk: Kirmizi, yazi: Fiyat),
+                A(EtiketAlanTuru.Fiyat, 25, 10, 43.5, 16.5, 40, true, 2, renk: Kirmizi, yazi: FiyatYaziTipi),
                 A(EtiketAlanTuru.Barkod, 1, 25.5, 31, 10.5, 6),
                 A(EtiketAlanTuru.FirmaAdi, 34, 27, 34, 4.5, 6.5, true, 2, renk: Gri),
                 A(EtiketAlanTuru.Tarih, 34, 31.5, 34, 4, 6, false, 2, renk: Gri)),
@@ -139,7 +139,7 @@ public static class HazirEtiketler
                 A(EtiketAlanTuru.UrunAdi, 2, 1.5, 66, 9.5, 11, true, 0, 0, satir: 2),
                 Cizgi(2, 11.8, 66, "#1F2937"),
                 A(EtiketAlanTuru.BirimFiyat, 2, 13.5, 22, 9, 6.5, false, renk: Gri, metin: "Birim fiyatı:\n", satir: 3),
-                A(EtiketAlanTuru.Fiyat, 24, 12.5, 44, 15, 38, true, 2, yazi: Fiyat),
+                A(EtiketAlanTuru.Fiyat, 24, 12.5, 44, 15, 38, true, 2, yazi: FiyatYaziTipi),
                 A(EtiketAlanTuru.Barkod, 1, 26, 32, 10, 6),
                 A(EtiketAlanTuru.Kdv, 34, 27.5, 34, 4, 6, false, 2, renk: Gri, metin: "KDV dahil "),
                 A(EtiketAlanTuru.Tarih, 34, 31.5, 34, 4, 6, false, 2, renk: Gri)),
@@ -147,7 +147,7 @@ public static class HazirEtiketler
             A4("hazir-raf-mini", "Mini raf etiketi (A4 4×10)", 52.5, 29.7, 4, 10,
                 A(EtiketAlanTuru.UrunAdi, 1.5, 1, 49.5, 7, 7.5, true, 0, 0, satir: 2),
                 A(EtiketAlanTuru.BirimFiyat, 1.5, 9, 17, 8, 5.5, false, renk: Gri, metin: "Birim fiyatı:\n", satir: 3),
-                A(EtiketAlanTuru.Fiyat, 18, 8, 33, 12, 26, true, 2, yazi: Fiyat),
+                A(EtiketAlanTuru.Fiyat, 18, 8, 33, 12, 26, true, 2, yazi: FiyatYaziTipi),
                 A(EtiketAlanTuru.Barkod, 1, 19.5, 28, 9.5, 5.5),
                 A(EtiketAlanTuru.Tarih, 30, 25, 21, 3.5, 5, false, 2, renk: Gri)),
 
@@ -155,7 +155,7 @@ public static class HazirEtiketler
                 A(EtiketAlanTuru.UrunAdi, 4, 3, 97, 12, 16, true, 0, 0, satir: 2),
                 Cizgi(4, 16.5, 97, "#1F2937", 0.5),
                 A(EtiketAlanTuru.BirimFiyat, 4, 20, 32, 11, 8, false, renk: Gri, metin: "Birim fiyatı:\n", satir: 3),
-                A(EtiketAlanTuru.Fiyat, 36, 18, 66, 24, 62, true, 2, yazi: Fiyat),
+                A(EtiketAlanTuru.Fiyat, 36, 18, 66, 24, 62, true, 2, yazi: FiyatYaziTipi),
                 A(EtiketAlanTuru.Barkod, 3, 43, 42, 12.5, 7),
                 A(EtiketAlanTuru.Kdv, 50, 46.5, 52, 4.5, 7, false, 2, renk: Gri, metin: "KDV dahil "),
                 A(EtiketAlanTuru.Tarih, 50, 51.5, 52, 4.5, 7, false, 2, renk: Gri)),
@@ -166,16 +166,16 @@ public static class HazirEtiketler
                 A(EtiketAlanTuru.SabitMetin, 3, 0.5, 60, 11, 22, true, renk: "#FFFFFF", metin: "İNDİRİM", yazi: "Arial Black"),
                 A(EtiketAlanTuru.FirmaAdi, 60, 1, 42, 10, 9, true, 2, renk: "#FFFFFF"),
                 A(EtiketAlanTuru.UrunAdi, 3, 13.5, 99, 11, 14, true, satir: 2),
-                A(EtiketAlanTuru.EskiFiyat, 3, 26, 35, 10, 20, true, renk: "#424242", yazi: Fiyat),
+                A(EtiketAlanTuru.EskiFiyat, 3, 26, 35, 10, 20, true, renk: "#424242", yazi: FiyatYaziTipi),
                 A(EtiketAlanTuru.BirimFiyat, 3, 37, 35, 8, 7, false, renk: Gri, metin: "Birim fiyatı: ", satir: 2),
-                A(EtiketAlanTuru.Fiyat, 38, 24, 64, 22, 58, true, 2, renk: Kirmizi, yazi: Fiyat),
+                A(EtiketAlanTuru.Fiyat, 38, 24, 64, 22, 58, true, 2, renk: Kirmizi, yazi: FiyatYaziTipi),
                 A(EtiketAlanTuru.Barkod, 2, 46, 40, 11, 6),
                 A(EtiketAlanTuru.Tarih, 60, 52, 42, 4.5, 7, false, 2, renk: Gri))),
 
             A4("hazir-sarkuteri", "Şarküteri / tartılı ürün (A4 2×5)", 105, 58, 2, 5,
                 Kutu(2, 2, 101, 54, null, "#2E7D32", 0.8, 3),
                 A(EtiketAlanTuru.UrunAdi, 6, 5, 93, 13, 18, true, 1, renk: "#1B5E20", satir: 2),
-                A(EtiketAlanTuru.Fiyat, 6, 19, 93, 24, 64, true, 1, yazi: Fiyat),
+                A(EtiketAlanTuru.Fiyat, 6, 19, 93, 24, 64, true, 1, yazi: FiyatYaziTipi),
                 A(EtiketAlanTuru.Birim, 6, 43.5, 93, 5, 9, false, 1, renk: Gri, metin: "Birim: "),
                 A(EtiketAlanTuru.FirmaAdi, 6, 49.5, 50, 5, 8, true, renk: "#2E7D32"),
                 A(EtiketAlanTuru.Tarih, 56, 49.5, 43, 5, 7, false, 2, renk: Gri)),
@@ -184,7 +184,7 @@ public static class HazirEtiketler
                 Kutu(0, 0, 60, 8.5, "#111111"),
                 A(EtiketAlanTuru.UrunAdi, 1.5, 0.3, 57, 7.9, 9, true, renk: "#FFFFFF", satir: 2),
                 A(EtiketAlanTuru.BirimFiyat, 1.5, 10, 18, 10, 6, false, satir: 3, metin: "Birim fiyatı:\n"),
-                A(EtiketAlanTuru.Fiyat, 18, 9, 40.5, 17, 34, true, 2, yazi: Fiyat),
+                A(EtiketAlanTuru.Fiyat, 18, 9, 40.5, 17, 34, true, 2, yazi: FiyatYaziTipi),
                 A(EtiketAlanTuru.Barkod, 1, 27, 32, 12, 6),
                 A(EtiketAlanTuru.Kdv, 34, 30.5, 24.5, 4, 6, false, 2, metin: "KDV dahil "),
                 A(EtiketAlanTuru.Tarih, 34, 35, 24.5, 4, 6, false, 2)),
@@ -193,12 +193,12 @@ public static class HazirEtiketler
                 A(EtiketAlanTuru.UrunAdi, 1.5, 1, 47, 7, 8.5, true, 0, 0, satir: 2),
                 A(EtiketAlanTuru.Barkod, 3, 8.5, 44, 13, 7),
                 A(EtiketAlanTuru.Tarih, 1.5, 24.5, 20, 4, 6),
-                A(EtiketAlanTuru.Fiyat, 22, 22, 26.5, 7.5, 16, true, 2, yazi: Fiyat)),
+                A(EtiketAlanTuru.Fiyat, 22, 22, 26.5, 7.5, 16, true, 2, yazi: FiyatYaziTipi)),
 
             Rulo("hazir-barkod-4020", "Barkod etiketi 40×20 (etiket yazıcısı)", 40, 20,
                 A(EtiketAlanTuru.UrunAdi, 1, 0.6, 38, 4.6, 7, true),
                 A(EtiketAlanTuru.Barkod, 2, 5.4, 36, 9.6, 5.5),
-                A(EtiketAlanTuru.Fiyat, 14, 15, 25, 4.8, 9, true, 2, yazi: Fiyat)),
+                A(EtiketAlanTuru.Fiyat, 14, 15, 25, 4.8, 9, true, 2, yazi: FiyatYaziTipi)),
 
             Rulo("hazir-urun-10050", "Logolu ürün etiketi 100×50 (etiket yazıcısı)", 100, 50,
                 A(EtiketAlanTuru.Logo, 3, 3, 22, 12),
@@ -207,7 +207,7 @@ public static class HazirEtiketler
                 Cizgi(3, 16.5, 94, "#111111"),
                 A(EtiketAlanTuru.UrunAdi, 3, 18.5, 94, 11, 14, true, satir: 2),
                 A(EtiketAlanTuru.Barkod, 2, 31, 48, 16, 8),
-                A(EtiketAlanTuru.Fiyat, 52, 31, 45, 16, 34, true, 2, yazi: Fiyat))
+                A(EtiketAlanTuru.Fiyat, 52, 31, 45, 16, 34, true, 2, yazi: FiyatYaziTipi))
     ];
 
     /// <summary>Hazır ölçü seçeneği: kâğıt + satır/sütun + aralık.</summary>

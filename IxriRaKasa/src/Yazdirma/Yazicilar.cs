@@ -86,12 +86,12 @@ public static class Yazicilar
 	{
 		// Once the fiscal register is selected, the drawer is opened only through it and the
 		// receipt printer is never sent the command.
-		var durum = Durum.Yerel;
+		var yerel = Durum.Yerel;
 		// ÖKC seçiliyse çekmece ÖKC protokolüyle açılır: "USB yazıcı" ögesi ÖKC'nin CDC arayüzü olabiliyor, oysa çekmece
 		// komutu burada orada bir çıkış satırı sanılıp çoğu modelde sessizce boşa gidiyordu.
-		if (durum.Okc.Saglayici != "YOK")
+		if (yerel.Okc.Saglayici != "YOK")
 		{
-			var sonuc = await OkcCihazlari.Bul(durum.Okc.Saglayici).CekmeceAc(durum.Okc);
+			var sonuc = await OkcCihazlari.Bul(yerel.Okc.Saglayici).CekmeceAc(yerel.Okc);
 			if (!sonuc.Basarili)
 				throw new IslemHatasi(sonuc.Mesaj ?? "Çekmece açılamadı.");
 			return;
@@ -99,9 +99,9 @@ public static class Yazicilar
 
 		// An empty name would silently fall back to the default printer, so the drawer command
 		// could go to an unrelated device; fail with guidance instead.
-		if (durum.Yazici.Baglanti == YaziciBaglantisi.Windows && string.IsNullOrWhiteSpace(durum.Yazici.YaziciAdi))
+		if (yerel.Yazici.Baglanti == YaziciBaglantisi.Windows && string.IsNullOrWhiteSpace(yerel.Yazici.YaziciAdi))
 			throw new IslemHatasi("Çekmece için fiş yazıcısı seçilmemiş. Ayarlar > Yazıcı ve Cihazlar bölümünden seçin.");
-		await HamGonder(EscPos.CekmeceKomutu(durum.Yazici.CekmecePini));
+		await HamGonder(EscPos.CekmeceKomutu(yerel.Yazici.CekmecePini));
 	}
 
 	/// <summary>

@@ -187,16 +187,16 @@ public static class FisYazdirici
 
         // Upper-casing is applied to the final text, including any prefix, only when the block
         // asks for it.
-        string Ady(string m) => b.BuyukHarf ? Metin.BuyukHarf(m) : m;
+        string BuyukHarfle(string m) => b.BuyukHarf ? Metin.BuyukHarf(m) : m;
 
         // Blank or whitespace text adds nothing. With onEk set, the block's own text is put in
         // front as a prefix.
-        void Adz(string metin, bool onEk = false)
+        void Yaz(string metin, bool onEk = false)
         {
             if (string.IsNullOrWhiteSpace(metin)) return;
             blok.Children.Add(new TextBlock
             {
-                Text = Ady(onEk ? b.Metin + metin : metin),
+                Text = BuyukHarfle(onEk ? b.Metin + metin : metin),
                 TextWrapping = TextWrapping.Wrap, TextAlignment = hiza, FontSize = boy,
                 FontWeight = agirlik, FontStyle = stil
             });
@@ -205,7 +205,7 @@ public static class FisYazdirici
         // Creates a two-column row. The left text wraps in the remaining space, and the right
         // column is sized to its content. The right text is aligned to the bottom so that amounts
         // line up with the last line of wrapped names.
-        void Adet(string sol, string sag, bool? kalin = null, double carpan = 1)
+        void IkiSutun(string sol, string sag, bool? kalin = null, double carpan = 1)
         {
             var satir = new Grid();
             satir.ColumnDefinitions.Add(new ColumnDefinition());
@@ -213,9 +213,9 @@ public static class FisYazdirici
             // The `??` operator binds tighter than `?:`, so this reads as (kalin ?? b.Kalin) ?
             // Bold : Normal. An explicit false overrides a bold block.
             var k = kalin ?? b.Kalin ? FontWeights.Bold : FontWeights.Normal;
-            var sol1 = new TextBlock { Text = Ady(sol), TextWrapping = TextWrapping.Wrap, FontWeight = k, FontStyle = stil,
+            var sol1 = new TextBlock { Text = BuyukHarfle(sol), TextWrapping = TextWrapping.Wrap, FontWeight = k, FontStyle = stil,
                 FontSize = boy * carpan };
-            var sag1 = new TextBlock { Text = Ady(sag), FontWeight = k, FontStyle = stil, FontSize = boy * carpan,
+            var sag1 = new TextBlock { Text = BuyukHarfle(sag), FontWeight = k, FontStyle = stil, FontSize = boy * carpan,
                 Margin = new(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Bottom };
             Grid.SetColumn(sag1, 1);
             satir.Children.Add(sol1); satir.Children.Add(sag1);
@@ -236,14 +236,14 @@ public static class FisYazdirici
                             : b.Hiza == 2 ? HorizontalAlignment.Right : HorizontalAlignment.Center
                     });
                 break;
-            case FisBlokTuru.FirmaAdi: Adz(f.FirmaAdi, true); break;
-            case FisBlokTuru.Unvan: Adz(f.Unvan, true); break;
-            case FisBlokTuru.Adres: Adz($"{f.Adres} {f.Ilce} {f.Il}".Trim(), true); break;
-            case FisBlokTuru.Telefon: Adz(f.Telefon, true); break;
+            case FisBlokTuru.FirmaAdi: Yaz(f.FirmaAdi, true); break;
+            case FisBlokTuru.Unvan: Yaz(f.Unvan, true); break;
+            case FisBlokTuru.Adres: Yaz($"{f.Adres} {f.Ilce} {f.Il}".Trim(), true); break;
+            case FisBlokTuru.Telefon: Yaz(f.Telefon, true); break;
             case FisBlokTuru.VergiBilgisi:
-                if (!string.IsNullOrWhiteSpace(f.VergiNo)) Adz($"{f.VergiDairesi} V.D. {f.VergiNo}", true);
+                if (!string.IsNullOrWhiteSpace(f.VergiNo)) Yaz($"{f.VergiDairesi} V.D. {f.VergiNo}", true);
                 break;
-            case FisBlokTuru.Metin: Adz(b.Metin); break;
+            case FisBlokTuru.Metin: Yaz(b.Metin); break;
             case FisBlokTuru.Bosluk:
                 blok.Children.Add(new Border { Height = Math.Max(4, 10 * b.Boyut * olc) });
                 break;
@@ -276,14 +276,14 @@ public static class FisYazdirici
                 }
                 blok.Children.Add(cizgi);
                 break;
-            case FisBlokTuru.FisBasligi: Adz(s.Tur == SatisTur.Iade ? "İADE FİŞİ" : b.Metin is { Length: > 0 } ? b.Metin : "SATIŞ FİŞİ"); break;
-            case FisBlokTuru.TarihSaat: Adet($"Tarih: {s.Tarih:dd.MM.yyyy}", $"Saat: {s.Tarih:HH:mm}"); break;
-            case FisBlokTuru.FisNoKasa: Adet($"Fiş No: {s.FisNo}", s.KasaAdi ?? ""); break;
-            case FisBlokTuru.Kasiyer: Adet("Kasiyer:", s.KullaniciAdi ?? ""); break;
+            case FisBlokTuru.FisBasligi: Yaz(s.Tur == SatisTur.Iade ? "İADE FİŞİ" : b.Metin is { Length: > 0 } ? b.Metin : "SATIŞ FİŞİ"); break;
+            case FisBlokTuru.TarihSaat: IkiSutun($"Tarih: {s.Tarih:dd.MM.yyyy}", $"Saat: {s.Tarih:HH:mm}"); break;
+            case FisBlokTuru.FisNoKasa: IkiSutun($"Fiş No: {s.FisNo}", s.KasaAdi ?? ""); break;
+            case FisBlokTuru.Kasiyer: IkiSutun("Kasiyer:", s.KullaniciAdi ?? ""); break;
             case FisBlokTuru.Musteri:
-                if (s.CariAdi != null) Adet("Müşteri:", s.CariAdi);
+                if (s.CariAdi != null) IkiSutun("Müşteri:", s.CariAdi);
                 if (s.Durum == SatisDurum.Iptal)
-                    Adz("*** İPTAL EDİLMİŞ FİŞ ***");
+                    Yaz("*** İPTAL EDİLMİŞ FİŞ ***");
                 break;
             case FisBlokTuru.Urunler:
                 foreach (SatisSatir st in s.Satirlar)
@@ -292,56 +292,56 @@ public static class FisYazdirici
                     // st.Tutar is not used. Any per-line discount is shown on its own row.
                     string para = Metin.Para(Hesap.Yuvarla(st.Miktar * st.BirimFiyat));
                     if (b.TekSatir)
-                        Adet((st.Miktar == 1 ? "" : Metin.Miktar(st.Miktar) + " x ") + st.UrunAdi, para);
+                        IkiSutun((st.Miktar == 1 ? "" : Metin.Miktar(st.Miktar) + " x ") + st.UrunAdi, para);
                     else
                     {
                         blok.Children.Add(new TextBlock
                         {
-                            Text = Ady(st.UrunAdi), TextWrapping = TextWrapping.Wrap,
+                            Text = BuyukHarfle(st.UrunAdi), TextWrapping = TextWrapping.Wrap,
                             FontWeight = FontWeights.SemiBold, FontStyle = stil, FontSize = boy
                         });
                         // A unit of "ADET" or null prints only "x". Any other unit is printed
                         // lower-case with Turkish casing before the "x".
-                        Adet($"  {Metin.Miktar(st.Miktar)} {(st.Birim is "ADET" or null ? "x" : st.Birim.ToLower(Metin.Tr) + " x")} {Metin.Para(st.BirimFiyat)}" +
+                        IkiSutun($"  {Metin.Miktar(st.Miktar)} {(st.Birim is "ADET" or null ? "x" : st.Birim.ToLower(Metin.Tr) + " x")} {Metin.Para(st.BirimFiyat)}" +
                             (b.UrunKdv ? $"   %{Metin.Miktar(st.KdvOrani)}" : ""), para);
                     }
                     if (b.UrunBarkodu && !string.IsNullOrWhiteSpace(st.Barkod))
                         blok.Children.Add(new TextBlock { Text = "  " + st.Barkod, FontSize = boy * 0.85, Foreground = Brushes.Black });
-                    if (st.IskontoTutari > 0) Adet("  İndirim", "-" + Metin.Para(st.IskontoTutari));
+                    if (st.IskontoTutari > 0) IkiSutun("  İndirim", "-" + Metin.Para(st.IskontoTutari));
                 }
                 break;
             case FisBlokTuru.AraToplamIndirim:
                 if (s.IskontoTutari > 0)
                 {
-                    Adet("Ara toplam", Metin.Para(s.AraToplam));
-                    Adet("Toplam indirim", "-" + Metin.Para(s.IskontoTutari));
+                    IkiSutun("Ara toplam", Metin.Para(s.AraToplam));
+                    IkiSutun("Toplam indirim", "-" + Metin.Para(s.IskontoTutari));
                 }
                 break;
-            case FisBlokTuru.Toplam: Adet(b.Metin is { Length: > 0 } ? b.Metin : "TOPLAM", Metin.ParaTl(s.Toplam)); break;
-            case FisBlokTuru.AdetKdv: Adet("Ürün adedi: " + Metin.Miktar(s.UrunAdedi), "KDV: " + Metin.Para(s.KdvToplam)); break;
+            case FisBlokTuru.Toplam: IkiSutun(b.Metin is { Length: > 0 } ? b.Metin : "TOPLAM", Metin.ParaTl(s.Toplam)); break;
+            case FisBlokTuru.AdetKdv: IkiSutun("Ürün adedi: " + Metin.Miktar(s.UrunAdedi), "KDV: " + Metin.Para(s.KdvToplam)); break;
             case FisBlokTuru.KdvDokumu:
-                Adet("KDV %   Matrah", "KDV");
+                IkiSutun("KDV %   Matrah", "KDV");
                 foreach (KdvDokum d in s.KdvDokumu())
-                    Adet($"%{Metin.Miktar(d.Oran),-5} {Metin.Para(d.Matrah)}", Metin.Para(d.Kdv));
+                    IkiSutun($"%{Metin.Miktar(d.Oran),-5} {Metin.Para(d.Matrah)}", Metin.Para(d.Kdv));
                 break;
             case FisBlokTuru.Odemeler:
-                if (s.Nakit != 0) Adet("Nakit", Metin.Para(s.Nakit));
-                if (s.Kart != 0) Adet("Kredi kartı" + (string.IsNullOrEmpty(s.PosOnayKodu) ? "" : " (Onay " + s.PosOnayKodu + ")"), Metin.Para(s.Kart));
-                if (s.Veresiye != 0) Adet(s.Tur == SatisTur.Iade ? "Hesaptan düşülen" : "Veresiye (hesaba)", Metin.Para(s.Veresiye));
-                if (s.Havale != 0) Adet("Havale / EFT", Metin.Para(s.Havale));
-                if (s.YemekKarti != 0) Adet("Yemek kartı", Metin.Para(s.YemekKarti));
+                if (s.Nakit != 0) IkiSutun("Nakit", Metin.Para(s.Nakit));
+                if (s.Kart != 0) IkiSutun("Kredi kartı" + (string.IsNullOrEmpty(s.PosOnayKodu) ? "" : " (Onay " + s.PosOnayKodu + ")"), Metin.Para(s.Kart));
+                if (s.Veresiye != 0) IkiSutun(s.Tur == SatisTur.Iade ? "Hesaptan düşülen" : "Veresiye (hesaba)", Metin.Para(s.Veresiye));
+                if (s.Havale != 0) IkiSutun("Havale / EFT", Metin.Para(s.Havale));
+                if (s.YemekKarti != 0) IkiSutun("Yemek kartı", Metin.Para(s.YemekKarti));
                 break;
             case FisBlokTuru.ParaUstu:
                 // Change is shown only when part of the payment was cash and the amount handed
                 // over exceeds that cash.
                 if (s.AlinanPara > s.Nakit && s.Nakit > 0)
                 {
-                    Adet("Alınan", Metin.Para(s.AlinanPara), false);
-                    Adet("PARA ÜSTÜ", Metin.Para(s.ParaUstu));
+                    IkiSutun("Alınan", Metin.Para(s.AlinanPara), false);
+                    IkiSutun("PARA ÜSTÜ", Metin.Para(s.ParaUstu));
                 }
                 break;
             case FisBlokTuru.MusteriBakiyesi:
-                if (s.CariId != null) Adet("Güncel bakiye", Metin.ParaTl(s.CariBakiye));
+                if (s.CariId != null) IkiSutun("Güncel bakiye", Metin.ParaTl(s.CariBakiye));
                 break;
             case FisBlokTuru.FisBarkodu:
                 {
@@ -359,10 +359,10 @@ public static class FisYazdirici
             case FisBlokTuru.BilgiNotu:
                 // The non-fiscal notice prints only when there is no fiscal receipt number.
                 if (string.IsNullOrEmpty(s.OkcFisNo))
-                    Adz(b.Metin is { Length: > 0 } ? b.Metin : "BİLGİ FİŞİDİR — MALİ DEĞERİ YOKTUR");
+                    Yaz(b.Metin is { Length: > 0 } ? b.Metin : "BİLGİ FİŞİDİR — MALİ DEĞERİ YOKTUR");
                 break;
             case FisBlokTuru.OkcFisNo:
-                if (!string.IsNullOrEmpty(s.OkcFisNo)) Adz("ÖKC Fiş No: " + s.OkcFisNo);
+                if (!string.IsNullOrEmpty(s.OkcFisNo)) Yaz("ÖKC Fiş No: " + s.OkcFisNo);
                 break;
             case FisBlokTuru.QrKod:
                 var qr = FisResmi.QrGorsel(QrMetni(b, s));
@@ -434,19 +434,19 @@ public static class FisYazdirici
             // wrapping still works.
             int g = Math.Max(8, chr / bg);
 
-            string Ady(string m) => b.BuyukHarf ? Metin.BuyukHarf(m) : m;
+            string BuyukHarfle(string m) => b.BuyukHarf ? Metin.BuyukHarf(m) : m;
 
-            void Adz(string m, bool onEk = false)
+            void Yaz(string m, bool onEk = false)
             {
                 if (string.IsNullOrWhiteSpace(m)) return;
                 p.Hizala(b.Hiza).Kalin(b.Kalin).Boyut(bg, by);
-                foreach (string s0 in EscPos.Sar(Ady((onEk ? b.Metin ?? "" : "") + m), g)) p.Satir(s0);
+                foreach (string s0 in EscPos.Sar(BuyukHarfle((onEk ? b.Metin ?? "" : "") + m), g)) p.Satir(s0);
                 Sifirla();
             }
 
-            void Adet(string sol, string sag, bool? kalin = null)
+            void IkiSutun(string sol, string sag, bool? kalin = null)
             {
-                p.Kalin(kalin ?? b.Kalin).Boyut(bg, by).IkiYana(Ady(sol), Ady(sag), g);
+                p.Kalin(kalin ?? b.Kalin).Boyut(bg, by).IkiYana(BuyukHarfle(sol), BuyukHarfle(sag), g);
                 Sifirla();
             }
 
@@ -461,18 +461,18 @@ public static class FisYazdirici
                     // Sizes given in 96-dpi DIPs are converted to printer dots by 203/96. The logo
                     // is limited to 70% of the allowed dots (shrunk further when the scale is
                     // below 1) and to a height of 70 × size × scale DIP.
-                    if (logo != null && y.LogoYazdir && FisResmi.LogoGri(logo, (int)(izinliNokta * Math.Min(1, 0.7 * olc)), (int)(70 * b.Boyut * olc * (203.0 / 96))) is { } gri)
+                    if (logo != null && y.LogoYazdir && FisResmi.LogoGri(logo, (int)(izinliNokta * Math.Min(1, 0.7 * olc)), (int)(70 * b.Boyut * olc * FisResmi.NoktaBasinaDip)) is { } gri)
                     {
                         p.Hizala(b.Hiza).Resim(gri.Item1, gri.Item2, gri.Item3, true);
                         p.Hizala(0);
                     }
                     break;
-                case FisBlokTuru.FirmaAdi: Adz(f.FirmaAdi, true); break;
-                case FisBlokTuru.Unvan: Adz(f.Unvan, true); break;
-                case FisBlokTuru.Adres: Adz($"{f.Adres} {f.Ilce} {f.Il}".Trim(), true); break;
-                case FisBlokTuru.Telefon: Adz(f.Telefon, true); break;
-                case FisBlokTuru.VergiBilgisi: if (!string.IsNullOrWhiteSpace(f.VergiNo)) Adz($"{f.VergiDairesi} V.D. {f.VergiNo}", true); break;
-                case FisBlokTuru.Metin: Adz(b.Metin); break;
+                case FisBlokTuru.FirmaAdi: Yaz(f.FirmaAdi, true); break;
+                case FisBlokTuru.Unvan: Yaz(f.Unvan, true); break;
+                case FisBlokTuru.Adres: Yaz($"{f.Adres} {f.Ilce} {f.Il}".Trim(), true); break;
+                case FisBlokTuru.Telefon: Yaz(f.Telefon, true); break;
+                case FisBlokTuru.VergiBilgisi: if (!string.IsNullOrWhiteSpace(f.VergiNo)) Yaz($"{f.VergiDairesi} V.D. {f.VergiNo}", true); break;
+                case FisBlokTuru.Metin: Yaz(b.Metin); break;
                 // One blank line is printed, and a second one is added when the size is 1.5 or
                 // more.
                 case FisBlokTuru.Bosluk: p.Satir(""); if (bol >= 1.5) p.Satir(""); break;
@@ -482,12 +482,12 @@ public static class FisYazdirici
                     p.Kalin(b.CizgiStili == 3).Satir(b.CizgiStili == 1 ? string.Concat(Enumerable.Repeat("- ", chr / 2)).TrimEnd() : new string(b.CizgiStili == 2 ? '=' : '-', chr));
                     p.Kalin(false);
                     break;
-                case FisBlokTuru.FisBasligi: Adz(s.Tur == SatisTur.Iade ? "İADE FİŞİ" : b.Metin is { Length: > 0 } ? b.Metin : "SATIŞ FİŞİ"); break;
-                case FisBlokTuru.TarihSaat: Adet($"Tarih: {s.Tarih:dd.MM.yyyy}", $"Saat: {s.Tarih:HH:mm}"); break;
-                case FisBlokTuru.FisNoKasa: Adet($"Fiş No: {s.FisNo}", s.KasaAdi ?? ""); break;
-                case FisBlokTuru.Kasiyer: Adet("Kasiyer:", s.KullaniciAdi ?? ""); break;
+                case FisBlokTuru.FisBasligi: Yaz(s.Tur == SatisTur.Iade ? "İADE FİŞİ" : b.Metin is { Length: > 0 } ? b.Metin : "SATIŞ FİŞİ"); break;
+                case FisBlokTuru.TarihSaat: IkiSutun($"Tarih: {s.Tarih:dd.MM.yyyy}", $"Saat: {s.Tarih:HH:mm}"); break;
+                case FisBlokTuru.FisNoKasa: IkiSutun($"Fiş No: {s.FisNo}", s.KasaAdi ?? ""); break;
+                case FisBlokTuru.Kasiyer: IkiSutun("Kasiyer:", s.KullaniciAdi ?? ""); break;
                 case FisBlokTuru.Musteri:
-                    if (s.CariAdi != null) Adet("Müşteri:", s.CariAdi);
+                    if (s.CariAdi != null) IkiSutun("Müşteri:", s.CariAdi);
                     if (s.Durum == SatisDurum.Iptal) { p.Hizala(1).Kalin().Satir("*** İPTAL EDİLMİŞ FİŞ ***"); Sifirla(); }
                     break;
                 case FisBlokTuru.Urunler:
@@ -495,40 +495,40 @@ public static class FisYazdirici
                     {
                         string para = Metin.Para(Hesap.Yuvarla(st.Miktar * st.BirimFiyat));
                         if (b.TekSatir)
-                            Adet((st.Miktar == 1 ? "" : Metin.Miktar(st.Miktar) + " x ") + st.UrunAdi, para);
+                            IkiSutun((st.Miktar == 1 ? "" : Metin.Miktar(st.Miktar) + " x ") + st.UrunAdi, para);
                         else
                         {
                             p.Kalin(b.Kalin).Boyut(bg, by);
-                            foreach (string s0 in EscPos.Sar(Ady(st.UrunAdi), g)) p.Satir(s0);
+                            foreach (string s0 in EscPos.Sar(BuyukHarfle(st.UrunAdi), g)) p.Satir(s0);
                             Sifirla();
-                            Adet($"  {Metin.Miktar(st.Miktar)} {(st.Birim is "ADET" or null ? "x" : st.Birim.ToLower(Metin.Tr) + " x")} {Metin.Para(st.BirimFiyat)}" +
+                            IkiSutun($"  {Metin.Miktar(st.Miktar)} {(st.Birim is "ADET" or null ? "x" : st.Birim.ToLower(Metin.Tr) + " x")} {Metin.Para(st.BirimFiyat)}" +
                                 (b.UrunKdv ? $"  %{Metin.Miktar(st.KdvOrani)}" : ""), para);
                         }
                         if (b.UrunBarkodu && !string.IsNullOrWhiteSpace(st.Barkod)) p.Satir("  " + st.Barkod);
-                        if (st.IskontoTutari > 0) Adet("  İndirim", "-" + Metin.Para(st.IskontoTutari));
+                        if (st.IskontoTutari > 0) IkiSutun("  İndirim", "-" + Metin.Para(st.IskontoTutari));
                     }
                     break;
                 case FisBlokTuru.AraToplamIndirim:
-                    if (s.IskontoTutari > 0) { Adet("Ara toplam", Metin.Para(s.AraToplam)); Adet("Toplam indirim", "-" + Metin.Para(s.IskontoTutari)); }
+                    if (s.IskontoTutari > 0) { IkiSutun("Ara toplam", Metin.Para(s.AraToplam)); IkiSutun("Toplam indirim", "-" + Metin.Para(s.IskontoTutari)); }
                     break;
-                case FisBlokTuru.Toplam: Adet(b.Metin is { Length: > 0 } ? b.Metin : "TOPLAM", Metin.ParaTl(s.Toplam)); break;
-                case FisBlokTuru.AdetKdv: Adet("Ürün adedi: " + Metin.Miktar(s.UrunAdedi), "KDV: " + Metin.Para(s.KdvToplam)); break;
+                case FisBlokTuru.Toplam: IkiSutun(b.Metin is { Length: > 0 } ? b.Metin : "TOPLAM", Metin.ParaTl(s.Toplam)); break;
+                case FisBlokTuru.AdetKdv: IkiSutun("Ürün adedi: " + Metin.Miktar(s.UrunAdedi), "KDV: " + Metin.Para(s.KdvToplam)); break;
                 case FisBlokTuru.KdvDokumu:
-                    Adet("KDV %   Matrah", "KDV");
-                    foreach (KdvDokum d in s.KdvDokumu()) Adet($"%{Metin.Miktar(d.Oran),-5} {Metin.Para(d.Matrah)}", Metin.Para(d.Kdv));
+                    IkiSutun("KDV %   Matrah", "KDV");
+                    foreach (KdvDokum d in s.KdvDokumu()) IkiSutun($"%{Metin.Miktar(d.Oran),-5} {Metin.Para(d.Matrah)}", Metin.Para(d.Kdv));
                     break;
                 case FisBlokTuru.Odemeler:
-                    if (s.Nakit != 0) Adet("Nakit", Metin.Para(s.Nakit));
-                    if (s.Kart != 0) Adet("Kredi kartı" + (string.IsNullOrEmpty(s.PosOnayKodu) ? "" : " (Onay " + s.PosOnayKodu + ")"), Metin.Para(s.Kart));
-                    if (s.Veresiye != 0) Adet(s.Tur == SatisTur.Iade ? "Hesaptan düşülen" : "Veresiye (hesaba)", Metin.Para(s.Veresiye));
-                    if (s.Havale != 0) Adet("Havale / EFT", Metin.Para(s.Havale));
-                    if (s.YemekKarti != 0) Adet("Yemek kartı", Metin.Para(s.YemekKarti));
+                    if (s.Nakit != 0) IkiSutun("Nakit", Metin.Para(s.Nakit));
+                    if (s.Kart != 0) IkiSutun("Kredi kartı" + (string.IsNullOrEmpty(s.PosOnayKodu) ? "" : " (Onay " + s.PosOnayKodu + ")"), Metin.Para(s.Kart));
+                    if (s.Veresiye != 0) IkiSutun(s.Tur == SatisTur.Iade ? "Hesaptan düşülen" : "Veresiye (hesaba)", Metin.Para(s.Veresiye));
+                    if (s.Havale != 0) IkiSutun("Havale / EFT", Metin.Para(s.Havale));
+                    if (s.YemekKarti != 0) IkiSutun("Yemek kartı", Metin.Para(s.YemekKarti));
                     break;
                 case FisBlokTuru.ParaUstu:
                     if (s.AlinanPara > s.Nakit && s.Nakit > 0)
-                    { Adet("Alınan", Metin.Para(s.AlinanPara), false); Adet("PARA ÜSTÜ", Metin.Para(s.ParaUstu)); }
+                    { IkiSutun("Alınan", Metin.Para(s.AlinanPara), false); IkiSutun("PARA ÜSTÜ", Metin.Para(s.ParaUstu)); }
                     break;
-                case FisBlokTuru.MusteriBakiyesi: if (s.CariId != null) Adet("Güncel bakiye", Metin.ParaTl(s.CariBakiye)); break;
+                case FisBlokTuru.MusteriBakiyesi: if (s.CariId != null) IkiSutun("Güncel bakiye", Metin.ParaTl(s.CariBakiye)); break;
                 case FisBlokTuru.FisBarkodu:
                     // This is the estimated barcode width in modules for the receipt number. The
                     // module width starts at 3 (or 2 for sizes below 1) and is reduced until the
@@ -540,16 +540,16 @@ public static class FisYazdirici
                     p.Hizala(0);
                     break;
                 case FisBlokTuru.BilgiNotu:
-                    if (string.IsNullOrEmpty(s.OkcFisNo)) Adz(b.Metin is { Length: > 0 } ? b.Metin : "BİLGİ FİŞİDİR — MALİ DEĞERİ YOKTUR");
+                    if (string.IsNullOrEmpty(s.OkcFisNo)) Yaz(b.Metin is { Length: > 0 } ? b.Metin : "BİLGİ FİŞİDİR — MALİ DEĞERİ YOKTUR");
                     break;
-                case FisBlokTuru.OkcFisNo: if (!string.IsNullOrEmpty(s.OkcFisNo)) Adz("ÖKC Fiş No: " + s.OkcFisNo); break;
+                case FisBlokTuru.OkcFisNo: if (!string.IsNullOrEmpty(s.OkcFisNo)) Yaz("ÖKC Fiş No: " + s.OkcFisNo); break;
                 case FisBlokTuru.QrKod:
                     if (FisResmi.QrMatris(QrMetni(b, s)) is { } mat)
                     {
                         int modul = mat.GetLength(0);
                         // Dots per QR module: the target is 90 DIP in dots divided by the module
                         // count, at least 1, and never more than fits the allowed width.
-                        int kare = Math.Clamp(Math.Min(izinliNokta, (int)(90 * bol * (203.0 / 96))) / modul, 1, Math.Max(1, izinliNokta / modul));
+                        int kare = Math.Clamp(Math.Min(izinliNokta, (int)(90 * bol * FisResmi.NoktaBasinaDip)) / modul, 1, Math.Max(1, izinliNokta / modul));
                         // When the width allows it, a module is at least 2 dots, so a small QR
                         // code stays scannable.
                         p.Hizala(b.Hiza).Matris(mat, Math.Max(kare, Math.Min(2, izinliNokta / modul)));
