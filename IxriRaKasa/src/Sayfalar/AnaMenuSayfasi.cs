@@ -19,7 +19,7 @@ public sealed partial class AnaMenuSayfasi : Sayfa
     private const double Bosluk = 12;
 
     /// <summary>Bir satıra bu kadar sığar.</summary>
-    private const int EnAzBirim = 7;
+    private const int EnFazlaBirim = 7;
 
     /// <summary>Alt gruplara düşmeyen sistem kutucukları.</summary>
     private const string SistemGrubu = "SİSTEM";
@@ -305,9 +305,9 @@ partial class AnaMenuSayfasi
                 ? gruplar.Keys.Where(g => !bilinen.Contains(g)) : []).Where(gruplar.ContainsKey).ToList();
             if (satir.Count == 0) continue;
             // A row is merged into the previous one only if that previous row is not the sales row
-            // (Baslangic > 0) and the combined width still fits in EnAzBirim units; e.g. STOK with
+            // (Baslangic > 0) and the combined width still fits in EnFazlaBirim units; e.g. STOK with
             // 3 units and FİNANS+YARDIM with 4 units give one row of 7.
-            if (i > 0 && sonuc.Count > 0 && sonuc[^1].Baslangic > 0 && Birimler(sonuc[^1].Satir) + Birimler(satir) <= EnAzBirim)
+            if (i > 0 && sonuc.Count > 0 && sonuc[^1].Baslangic > 0 && Birimler(sonuc[^1].Satir) + Birimler(satir) <= EnFazlaBirim)
                 sonuc[^1].Satir.AddRange(satir);
             else sonuc.Add((satir, i));
         }
@@ -346,9 +346,9 @@ partial class AnaMenuSayfasi
     private Grid KatOlustur(List<(string Baslik, List<KutucukTanimi> Kutular)> gruplar, bool satis)
     {
         int birimler = gruplar.Sum(g => g.Kutular.Sum(Birim));
-        // Rows wider than EnAzBirim shrink title text by EnAzBirim/units; e.g. 10 units give 0.7,
+        // Rows wider than EnFazlaBirim shrink title text by EnFazlaBirim/units; e.g. 10 units give 0.7,
         // and 7 or fewer give 1.
-        double daralma = Math.Min(1, (double)EnAzBirim / Math.Max(1, birimler));
+        double daralma = Math.Min(1, (double)EnFazlaBirim / Math.Max(1, birimler));
         var izgara = Izgara(birimler);
 
         int bas = 0;
@@ -376,10 +376,10 @@ partial class AnaMenuSayfasi
 
     private FrameworkElement SistemOlustur(List<KutucukTanimi> kutular)
     {
-        var ic = Izgara(EnAzBirim);
-        // Rows needed is the ceiling of count/EnAzBirim; e.g. 9 system tiles need 2 rows, with a
+        var ic = Izgara(EnFazlaBirim);
+        // Rows needed is the ceiling of count/EnFazlaBirim; e.g. 9 system tiles need 2 rows, with a
         // gap row between them.
-        for (int sira = (kutular.Count + EnAzBirim - 1) / EnAzBirim, r = 0; r < sira; r++)
+        for (int sira = (kutular.Count + EnFazlaBirim - 1) / EnFazlaBirim, r = 0; r < sira; r++)
         {
             if (r > 0) ic.RowDefinitions.Add(new RowDefinition { Height = new GridLength(Bosluk) });
             ic.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -388,9 +388,9 @@ partial class AnaMenuSayfasi
         {
             var k = _nesne[kutular[i].Baslik];
             Gorunum(k, SistemGrubu, false, false, 1);
-            Yerles(k, i % EnAzBirim, 1);
+            Yerles(k, i % EnFazlaBirim, 1);
             // Row index is doubled because every second grid row is a gap row.
-            Grid.SetRow(k, 2 * (i / EnAzBirim));
+            Grid.SetRow(k, 2 * (i / EnFazlaBirim));
             ic.Children.Add(k);
         }
         return GrupBlogu(SistemGrubu, ic);
@@ -636,10 +636,10 @@ partial class AnaMenuSayfasi
         // Groups missing from the old layout count as zero units, so a newly created group that
         // overflows is treated as growth.
         int OncekiBirimler(IEnumerable<string> adlar) => adlar.Sum(a => once.TryGetValue(a, out var l) ? l.Sum(Birim) : 0);
-        // A move is refused only when it makes a row wider than EnAzBirim and wider than it was
+        // A move is refused only when it makes a row wider than EnFazlaBirim and wider than it was
         // before; a row that was already overfull can still be rearranged or shrunk without being
         // blocked.
-        if (katlar.FirstOrDefault(k => Birimler(k.Satir) > EnAzBirim && Birimler(k.Satir) > OncekiBirimler(k.Satir)) is { Satir: { } tasan })
+        if (katlar.FirstOrDefault(k => Birimler(k.Satir) > EnFazlaBirim && Birimler(k.Satir) > OncekiBirimler(k.Satir)) is { Satir: { } tasan })
         {
             Bildirim.Uyari(string.Join(" ve ", tasan) + " satırında yer yok: bir satıra en fazla 7 "
                 + "birim sığar (geniş kutucuklar 2 birim). Önce o satırdan bir kutucuğu başka yere taşıyın.");
@@ -832,11 +832,11 @@ partial class AnaMenuSayfasi
                 "Kritik stok", $"{stok.KritikStokSayisi} ürün", yetkili ? "Ürünlere git" : null,
                 yetkili ? _eylem.KritikStok : null));
         }
-        if (finans && _pano is { GecikenVeresiye: > 0 } mus2)
+        if (finans && _pano is { GecikenVeresiye: > 0 } veresiye)
         {
             bool yetkili = Durum.Yetkili(Yetki.Musteriler);
             liste.Add(new DikkatOgesi(PackIconKind.AccountAlertOutline, DikkatTonu.Tehlike,
-                "30 günü geçen veresiye", $"{mus2.GecikenVeresiye} müşteri",
+                "30 günü geçen veresiye", $"{veresiye.GecikenVeresiye} müşteri",
                 yetkili ? "Müşterilere git" : null, yetkili ? _eylem.Veresiye : null));
         }
 

@@ -87,11 +87,8 @@ public static class AyarArama
                 // The same label can be found more than once on the same path; the key joins name
                 // and full path so only the first occurrence is indexed.
                 if (!taranan.Add(ad + "|" + tam)) continue;
-                // Copy the loop values into locals so each closure sends the settings page to its
-                // own tab and item.
-                var s = ad; var m = sekmeAd;
                 l.Add(new(ad, tam, MaterialDesignThemes.Wpf.PackIconKind.CogOutline, Sade($"{ad} {sekmeAd} {bolum}"),
-                    () => { AyarlarSayfasi.Hedef = (m, s); ayar.Eylem(); }, false));
+                    () => { AyarlarSayfasi.Hedef = (sekmeAd, ad); ayar.Eylem(); }, false));
             }
         }
         return l;

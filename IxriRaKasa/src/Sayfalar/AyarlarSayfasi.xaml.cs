@@ -925,8 +925,7 @@ public partial class AyarlarSayfasi : Sayfa
 
     async void TeraziAktar_Click(object sender, RoutedEventArgs e)
     {
-        var biciDizi = TeraziAktarici.Bicimler.Select(g => g.Ad).Append("Vazgeç").ToArray();
-        var sec = Mesaj.Secenek("Teraziye aktarım", "Dosya biçimini seçin", biciDizi);
+        var sec = Mesaj.Secenek("Teraziye aktarım", "Dosya biçimini seçin", TeraziAktarici.Bicimler.Select(g => g.Ad).Append("Vazgeç").ToArray());
         // The last option is "Vazgeç", whose index equals Count, so it cancels along with a closed
         // dialog (below 0).
         if (sec < 0 || sec >= TeraziAktarici.Bicimler.Count) return;

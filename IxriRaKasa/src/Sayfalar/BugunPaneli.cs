@@ -31,7 +31,7 @@ internal sealed class BugunPaneli : DockPanel
     private readonly TextBlock _saat = new()
     {
         FontSize = 13.5,
-        Foreground = Firca("#64748B"),
+        Foreground = TabloBaslik,
         VerticalAlignment = VerticalAlignment.Center
     };
     private readonly EsnekPanel _bolumler = new();
@@ -232,13 +232,13 @@ internal sealed class BugunPaneli : DockPanel
         ust.Children.Add(adYazi);
         panel.Children.Add(ust);
 
-        var dEleman = new TextBlock
+        var degerYazi = new TextBlock
         {
             Text = deger,
             FontWeight = FontWeights.SemiBold,
             FontFamily = (FontFamily)Application.Current.FindResource("SayiFont")
         };
-        Uzayan(u => dEleman.FontSize = 16 + 6 * u);
+        Uzayan(u => degerYazi.FontSize = 16 + 6 * u);
         // DownOnly only shrinks a long amount to fit its half of the legend and never enlarges it
         // past its font size.
         panel.Children.Add(new Viewbox
@@ -246,7 +246,7 @@ internal sealed class BugunPaneli : DockPanel
             HorizontalAlignment = panel.HorizontalAlignment,
             StretchDirection = StretchDirection.DownOnly,
             Margin = new Thickness(0, 1, 0, 0),
-            Child = dEleman
+            Child = degerYazi
         });
         return panel;
     }
@@ -362,7 +362,7 @@ internal sealed class BugunPaneli : DockPanel
         var (metin, renk, koyu) = b switch
         {
             KasaBaglantisi.Bagli => ("Çevrimiçi", K("Basari"), K("BasariKoyu")),
-            KasaBaglantisi.Cevrimdisi => ("Bağlantı yok", K("Uyari"), Firca("#B45309")),
+            KasaBaglantisi.Cevrimdisi => ("Bağlantı yok", K("Uyari"), UyariYazisi),
             _ => ("Kapalı", K("MetinSoluk"), K("MetinIkincil")),
         };
         var panel = new StackPanel
@@ -433,7 +433,7 @@ internal sealed class BugunPaneli : DockPanel
     {
         var (zemin, nokta) = o.Ton switch
         {
-            DikkatTonu.Uyari => (K("UyariAcik"), Firca("#B45309")),
+            DikkatTonu.Uyari => (K("UyariAcik"), UyariYazisi),
             DikkatTonu.Bilgi => (K("BirincilAcik"), K("BirincilKoyu")),
             DikkatTonu.Tehlike => (K("TehlikeAcik"), Firca("#B91C1C")),
             _ => (K("BasariAcik"), K("BasariKoyu"))
@@ -462,9 +462,9 @@ internal sealed class BugunPaneli : DockPanel
         }
 
         var yazilar = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        var dDikkat = new TextBlock { Text = o.Baslik, FontWeight = FontWeights.SemiBold, Foreground = K("Metin"), TextWrapping = TextWrapping.Wrap };
-        Uzayan(u => dDikkat.FontSize = 15 + 1.5 * u);
-        yazilar.Children.Add(dDikkat);
+        var baslikYazi = new TextBlock { Text = o.Baslik, FontWeight = FontWeights.SemiBold, Foreground = K("Metin"), TextWrapping = TextWrapping.Wrap };
+        Uzayan(u => baslikYazi.FontSize = 15 + 1.5 * u);
+        yazilar.Children.Add(baslikYazi);
         var ikinci = new TextBlock { Foreground = K("MetinIkincil"), TextWrapping = TextWrapping.Wrap };
         // Miktar gözden kaçmasın: değer kalın.
         ikinci.Inlines.Add(new Run(o.Deger) { FontWeight = FontWeights.SemiBold, Foreground = K("Metin") });

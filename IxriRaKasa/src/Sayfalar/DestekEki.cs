@@ -166,9 +166,9 @@ public static class DestekEki
 
     private static async Task TumEkranAl(Window sahip, Action<byte[], string, string?> ata)
     {
-        var dugme = new TextBlock { FontSize = 15 };
-        dugme.Foreground = Brushes.White;
-        dugme.TextAlignment = TextAlignment.Center;
+        var sayacYazisi = new TextBlock { FontSize = 15 };
+        sayacYazisi.Foreground = Brushes.White;
+        sayacYazisi.TextAlignment = TextAlignment.Center;
         var ana = Application.Current.MainWindow;
         // When the owner is the main window it is minimized instead of hidden, and its earlier
         // state is restored afterwards.
@@ -182,7 +182,7 @@ public static class DestekEki
             Content = new Border
             {
                 Background = new SolidColorBrush(Color.FromArgb(235, 15, 23, 42)), CornerRadius = new CornerRadius(12),
-                Padding = new Thickness(22, 14, 22, 14), Child = dugme,
+                Padding = new Thickness(22, 14, 22, 14), Child = sayacYazisi,
             },
         };
         // The owner is taken off screen first, so the capture shows the window behind it.
@@ -196,7 +196,7 @@ public static class DestekEki
         sayac.Top = alan.Bottom - sayac.ActualHeight - 24;
         for (var i = TumEkranBekleme; i > 0; i--)
         {
-            dugme.Text = $"Ekran görüntüsü {i} sn sonra alınacak\nSorunlu pencereyi şimdi öne getirin";
+            sayacYazisi.Text = $"Ekran görüntüsü {i} sn sonra alınacak\nSorunlu pencereyi şimdi öne getirin";
             // With SizeToContent the width can change as the text changes, so the right edge is
             // re-aligned on every tick.
             sayac.Left = alan.Right - sayac.ActualWidth - 24;

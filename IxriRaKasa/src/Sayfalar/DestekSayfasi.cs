@@ -87,7 +87,7 @@ public sealed class DestekSayfasi : Sayfa
         ic.Children.Add(govde);
 
         // Sol: taleplerim
-        var soll = new Border { Style = Stil<Style>("Kart"), Padding = new Thickness(14) };
+        var sol = new Border { Style = Stil<Style>("Kart"), Padding = new Thickness(14) };
         var solKutu = new DockPanel();
         var solBaslik = new DockPanel { Margin = new Thickness(6, 2, 6, 10) };
         var yenile = new IkonButon { Ikon = MaterialDesignThemes.Wpf.PackIconKind.Refresh, Style = Stil<Style>("BtnIkonKucuk"), ToolTip = "Yenile" };
@@ -105,8 +105,8 @@ public sealed class DestekSayfasi : Sayfa
                 await Guvenli.Calistir(() => TalepAc(t.Id));
         };
         solKutu.Children.Add(_liste);
-        soll.Child = solKutu;
-        govde.Children.Add(soll);
+        sol.Child = solKutu;
+        govde.Children.Add(sol);
 
         // Sağ: talep gövdesi
         var sag = new Border { Style = Stil<Style>("Kart"), Padding = new Thickness(0) };
@@ -173,16 +173,16 @@ public sealed class DestekSayfasi : Sayfa
         var altKutu = new StackPanel();
         MaterialDesignThemes.Wpf.HintAssist.SetHint(_yanit, "Yanıtınızı yazın…");
         altKutu.Children.Add(_yanit);
-        var ekRibe = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
+        var ekSatiri = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
         var resimEkle = new IkonButon { Metin = "Resim ekle", Ikon = MaterialDesignThemes.Wpf.PackIconKind.ImageOutline, Style = Stil<Style>("BtnHayalet"), Padding = new Thickness(10, 6, 10, 6) };
         resimEkle.Click += (_, _) => ResimSec();
         var ekran = new IkonButon { Metin = "Ekran görüntüsü ▾", Ikon = MaterialDesignThemes.Wpf.PackIconKind.MonitorScreenshot, Style = Stil<Style>("BtnHayalet"), Padding = new Thickness(10, 6, 10, 6), ToolTip = "Sorunu yaşadığınız ekranı ekleyin" };
         ekran.Click += (_, _) => EkranGoruntusu(ekran);
-        ekRibe.Children.Add(resimEkle);
-        ekRibe.Children.Add(ekran);
+        ekSatiri.Children.Add(resimEkle);
+        ekSatiri.Children.Add(ekran);
         _ekBilgi.Foreground = (Brush)FindResource("MetinIkincil");
-        ekRibe.Children.Add(_ekBilgi);
-        altKutu.Children.Add(ekRibe);
+        ekSatiri.Children.Add(_ekBilgi);
+        altKutu.Children.Add(ekSatiri);
         alt.Children.Add(altKutu);
         var altDis = new Border { BorderBrush = (Brush)FindResource("Kenar"), BorderThickness = new Thickness(0, 1, 0, 0) };
         altDis.Child = alt;
@@ -196,7 +196,7 @@ public sealed class DestekSayfasi : Sayfa
 
     FrameworkElement IletisimDugmesi(MaterialDesignThemes.Wpf.PackIconKind ikon, string renk, string metin, string adres)
     {
-        var duger = new Button
+        var dugme = new Button
         {
             Style = null,
             Cursor = System.Windows.Input.Cursors.Hand,
@@ -208,18 +208,18 @@ public sealed class DestekSayfasi : Sayfa
         };
         // The template replaces the default button chrome with a rounded border whose background
         // turns light grey on hover.
-        duger.Template = (ControlTemplate)System.Windows.Markup.XamlReader.Parse(
+        dugme.Template = (ControlTemplate)System.Windows.Markup.XamlReader.Parse(
             "<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='Button'>" +
             "<Border x:Name='z' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' CornerRadius='10' Background='{TemplateBinding Background}' Padding='{TemplateBinding Padding}'><ContentPresenter/></Border>" +
             "<ControlTemplate.Triggers><Trigger Property='IsMouseOver' Value='True'><Setter TargetName='z' Property='Background' Value='#F1F5F9'/></Trigger></ControlTemplate.Triggers></ControlTemplate>");
         var kutu = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         kutu.Children.Add(new MaterialDesignThemes.Wpf.PackIcon { Kind = ikon, Width = 22, Height = 22, Foreground = RenkFircasi.Firca(renk, renk), VerticalAlignment = System.Windows.VerticalAlignment.Center });
         kutu.Children.Add(new TextBlock { Text = metin, FontWeight = FontWeights.SemiBold, Margin = new Thickness(7, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
-        duger.Content = kutu;
+        dugme.Content = kutu;
         // Any failure to launch the phone, mail or web link is swallowed, so a missing handler
         // never breaks the page.
-        duger.Click += (_, _) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(adres) { UseShellExecute = true }); } catch { } };
-        return duger;
+        dugme.Click += (_, _) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(adres) { UseShellExecute = true }); } catch { } };
+        return dugme;
     }
 
     public override async Task Yenile()
@@ -357,12 +357,12 @@ public sealed class DestekSayfasi : Sayfa
     {
         // IxriRa marks a message from the support side; those bubbles sit on the left in green,
         // and the shop's own bubbles sit on the right in blue.
-        var benden = m.IxriRa;
+        var destekten = m.IxriRa;
         var kutu = new StackPanel();
         var ustSatir = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
-        if (benden)
+        if (destekten)
             ustSatir.Children.Add(new MaterialDesignThemes.Wpf.PackIcon { Kind = MaterialDesignThemes.Wpf.PackIconKind.AccountTie, Width = 15, Height = 15, Foreground = (Brush)FindResource("Basari"), Margin = new Thickness(0, 0, 5, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
-        ustSatir.Children.Add(new TextBlock { Text = benden ? "CYTAREX Destek" : m.Ad, FontWeight = FontWeights.Bold, FontSize = 12.5 });
+        ustSatir.Children.Add(new TextBlock { Text = destekten ? "CYTAREX Destek" : m.Ad, FontWeight = FontWeights.Bold, FontSize = 12.5 });
         ustSatir.Children.Add(new TextBlock { Text = $"  •  {m.Tarih:dd.MM.yyyy HH:mm}", FontSize = 12, Foreground = (Brush)FindResource("MetinSoluk") });
         kutu.Children.Add(ustSatir);
         kutu.Children.Add(new TextBlock { Text = m.Metin, TextWrapping = TextWrapping.Wrap, FontSize = 14, LineHeight = 21 });
@@ -380,12 +380,12 @@ public sealed class DestekSayfasi : Sayfa
         {
             Child = kutu,
             Padding = new Thickness(14, 10, 14, 12),
-            Margin = benden ? new Thickness(0, 0, 80, 12) : new Thickness(80, 0, 0, 12),
-            HorizontalAlignment = benden ? System.Windows.HorizontalAlignment.Left : System.Windows.HorizontalAlignment.Right,
+            Margin = destekten ? new Thickness(0, 0, 80, 12) : new Thickness(80, 0, 0, 12),
+            HorizontalAlignment = destekten ? System.Windows.HorizontalAlignment.Left : System.Windows.HorizontalAlignment.Right,
             MaxWidth = 720,
-            CornerRadius = benden ? new CornerRadius(4, 14, 14, 14) : new CornerRadius(14, 4, 14, 14),
-            Background = benden ? RenkFircasi.Firca("#ECFDF5", "#ECFDF5") : RenkFircasi.Firca("#EFF6FF", "#EFF6FF"),
-            BorderBrush = benden ? RenkFircasi.Firca("#A7F3D0", "#A7F3D0") : RenkFircasi.Firca("#BFDBFE", "#BFDBFE"),
+            CornerRadius = destekten ? new CornerRadius(4, 14, 14, 14) : new CornerRadius(14, 4, 14, 14),
+            Background = destekten ? RenkFircasi.Firca("#ECFDF5", "#ECFDF5") : RenkFircasi.Firca("#EFF6FF", "#EFF6FF"),
+            BorderBrush = destekten ? RenkFircasi.Firca("#A7F3D0", "#A7F3D0") : RenkFircasi.Firca("#BFDBFE", "#BFDBFE"),
             BorderThickness = new Thickness(1)
         };
     }

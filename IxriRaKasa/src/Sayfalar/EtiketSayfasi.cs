@@ -682,12 +682,12 @@ public sealed class EtiketSayfasi : TabloSayfasi
             urun = p.Secilen;
         }
 
-        var var_mi = _liste.FirstOrDefault(x => x.Urun.Id == urun.Id);
+        var mevcut = _liste.FirstOrDefault(x => x.Urun.Id == urun.Id);
         // Scanning a product already in the list adds to its count instead of creating a new row.
-        if (var_mi is not null) var_mi.Adet += adet;
+        if (mevcut is not null) mevcut.Adet += adet;
         else _liste.Add(new EtiketOgesi { Urun = urun, Adet = adet, Seviye = Seviye });
 
-        Tablo.SelectedItem = var_mi ?? _liste[^1];
+        Tablo.SelectedItem = mevcut ?? _liste[^1];
         Tablo.ScrollIntoView(Tablo.SelectedItem);
         OzetYaz();
         Ses.Bip();

@@ -5,7 +5,7 @@ using IxriRa.Kasa.Kontroller;
 
 namespace IxriRa.Kasa.Sayfalar;
 
-/// <summary>Genel çerçeve çalışıyor ama bu ekranın içi sonraki adımda eklenecek.</summary>
+/// <summary>Genel çerçeve çalışıyor ama bu ekranın içi henüz hazır değil.</summary>
 public class HazirlaniyorSayfasi : Sayfa
 {
 	public HazirlaniyorSayfasi(string aciklama)

@@ -226,11 +226,11 @@ public sealed class PatronSayfasi : TabloSayfasi
         var mesaj = new CheckBox { Content = "Kasalara mesaj gönderebilsin", IsChecked = mevcut.Mesaj, Margin = new Thickness(0, 0, 0, 12) };
         var masraf = new CheckBox { Content = "Masraf (gider) girebilsin", IsChecked = mevcut.Masraf, Margin = new Thickness(0, 0, 0, 12) };
         var urun = new CheckBox { Content = "Ürün ekleyip düzenleyebilsin, toplu ürün aktarabilsin (kâr oranıyla fiyat dahil)", IsChecked = mevcut.Urun, Margin = new Thickness(0, 0, 0, 12) };
-        var stokY = new CheckBox { Content = "Mal kabulü, stok sayımı ve fire girebilsin", IsChecked = mevcut.Stok, Margin = new Thickness(0, 0, 0, 12) };
+        var stok = new CheckBox { Content = "Mal kabulü, stok sayımı ve fire girebilsin", IsChecked = mevcut.Stok, Margin = new Thickness(0, 0, 0, 12) };
         var personel = new CheckBox { Content = "Kasiyer ayrıntılarını ve işlem kaydını görebilsin, şüpheli hareket uyarılarını ayarlayabilsin", IsChecked = mevcut.Personel, Margin = new Thickness(0, 0, 0, 4) };
         // Wraps string labels in a wrapping TextBlock so long permission texts break inside the
         // fixed-width dialog instead of being clipped.
-        foreach (var kutu in new[] { onay, fiyat, mesaj, masraf, urun, stokY, personel })
+        foreach (var kutu in new[] { onay, fiyat, mesaj, masraf, urun, stok, personel })
         {
             kutu.VerticalContentAlignment = VerticalAlignment.Center;
             if (kutu.Content is string s)
@@ -258,7 +258,7 @@ public sealed class PatronSayfasi : TabloSayfasi
             Content = new StackPanel
             {
                 Margin = new Thickness(22, 18, 22, 20),
-                Children = { not, onay, fiyat, mesaj, masraf, urun, stokY, personel, kaydet }
+                Children = { not, onay, fiyat, mesaj, masraf, urun, stok, personel, kaydet }
             }
         };
         // Setting DialogResult closes the modal window. Any other way of closing leaves ShowDialog
@@ -275,7 +275,7 @@ public sealed class PatronSayfasi : TabloSayfasi
             Mesaj = mesaj.IsChecked == true,
             Masraf = masraf.IsChecked == true,
             Urun = urun.IsChecked == true,
-            Stok = stokY.IsChecked == true,
+            Stok = stok.IsChecked == true,
             Personel = personel.IsChecked == true
         });
         Bildirim.Basari("İzinler kaydedildi");

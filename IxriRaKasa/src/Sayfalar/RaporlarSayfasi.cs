@@ -310,7 +310,7 @@ public sealed class RaporlarSayfasi : TabloSayfasi
         doc.Blocks.Add(new Paragraph(new Run($"Özet rapor: {Bas:dd.MM.yyyy} – {Son:dd.MM.yyyy}   •   Yazdıran: {Durum.Kullanici.AdSoyad}   •   {DateTime.Now:dd.MM.yyyy HH:mm}")) { Foreground = System.Windows.Media.Brushes.Gray });
         // Local helper that adds a two-column table: a shaded header spanning both columns, then
         // one label/amount row per entry.
-        void Tablo(string baslik, params (string a, decimal d)[] s)
+        void TabloEkle(string baslik, params (string a, decimal d)[] s)
         {
             var t = new Table { CellSpacing = 0, Margin = new Thickness(0, 6, 0, 6) };
             t.Columns.Add(new TableColumn { Width = new System.Windows.GridLength(260) });
@@ -323,11 +323,11 @@ public sealed class RaporlarSayfasi : TabloSayfasi
             doc.Blocks.Add(t);
         }
         var o = _ozet;
-        Tablo("SATIŞLAR", ("Satış toplamı", o.Satislar.Toplam), ("Nakit", o.Satislar.Nakit), ("Kredi kartı", o.Satislar.Kart), ("Veresiye", o.Satislar.Veresiye), ("Havale", o.Satislar.Havale), ("Yemek kartı", o.Satislar.YemekKarti));
-        Tablo("İADE ALINAN", ("Toplam", o.IadeAlinan.Toplam), ("Nakit", o.IadeAlinan.Nakit), ("Kredi kartı", o.IadeAlinan.Kart), ("Borçtan düşülen", o.IadeAlinan.Veresiye));
-        Tablo("ÜRÜN GİRİŞİ", ("Toplam", o.UrunGirisi.Toplam), ("Nakit", o.UrunGirisi.Nakit), ("Kart", o.UrunGirisi.Kart), ("Tedarikçiye borç", o.UrunGirisi.Veresiye), ("Havale", o.UrunGirisi.Havale));
-        Tablo("CARİ ÖDEMELER", ("Müşteri tahsilatı", o.MusteriOdemesi.Toplam), ("Tedarikçiye ödeme", o.TedarikciOdemesi.Toplam));
-        Tablo("SONUÇ", ("Net ciro", o.NetCiro), ("Brüt kâr", o.ToplamKar), ("Toplam KDV", o.ToplamKdv), ("Toplam indirim", o.ToplamIskonto), ("Diğer gelirler", o.DigerGelirler), ("Diğer giderler", o.DigerGiderler), ("Net kâr", o.NetKar));
+        TabloEkle("SATIŞLAR", ("Satış toplamı", o.Satislar.Toplam), ("Nakit", o.Satislar.Nakit), ("Kredi kartı", o.Satislar.Kart), ("Veresiye", o.Satislar.Veresiye), ("Havale", o.Satislar.Havale), ("Yemek kartı", o.Satislar.YemekKarti));
+        TabloEkle("İADE ALINAN", ("Toplam", o.IadeAlinan.Toplam), ("Nakit", o.IadeAlinan.Nakit), ("Kredi kartı", o.IadeAlinan.Kart), ("Borçtan düşülen", o.IadeAlinan.Veresiye));
+        TabloEkle("ÜRÜN GİRİŞİ", ("Toplam", o.UrunGirisi.Toplam), ("Nakit", o.UrunGirisi.Nakit), ("Kart", o.UrunGirisi.Kart), ("Tedarikçiye borç", o.UrunGirisi.Veresiye), ("Havale", o.UrunGirisi.Havale));
+        TabloEkle("CARİ ÖDEMELER", ("Müşteri tahsilatı", o.MusteriOdemesi.Toplam), ("Tedarikçiye ödeme", o.TedarikciOdemesi.Toplam));
+        TabloEkle("SONUÇ", ("Net ciro", o.NetCiro), ("Brüt kâr", o.ToplamKar), ("Toplam KDV", o.ToplamKdv), ("Toplam indirim", o.ToplamIskonto), ("Diğer gelirler", o.DigerGelirler), ("Diğer giderler", o.DigerGiderler), ("Net kâr", o.NetKar));
         doc.Blocks.Add(new Paragraph(new Run($"Satış fişi: {o.SatisFisSayisi}   İade fişi: {o.IadeFisSayisi}   Ürün adedi: {Metin.Miktar(o.UrunAdedi)}   Ortalama sepet: {Metin.Para(o.OrtalamaSepet)}")));
         var pd = new System.Windows.Controls.PrintDialog();
         // The page size is set from the chosen printer only after the dialog is confirmed;

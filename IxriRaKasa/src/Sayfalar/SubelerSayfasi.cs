@@ -420,16 +420,16 @@ public sealed class SubelerSayfasi : Sayfa
             "Hayır: bu bilgisayar yalnızca yönetim (büro) bilgisayarıdır.",
             "Genel merkez", "Evet, satış da yapıyor", "Hayır, yalnızca yönetim", varsayilanEvet: false);
 
-        string? mağza = null;
+        string? magaza = null;
         if (satis)
         {
-            mağza = Girdi.Yazi("Genel merkezin mağazası", "Bu mağazanın adı", "Merkez Mağaza", null);
+            magaza = Girdi.Yazi("Genel merkezin mağazası", "Bu mağazanın adı", "Merkez Mağaza", null);
             // Only cancelling the prompt aborts here. Whatever text was typed is passed on
             // unchanged.
-            if (mağza is null) { return; }
+            if (magaza is null) { return; }
         }
 
-        var sonuc = await Api.Zincir.Kur(ad, satis, mağza);
+        var sonuc = await Api.Zincir.Kur(ad, satis, magaza);
         // Clears the setup-wizard suggestion once a chain exists, so the "Kurulumda seçtiniz"
         // badge disappears.
         Oneri = 0;

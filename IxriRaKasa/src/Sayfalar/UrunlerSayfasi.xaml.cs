@@ -315,14 +315,14 @@ public partial class UrunlerSayfasi : Sayfa
         // need "120", and any other text deletes nothing.
         if (urunler.Count >= YaziliOnaySiniri)
         {
-            var sira = urunler.Count.ToString();
+            var adetMetni = urunler.Count.ToString();
             var girilen = Girdi.Yazi("Toplu ürün silme", "Silinecek ürün sayısı", null,
-                $"Çok sayıda ürün silinecek. Onaylamak için ürün sayısını ({sira}) yazın.");
+                $"Çok sayıda ürün silinecek. Onaylamak için ürün sayısını ({adetMetni}) yazın.");
             if (girilen is null)
             {
                 return;
             }
-            if (girilen.Trim() != sira)
+            if (girilen.Trim() != adetMetni)
             {
                 Mesaj.Uyari("Yazılan sayı silinecek ürün sayısıyla aynı değil; hiçbir ürün silinmedi.", "Toplu ürün silme");
                 return;

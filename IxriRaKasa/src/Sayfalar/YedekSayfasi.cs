@@ -141,13 +141,13 @@ public sealed class YedekSayfasi : TabloSayfasi
                 Style = (Style)FindResource("BtnIkincil"), Margin = new Thickness(0, 10, 10, 0)
             };
             klasorSec.Click += (_, _) => KlasorSec();
-            var cloudDown = new IkonButon
+            var bulutBul = new IkonButon
             {
                 Metin = "Google Drive / OneDrive klasörünü bul", Ikon = PackIconKind.GoogleDrive,
                 Style = (Style)FindResource("BtnIkincil"), Margin = new Thickness(0, 10, 0, 0)
             };
-            cloudDown.Click += (_, _) => BulutSec();
-            sol.Children.Add(new WrapPanel { Children = { klasorSec, cloudDown } });
+            bulutBul.Click += (_, _) => BulutSec();
+            sol.Children.Add(new WrapPanel { Children = { klasorSec, bulutBul } });
         }
 
         var kaydet = new IkonButon
@@ -289,27 +289,27 @@ public sealed class YedekSayfasi : TabloSayfasi
         _bulutBilgi.ClearValue(TextBlock.ForegroundProperty);
         if (!_bulut.Hizmet)
         {
-            Akla("Verileriniz her gün otomatik olarak CYTAREX bulutuna şifreli yedeklensin: bilgisayar bozulsa, çalınsa ya da format atılsa bile ürünleriniz, resimleriniz ve satışlarınız kaybolmaz.\n",
+            Ekle("Verileriniz her gün otomatik olarak CYTAREX bulutuna şifreli yedeklensin: bilgisayar bozulsa, çalınsa ya da format atılsa bile ürünleriniz, resimleriniz ve satışlarınız kaybolmaz.\n",
                 "MetinIkincil");
-            Akla("Bu ek hizmet için CYTAREX: +90 500 000 00 00 (WhatsApp)", "Birincil", true);
+            Ekle("Bu ek hizmet için CYTAREX: +90 500 000 00 00 (WhatsApp)", "Birincil", true);
         }
         else
         {
-            Akla(_bulut.Aktif ? $"● Açık{(_bulut.Bitis is { } e ? $" — bitiş {e:dd.MM.yyyy}" : " — süresiz")}" : $"● {_bulut.Mesaj}",
+            Ekle(_bulut.Aktif ? $"● Açık{(_bulut.Bitis is { } e ? $" — bitiş {e:dd.MM.yyyy}" : " — süresiz")}" : $"● {_bulut.Mesaj}",
                 _bulut.Aktif ? "Basari" : "Tehlike", true);
-            Akla($"\nKullanılan alan: {BulutDurumu.Boyut(_bulut.Kullanilan)} / {BulutDurumu.Boyut(_bulut.Kota)} · son {_bulut.Saklama} yedek saklanır");
+            Ekle($"\nKullanılan alan: {BulutDurumu.Boyut(_bulut.Kullanilan)} / {BulutDurumu.Boyut(_bulut.Kota)} · son {_bulut.Saklama} yedek saklanır");
             // Integer percentage: 950 used of a 1000 quota shows 95. This relies on Kota being
             // non-zero whenever AlanDolu is true.
             if (_bulut.AlanDolu)
-                Akla($"\n⚠ Bulut alanınızın %{_bulut.Kullanilan * 100 / _bulut.Kota}'i dolu: yeni yedeklere yer açmak için en eski yedekler siliniyor. Alanı yükseltmek için CYTAREX: +90 500 000 00 00 (WhatsApp)", "Uyari", true);
-            Akla($"\nSon bulut yedeği: {_bulut.Yedekler.FirstOrDefault()?.Tarih.ToString("dd.MM.yyyy HH:mm") ?? "henüz yok"}");
-            if (calisiyor) Akla($"\n{_bulut.Islem}… %{_bulut.Yuzde}", "Birincil", true);
-            else if (_bulut.Aktif) Akla("\nHer gün otomatik yedeklenir (akşam 20:00'den sonra).", "MetinIkincil");
-            else if (_bulut.Yedekler.Count > 0) Akla("\nYeni yedek alınamaz; mevcut yedeklerinizi geri yükleyebilirsiniz.", "MetinIkincil");
-            if (_bulut.SonHata is not null && !calisiyor) Akla($"\n⚠ Son deneme başarısız: {_bulut.SonHata}", "Tehlike");
+                Ekle($"\n⚠ Bulut alanınızın %{_bulut.Kullanilan * 100 / _bulut.Kota}'i dolu: yeni yedeklere yer açmak için en eski yedekler siliniyor. Alanı yükseltmek için CYTAREX: +90 500 000 00 00 (WhatsApp)", "Uyari", true);
+            Ekle($"\nSon bulut yedeği: {_bulut.Yedekler.FirstOrDefault()?.Tarih.ToString("dd.MM.yyyy HH:mm") ?? "henüz yok"}");
+            if (calisiyor) Ekle($"\n{_bulut.Islem}… %{_bulut.Yuzde}", "Birincil", true);
+            else if (_bulut.Aktif) Ekle("\nHer gün otomatik yedeklenir (akşam 20:00'den sonra).", "MetinIkincil");
+            else if (_bulut.Yedekler.Count > 0) Ekle("\nYeni yedek alınamaz; mevcut yedeklerinizi geri yükleyebilirsiniz.", "MetinIkincil");
+            if (_bulut.SonHata is not null && !calisiyor) Ekle($"\n⚠ Son deneme başarısız: {_bulut.SonHata}", "Tehlike");
         }
 
-        void Akla(string metin, string? renk = null, bool kalin = false)
+        void Ekle(string metin, string? renk = null, bool kalin = false)
         {
             var r = new System.Windows.Documents.Run(metin) { FontWeight = kalin ? FontWeights.SemiBold : FontWeights.Normal };
             if (renk is not null) r.SetResourceReference(System.Windows.Documents.TextElement.ForegroundProperty, renk);
