@@ -11,7 +11,7 @@ public static class InternetResim
 {
     private const string Adres = "https://world.openfoodfacts.org";
     /// <summary>Bir sayfadaki sonuç; ResimSecPenceresi tam sayfayı "daha fazla var" sayar.</summary>
-    private const int SayfaBoyu = 20;
+    internal const int SayfaBoyu = 20;
     private const string Alanlar = "image_front_url,image_front_small_url,image_front_thumb_url,image_url,image_small_url";
 
     private static readonly HttpClient _http = Yeni();

@@ -127,8 +127,7 @@ public partial class CariPenceresi : SsPencere
         var acilisTutari = Metin.Sayi(acilis.Text, 0);
         await Guvenli.Calistir(async () =>
         {
-            var id = await Api.Cari.Kaydet(_cari);
-            KaydedilenId = id;
+            KaydedilenId = await Api.Cari.Kaydet(_cari);
             // The opening balance is posted only for a new record and only when positive. It runs
             // after the save because it needs the new id.
             if (_id is null && acilisTutari > 0)

@@ -211,8 +211,7 @@ public sealed class EtiketTasarimPenceresi : SsPencere
                 HorizontalContentAlignment = HorizontalAlignment.Left,
                 ToolTip = EtiketCizici.Ad(t) + " ekle",
             };
-            var tur = t;
-            d.Click += (_, _) => Ekle(tur);
+            d.Click += (_, _) => Ekle(t);
             izgara.Children.Add(d);
         }
         ust.Children.Add(izgara);
@@ -230,14 +229,13 @@ public sealed class EtiketTasarimPenceresi : SsPencere
         _katmanlar.Margin = new Thickness(8, 0, 8, 8);
         govde.Children.Add(_katmanlar);
 
-        var kok = new Border
+        return new Border
         {
             BorderBrush = (Brush)FindResource("Kenar"),
             BorderThickness = new Thickness(0, 0, 1, 0),
             Background = (Brush)FindResource("Yuzey"),
             Child = govde,
         };
-        return kok;
     }
 
     // ---------- Orta: önizleme ----------
@@ -265,7 +263,7 @@ public sealed class EtiketTasarimPenceresi : SsPencere
         cubuk.Children.Add(geriIleri);
 
         // Damalı zemin: önizlemenin "kağıt" olduğu hissi
-        var damasz = new DrawingBrush
+        var damaliZemin = new DrawingBrush
         {
             TileMode = TileMode.Tile,
             Viewport = new Rect(0, 0, 16, 16),
@@ -275,9 +273,9 @@ public sealed class EtiketTasarimPenceresi : SsPencere
         var gg = new GeometryGroup();
         gg.Children.Add(new RectangleGeometry(new Rect(0, 0, 8, 8)));
         gg.Children.Add(new RectangleGeometry(new Rect(8, 8, 8, 8)));
-        damasz.Drawing = new GeometryDrawing(acik, null, gg);
+        damaliZemin.Drawing = new GeometryDrawing(acik, null, gg);
 
-        var masa = new Grid { Background = damasz };
+        var masa = new Grid { Background = damaliZemin };
         var merkez = new Grid
         {
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -330,14 +328,13 @@ public sealed class EtiketTasarimPenceresi : SsPencere
             TextTrimming = TextTrimming.CharacterEllipsis,
             Text = "Önizleme ürünü: " + _veri!.Urun.Ad + "  —  " + Metin.ParaTl(_veri.Fiyat),
         });
-        var alt = new Border
+        return new Border
         {
             BorderBrush = (Brush)FindResource("Kenar"),
             BorderThickness = new Thickness(0, 1, 0, 0),
             Background = (Brush)FindResource("Yuzey"),
             Child = kok,
         };
-        return alt;
     }
 
     private IkonButon KucukDugme(string? metin, PackIconKind ikon, Action islem, string ipucu)
@@ -1474,14 +1471,14 @@ public sealed class EtiketTasarimPenceresi : SsPencere
                         satir.Add(new FrameworkElement());
                     Ekle(Ikili(satir.ToArray()));
 
-                    var sari = new WrapPanel();
-                    sari.Children.Add(Anahtar("Kalın", a.Kalin, v => a.Kalin = v));
-                    sari.Children.Add(new FrameworkElement { Width = 14 });
-                    sari.Children.Add(Anahtar("İtalik", a.Italik, v => a.Italik = v));
-                    sari.Children.Add(new FrameworkElement { Width = 14 });
+                    var stil = new WrapPanel();
+                    stil.Children.Add(Anahtar("Kalın", a.Kalin, v => a.Kalin = v));
+                    stil.Children.Add(new FrameworkElement { Width = 14 });
+                    stil.Children.Add(Anahtar("İtalik", a.Italik, v => a.Italik = v));
+                    stil.Children.Add(new FrameworkElement { Width = 14 });
                     if (a.Tur is not EtiketAlanTuru.Barkod && !EtiketCizici.FiyatTuru(a.Tur))
-                        sari.Children.Add(Anahtar("BÜYÜK HARF", a.BuyukHarf, v => a.BuyukHarf = v));
-                    Ekle(sari);
+                        stil.Children.Add(Anahtar("BÜYÜK HARF", a.BuyukHarf, v => a.BuyukHarf = v));
+                    Ekle(stil);
 
                     if (a.Tur is not EtiketAlanTuru.Barkod)
                         Ekle(Anahtar("Sığmazsa yazıyı küçült", a.Sigdir, v => a.Sigdir = v, "Uzun ürün adları kutudan taşmaz, yazı otomatik küçülür."));

@@ -9,7 +9,6 @@ using IxriRa.Kasa.Core.Rpc;
 using IxriRa.Kasa.Kontroller;
 using IxriRa.Kasa.Yazdirma;
 using MaterialDesignThemes.Wpf;
-using MaterialDesignIcons = MaterialDesignThemes.Wpf.PackIconKind;
 
 namespace IxriRa.Kasa.Pencereler;
 
@@ -96,7 +95,7 @@ public sealed class FisTasarimPenceresi : SsPencere
 
         Title = "Fiş tasarımı";
         AltBaslik = "Blok ekleyin, tutup sürükleyerek sıralayın, sağdan ayarlayın — önizleme gerçek fişin aynısıdır";
-        Ikon = MaterialDesignIcons.Receipt;
+        Ikon = PackIconKind.Receipt;
         ResizeMode = ResizeMode.CanResize;
         Width = Math.Min(1400, SystemParameters.WorkArea.Width - 40);
         Height = Math.Min(920, SystemParameters.WorkArea.Height - 40);
@@ -123,7 +122,7 @@ public sealed class FisTasarimPenceresi : SsPencere
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Bottom,
             Margin = new Thickness(0, 0, -30, -30),
             ToolTip = "Tutup çekin: fişteki her şeyi birlikte büyütür / küçültür",
-            Child = new PackIcon { Kind = MaterialDesignIcons.ResizeBottomRight, Foreground = System.Windows.Media.Brushes.White, Width = 20, Height = 20, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center }
+            Child = new PackIcon { Kind = PackIconKind.ResizeBottomRight, Foreground = System.Windows.Media.Brushes.White, Width = 20, Height = 20, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center }
         };
         // ölçek yazısı köşedeki tutamacın yanında, kâğıdın altında durur
         var yazi = new Border
@@ -209,22 +208,22 @@ public sealed class FisTasarimPenceresi : SsPencere
         };
         var vazgec = new IkonButon { Metin = "Vazgeç", Style = (Style)FindResource("BtnIkincil"), Margin = new Thickness(0, 0, 8, 0) };
         vazgec.Click += (_, _) => Kapat();
-        var yazdir = new IkonButon { Metin = "Tasarlanmış fişi yazdır", Ikon = MaterialDesignIcons.Printer, Style = (Style)FindResource("BtnAcik"), Margin = new Thickness(0, 0, 8, 0), ToolTip = "Ekrandaki tasarımla örnek fiş yazdırır (tasarım kaydedilmez)" };
+        var yazdir = new IkonButon { Metin = "Tasarlanmış fişi yazdır", Ikon = PackIconKind.Printer, Style = (Style)FindResource("BtnAcik"), Margin = new Thickness(0, 0, 8, 0), ToolTip = "Ekrandaki tasarımla örnek fiş yazdırır (tasarım kaydedilmez)" };
         yazdir.Click += async (_, _) => await Guvenli.Calistir(async () =>
         {
             await FisYazdirici.Yazdir(OrnekSatis(), TasarimAyari(), _logo, false);
             Bildirim.Basari("Örnek fiş yazıcıya gönderildi");
         }, yazdir);
-        var kaydet = new IkonButon { Metin = "Tasarımı kaydet", Ikon = MaterialDesignIcons.ContentSave, Style = (Style)FindResource("BtnBasari") };
+        var kaydet = new IkonButon { Metin = "Tasarımı kaydet", Ikon = PackIconKind.ContentSave, Style = (Style)FindResource("BtnBasari") };
         // The flag is cleared first so that closing after Save does not ask about unsaved changes.
         kaydet.Click += (_, _) => { _degisti = false; Tamam(); };
         var dis = new DockPanel { Margin = new Thickness(16, 10, 16, 12) };
-        var doc = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        doc.Children.Add(yazdir);
-        doc.Children.Add(vazgec);
-        doc.Children.Add(kaydet);
-        DockPanel.SetDock(doc, Dock.Right);
-        dis.Children.Add(doc);
+        var dugmeler = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        dugmeler.Children.Add(yazdir);
+        dugmeler.Children.Add(vazgec);
+        dugmeler.Children.Add(kaydet);
+        DockPanel.SetDock(dugmeler, Dock.Right);
+        dis.Children.Add(dugmeler);
         dis.Children.Add(ipucu);
         Grid.SetRow(dis, 1);
         Grid.SetColumnSpan(dis, 3);
@@ -324,11 +323,11 @@ public sealed class FisTasarimPenceresi : SsPencere
         p.Children.Add(tablo);
 
         p.Children.Add(new TextBlock { Text = "Hazır şablonlar", FontWeight = FontWeights.SemiBold, FontSize = 14, Margin = new Thickness(0, 16, 0, 8) });
-        var sablonlar = new (string, MaterialDesignIcons, Func<List<FisBlogu>>)[]
+        var sablonlar = new (string, PackIconKind, Func<List<FisBlogu>>)[]
         {
-            ("Klasik", MaterialDesignIcons.ReceiptText, () => IxriRa.Kasa.Core.Modeller.FisSablonlari.Klasik(_a.Fis)),
-            ("Sade (kısa fiş)", MaterialDesignIcons.Invoice, IxriRa.Kasa.Core.Modeller.FisSablonlari.Sade),
-            ("Kurumsal", MaterialDesignIcons.OfficeBuilding, IxriRa.Kasa.Core.Modeller.FisSablonlari.Kurumsal),
+            ("Klasik", PackIconKind.ReceiptText, () => IxriRa.Kasa.Core.Modeller.FisSablonlari.Klasik(_a.Fis)),
+            ("Sade (kısa fiş)", PackIconKind.Invoice, IxriRa.Kasa.Core.Modeller.FisSablonlari.Sade),
+            ("Kurumsal", PackIconKind.OfficeBuilding, IxriRa.Kasa.Core.Modeller.FisSablonlari.Kurumsal),
         };
         foreach (var (ad, ikon, fabrika) in sablonlar)
         {
@@ -343,7 +342,7 @@ public sealed class FisTasarimPenceresi : SsPencere
             p.Children.Add(b);
         }
         // Blokları, ölçeği, genişliği ve kaymayı tasarımın çıktığı şablonun ilk hâline döndürür.
-        var donus = new IkonButon { Metin = "Varsayılanlara geri dön", Ikon = MaterialDesignIcons.Restore, Style = (Style)FindResource("BtnUyari"), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 2, 0, 0), ToolTip = "Tasarım, çıktığı hazır şablonun ilk hâline döner" };
+        var donus = new IkonButon { Metin = "Varsayılanlara geri dön", Ikon = PackIconKind.Restore, Style = (Style)FindResource("BtnUyari"), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 2, 0, 0), ToolTip = "Tasarım, çıktığı hazır şablonun ilk hâline döner" };
         donus.Click += (_, _) =>
         {
             // If the stored template name matches none in the list, the first one (Klasik) is
@@ -370,7 +369,7 @@ public sealed class FisTasarimPenceresi : SsPencere
         // slider already matches the value.
         _olcekSurgu.ValueChanged += (_, _) => { if (!_olcekSuruklenyor && Math.Abs(_olcekSurgu.Value / 100d - Olcek) > .001) OlcekAyarla(_olcekSurgu.Value / 100d); };
         p.Children.Add(_olcekSurgu);
-        var olceksiz = new IkonButon { Metin = "Normal boyut (%100)", Ikon = MaterialDesignIcons.Restore, Style = (Style)FindResource("BtnHayalet"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        var olceksiz = new IkonButon { Metin = "Normal boyut (%100)", Ikon = PackIconKind.Restore, Style = (Style)FindResource("BtnHayalet"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         olceksiz.Click += (_, _) => OlcekAyarla(1);
         p.Children.Add(olceksiz);
 
@@ -381,7 +380,7 @@ public sealed class FisTasarimPenceresi : SsPencere
         _genislikSurgu.ValueChanged += (_, _) => { if (!_genislikSuruklenyor && Math.Abs(_genislikSurgu.Value / 100d - GenislikOrani) > .001) GenislikAyarla(_genislikSurgu.Value / 100d); };
         p.Children.Add(_genislikSurgu);
         p.Children.Add(_genislikYazi);
-        var tam = new IkonButon { Metin = "Tam genişlik", Ikon = MaterialDesignIcons.ArrowExpandHorizontal, Style = (Style)FindResource("BtnHayalet"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        var tam = new IkonButon { Metin = "Tam genişlik", Ikon = PackIconKind.ArrowExpandHorizontal, Style = (Style)FindResource("BtnHayalet"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         tam.Click += (_, _) => GenislikAyarla(1);
         p.Children.Add(tam);
 
@@ -392,7 +391,7 @@ public sealed class FisTasarimPenceresi : SsPencere
         _kaymaSurgu.ValueChanged += (_, _) => { if (!_kaymaSuruklenyor && Math.Abs(_kaymaSurgu.Value - Kayma) > .001) KaymaAyarla(_kaymaSurgu.Value); };
         p.Children.Add(_kaymaSurgu);
         p.Children.Add(_kaymaYazi);
-        var ortala = new IkonButon { Metin = "Ortala", Ikon = MaterialDesignIcons.FormatHorizontalAlignCenter, Style = (Style)FindResource("BtnHayalet"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        var ortala = new IkonButon { Metin = "Ortala", Ikon = PackIconKind.FormatHorizontalAlignCenter, Style = (Style)FindResource("BtnHayalet"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         ortala.Click += (_, _) => KaymaAyarla(0);
         p.Children.Add(ortala);
 
@@ -470,7 +469,7 @@ public sealed class FisTasarimPenceresi : SsPencere
     {
         var mavi = (System.Windows.Media.Brush)FindResource("Birincil");
         var yazi = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        yazi.Children.Add(new PackIcon { Kind = MaterialDesignIcons.ArrowLeftRight, Foreground = System.Windows.Media.Brushes.White, Width = 14, Height = 14, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 5, 0) });
+        yazi.Children.Add(new PackIcon { Kind = PackIconKind.ArrowLeftRight, Foreground = System.Windows.Media.Brushes.White, Width = 14, Height = 14, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 5, 0) });
         yazi.Children.Add(new TextBlock { Text = "sağa / sola", Foreground = System.Windows.Media.Brushes.White, FontSize = 10.5, FontWeight = FontWeights.SemiBold, VerticalAlignment = System.Windows.VerticalAlignment.Center });
         var tutamac = new Border
         {
@@ -492,8 +491,8 @@ public sealed class FisTasarimPenceresi : SsPencere
             if (!_kaymaSuruklenyor) return;
             // The screen distance is divided by the zoom so that a drag moves the receipt by the
             // same paper distance at any zoom level.
-            var ekranSolaDogruFark = (e.GetPosition(this).X - bas.X) / _olcek.ScaleX;
-            KaymaAyarla(ilk + ekranSolaDogruFark / 96d * 25.4);
+            var yatayFark = (e.GetPosition(this).X - bas.X) / _olcek.ScaleX;
+            KaymaAyarla(ilk + yatayFark / 96d * 25.4);
         };
         tutamac.MouseLeftButtonUp += (_, _) => { _kaymaSuruklenyor = false; tutamac.ReleaseMouseCapture(); };
         return tutamac;
@@ -522,7 +521,7 @@ public sealed class FisTasarimPenceresi : SsPencere
             {
                 Width = 12, Height = 44, CornerRadius = new CornerRadius(6), Background = mavi,
                 VerticalAlignment = y, Margin = new Thickness(0, y == System.Windows.VerticalAlignment.Top ? 30 : 0, 0, 0),
-                Child = new PackIcon { Kind = MaterialDesignIcons.ArrowCollapseHorizontal, Foreground = System.Windows.Media.Brushes.White, Width = 14, Height = 14, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center }
+                Child = new PackIcon { Kind = PackIconKind.ArrowCollapseHorizontal, Foreground = System.Windows.Media.Brushes.White, Width = 14, Height = 14, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center }
             });
         Point bas = default;
         g.MouseLeftButtonDown += (_, e) =>
@@ -534,10 +533,10 @@ public sealed class FisTasarimPenceresi : SsPencere
         {
             if (!_genislikSuruklenyor) return;
             // iki yan birlikte daraldığı için fare farkı iki katıyla sayılır
-            var mm = (e.GetPosition(this).X - bas.X) / _olcek.ScaleX * (sol ? -2 : 2);
+            var fark = (e.GetPosition(this).X - bas.X) / _olcek.ScaleX * (sol ? -2 : 2);
             // The drag distance here is in preview units, not mm, and is turned into a ratio of
             // the full print width.
-            GenislikAyarla(_genislikIlk + mm / FisYazdirici.TamGenislik(_yazici));
+            GenislikAyarla(_genislikIlk + fark / FisYazdirici.TamGenislik(_yazici));
         };
         g.MouseLeftButtonUp += (_, _) => { _genislikSuruklenyor = false; g.ReleaseMouseCapture(); };
         return g;
@@ -568,11 +567,10 @@ public sealed class FisTasarimPenceresi : SsPencere
         {
             eleman.Cursor = System.Windows.Input.Cursors.Hand;
             eleman.ToolTip = FisTasarimAdlari.Ad(b.Tur);
-            var blok = b;
             eleman.MouseLeftButtonDown += (_, ev) =>
             {
-                _secili = blok;
-                _surukle = blok;
+                _secili = b;
+                _surukle = b;
                 _suruklemeBasladi = false;
                 _basNokta = ev.GetPosition(_kagit);
                 _kagit.CaptureMouse();
@@ -832,7 +830,7 @@ public sealed class FisTasarimPenceresi : SsPencere
         }
 
         var ust = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
-        var sil = new IkonButon { Ikon = MaterialDesignIcons.TrashCanOutline, Style = (Style)FindResource("BtnTehlikeAcik"), Padding = new Thickness(8, 5, 8, 5), ToolTip = "Sil (Delete)" };
+        var sil = new IkonButon { Ikon = PackIconKind.TrashCanOutline, Style = (Style)FindResource("BtnTehlikeAcik"), Padding = new Thickness(8, 5, 8, 5), ToolTip = "Sil (Delete)" };
         sil.Click += (_, _) => Sil();
         DockPanel.SetDock(sil, Dock.Right);
         ust.Children.Add(sil);
@@ -843,15 +841,15 @@ public sealed class FisTasarimPenceresi : SsPencere
         _ozellik.Children.Add(ust);
 
         var islem = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
-        void IslemButonu(MaterialDesignIcons ikon, string ipucu, Action f)
+        void IslemButonu(PackIconKind ikon, string ipucu, Action f)
         {
             var c = new IkonButon { Ikon = ikon, ToolTip = ipucu, Style = (Style)FindResource("BtnIkincil"), Padding = new Thickness(8, 5, 8, 5), Margin = new Thickness(0, 0, 6, 6) };
             c.Click += (_, _) => f();
             islem.Children.Add(c);
         }
-        IslemButonu(MaterialDesignIcons.ArrowUp, "Yukarı taşı (Ctrl+↑)", () => Tasi(-1));
-        IslemButonu(MaterialDesignIcons.ArrowDown, "Aşağı taşı (Ctrl+↓)", () => Tasi(1));
-        IslemButonu(MaterialDesignIcons.ContentDuplicate, "Çoğalt", () =>
+        IslemButonu(PackIconKind.ArrowUp, "Yukarı taşı (Ctrl+↑)", () => Tasi(-1));
+        IslemButonu(PackIconKind.ArrowDown, "Aşağı taşı (Ctrl+↓)", () => Tasi(1));
+        IslemButonu(PackIconKind.ContentDuplicate, "Çoğalt", () =>
         {
             Kayit();
             var kopya = Kopya([b])[0];
@@ -922,11 +920,11 @@ public sealed class FisTasarimPenceresi : SsPencere
             // The group name is unique per build, so radio buttons from an earlier panel do not
             // share a group with the new ones.
             var grup = "h" + Guid.NewGuid().ToString("N");
-            var hizalar = new (MaterialDesignIcons, string)[]
+            var hizalar = new (PackIconKind, string)[]
             {
-                (MaterialDesignIcons.FormatAlignLeft, "Sola"),
-                (MaterialDesignIcons.FormatAlignCenter, "Ortaya"),
-                (MaterialDesignIcons.FormatAlignRight, "Sağa")
+                (PackIconKind.FormatAlignLeft, "Sola"),
+                (PackIconKind.FormatAlignCenter, "Ortaya"),
+                (PackIconKind.FormatAlignRight, "Sağa")
             };
             for (var n = 0; n < 3; n++)
             {

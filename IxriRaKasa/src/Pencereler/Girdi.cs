@@ -61,12 +61,10 @@ public partial class GirdiPenceresi : SsPencere
                     Margin = new Thickness(0, 0, 6, 6),
                     Padding = new Thickness(12, 7, 12, 7),
                 };
-                // Copies the loop value so each quick button's handler keeps its own amount.
-                decimal d2 = d;
                 // A quick value is written back formatted with Metin.Para and then goes through
                 // the same parse and range checks as typed input, so a quick value outside min or
                 // max is refused.
-                b.Click += (_, _) => { deger.Text = Metin.Para(d2); Tamam_Click(this, new RoutedEventArgs()); };
+                b.Click += (_, _) => { deger.Text = Metin.Para(d); Tamam_Click(this, new RoutedEventArgs()); };
                 hizliDegerler.Children.Add(b);
             }
             hizliDegerler.Visibility = Visibility.Visible;

@@ -38,10 +38,9 @@ public partial class IskontoPenceresi : SsPencere
                 Margin = new Thickness(0, 0, 6, 6),
                 Padding = new Thickness(12, 7, 12, 7),
             };
-            decimal o = oran;
             // A quick percentage button always switches to percent mode, even if amount mode was
             // selected.
-            b.Click += (_, _) => { yuzde.IsChecked = true; deger.Text = o.ToString("0"); };
+            b.Click += (_, _) => { yuzde.IsChecked = true; deger.Text = oran.ToString("0"); };
             hizli.Children.Add(b);
         }
 
@@ -108,8 +107,8 @@ public partial class IskontoPenceresi : SsPencere
         decimal tl = IndirimTL;
         // The limit is checked as an effective percent even for amount discounts; e.g. 30 off 120
         // is 25%. A zero base counts as 0%.
-        decimal yüzde = Taban == 0 ? 0 : tl / Taban * 100;
-        if (yüzde > Durum.Ayarlar.Satis.MaksimumIndirimYuzdesi)
+        decimal etkinYuzde = Taban == 0 ? 0 : tl / Taban * 100;
+        if (etkinYuzde > Durum.Ayarlar.Satis.MaksimumIndirimYuzdesi)
         {
             Mesaj.Uyari($"En fazla %{Durum.Ayarlar.Satis.MaksimumIndirimYuzdesi:0} indirim yapılabilir.", "Dikkat");
             return;

@@ -130,15 +130,15 @@ public sealed class KategorilerPenceresi : SsPencere
             yeni.Click += async (_, _) => await Yeni();
             _duzenle.Click += async (_, _) => await AdDegistir();
             _sil.Click += async (_, _) => await Sil();
-            var duguler = new StackPanel
+            var dugmeler = new StackPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 Children = { yeni, _duzenle, _sil }
             };
 
             var ustSatir = new System.Windows.Controls.DockPanel();
-            System.Windows.Controls.DockPanel.SetDock(duguler, System.Windows.Controls.Dock.Right);
-            ustSatir.Children.Add(duguler);
+            System.Windows.Controls.DockPanel.SetDock(dugmeler, System.Windows.Controls.Dock.Right);
+            ustSatir.Children.Add(dugmeler);
             ustSatir.Children.Add(_ara);
             System.Windows.Controls.DockPanel.SetDock(ustSatir, System.Windows.Controls.Dock.Top);
             Children.Add(ustSatir);
@@ -165,11 +165,9 @@ public sealed class KategorilerPenceresi : SsPencere
 
             _liste.SelectionChanged += (_, _) =>
             {
-                // Named var, which is allowed as an identifier here. It tells whether a Tanim row
-                // is selected.
-                bool var = _liste.SelectedItem is Tanim;
-                _duzenle.IsEnabled = var && yetkili;
-                _sil.IsEnabled = var && yetkili;
+                bool secili = _liste.SelectedItem is Tanim;
+                _duzenle.IsEnabled = secili && yetkili;
+                _sil.IsEnabled = secili && yetkili;
             };
             // Çift tıklayınca ya da F2 ile adı değiştirilir, Delete ile silinir.
             _liste.MouseDoubleClick += async (_, e) =>
@@ -409,7 +407,7 @@ public sealed class KategorilerPenceresi : SsPencere
 
             // The typed count check starts at 50 products. Below that the Sor confirmation, which
             // lists up to five product names, is the only barrier.
-            if (urunler.Count >= 50)
+            if (urunler.Count >= UrunlerSayfasi.YaziliOnaySiniri)
             {
                 string? onay = Girdi.Yazi("Ürünleriyle silme", "Silinecek ürün sayısı", null,
                     $"Onaylamak için ürün sayısını ({urunler.Count}) yazın.");

@@ -116,7 +116,7 @@ public partial class ResimSecPenceresi
                 : $"{_liste.Count} resim bulundu — eklemek istediğiniz resme tıklayın.";
             // A full page of 20 or more suggests more results may exist. A shorter page hides the
             // button.
-            dahaFazla.Visibility = sonuc.Count >= 20 ? Visibility.Visible : Visibility.Collapsed;
+            dahaFazla.Visibility = sonuc.Count >= InternetResim.SayfaBoyu ? Visibility.Visible : Visibility.Collapsed;
         }
         catch (Exception ex)
         {

@@ -138,7 +138,7 @@ namespace IxriRa.Kasa.Pencereler
             };
 
             // MusteriEkrani statiktir; ekran durumundaki değişiklikler UI iş parçacığında gösterilir.
-            void durum() => Dispatcher.BeginInvoke((Action)MusteriEkraniDurumu);
+            void durum() => Dispatcher.BeginInvoke(MusteriEkraniDurumu);
             // The customer display is static and can outlive this window. The handler and the
             // offline handler are removed in Closed to avoid calls into a closed window.
             MusteriEkrani.DurumDegisti += durum;
@@ -453,9 +453,8 @@ namespace IxriRa.Kasa.Pencereler
                     Content = g.Ad.ToUpper(Metin.Tr),
                     Background = GrupFircasi(i),
                 };
-                var hedef = g;
-                dugme.Checked += (_, _) => GrupGoster(hedef);
-                dugme.MouseRightButtonUp += (_, e) => { e.Handled = true; GrupMenusu(hedef, dugme); };
+                dugme.Checked += (_, _) => GrupGoster(g);
+                dugme.MouseRightButtonUp += (_, e) => { e.Handled = true; GrupMenusu(g, dugme); };
                 gruplar.Children.Add(dugme);
                 // After a reload the previously active group is selected again by Id. With no
                 // active group, the first group is chosen.
@@ -614,13 +613,13 @@ namespace IxriRa.Kasa.Pencereler
                 miktar.Text = "1";
                 barkod.Focus();
             };
-            var adminEditor = Durum.Yetkili(Yetki.UrunResmi);
+            var resimYetkisi = Durum.Yetkili(Yetki.UrunResmi);
             // The context menu exists only for keys in a real group. Its items depend on the
             // rights held.
-            if (g is not null && (Durum.Yetkili(Yetki.UrunGirisi) || adminEditor))
+            if (g is not null && (Durum.Yetkili(Yetki.UrunGirisi) || resimYetkisi))
             {
                 var menu = new ContextMenu();
-                if (adminEditor)
+                if (resimYetkisi)
                 {
                     var resimMenu = new MenuItem { Header = t.ResimVar ? "Resmi değiştir…" : "Resim ekle…" };
                     resimMenu.Icon = new PackIcon { Kind = PackIconKind.ImageEdit };
@@ -646,7 +645,7 @@ namespace IxriRa.Kasa.Pencereler
                 hedef.ContextMenu = menu;
             }
             // tuşun üstünde doğrudan resim düğmesi
-            if (g is not null && adminEditor)
+            if (g is not null && resimYetkisi)
             {
                 // The template is parsed per key, unlike TusSablonu, which is shared.
                 var kamera = new Button
@@ -1180,9 +1179,9 @@ namespace IxriRa.Kasa.Pencereler
             musteriEkraniYazi.Text = acik ? "Müşteri Ekranı\nAÇIK" : "Müşteri Ekranı\nKAPALI";
             musteriEkraniYazi.Foreground = acik ? Firca("#0B6B0B") : Firca("#555555");
             musteriEkraniIkon.Kind = acik ? PackIconKind.MonitorEye : PackIconKind.MonitorOff;
-            musteriEkraniIkon.Foreground = acik ? Firca("#13A313") : Firca("#888888");
+            musteriEkraniIkon.Foreground = acik ? Yesil : Firca("#888888");
             musteriEkraniDugme.Background = acik ? Firca("#DDF7DD") : Brushes.White;
-            musteriEkraniDugme.BorderBrush = acik ? Firca("#13A313") : Firca("#222222");
+            musteriEkraniDugme.BorderBrush = acik ? Yesil : Firca("#222222");
             musteriEkraniDugme.BorderThickness = new Thickness(acik ? 2 : 1);
             AutomationProperties.SetName(musteriEkraniDugme, acik ? "Müşteri ekranı açık" : "Müşteri ekranı kapalı");
         }
@@ -1477,24 +1476,23 @@ namespace IxriRa.Kasa.Pencereler
                     s.Yarim = new YarimOdeme(kayit, kartAlindi, okcKesildi);
 
                 // 3) Satış kaydı
-                var sonuc2 = await Api.Satis.Kaydet(kayit);
+                var satisSonucu = await Api.Satis.Kaydet(kayit);
                 // Cleared only after the save returns. An exception in Kaydet skips this line and
                 // keeps the lock.
                 s.Yarim = null;
-                _sonSatis = sonuc2;
+                _sonSatis = satisSonucu;
                 Ses.Tamam();
-                MusteriEkrani.SatisBitti(sonuc2.Toplam, sonuc2.ParaUstu);
+                MusteriEkrani.SatisBitti(satisSonucu.Toplam, satisSonucu.ParaUstu);
 
                 // Yazarkasa bağlıyken fiş yerel yazıcıdan çıkmaz; nakit alındıysa çekmece açılır.
-                var xPrinterdaCikar = Durum.Yerel.Yazici.Yazdirma == FisYazdirmaSecenegi.HerZaman;
                 // A local receipt prints only when printing is on and no fiscal register is
                 // configured, because the register already prints the receipt.
-                var yerelYaz = xPrinterdaCikar && Durum.Yerel.Okc.Saglayici == "YOK";
+                var yerelYaz = Durum.Yerel.Yazici.Yazdirma == FisYazdirmaSecenegi.HerZaman && Durum.Yerel.Okc.Saglayici == "YOK";
                 if (yerelYaz)
                 {
                     try
                     {
-                        var fis = await Cevrimdisi.SatisGetir(sonuc2.Id);
+                        var fis = await Cevrimdisi.SatisGetir(satisSonucu.Id);
                         if (fis is not null)
                             await FisYazdirici.Yazdir(fis, cekmeceAc: kayit.Nakit > 0 && Durum.Yerel.Yazici.CekmeceAc);
                     }
@@ -1514,10 +1512,10 @@ namespace IxriRa.Kasa.Pencereler
                 // The overlay text is filled before Temizle, because it reads Iade and Musteri
                 // from the basket.
                 tamamBaslik.Text = s.Iade ? "İade tamamlandı" : "Satış tamamlandı";
-                tamamBilgi.Text = $"Fiş No {sonuc2.FisNo}  •  Toplam {Metin.ParaTl(sonuc2.Toplam)}" +
+                tamamBilgi.Text = $"Fiş No {satisSonucu.FisNo}  •  Toplam {Metin.ParaTl(satisSonucu.Toplam)}" +
                                   (s.Musteri is not null ? "\n" + s.Musteri.Ad : "");
-                tamamUstu.Text = Metin.ParaTl(sonuc2.ParaUstu);
-                tamamParaUstu.Visibility = sonuc2.ParaUstu > 0 ? Visibility.Visible : Visibility.Collapsed;
+                tamamUstu.Text = Metin.ParaTl(satisSonucu.ParaUstu);
+                tamamParaUstu.Visibility = satisSonucu.ParaUstu > 0 ? Visibility.Visible : Visibility.Collapsed;
                 fisYazdirDugme.Visibility = yerelYaz ? Visibility.Collapsed : Visibility.Visible;
                 tamamKatman.Visibility = Visibility.Visible;
                 // The basket is emptied while the overlay is showing, so the next scan starts a

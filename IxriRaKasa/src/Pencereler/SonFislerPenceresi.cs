@@ -80,13 +80,13 @@ public sealed class SonFislerPenceresi : SsPencere
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(340) });
         g.Children.Add(solPanel);
-        var ckm = new Border
+        var cerceve = new Border
         {
             BorderBrush = (Brush)FindResource("Kenar"), BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10), Child = _onizleme, Padding = new Thickness(12),
         };
-        Grid.SetColumn(ckm, 2);
-        g.Children.Add(ckm);
+        Grid.SetColumn(cerceve, 2);
+        g.Children.Add(cerceve);
 
         Content = g;
 

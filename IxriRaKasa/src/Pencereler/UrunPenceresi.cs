@@ -147,8 +147,7 @@ public partial class UrunPenceresi : SsPencere
             AltBaslik = $"Son güncelleme: {_urun.GuncellemeTarihi:dd.MM.yyyy HH:mm}";
             if (_urun.ResimVar)
             {
-                var img = await Resimler.Urun(_id.Value);
-                resim.Source = img;
+                resim.Source = await Resimler.Urun(_id.Value);
             }
             // Editing stock directly needs its own permission; new products always get an editable
             // stock box.

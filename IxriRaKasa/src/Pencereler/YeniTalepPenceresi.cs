@@ -39,8 +39,6 @@ public sealed class YeniTalepPenceresi : SsPencere
         _kategoriler = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 16) };
         foreach (var k in DestekKategorileri.Hepsi)
         {
-            // Copy of the loop variable so each handler records its own category name.
-            var secilen = k;
             var rb = new RadioButton
             {
                 Content = k,
@@ -52,7 +50,7 @@ public sealed class YeniTalepPenceresi : SsPencere
             };
             // Only Checked is handled; radio buttons in one panel share a group, so checking one
             // unchecks the rest and _kategori always follows the last checked item.
-            rb.Checked += delegate { _kategori = secilen; };
+            rb.Checked += delegate { _kategori = k; };
             _kategoriler.Children.Add(rb);
         }
 

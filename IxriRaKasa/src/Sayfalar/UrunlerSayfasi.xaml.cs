@@ -12,7 +12,7 @@ namespace IxriRa.Kasa.Sayfalar;
 
 public partial class UrunlerSayfasi : Sayfa
 {
-    private const int YaziliOnaySiniri = 50;
+    internal const int YaziliOnaySiniri = 50;
     private readonly DispatcherTimer _gecikme = new() { Interval = TimeSpan.FromMilliseconds(300) };
     private bool _kategoriYukleniyor;
     private string _ozetMetni = "";
