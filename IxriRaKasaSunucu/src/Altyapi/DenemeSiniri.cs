@@ -12,8 +12,8 @@ public sealed class DenemeSiniri
     private readonly int _enFazla;
     private readonly TimeSpan _pencere;
     private readonly TimeSpan _kilit;
-    private readonly Dictionary<string, (int Sayi, DateTime Ilk, DateTime? KilitTarihi)> _d = new();
-    private readonly object _k = new();
+    private readonly Dictionary<string, (int Sayi, DateTime Ilk, DateTime? KilitTarihi)> _denemeler = new();
+    private readonly object _kilitNesnesi = new();
 
     public DenemeSiniri(int enFazla, TimeSpan pencere, TimeSpan kilit)
     {
@@ -25,15 +25,15 @@ public sealed class DenemeSiniri
     /// <summary>Anahtar kilitliyse kalan süreyi verir; değilse null.</summary>
     public TimeSpan? Kilitli(string anahtar)
     {
-        lock (_k)
+        lock (_kilitNesnesi)
         {
-            if (_d.TryGetValue(anahtar, out var e) && e.KilitTarihi is { } kt)
+            if (_denemeler.TryGetValue(anahtar, out var e) && e.KilitTarihi is { } kt)
             {
                 // Remaining time is measured against local clock time, so a clock change shifts
                 // every lock.
                 if (kt > DateTime.Now) return kt - DateTime.Now;
                 // An expired lock is dropped here, so the next wrong attempt starts a fresh count.
-                _d.Remove(anahtar);
+                _denemeler.Remove(anahtar);
             }
             return null;
         }
@@ -42,23 +42,23 @@ public sealed class DenemeSiniri
     /// <summary>Yanlış deneme kaydeder.</summary>
     public void Hatali(string anahtar)
     {
-        lock (_k)
+        lock (_kilitNesnesi)
         {
             var simdi = DateTime.Now;
             // Büyümeyi sınırla: çok sayıda farklı anahtar biriktiyse
             // süresi geçenleri temizle.
-            if (_d.Count > 10000)
+            if (_denemeler.Count > 10000)
             {
                 // Only runs once more than 10000 keys are held; locked entries go when their lock
                 // has passed, unlocked ones when their window has passed.
-                foreach (var eski in _d.Where(e => e.Value.KilitTarihi is { } k
+                foreach (var eski in _denemeler.Where(e => e.Value.KilitTarihi is { } k
                     ? k < simdi : simdi - e.Value.Ilk > _pencere).Select(e => e.Key).ToList())
-                    _d.Remove(eski);
+                    _denemeler.Remove(eski);
             }
-            (int Sayi, DateTime Ilk, DateTime? KilitTarihi) e = _d.TryGetValue(anahtar, out var mevcut) &&
+            (int Sayi, DateTime Ilk, DateTime? KilitTarihi) e = _denemeler.TryGetValue(anahtar, out var mevcut) &&
                 (mevcut.KilitTarihi is { } || simdi - mevcut.Ilk <= _pencere)
                     ? mevcut
-                    : (0, simdi, (DateTime?)null);
+                    : (0, simdi, null);
             // A key whose lock has lapsed but was not yet cleared by Kilitli keeps its old count,
             // so a single further wrong attempt locks it again.
             e.Sayi++;
@@ -66,13 +66,13 @@ public sealed class DenemeSiniri
             // 1 or less locks on the first wrong attempt.
             if (e.Sayi >= _enFazla)
                 e.KilitTarihi = simdi + _kilit;
-            _d[anahtar] = e;
+            _denemeler[anahtar] = e;
         }
     }
 
     /// <summary>Başarılı girişte sayacı sıfırlar.</summary>
     public void Basarili(string anahtar)
     {
-        lock (_k) _d.Remove(anahtar);
+        lock (_kilitNesnesi) _denemeler.Remove(anahtar);
     }
 }

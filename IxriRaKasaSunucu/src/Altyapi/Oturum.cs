@@ -44,12 +44,12 @@ public sealed class Oturum
         // A zero permission always passes, Yonetici grants everything, and a combined flag
         // passes only when all its bits are held.
         if (y == 0 || (Yetkiler & Yetki.Yonetici) != 0 || (Yetkiler & y) == y) return true;
-        var isleyici = OturumBaglami.KullanilanIzinler;
+        var cagri = OturumBaglami.KullanilanIzinler;
         // Without a call context the grant is only checked, not used up.
-        if (isleyici == null) return _izinler.TryGetValue(y, out var to) && to > DateTime.Now;
+        if (cagri == null) return _izinler.TryGetValue(y, out var to) && to > DateTime.Now;
         // A call that has already reserved this permission may check it again without taking a
         // second grant.
-        if (isleyici.Contains(y)) return true;
+        if (cagri.Contains(y)) return true;
         // Uzun süredir sahipsiz kalan ayrılmış izinler önce geri alınır
         SahipsizleriGeriVer();
         // Removing the grant before recording it lets only one concurrent call reserve it.
@@ -57,8 +57,8 @@ public sealed class Oturum
         if (son <= DateTime.Now) return false;
         // The key is the call's list object; List compares by reference, so each call has its own
         // entries.
-        _ayrilan[(y, isleyici)] = (son, DateTime.Now);
-        isleyici.Add(y);
+        _ayrilan[(y, cagri)] = (son, DateTime.Now);
+        cagri.Add(y);
         return true;
     }
 

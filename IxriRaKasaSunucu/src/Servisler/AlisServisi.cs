@@ -110,7 +110,7 @@ public sealed class AlisServisi(SunucuBaglami b) : ServisTabani(b), IAlisServisi
                         await Logla(c, t, "Fiyat değişti", $"{u.Ad}: {Metin.Para(u.SatisFiyati1)} → {Metin.Para(ysf)} (mal kabul)");
                     }
                     // Boş kalan ürünün satın alındığı tedarikçi olarak kaydedilir.
-                    if (k.TedarikciId is { } tid2)
+                    if (k.TedarikciId is not null)
                         await c.ExecuteAsync("UPDATE Urun SET TedarikciId=@TedarikciId WHERE Id=@Id AND TedarikciId IS NULL",
                             new { k.TedarikciId, u.Id }, t);
                 }
@@ -123,13 +123,13 @@ public sealed class AlisServisi(SunucuBaglami b) : ServisTabani(b), IAlisServisi
             }
 
             // Tedarikçi cari hareketi (ödeme yöntemine göre peşin/açık hesap)
-            if (k.TedarikciId is { } tid2b)
+            if (k.TedarikciId is { } tedarikciId)
             {
                 // A purchase credits the supplier by the total, and a return debits it.
                 await c.ExecuteAsync("""
                     INSERT INTO CariHareket(CariId,Tarih,Tur,Borc,Alacak,OdemeTipi,BelgeId,BelgeNo,Aciklama,KullaniciId,KasaId)
                     VALUES(@TedarikciId,@T,@tur,@borc,@alacak,@ot,@alisId,@belgeNo,@aciklama,@KullaniciId,@KasaId)
-                    """, new { TedarikciId = tid2b, T = Vt.Simdi(),
+                    """, new { TedarikciId = tedarikciId, T = Vt.Simdi(),
                         tur = k.Iade ? (int)CariHareketTur.AlisIade : (int)CariHareketTur.Alis,
                         borc = k.Iade ? toplam : 0, alacak = k.Iade ? 0 : toplam, ot = (int)k.OdemeTipi,
                         alisId, belgeNo, aciklama = k.Iade ? "Tedarikçiye iade" : "Ürün girişi",
@@ -141,7 +141,7 @@ public sealed class AlisServisi(SunucuBaglami b) : ServisTabani(b), IAlisServisi
                     await c.ExecuteAsync("""
                         INSERT INTO CariHareket(CariId,Tarih,Tur,Borc,Alacak,OdemeTipi,BelgeId,BelgeNo,Aciklama,KullaniciId,KasaId)
                         VALUES(@TedarikciId,@T,@tur,@borc,@alacak,@ot,@alisId,@belgeNo,@aciklama,@KullaniciId,@KasaId)
-                        """, new { TedarikciId = tid2b, T = Vt.Simdi(),
+                        """, new { TedarikciId = tedarikciId, T = Vt.Simdi(),
                             tur = k.Iade ? (int)CariHareketTur.Tahsilat : (int)CariHareketTur.Odeme,
                             borc = k.Iade ? 0 : toplam, alacak = k.Iade ? toplam : 0, ot = (int)k.OdemeTipi,
                             alisId, belgeNo, aciklama = k.Iade ? "İade bedeli tahsil edildi" : "Peşin ödeme",
@@ -156,14 +156,14 @@ public sealed class AlisServisi(SunucuBaglami b) : ServisTabani(b), IAlisServisi
     {
         // The search text is normalised the same way tr_normal normalises the columns, so the
         // matching is consistent. Blank text disables the filter.
-        string? ns = string.IsNullOrWhiteSpace(f.Arama) ? null : "%" + Metin.Normal(f.Arama) + "%";
+        string? arama = string.IsNullOrWhiteSpace(f.Arama) ? null : "%" + Metin.Normal(f.Arama) + "%";
         return (await c.QueryAsync<AlisOzet>(Secim + """
 
             WHERE a.Tarih BETWEEN @Baslangic AND @Bitis
               AND (@TedarikciId IS NULL OR a.TedarikciId = @TedarikciId)
               AND (@arama IS NULL OR tr_normal(COALESCE(a.BelgeNo,'') || ' ' || COALESCE(c.Ad,'')) LIKE @arama)
             ORDER BY a.Tarih DESC, a.Id DESC
-            """, new { f.Baslangic, f.Bitis, f.TedarikciId, arama = ns })).ToList();
+            """, new { f.Baslangic, f.Bitis, f.TedarikciId, arama })).ToList();
     });
 
     public Task<AlisDetay?> Getir(int id) => Vt.Oku(async c =>

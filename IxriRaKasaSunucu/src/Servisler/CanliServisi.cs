@@ -37,8 +37,8 @@ public sealed class CanliServisi(SunucuBaglami b) : ServisTabani(b), ICanliServi
 
                 // The product name is cut to its first 80 characters before it goes into the log
                 // detail.
-                if (tur == "satir_sil") { var ad = (veri?["ad"]?.ToString() ?? "Ürün").Trim(); islem = "Sepetten ürün silindi"; detay = $"{(ad.Length > 80 ? ad[..80] : ad)} — {Metin.Miktar(Olay_sayi(veri, "miktar"))} — {Metin.ParaTl(Olay_sayi(veri, "tutar"))}"; }
-                else { islem = "Sepet iptal edildi"; detay = $"{Metin.Miktar(Olay_sayi(veri, "adet"))} ürün — {Metin.ParaTl(Olay_sayi(veri, "tutar"))}"; }
+                if (tur == "satir_sil") { var ad = (veri?["ad"]?.ToString() ?? "Ürün").Trim(); islem = "Sepetten ürün silindi"; detay = $"{(ad.Length > 80 ? ad[..80] : ad)} — {Metin.Miktar(OlaySayisi(veri, "miktar"))} — {Metin.ParaTl(OlaySayisi(veri, "tutar"))}"; }
+                else { islem = "Sepet iptal edildi"; detay = $"{Metin.Miktar(OlaySayisi(veri, "adet"))} ürün — {Metin.ParaTl(OlaySayisi(veri, "tutar"))}"; }
 
                 break;
             // Unknown event types return here, so nothing is logged and the live view is not
@@ -145,7 +145,7 @@ public sealed class CanliServisi(SunucuBaglami b) : ServisTabani(b), ICanliServi
     public Task<List<KasaMesaji>> Mesajlarim() => Task.FromResult(B.Patron?.Mesajlarim(O.KasaId) ?? []);
 
     /// <summary>Tek sayılık olay alanı; yoksa 0.</summary>
-    private static decimal Olay_sayi(JsonNode? n, string ad) =>
+    private static decimal OlaySayisi(JsonNode? n, string ad) =>
         n?[ad] is JsonValue d && d.TryGetValue<decimal>(out var v) ? v : 0;
 
     /// <summary>Tarih alanı (yoksa boş).</summary>

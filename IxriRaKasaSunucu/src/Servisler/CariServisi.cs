@@ -209,8 +209,8 @@ public sealed class CariServisi : ServisTabani, ICariServisi
                 // Duplicates are matched on type plus uppercased name. Rows inserted earlier in
                 // this batch are visible inside the same transaction, so repeated names within the
                 // file are also skipped.
-                var var = await c.ExecuteScalarAsync<int?>("SELECT Id FROM Cari WHERE Tur=@Tur AND Ad=@ad AND Silindi=0", new { Tur = (int)cari.Tur, ad }, t);
-                if (var != null) { sonuc.Atlanan++; continue; }
+                var mevcut = await c.ExecuteScalarAsync<int?>("SELECT Id FROM Cari WHERE Tur=@Tur AND Ad=@ad AND Silindi=0", new { Tur = (int)cari.Tur, ad }, t);
+                if (mevcut != null) { sonuc.Atlanan++; continue; }
                 var yeni = (int)await c.ExecuteScalarAsync<long>("""
                     INSERT INTO Cari(Tur,Ad,Unvan,VergiDairesi,VergiNo,Telefon1,Telefon2,Eposta,Adres,Il,Ilce,"Not",AramaMetni,OlusturmaTarihi)
                     VALUES(@Tur,@ad,@Unvan,@VergiDairesi,@VergiNo,@Telefon1,@Telefon2,@Eposta,@Adres,@Il,@Ilce,@Not,@arama,@T);

@@ -176,7 +176,7 @@ public sealed class OturumServisi(SunucuBaglami b) : ServisTabani(b), IOturumSer
                     A = string.IsNullOrWhiteSpace(bilgi.YoneticiAdSoyad) ? "Yönetici" : bilgi.YoneticiAdSoyad.Trim(),
                     K = string.IsNullOrWhiteSpace(bilgi.YoneticiKullaniciAdi) ? "admin" : bilgi.YoneticiKullaniciAdi.Trim(),
                     S = SifreYardimci.Hashle(bilgi.YoneticiSifre),
-                    Y = 1099512676351L,
+                    Y = (long)Yetki.Tumu,
                     T = Vt.Simdi(),
                 }, t);
 

@@ -80,7 +80,7 @@ public sealed class RaporServisi : ServisTabani, IRaporServisi
     private sealed record Kosullar(string Satis, string Alis, string Cari, string GelirGider, DynamicParameters P);
 
     // ========================================================================
-    // Ö6.3 — Ödeme dağılımı / Z raporu
+    // Ödeme dağılımı / Z raporu
     // ========================================================================
 
     public Task<RaporOzet> Ozet(RaporFiltre f) => Vt.Oku(async c =>
@@ -111,7 +111,7 @@ public sealed class RaporServisi : ServisTabani, IRaporServisi
             };
             // Every Tur other than 1 is treated as a return and subtracted. Discount is taken only
             // from sales and is not reduced by returns.
-            if (r.Tur == 1)
+            if (r.Tur == (int)SatisTur.Satis)
             {
                 o.Satislar = d;
                 o.ToplamKar += r.Kar;
@@ -156,13 +156,13 @@ FROM CariHareket h JOIN Cari ca ON ca.Id = h.CariId
 WHERE {k.Cari} AND h.BelgeId IS NULL AND ((ca.Tur=1 AND h.Tur=3) OR (ca.Tur=2 AND h.Tur=4))
 GROUP BY ca.Tur, h.OdemeTipi", k.P))
             {
-                Ekle(r.Grup == 1 ? o.MusteriOdemesi : o.TedarikciOdemesi, r.OdemeTipi, r.Tutar);
+                Ekle(r.Grup == (int)CariTur.Musteri ? o.MusteriOdemesi : o.TedarikciOdemesi, r.OdemeTipi, r.Tutar);
             }
 
             // Gelir/gider müstakil akış — kâra katılmaz
             foreach (OdemeSatiri r in await c.QueryAsync<OdemeSatiri>($@"SELECT g.Tur AS Grup, 0 AS OdemeTipi, COALESCE(SUM(g.Tutar),0) AS Tutar FROM GelirGider g WHERE {k.GelirGider} GROUP BY g.Tur", k.P))
             {
-                if (r.Grup == 1) o.DigerGelirler = r.Tutar; else o.DigerGiderler = r.Tutar;
+                if (r.Grup == (int)GelirGiderTur.Gelir) o.DigerGelirler = r.Tutar; else o.DigerGiderler = r.Tutar;
             }
         }
         return o;
@@ -213,7 +213,7 @@ GROUP BY ca.Tur, h.OdemeTipi", k.P))
     }
 
     // ========================================================================
-    // Ö6.4 — Hareket listesi (büyük veri)
+    // Hareket listesi (büyük veri)
     // ========================================================================
 
     private sealed class RaporSatirHam
@@ -242,7 +242,7 @@ GROUP BY ca.Tur, h.OdemeTipi", k.P))
         // Outside Satislar and IadeAlinanlar this stays empty, so Tumu returns both sales and returns. The
         // code is built from constants only and never from user input.
         string satisK = f.HareketTuru is RaporHareketTuru.Satislar or RaporHareketTuru.IadeAlinanlar
-            ? " AND s.Tur=" + (f.HareketTuru == RaporHareketTuru.Satislar ? 1 : 2) : "";
+            ? " AND s.Tur=" + (f.HareketTuru == RaporHareketTuru.Satislar ? (int)SatisTur.Satis : (int)SatisTur.Iade) : "";
         string alisK = f.HareketTuru is RaporHareketTuru.Alislar or RaporHareketTuru.IadeEdilenler
             ? " AND a.Iade=" + (f.HareketTuru == RaporHareketTuru.IadeEdilenler ? 1 : 0) : "";
         if (f.HareketTuru is RaporHareketTuru.Tumu or RaporHareketTuru.Satislar or RaporHareketTuru.IadeAlinanlar)
@@ -285,7 +285,7 @@ GROUP BY ca.Tur, h.OdemeTipi", k.P))
     });
 
     // ========================================================================
-    // Ö6.5 — Ürün / Grup / Kullanıcı bazında satış
+    // Ürün / Grup / Kullanıcı bazında satış
     // ========================================================================
 
     public Task<List<UrunSatisOzet>> UrunBazinda(RaporFiltre f, int adet) => Vt.Oku(c =>
@@ -308,7 +308,7 @@ ORDER BY Tutar DESC LIMIT @Adet", k.P)).ToList();
     }
 
     // ========================================================================
-    // Ö6.6 — Günlük ciro-kâr
+    // Günlük ciro-kâr
     // ========================================================================
 
     public Task<List<GunDeger>> Gunluk(RaporFiltre f) => Vt.Oku(async c =>
@@ -346,7 +346,7 @@ ORDER BY Tutar DESC LIMIT @Adet", k.P)).ToList();
     }
 
     // ========================================================================
-    // Ö6.7 — Grup / kullanıcı bazında satış ve saatlik dağılım (yoğun saatler)
+    // Grup / kullanıcı bazında satış ve saatlik dağılım (yoğun saatler)
     // ========================================================================
 
     public Task<List<EtiketDeger>> GrupBazinda(RaporFiltre f) => Vt.Oku(async c =>
@@ -459,8 +459,8 @@ WHERE {k.Satis} GROUP BY COALESCE(kl.AdSoyad, '?') ORDER BY Deger DESC", k.P)).T
         {
             // Returns subtract from each payment type. A total that goes negative is clamped to 0
             // later, in Etiket.
-            int isaret = t.Tur == 1 ? 1 : -1;
-            if (t.Tur == 1) { o.BugunCiro += t.Toplam; o.BugunKar += t.Kar; o.BugunFis = t.Fis; }
+            int isaret = t.Tur == (int)SatisTur.Satis ? 1 : -1;
+            if (t.Tur == (int)SatisTur.Satis) { o.BugunCiro += t.Toplam; o.BugunKar += t.Kar; o.BugunFis = t.Fis; }
             else { o.BugunCiro -= t.Toplam; o.BugunKar -= t.Kar; o.BugunIade = t.Toplam; }
             nakit += isaret * t.Nakit; kart += isaret * t.Kart; veresiye += isaret * t.Veresiye;
             havale += isaret * t.Havale; yemek += isaret * t.YemekKarti;
@@ -563,10 +563,10 @@ ORDER BY s.Id DESC LIMIT 8")];
                                            "WHERE u.Silindi=0 AND u.Aktif=1 AND u.StokTakibi=1 AND u.AsgariStok>0 AND u.Stok<=u.AsgariStok\n" +
                                            "ORDER BY (u.Stok - u.AsgariStok) LIMIT 8")];
         // Oturumun kasasında beklenen nakit
-        Oturum? o1 = OturumBaglami.Mevcut;
+        Oturum? oturum = OturumBaglami.Mevcut;
         // Expected cash is shown only for a till with an active session. Without one it stays at
         // its default value.
-        if (o1 is not null) o.KasadakiNakit = (await KasaServisi.DurumHesapla(c, null, o1.KasaId)).Beklenen;
+        if (oturum is not null) o.KasadakiNakit = (await KasaServisi.DurumHesapla(c, null, oturum.KasaId)).Beklenen;
         return o;
     });
 

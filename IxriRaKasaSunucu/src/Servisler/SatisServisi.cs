@@ -153,8 +153,7 @@ LEFT JOIN Cari c ON c.Id = s.CariId";
                 foreach (var g in k.Satirlar.Where(s => s.UrunId is not null).GroupBy(s => s.UrunId!.Value))
                     if (urunler.TryGetValue(g.Key, out var u) && u.StokTakibi)
                     {
-                        var en = g.Sum(x => x.Miktar);
-                        if (u.Stok < en) throw Hata($"\"{u.Ad}\" için yeterli stok yok. Mevcut: {Metin.Miktar(u.Stok)}");
+                        if (u.Stok < g.Sum(x => x.Miktar)) throw Hata($"\"{u.Ad}\" için yeterli stok yok. Mevcut: {Metin.Miktar(u.Stok)}");
                     }
 
             // 4) fiş no + tarih (çevrimdışı satış: kasanın verdiği fiş no ve satış zamanıyla kaydedilir)
@@ -224,12 +223,12 @@ VALUES(@satisId,@UrunId,@Barkod,@UrunAdi,@Birim,@Miktar,@BirimFiyat,@IskontoTuta
                 var satis = k.Tur == SatisTur.Satis;
                 await c.ExecuteAsync(@"INSERT INTO CariHareket(CariId,Tarih,Tur,Borc,Alacak,OdemeTipi,BelgeId,BelgeNo,Aciklama,KullaniciId,KasaId)
 VALUES(@CariId,@tarih,@tur,@borc,@alacak,@ot,@satisId,@fisNo,@aciklama,@KullaniciId,@KasaId)",
-                    new { k.CariId, tarih, tur = satis ? 1 : 2, borc = satis ? k.Veresiye : 0, alacak = satis ? 0 : k.Veresiye, ot = 3, satisId, fisNo, aciklama = satis ? "Veresiye satış" : "İade (hesaptan düşüldü)", KullaniciId = o.KullaniciId, KasaId = o.KasaId }, t);
+                    new { k.CariId, tarih, tur = satis ? (int)CariHareketTur.Satis : (int)CariHareketTur.SatisIade, borc = satis ? k.Veresiye : 0, alacak = satis ? 0 : k.Veresiye, ot = (int)OdemeTipi.Veresiye, satisId, fisNo, aciklama = satis ? "Veresiye satış" : "İade (hesaptan düşüldü)", KullaniciId = o.KullaniciId, KasaId = o.KasaId }, t);
             }
             // 7) günlük kayıtları
             if (k.Tur == SatisTur.Iade) await Logla(c, t, "İade alındı", $"{fisNo} — {Metin.ParaTl(toplam)}");
             if (cevrimdisi) await Logla(c, t, "Çevrimdışı satış eşitlendi", $"{fisNo} — {tarih:dd.MM.yyyy HH:mm} — {Metin.ParaTl(toplam)}");
-            foreach (var dun in uyarilar) await Logla(c, t, "Satış denetim uyarısı", $"{fisNo} — {dun}");
+            foreach (var uyari in uyarilar) await Logla(c, t, "Satış denetim uyarısı", $"{fisNo} — {uyari}");
             return new SatisSonuc { Id = satisId, FisNo = fisNo, Tarih = tarih, Toplam = toplam, ParaUstu = paraUstu };
         });
     }
