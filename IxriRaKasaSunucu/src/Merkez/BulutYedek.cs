@@ -276,8 +276,8 @@ public static class BulutYedek
     /// <summary>Müşteri ekranı ayar dosyası ve resimleri.</summary>
     private static IEnumerable<string> EkDosyalari(string ek)
     {
-        var sube = Path.Combine(ek, "musteri-ekrani.json");
-        if (File.Exists(sube)) yield return sube;
+        var ayarDosyasi = Path.Combine(ek, "musteri-ekrani.json");
+        if (File.Exists(ayarDosyasi)) yield return ayarDosyasi;
         var resimler = Path.Combine(ek, "MusteriEkrani");
         if (Directory.Exists(resimler))
             foreach (var d in Directory.EnumerateFiles(resimler, "*", SearchOption.AllDirectories)) yield return d;

@@ -108,11 +108,10 @@ public sealed class CanliYayinci : IDisposable
     }
     private static JsonObject OlayNesnesi(string id, DateTime zaman, string kasa, string kullanici, string tur, string metin, decimal? tutar, bool uyari)
     {
-        var o = new JsonObject { ["id"] = id, ["zaman"] = zaman.ToString("yyyy-MM-dd HH:mm:ss"),
+        return new JsonObject { ["id"] = id, ["zaman"] = zaman.ToString("yyyy-MM-dd HH:mm:ss"),
             ["kasa"] = kasa, ["kullanici"] = kullanici, ["tur"] = tur, ["metin"] = metin,
             ["tutar"] = tutar.HasValue ? (JsonNode)(double)Math.Round(tutar.Value, 2) : null,
             ["uyari"] = uyari };
-        return o;
     }
 
     private async Task Tur()
@@ -148,7 +147,7 @@ public sealed class CanliYayinci : IDisposable
             _gonderilemeyen.Clear();
 
             var veri = new JsonObject { ["ozet"] = ozet,
-                ["olaylar"] = new JsonArray(olaylar.Select(o => (JsonNode)o.DeepClone()).ToArray()) };
+                ["olaylar"] = new JsonArray(olaylar.Select(o => o.DeepClone()).ToArray()) };
             try
             {
                 await m.Istek("canli", new Dictionary<string, string> { ["veri"] = veri.ToJsonString() }, kimlik: true);
@@ -275,21 +274,21 @@ WHERE l.Id > @son ORDER BY l.Id LIMIT 300", new { son = _sonLog })).ToList();
             // successful read. Each query reads at most 300 rows, and the rest come on later
             // rounds.
             _sonSatis = Math.Max(_sonSatis, i.Id);
-            bool iade = i.Tur == 2;
+            bool iade = i.Tur == (long)SatisTur.Iade;
             // Discount ratio example: AraToplam 200 and IskontoTutari 30 give 0.15. That meets the
             // 0.10 threshold, so the text reads "%15 indirimli satış".
             decimal iskOran = i.AraToplam > 0 ? i.IskontoTutari / i.AraToplam : 0;
             // Cash plus card takes priority. Veresiye is shown only when no card amount exists,
             // and plain cash is the fallback.
             var tip = i.Kart > 0 && i.Nakit > 0 ? "nakit + kart" : i.Kart > 0 ? "kart" : i.Veresiye > 0 ? "veresiye" : "nakit";
-            bool sabitIsk = iskOran >= indirimEsik;
+            bool indirimli = iskOran >= indirimEsik;
             var metin = iade ? $"İade · {i.SatirSayisi} ürün"
-                             : sabitIsk ? $"%{Math.Round(iskOran * 100):0} indirimli satış · {i.SatirSayisi} ürün"
+                             : indirimli ? $"%{Math.Round(iskOran * 100):0} indirimli satış · {i.SatirSayisi} ürün"
                                         : $"Satış · {i.SatirSayisi} ürün";
             // A refund alerts when its total reaches IadeEnAz. With the default of 0, every refund
             // alerts.
             bool uyari = iade ? i.Toplam >= ua.IadeEnAz
-                              : sabitIsk && ua.IndirimYuzde > 0;
+                              : indirimli && ua.IndirimYuzde > 0;
             var o = OlayNesnesi("s" + i.Id, i.Tarih, i.Kasa ?? "Kasa", i.Kullanici,
                 iade ? "iade" : "satis", metin + " · " + tip, i.Toplam, uyari);
             o["satis_id"] = i.Id;
@@ -341,8 +340,8 @@ WHERE l.Id > @son ORDER BY l.Id LIMIT 300", new { son = _sonLog })).ToList();
                     // For a line deletion with three or more parts, the middle part is shown in
                     // brackets after the product name.
                     string metin = silme ? "Sepetten silindi: " + p[0] + (p.Length > 2 ? " (" + p[1] + ")" : "") : "Sepet iptal edildi · " + p[0];
-                    bool uyariA = silme ? ua.SatirSil && para >= ua.SatirSilEnAz : ua.SepetIptal && para >= ua.SepetIptalEnAz;
-                    l.Add(OlayNesnesi("l" + g.Id, g.Tarih, kasa, g.Kullanici, silme ? "satir_sil" : "sepet_iptal", metin, para, uyariA));
+                    bool uyari = silme ? ua.SatirSil && para >= ua.SatirSilEnAz : ua.SepetIptal && para >= ua.SepetIptalEnAz;
+                    l.Add(OlayNesnesi("l" + g.Id, g.Tarih, kasa, g.Kullanici, silme ? "satir_sil" : "sepet_iptal", metin, para, uyari));
                     break;
                 }
             }
@@ -370,13 +369,13 @@ WHERE l.Id > @son ORDER BY l.Id LIMIT 300", new { son = _sonLog })).ToList();
         {
             decimal fark = z.Sayilan - z.Beklenen;
             // Differences under one kuruş either way count as an exact match.
-            string stok = Math.Abs(fark) < 0.01m ? "kasa tam"
+            string kasaDurumu = Math.Abs(fark) < 0.01m ? "kasa tam"
                 : fark < 0 ? "kasa " + Metin.ParaTl(-fark) + " AÇIK" : "kasa " + Metin.ParaTl(fark) + " fazla";
             // Only a shortage of one lira or more alerts. Example: Beklenen 100 and Sayilan 95
             // give -5, which alerts. A difference of -0.50 shows as a shortage but does not alert.
             // An overage never alerts.
             uyari = fark <= -1;
-            metin = $"Gün sonu · {z.FisSayisi} fiş, satış {Metin.ParaTl(z.ToplamSatis)} · sayılan nakit {Metin.ParaTl(z.Sayilan)} · {stok}";
+            metin = $"Gün sonu · {z.FisSayisi} fiş, satış {Metin.ParaTl(z.ToplamSatis)} · sayılan nakit {Metin.ParaTl(z.Sayilan)} · {kasaDurumu}";
         }
         var o = OlayNesnesi("l" + g.Id, g.Tarih, kasa, g.Kullanici, "gunsonu", metin, null, uyari);
         o["bildir"] = true;
@@ -520,10 +519,9 @@ FROM Satis s JOIN SatisSatir ss ON ss.SatisId=s.Id WHERE s.Durum=1 AND s.Tarih>=
     /// <summary>Sunucuyla aynı makinede çalışan kasa (yerel adresten bağlanan).</summary>
     private static bool AnaKasaMi(KasaAnlik k)
     {
-        var ip = k.Ip;
         // Only these loopback forms are recognised as the main register. Any other address counts
         // as a separate register.
-        return ip is "127.0.0.1" or "::1" or "::ffff:127.0.0.1";
+        return k.Ip is "127.0.0.1" or "::1" or "::ffff:127.0.0.1";
     }
 
     public void Dispose() => _zaman?.Dispose();

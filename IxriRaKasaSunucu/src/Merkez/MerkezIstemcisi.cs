@@ -602,23 +602,23 @@ public sealed class MerkezIstemcisi : IAsyncDisposable
     private async Task<object> YedekIndir(string merkezId)
     {
         var yedek = await YedekServisi.Yedekle(b, "destek");
-        using var ham = new MemoryStream();
-        // The leaveOpen argument set to true keeps ham usable after the gzip stream is disposed.
+        using var akis = new MemoryStream();
+        // The leaveOpen argument set to true keeps akis usable after the gzip stream is disposed.
         // Disposal flushes the gzip footer, so ToArray must come after this block.
-        await using (var gzip = new System.IO.Compression.GZipStream(ham, System.IO.Compression.CompressionLevel.SmallestSize, true))
+        await using (var gzip = new System.IO.Compression.GZipStream(akis, System.IO.Compression.CompressionLevel.SmallestSize, true))
         await using (var dosya = File.OpenRead(Path.Combine(b.YedekKlasoru, yedek.Ad)))
             await dosya.CopyToAsync(gzip);
-        var ham8 = ham.ToArray();
+        var sikistirilmis = akis.ToArray();
         const int parcaBoyu = 1_500_000;
         // This is ceiling division with a minimum of one part, so an empty archive still sends
         // part 0. For example, 3,200,000 bytes gives 3 parts: 1.5 MB, 1.5 MB and 200,000 bytes.
-        var adet = Math.Max(1, (ham8.Length + parcaBoyu - 1) / parcaBoyu);
+        var adet = Math.Max(1, (sikistirilmis.Length + parcaBoyu - 1) / parcaBoyu);
         // Up to 150 parts, about 225 MB compressed, may be sent. Anything larger is refused only
         // after it has been compressed in memory.
         if (adet > 150) throw new IslemHatasi("Yedek çok büyük; uzaktan indirilemez. Müşterinin bilgisayarındaki yedek klasörünü kullanın.");
         for (var i = 0; i < adet; i++)
         {
-            var parca = ham8.AsSpan(i * parcaBoyu, Math.Min(parcaBoyu, ham8.Length - i * parcaBoyu)).ToArray();
+            var parca = sikistirilmis.AsSpan(i * parcaBoyu, Math.Min(parcaBoyu, sikistirilmis.Length - i * parcaBoyu)).ToArray();
             await Istek("dosya_parca", new Dictionary<string, string?>
             {
                 ["komut"] = merkezId,
@@ -626,7 +626,7 @@ public sealed class MerkezIstemcisi : IAsyncDisposable
                 ["veri"] = Convert.ToBase64String(parca),
             });
         }
-        return new { sonuc = "Yedek gönderildi.", ad = yedek.Ad, boyut = yedek.Boyut, gonderilen = ham8.Length, parca = adet };
+        return new { sonuc = "Yedek gönderildi.", ad = yedek.Ad, boyut = yedek.Boyut, gonderilen = sikistirilmis.Length, parca = adet };
     }
 
     private async Task<object> KullaniciDurum(int kullaniciId, bool aktif)
@@ -754,13 +754,12 @@ public sealed class MerkezIstemcisi : IAsyncDisposable
             where.Append($" AND (u.AramaMetni LIKE @k{i} OR u.Barkod LIKE @k{i})");
             p.Add($"k{i}", "%" + kelimeler[i] + "%");
         }
-        var kayitlar = await c.QueryAsync(
+        var urunler = (await c.QueryAsync(
             "SELECT u.Barkod, u.Ad, g.Ad AS Grup, ROUND(u.SatisFiyati1,2) AS Fiyat, ROUND(u.AlisFiyati,2) AS Alis, u.Stok, u.AsgariStok,\n" +
             "       CASE u.Aktif WHEN 1 THEN 'Evet' ELSE 'Hayır' END AS Aktif\n" +
             "FROM Urun u LEFT JOIN Tanim g ON g.Id=u.GrupId\n" +
             "WHERE u.Silindi=0" + where + "\n" +
-            "ORDER BY u.Ad LIMIT @adet", p);
-        var urunler = kayitlar.ToList();
+            "ORDER BY u.Ad LIMIT @adet", p)).ToList();
         // The total counts all products that are not deleted, regardless of the search, so it can
         // be higher than the number shown.
         var toplam = await c.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM Urun WHERE Silindi=0");

@@ -61,9 +61,8 @@ public sealed partial class PatronIstekleri : IDisposable
 
     public async Task<object> GelirGiderTanimlarAsync()
     {
-        // Type 2 selects expense categories.
         var gider = await _baglam.Vt.Oku(async c => (await c.QueryAsync<string>(
-            "SELECT Ad FROM GelirGiderKategori WHERE Tur=@tur ORDER BY Ad", new { tur = 2 })).ToList());
+            "SELECT Ad FROM GelirGiderKategori WHERE Tur=@tur ORDER BY Ad", new { tur = (int)GelirGiderTur.Gider })).ToList());
         var servis = new GelirGiderServisi(_baglam);
         var kayitlar = await servis.Liste(new GelirGiderFiltre
         {

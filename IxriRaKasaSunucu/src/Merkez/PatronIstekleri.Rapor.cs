@@ -94,7 +94,7 @@ public sealed partial class PatronIstekleri
             {
                 bas = bas.ToString("yyyy-MM-dd"), son = son.ToString("yyyy-MM-dd"), sayi = liste.Count,
                 // Cancelled receipts are listed but not counted; returns are subtracted.
-                toplam = liste.Where(f => f.Durum == 1).Sum(f => f.Tur == 2 ? -f.Toplam : f.Toplam),
+                toplam = liste.Where(f => f.Durum == (long)SatisDurum.Tamam).Sum(f => f.Tur == (long)SatisTur.Iade ? -f.Toplam : f.Toplam),
                 fisler = liste.Select(FisOzeti)
             };
         });
@@ -102,7 +102,7 @@ public sealed partial class PatronIstekleri
 
     private static object FisOzeti(FisBasligi f) => new
     {
-        id = f.Id, fis_no = f.FisNo, tarih = Z(f.Tarih), iade = f.Tur == 2, iptal = f.Durum == 2,
+        id = f.Id, fis_no = f.FisNo, tarih = Z(f.Tarih), iade = f.Tur == (long)SatisTur.Iade, iptal = f.Durum == (long)SatisDurum.Iptal,
         kasa = f.Kasa, kullanici = f.Kullanici, cari = f.Cari, toplam = f.Toplam, iskonto = f.IskontoTutari,
         satir = f.SatirSayisi, iptal_nedeni = f.IptalNedeni, iptal_eden = f.IptalEden,
         odeme = string.Join(" + ", new[] { (f.Nakit, "nakit"), (f.Kart, "kart"), (f.Veresiye, "veresiye"), (f.Havale, "havale"), (f.YemekKarti, "yemek kartı") }

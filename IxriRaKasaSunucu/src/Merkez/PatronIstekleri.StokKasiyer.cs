@@ -249,12 +249,12 @@ public sealed partial class PatronIstekleri : IDisposable
                     // A Giriş that arrives while a shift is already open closes that earlier shift
                     // with no exit time. The new Giriş then starts its own shift. Pairing depends
                     // on loglar being ordered by Id.
-                    if (o.Islem == "Giriş") { if (acik != null) vardiyalar.Add(new { kasa = (string)o.Kasa, giris = Z(acik.Value), cikis = (string?)null }); acik = o.Tarih; }
-                    else if (acik != null) { vardiyalar.Add(new { kasa = (string)o.Kasa, giris = Z(acik.Value), cikis = Z(o.Tarih) }); acik = null; }
+                    if (o.Islem == "Giriş") { if (acik != null) vardiyalar.Add(new { kasa = o.Kasa, giris = Z(acik.Value), cikis = (string?)null }); acik = o.Tarih; }
+                    else if (acik != null) { vardiyalar.Add(new { kasa = o.Kasa, giris = Z(acik.Value), cikis = Z(o.Tarih) }); acik = null; }
                 }
                 // The last Giriş of a till with no Çıkış after it is shown as a shift that is
                 // still open.
-                if (acik != null) vardiyalar.Add(new { kasa = (string)g.First().Kasa, giris = Z(acik.Value), cikis = (string?)null }); // hâlâ açık
+                if (acik != null) vardiyalar.Add(new { kasa = g.First().Kasa, giris = Z(acik.Value), cikis = (string?)null }); // hâlâ açık
             }
             // DİKKAT ÇEKENLER: satışsız çekmece / silinen ürün / iptal / yönetici onayı.
             var dikkat = new HashSet<string> { "Satışsız çekmece açıldı", "Sepetten ürün silindi", "Sepet iptal edildi",
@@ -273,7 +273,7 @@ public sealed partial class PatronIstekleri : IDisposable
             {
                 id, ad, bas = bas.ToString("yyyy-MM-dd"), son = son.ToString("yyyy-MM-dd"),
                 fis_adedi = fisler.Fis, ciro = fisler.Ciro,
-                ortalama_fis = fisler.Fis > 0 ? Hesap.Yuvarla(fisler.Ciro / (decimal)fisler.Fis) : 0m,
+                ortalama_fis = fisler.Fis > 0 ? Hesap.Yuvarla(fisler.Ciro / fisler.Fis) : 0m,
                 iade_tutari = fisler.Iade, iade_fisi = fisler.IadeFis,
                 iskonto = fisler.Iskonto, indirimli_fis = fisler.IndirimliFis,
                 iptal_adet = iptal.IptalAdet, iptal_tutar = iptal.IptalTutar,

@@ -54,16 +54,15 @@ public sealed partial class PatronIstekleri
         // clears the link.
         ad = Metin.BuyukHarf(Kisalt(ad, 60));
         if (ad.Length == 0) return null;
-        var id = await _baglam.Vt.Yaz(async (c, t) =>
+        return await _baglam.Vt.Yaz(async (c, t) =>
         {
             // The lookup ignores letter case and runs inside the same write call as the insert, so
             // an existing definition is reused rather than added twice.
-            int? var = await c.ExecuteScalarAsync<int?>("SELECT Id FROM Tanim WHERE Tur=@tur AND Ad=@ad COLLATE NOCASE",
+            int? mevcut = await c.ExecuteScalarAsync<int?>("SELECT Id FROM Tanim WHERE Tur=@tur AND Ad=@ad COLLATE NOCASE",
                 new { tur = (int)tur, ad }, t);
-            return var ?? (int)await c.ExecuteScalarAsync<long>("INSERT INTO Tanim(Tur,Ad) VALUES(@tur,@ad); SELECT last_insert_rowid();",
+            return mevcut ?? (int)await c.ExecuteScalarAsync<long>("INSERT INTO Tanim(Tur,Ad) VALUES(@tur,@ad); SELECT last_insert_rowid();",
                 new { tur = (int)tur, ad }, t);
         });
-        return id;
     }
 
     async Task UrunAlanlari(Urun u, JsonObject v)
@@ -119,10 +118,10 @@ public sealed partial class PatronIstekleri
         // message.
         if (u.Barkod.Length == 0) u.Barkod = await us.YeniBarkod(false);
         byte[]? foto = null;
-        string? tamKare = v["foto"]?.ToString();
-        if (tamKare is { Length: > 0 })
+        string? fotoMetni = v["foto"]?.ToString();
+        if (fotoMetni is { Length: > 0 })
         {
-            try { foto = Convert.FromBase64String(tamKare); }
+            try { foto = Convert.FromBase64String(fotoMetni); }
             catch { throw new IslemHatasi("Fotoğraf okunamadı."); }
             // The upload must be 4 bytes to 2 MB (2 * 1024 * 1024 = 2,097,152 bytes) and start
             // with the JPEG start-of-image bytes FF D8. Anything else is rejected before any
@@ -169,14 +168,14 @@ public sealed partial class PatronIstekleri
             {
                 int id = (int)Sayi(r["id"]);
                 if (id <= 0) id = await UrunBul(r["barkod"]?.ToString()) ?? 0;
-                if (id <= 0 && string.IsNullOrWhiteSpace(r["barkod"]?.ToString()) && r["ad"]?.ToString() is { Length: > 0 } badi)
+                if (id <= 0 && string.IsNullOrWhiteSpace(r["barkod"]?.ToString()) && r["ad"]?.ToString() is { Length: > 0 } satirAdi)
                 {
                     // The name map is loaded at most once per batch, and only when a row has
                     // neither id nor barcode. With ORDER BY Id, products sharing a name key map to
                     // the lowest id.
                     adlar ??= await _baglam.Vt.Oku(async c => (await c.QueryAsync<(long Id, string Ad)>(
                         "SELECT Id, Ad FROM Urun WHERE Silindi=0 ORDER BY Id")).GroupBy(x => IxriRa.Kasa.Sunucu.Servisler.UrunServisi.AdAnahtari(x.Ad)).ToDictionary(g => g.Key, g => (int)g.First().Id));
-                    if (adlar.GetValueOrDefault(IxriRa.Kasa.Sunucu.Servisler.UrunServisi.AdAnahtari(badi)) is var bid && bid > 0) id = bid;
+                    if (adlar.GetValueOrDefault(IxriRa.Kasa.Sunucu.Servisler.UrunServisi.AdAnahtari(satirAdi)) is var adlaBulunanId && adlaBulunanId > 0) id = adlaBulunanId;
                 }
                 Urun u = id > 0
                     ? await us.Getir(id) ?? throw new IslemHatasi("Ürün bulunamadı (silinmiş olabilir).")

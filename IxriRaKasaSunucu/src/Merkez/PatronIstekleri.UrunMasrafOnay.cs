@@ -206,7 +206,7 @@ public sealed partial class PatronIstekleri : IDisposable
         // The random value is sent inside the request payload and is also stored in the local
         // record. This lets a later reply be matched to this exact request.
         string rastgele = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
-        var veri = new JsonObject { ["kasa"] = o.KasaAdi, ["kullanici"] = o.AdSoyad, ["islem"] = islem, ["detay"] = detay, ["tutar"] = tutar is { } tt2 ? (double)Math.Round(tt2, 2) : null, ["yetki"] = SabitMetinler.Ad(yetki), ["ozet"] = ozet, ["r"] = rastgele };
+        var veri = new JsonObject { ["kasa"] = o.KasaAdi, ["kullanici"] = o.AdSoyad, ["islem"] = islem, ["detay"] = detay, ["tutar"] = tutar is { } tutarDegeri ? (double)Math.Round(tutarDegeri, 2) : null, ["yetki"] = SabitMetinler.Ad(yetki), ["ozet"] = ozet, ["r"] = rastgele };
         var yanit = await m.Istek("onay_iste", new() { ["veri"] = veri.ToJsonString() }, true);
         string id = yanit["id"]!.ToString();
         // Before adding the new request, approval records older than one hour are removed. This
@@ -251,11 +251,11 @@ public sealed partial class PatronIstekleri : IDisposable
     {
         var ayar = await _baglam.Ayarlar();
         var tanimlar = (await c.QueryAsync<(long Tur, string Ad)>("SELECT Tur, Ad FROM Tanim ORDER BY Sira, Ad")).ToList();
-        var kasalar = await c.QueryAsync<(long Id, string Ad, string Tel)>("SELECT Id, Ad, COALESCE(NULLIF(Telefon1,''), Telefon2) FROM Cari WHERE Tur=@tur AND Silindi=0 AND Aktif=1 ORDER BY Ad", new { tur = (int)CariTur.Tedarikci });
+        var tedarikciler = await c.QueryAsync<(long Id, string Ad, string Tel)>("SELECT Id, Ad, COALESCE(NULLIF(Telefon1,''), Telefon2) FROM Cari WHERE Tur=@tur AND Silindi=0 AND Aktif=1 ORDER BY Ad", new { tur = (int)CariTur.Tedarikci });
         return new
         {
             kategoriler = Ad(TanimTur.Grup), uretici = Ad(TanimTur.Marka), etiketler = Ad(TanimTur.Birim),
-            kasalar = kasalar.Select(t => new { id = t.Id, ad = t.Ad, tel = t.Tel }),
+            kasalar = tedarikciler.Select(t => new { id = t.Id, ad = t.Ad, tel = t.Tel }),
             kdvOranlari = new[] { 0, 1, 10, 20 }, kdv = ayar.Satis.VarsayilanKdv, buyukHarf = ayar.Satis.AdlariBuyukHarfYap
         };
         // Each list keeps the Sira-then-Ad order of the query for its own definition type.

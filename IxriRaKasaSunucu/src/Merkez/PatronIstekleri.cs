@@ -167,7 +167,7 @@ public sealed partial class PatronIstekleri : IDisposable
         long zaman = 0L;
         // A missing or non-numeric timestamp stays 0. That is far outside the drift window below,
         // so such a request is rejected.
-        try { zaman = (long?)imza?["t"]?.GetValue<long>() ?? 0; } catch { }
+        try { zaman = imza?["t"]?.GetValue<long>() ?? 0; } catch { }
         string n = imza?["n"]?.ToString() ?? "";
         string belirtilen = imza?["imza"]?.ToString() ?? "";
 
@@ -175,14 +175,14 @@ public sealed partial class PatronIstekleri : IDisposable
         // 900 seconds is the 15-minute clock drift allowed in either direction.
         if (Math.Abs(simdi - zaman) > 900) throw new IslemHatasi("Telefonun saati kasanın saatinden çok farklı. Telefonda tarih ve saati \"otomatik\" yapın.");
 
-        byte[] izin;
-        try { izin = Convert.FromHexString(belirtilen); } catch { throw new IslemHatasi("İstek imzası okunamadı."); }
+        byte[] gelenImza;
+        try { gelenImza = Convert.FromHexString(belirtilen); } catch { throw new IslemHatasi("İstek imzası okunamadı."); }
 
         using var hmac = new HMACSHA256(Convert.FromHexString(tel.Sir));
         // The signed text is timestamp, nonce and message joined by newlines. Isle passes the
         // message as type + "\n" + payload, so both are covered by the signature.
-        byte[] bekleyen = hmac.ComputeHash(Encoding.UTF8.GetBytes($"{zaman}\n{n}\n{ileti}"));
-        if (!CryptographicOperations.FixedTimeEquals(bekleyen, izin)) throw new IslemHatasi("İstek imzası doğrulanamadı. Telefonu kasadan yeniden eşleştirin.");
+        byte[] beklenenImza = hmac.ComputeHash(Encoding.UTF8.GetBytes($"{zaman}\n{n}\n{ileti}"));
+        if (!CryptographicOperations.FixedTimeEquals(beklenenImza, gelenImza)) throw new IslemHatasi("İstek imzası doğrulanamadı. Telefonu kasadan yeniden eşleştirin.");
 
         // The nonce length is checked only after the signature has matched.
         if (n.Length < 8 || n.Length > 40) throw new IslemHatasi("İstek geçersiz.");

@@ -156,15 +156,15 @@ public static class ZincirKripto
         using var gec = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         // Her cevap için yeni bir geçici anahtar üretilir; AES anahtarı bu geçici anahtar ile şube
         // anahtarının ECDH sırrından türetilir, talep kodu hem türetmeye hem aad'a bağlanır.
-        var gecici = Sifrele(gec.DeriveKeyFromHash(sube.PublicKey, HashAlgorithmName.SHA256,
+        var sifreli = Sifrele(gec.DeriveKeyFromHash(sube.PublicKey, HashAlgorithmName.SHA256,
             KatilimEki(kod), null), icerik, KatilimEki(kod));
         var acik = gec.ExportSubjectPublicKeyInfo();
         using var imzalayan = ECDsa.Create();
         imzalayan.ImportPkcs8PrivateKey(Convert.FromBase64String(gmImzaOzel), out _);
         // İmza şifreli veri üzerinde alınır ve şubenin açık anahtarını da kapsar; böylece cevap
         // başka bir şubeye ya da başka bir talep koduna yönlendirilemez.
-        var imza = imzalayan.SignData(Imzalanan(kod, acik, gecici, subeAcik), HashAlgorithmName.SHA256);
-        var kap = new JsonObject { ["e"] = Convert.ToBase64String(acik), ["c"] = Convert.ToBase64String(gecici),
+        var imza = imzalayan.SignData(Imzalanan(kod, acik, sifreli, subeAcik), HashAlgorithmName.SHA256);
+        var kap = new JsonObject { ["e"] = Convert.ToBase64String(acik), ["c"] = Convert.ToBase64String(sifreli),
             ["s"] = Convert.ToBase64String(imza) };
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(kap.ToJsonString()));
     }
@@ -182,13 +182,13 @@ public static class ZincirKripto
         byte[] B(string ad) => Convert.FromBase64String(j?[ad]?.ToString()
             ?? throw new CryptographicException("Katılım cevabı eksik."));
         var acik = B("e");
-        var gecici = B("c");
+        var sifreli = B("c");
         using (var imzaci = ECDsa.Create())
         {
             imzaci.ImportSubjectPublicKeyInfo(Convert.FromBase64String(gmAcik), out _);
             // İmza, ECDH çözmesinden önce doğrulanır; geçersiz cevapta şube özel anahtarı hiç
             // kullanılmaz.
-            if (!imzaci.VerifyData(Imzalanan(kod, acik, gecici, subeAcik), B("s"), HashAlgorithmName.SHA256))
+            if (!imzaci.VerifyData(Imzalanan(kod, acik, sifreli, subeAcik), B("s"), HashAlgorithmName.SHA256))
                 throw new CryptographicException("Katılım cevabının imzası genel merkezin anahtarıyla doğrulanamadı.");
         }
         using var sube = ECDiffieHellman.Create();
@@ -196,7 +196,7 @@ public static class ZincirKripto
         using var gec = ECDiffieHellman.Create();
         gec.ImportSubjectPublicKeyInfo(acik, out _);
         return Coz(sube.DeriveKeyFromHash(gec.PublicKey, HashAlgorithmName.SHA256,
-            KatilimEki(kod), null), gecici, KatilimEki(kod));
+            KatilimEki(kod), null), sifreli, KatilimEki(kod));
     }
 
     // --- 15 baytlık rastgele "kurtarma kodu" (Base32, dörderli gruplar halinde yazılır) ---
@@ -253,8 +253,8 @@ public static class ZincirKripto
         var anahtar = Rfc2898DeriveBytes.Pbkdf2(kod, tuz, 100000, HashAlgorithmName.SHA256, 32);
         // Etiket anahtarın kendisi değil, HMAC'tan türetilen bir değerdir; bu sayede anahtarı
         // açığa çıkarmadan kodun doğru olup olmadığı denetlenebilir.
-        var etkin = HMACSHA256.HashData(anahtar, "SZR1-dogrulama"u8);
-        return (anahtar, Convert.ToHexString(etkin).ToLowerInvariant());
+        var etiket = HMACSHA256.HashData(anahtar, "SZR1-dogrulama"u8);
+        return (anahtar, Convert.ToHexString(etiket).ToLowerInvariant());
     }
 
     /// <summary>Kurtarma emaneti: "SZE1" + şifreli içerik (aad "SZE1"), base64 metin.</summary>

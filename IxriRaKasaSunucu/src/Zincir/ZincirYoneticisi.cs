@@ -1244,7 +1244,7 @@ public sealed partial class ZincirYoneticisi : IDisposable
         var oBas = bas.AddDays(-gunSayisi);
         var oBit = bas.AddDays(-1);
 
-        var (satirlar, onceki, subeler, bunlar) = await _baglam.Vt.Oku(async c =>
+        var (satirlar, onceki, subeler, gunluk) = await _baglam.Vt.Oku(async c =>
         {
             var r = await c.QueryAsync<SubeRaporSatiri>(
                 "SELECT SubeKod AS Kod, SUM(Ciro) AS Ciro, SUM(Iade) AS Iade, SUM(Kar) AS Kar, SUM(FisSayisi) AS FisSayisi, SUM(Iskonto) AS Iskonto,\n"
@@ -1253,19 +1253,18 @@ public sealed partial class ZincirYoneticisi : IDisposable
                 + "FROM SubeGunOzeti WHERE Gun BETWEEN @b AND @e GROUP BY SubeKod",
                 new { b = GunYaz(bas), e = GunYaz(bit) });
             var s = r.ToDictionary(x => x.Kod);
-            var ek = await c.QueryAsync<Toplam>(
+            var oncekiToplamlar = await c.QueryAsync<Toplam>(
                 "SELECT SubeKod AS Kod, SUM(Ciro) AS Ciro, SUM(Kar) AS Kar FROM SubeGunOzeti WHERE Gun BETWEEN @b AND @e GROUP BY SubeKod",
                 new { b = GunYaz(oBas), e = GunYaz(oBit) });
-            var e = ek.ToDictionary(x => x.Kod);
-            var p = await c.QueryAsync<SubeBilgi>("SELECT Kod, Ad, Merkez, Aktif, SonOzet FROM Sube");
-            var bl = p.ToList();
+            var e = oncekiToplamlar.ToDictionary(x => x.Kod);
+            var bl = (await c.QueryAsync<SubeBilgi>("SELECT Kod, Ad, Merkez, Aktif, SonOzet FROM Sube")).ToList();
             var v = await c.QueryAsync<SubeGunDegeri>(
                 "SELECT Gun, SubeKod AS Kod, Ciro, Kar, FisSayisi FROM SubeGunOzeti WHERE Gun BETWEEN @b AND @e ORDER BY Gun, SubeKod",
                 new { b = GunYaz(bas), e = GunYaz(bit) });
             return (s, e, bl, v.ToList());
         });
 
-        var rapor = new SubeRaporu { Baslangic = bas, Bitis = bit, OncekiBaslangic = oBas, OncekiBitis = oBit, Gunluk = bunlar };
+        var rapor = new SubeRaporu { Baslangic = bas, Bitis = bit, OncekiBaslangic = oBas, OncekiBitis = oBit, Gunluk = gunluk };
         // Active branches are listed even with no rows, so they show as zero. Codes that have
         // summary rows but are no longer active are added through the union, so their turnover
         // still counts toward the totals.
