@@ -180,7 +180,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
             ["cep"] = new JsonObject { ["cihaz"] = cihazlar.Count, ["izleniyor"] = cihazlar.Count > 0 },
             ["zincir"] = new JsonObject { ["bekleyen"] = ZincirBekleyen(k.No) },
             // Commands stay until their result comes back.
-            ["komutlar"] = Dizi(k.Komutlar.Select(x => (JsonNode)new JsonObject { ["id"] = x.Id, ["belge"] = x.Belge })),
+            ["komutlar"] = Dizi(k.Komutlar.Select(x => new JsonObject { ["id"] = x.Id, ["belge"] = x.Belge })),
         };
     }
 
@@ -222,7 +222,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
             ["olusturma"] = Z(t.Olusturma), ["guncelleme"] = Z(t.Guncelleme), ["okunmamis"] = t.Okunmamis,
         };
         if (mesajlarla)
-            o["mesajlar"] = Dizi(t.Mesajlar.Select(m => (JsonNode)new JsonObject
+            o["mesajlar"] = Dizi(t.Mesajlar.Select(m => new JsonObject
             {
                 ["id"] = int.Parse(m.Id), ["yazan"] = m.Yazan, ["ad"] = m.Ad, ["metin"] = m.Metin,
                 ["tarih"] = Z(m.Tarih), ["ek_adi"] = m.EkAdi,
@@ -320,7 +320,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
         {
             ["cihaz"] = cihazlar.Count,
             ["izleniyor"] = cihazlar.Count > 0,
-            ["istekler"] = Dizi(_istekler.Values.Where(i => i.Yanit == null && cihazlar.ContainsKey(i.CihazId)).Select(i => (JsonNode)new JsonObject
+            ["istekler"] = Dizi(_istekler.Values.Where(i => i.Yanit == null && cihazlar.ContainsKey(i.CihazId)).Select(i => new JsonObject
             {
                 ["id"] = i.Id, ["tur"] = i.Tur, ["veri"] = i.Veri, ["cihaz_ad"] = cihazlar[i.CihazId].Ad,
                 ["cihaz_kod"] = cihazlar[i.CihazId].Kod, ["imza"] = i.Imza.DeepClone(),
@@ -606,7 +606,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
         return new()
         {
             ["uye"] = true, ["ad"] = z.Ad,
-            ["uyeler"] = Dizi(z.Uyeler.Select(u => (JsonNode)new JsonObject
+            ["uyeler"] = Dizi(z.Uyeler.Select(u => new JsonObject
             {
                 ["sube_kodu"] = u.SubeKodu, ["ad"] = u.Ad, ["rol"] = u.Rol, ["katilma"] = Z(u.Katilma),
                 ["son_gorulme"] = u.SonGorulme == default ? null : Z(u.SonGorulme),
@@ -630,7 +630,7 @@ public sealed class MerkezSunucusu : IAsyncDisposable
 
     private JsonObject PaketListele((Zincir Z, Uye U) m) => new()
     {
-        ["paketler"] = Dizi(Gelenler(m).Select(p => (JsonNode)new JsonObject { ["id"] = p.Id, ["gonderen_kodu"] = p.Gonderen })),
+        ["paketler"] = Dizi(Gelenler(m).Select(p => new JsonObject { ["id"] = p.Id, ["gonderen_kodu"] = p.Gonderen })),
     };
 
     private JsonObject PaketAl((Zincir Z, Uye U) m, string id) =>

@@ -26,7 +26,7 @@ public static class TeraziAktarici
         var sb = new StringBuilder();
         // Invariant culture keeps the decimal separator a dot, so a Turkish system locale cannot
         // write "12,50" into the file.
-        var tr = CultureInfo.InvariantCulture;
+        var inv = CultureInfo.InvariantCulture;
         // Only weighed products that have a scale code are exported, sorted by that code; the rest
         // are skipped without notice.
         var liste = urunler.Where(u => u.Tartili && u.TeraziKodu != null).OrderBy(u => u.TeraziKodu).ToList();
@@ -40,13 +40,13 @@ public static class TeraziAktarici
                 break;
             case "DIBAL":
                 foreach (var u in liste)
-                    sb.AppendLine($"{u.TeraziKodu}\t{u.TeraziKodu}\t{Kisalt(u.Ad, 24)}\t{u.SatisFiyati1.ToString("0.00", tr)}\t{u.Barkod}");
+                    sb.AppendLine($"{u.TeraziKodu}\t{u.TeraziKodu}\t{Kisalt(u.Ad, 24)}\t{u.SatisFiyati1.ToString("0.00", inv)}\t{u.Barkod}");
                 break;
             // Any unknown format code falls through to the CSV layout, header line included.
             default:
                 sb.AppendLine("PLU;Kod;Ad;Fiyat;Barkod");
                 foreach (var u in liste)
-                    sb.AppendLine(string.Join(';', u.TeraziKodu, u.TeraziKodu!.Value.ToString("00000"), u.Ad.Replace(';', ','), u.SatisFiyati1.ToString("0.00", tr), u.Barkod));
+                    sb.AppendLine(string.Join(';', u.TeraziKodu, u.TeraziKodu!.Value.ToString("00000"), u.Ad.Replace(';', ','), u.SatisFiyati1.ToString("0.00", inv), u.Barkod));
                 break;
         }
         return sb.ToString();

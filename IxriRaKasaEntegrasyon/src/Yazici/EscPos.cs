@@ -125,8 +125,7 @@ public sealed class EscPos
         if (solAlan < taban)
         {
             // Yer yoksa sol metin tam genişlikte sarılır, fiyat ayrı satırda sağa yaslanır
-            var parcalar = Sar(sol, genislik);
-            foreach (var p in parcalar) Satir(p);
+            foreach (var p in Sar(sol, genislik)) Satir(p);
             foreach (var p in Sar(sag, genislik)) Satir(new string(' ', Math.Max(0, genislik - p.Length)) + p);
             return this;
         }

@@ -148,8 +148,7 @@ public class UrunTestleri
         Assert.Equal("AB008", await u.YeniStokKodu());
         Assert.Equal("AB008", (await u.Getir(await u.Kaydet(Yeni("4", "Otomatik")))).StokKodu);
         // Editing never fills a missing code.
-        var k1 = await u.Getir(bos1);
-        await u.Kaydet(k1);
+        await u.Kaydet(await u.Getir(bos1));
         Assert.Null((await u.Getir(bos1)).StokKodu);
 
         Assert.Equal(2, await u.StokKoduVer("x", 2));
